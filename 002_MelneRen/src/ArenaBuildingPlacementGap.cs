@@ -1,0 +1,7 @@
+internal static class ArenaBuildingPlacementGap
+{
+    /// <summary>
+    /// Spacing between buildings, in metres.
+    /// </summary>
+    internal const float Metres = 0.5f;
+}

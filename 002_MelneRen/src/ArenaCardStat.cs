@@ -1,0 +1,35 @@
+/// <summary>
+/// Stats a card can tune; they cover both unit and spell effects.
+/// </summary>
+internal enum ArenaCardStat
+{
+    Damage,
+    Interval,
+    Radius,
+    Duration,
+    Speed,
+    Range,
+    Stun,
+    Fall,
+    Fuse,
+    SlowPercent,
+    SlowDuration,
+    AttackRange,
+    TickCount,
+    GoldYield,
+    ProductionInterval,
+    HealthDecayPercent,
+    MaxHealthDpsPercent,
+    AttackWindup,
+    BeamExtension,
+    RetargetDelay,
+    HandTurnSpeed,
+    GrabTime,
+    PullTime,
+    PullStrength,
+    StrikeDelay,
+    BurnDamage,
+    BurnSeconds,
+    SoundVolume,
+    SoundPitch,
+}

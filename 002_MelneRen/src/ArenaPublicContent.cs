@@ -1,0 +1,7 @@
+internal static class ArenaPublicContent
+{
+    /// <summary>
+    /// A compile-time switch for seed content.
+    /// </summary>
+    internal const bool Seeds = false;
+}

@@ -1,0 +1,12 @@
+using HarmonyLib;
+using Landfall.Haste;
+using Landfall.TABS;
+using Newtonsoft.Json;
+using TFBGames;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.Audio;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using MelneRenLocal;
