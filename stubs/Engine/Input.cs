@@ -68,7 +68,7 @@ namespace UnityEngine
                 if (!e.Device.StartsWith("mouse")) return;
                 switch (e.Action)
                 {
-                    case "move": mousePosition = new Vector3(float.Parse(e.Args[0], CultureInfo.InvariantCulture), float.Parse(e.Args[1], CultureInfo.InvariantCulture)); break;
+                    case "move": mousePosition = new Vector3(float.Parse(e.Args[0], CultureInfo.InvariantCulture), float.Parse(e.Args[1], CultureInfo.InvariantCulture), 0f); break;
                     case "scroll": mouseScrollDelta = new Vector2(0f, float.Parse(e.Args[0], CultureInfo.InvariantCulture)); break;
                     case "down": { int b = Button(e.Args); held.Add(b); down.Add(b); break; }
                     case "up": { int b = Button(e.Args); held.Remove(b); up.Add(b); break; }

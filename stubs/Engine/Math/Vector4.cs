@@ -9,7 +9,6 @@ public struct Vector4 : IEquatable<Vector4>
     public float x, y, z, w;
 
     public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    public Vector4(float x, float y, float z) { this.x = x; this.y = y; this.z = z; w = 0f; }
 
     public float this[int index]
     {
