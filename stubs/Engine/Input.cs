@@ -22,7 +22,7 @@ namespace UnityEngine
         /// <summary>Every fired event; device stand-ins (Input, raw input, UI clicks) listen here.</summary>
         public static event Action<InputEvent> Fired;
 
-        static InputScript() { EngineLoop.BeforeUpdate += Pump; }
+        static InputScript() { EngineLoop.BeforeUpdate += Pump; RawInputFeed.Attach(); }
 
         public static void Load(IEnumerable<string> lines)
         {

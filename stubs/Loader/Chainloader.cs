@@ -33,7 +33,7 @@ namespace BepInEx.Bootstrap
             foreach (string file in Directory.EnumerateFiles(Paths.PluginPath, "*.dll", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
             {
                 Assembly assembly;
-                try { assembly = Load(file); }
+                try { assembly = Load(file); RawInputFeed.Resolve(assembly); }
                 catch (Exception error) { Log.LogWarning("Skipping " + file + ": " + error.Message); continue; }
                 Type[] types;
                 try { types = assembly.GetTypes(); }
