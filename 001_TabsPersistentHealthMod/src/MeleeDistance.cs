@@ -116,7 +116,7 @@ namespace Tabs.PersistentHealth.Mod
             if (unit == null) return false;
 
             // The range is normalised again here because callers may pass a raw value.
-            attackRange = MeleeDistanceRules.AttackRange(attackRange);
+            attackRange = MeleeDistanceRules.AttackRange(attackRange, null, null);
             // Reports whether either field actually changed, so callers can tell a real correction
             // from a no-op.
             var changed = !SameRange(unit.m_AttackDistance, attackRange) ||

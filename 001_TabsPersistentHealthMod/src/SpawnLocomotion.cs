@@ -170,7 +170,7 @@ internal static class SpawnLocomotionRuntime
          if( !BetterTracingPlugin.IsEnabled() || unit?.data?.mainRig == null ||
              unit.isUnitCopy || unit.IsRider ||
              (ServiceLocator.GetService<GameModeService>()?.CurrentGameMode is UnitCreatorGameMode &&
-              ServiceLocator.GetService<GameStateManager>()?.GameState != Landfall.TABS.GameState.GameState.Battle) ||
+              ServiceLocator.GetService<GameStateManager>()?.GameState != Landfall.TABS.GameState.GameState.BattleState) ||
              unit.GetComponent<Mount>() != null ||
              unit.GetComponentInChildren<MovementHandler>()?.enabled != true )
             return;
@@ -306,7 +306,7 @@ internal static class SpawnLocomotionRuntime
              (!(data.muscleControl > .4f) ||
               data.unit.api?.Active != true ||
               ServiceLocator.GetService<GameStateManager>()?.GameState !=
-              Landfall.TABS.GameState.GameState.Battle) )
+              Landfall.TABS.GameState.GameState.BattleState) )
             return 1f;
 
          var strength = startup.Policy.Strength( UnityEngine.Time.fixedTime, UnityEngine.Time.fixedDeltaTime );
@@ -398,7 +398,7 @@ internal static class SpawnLocomotionRuntime
                !(data.muscleControl > .4f) ||
                data.unit.api?.Active != true ||
                ServiceLocator.GetService<GameStateManager>()?.GameState !=
-               Landfall.TABS.GameState.GameState.Battle)) )
+               Landfall.TABS.GameState.GameState.BattleState)) )
             return;
          var current = input.Direction.rotation;
          rotation = UnityEngine.Quaternion.RotateTowards( current, rotation,

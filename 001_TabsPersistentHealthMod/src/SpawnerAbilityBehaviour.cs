@@ -57,7 +57,7 @@ public sealed class SpawnerAbilityBehaviour : MonoBehaviour
             enabled = false;
             return;
         }
-        bool dayTime = m_gameStateManager != null && m_gameStateManager.GameState == Landfall.TABS.GameState.GameState.Day;
+        bool dayTime = m_gameStateManager != null && m_gameStateManager.GameState == Landfall.TABS.GameState.GameState.BattleState;
         // Dead or destroyed summons are dropped before the count reaches the schedule, so the
         // living limit frees a slot as soon as a summon dies.
         m_summons.RemoveAll(unit => unit == null || unit.dead || unit.data == null || unit.data.Dead || unit.data.health <= 0f);
@@ -113,7 +113,7 @@ public sealed class SpawnerAbilityBehaviour : MonoBehaviour
                 // account identity or local filesystem location is logged.
                 Unit owner = m_owner;
                 UnitBlueprint blueprint = owner?.unitBlueprint;
-                Landfall.TABS.AI.Entity entity = blueprint?.Entity;
+                var entity = blueprint?.Entity;
                 BetterTracingPlugin.LogPluginWarning(
                     "Spawner on '" + entity?.Name + "' could not resolve unit "
                     + $"{m_settings.UnitId.m_modID}:{m_settings.UnitId.m_ID}.");

@@ -380,10 +380,10 @@ internal static class AbilityReaperControlsPatch
             // limit and cooldown. Any other literal passes through unchanged.
             string member = instruction.opcode == System.Reflection.Emit.OpCodes.Ldc_R4
                 ? __originalMethod.Name == nameof(ReaperWings.Hold)
-                    ? (Equals(instruction.operand, 1000f) ? nameof(ReaperWings.grabDamage) : null)
-                    : Equals(instruction.operand, 5f) ? nameof(ReaperWings.grabRange)
-                    : Equals(instruction.operand, 250f) ? nameof(ReaperWings.targetHealthLimit)
-                    : Equals(instruction.operand, 10f) ? nameof(ReaperWings.armCooldown) : null
+                    ? (Equals(instruction.operand, 1000f) ? "grabDamage" : null)
+                    : Equals(instruction.operand, 5f) ? "grabRange"
+                    : Equals(instruction.operand, 250f) ? "targetHealthLimit"
+                    : Equals(instruction.operand, 10f) ? "armCooldown" : null
                 : null;
             if (member == null) { yield return instruction; continue; }
             // Same rewrite as the poof patch: this, member name, original constant as fallback,
@@ -404,7 +404,7 @@ internal static class AbilityReaperControlsPatch
 [HarmonyPatch(typeof(FearEffect), "Update")]
 internal static class AbilityFearDurationPatch
 {
-    internal static float Duration(FearEffect effect) => UnitAbilityRuntime.Number(effect, nameof(FearEffect.fearDuration), 3.5f) * 2f;
+    internal static float Duration(FearEffect effect) => UnitAbilityRuntime.Number(effect, "fearDuration", 3.5f) * 2f;
     static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
     {
         foreach (CodeInstruction instruction in instructions)

@@ -29,7 +29,7 @@ namespace Tabs.PersistentHealth.Mod
         )
         {
             if (instance == null) return;
-            bool right = hand == HoldingHandler.HandType.In_Right;
+            bool right = hand == HoldingHandler.HandType.Right;
             // In the editor the live unsaved edit settings are used instead of the blueprint's
             // stored ones.
             var manager = editor ? UnityEngine.Object.FindObjectOfType<Landfall.TABS.UnitEditor.UnitEditorManager>() : null;

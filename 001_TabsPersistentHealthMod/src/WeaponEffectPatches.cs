@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using Landfall.TABS.AI;
-using Tabs.PersistentHealth.Shared;
 using UnityEngine;
 
 namespace Tabs.PersistentHealth.Mod
@@ -29,7 +28,7 @@ namespace Tabs.PersistentHealth.Mod
             var holder = unit?.GetComponentInChildren<MultipleWeaponHandler>();
             if (holder != null)
             {
-                foreach (var spawn in (handType == HoldingHandler.HandType.right ? holder.rightWeapons : holder.leftWeapons)
+                foreach (var spawn in (handType == HoldingHandler.HandType.Right ? holder.rightWeapons : holder.leftWeapons)
                              ?? Array.Empty<GameObject>())
                 {
                     var spawned = spawn?.GetComponent<SpawnAndConnectRigidbody>()?.spawnedObject;

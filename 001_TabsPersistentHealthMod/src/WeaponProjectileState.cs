@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Landfall.TABS.AI;
-using Tabs.PersistentHealth.Shared;
 using UnityEngine;
 
 namespace Tabs.PersistentHealth.Mod
@@ -31,8 +30,8 @@ namespace Tabs.PersistentHealth.Mod
             if (_parameters == null)
             {
                 _scale = prefab != null ? prefab.transform.localScale : transform.localScale;
-                _parameters = UnitWeaponCatalog.Scan(gameObject, "p");
-                var authored = Enumerable.ToDictionary(UnitWeaponCatalog.Scan(prefab, "p"),
+                _parameters = UnitWeaponCatalog.Scan(gameObject, "p", 0);
+                var authored = Enumerable.ToDictionary(UnitWeaponCatalog.Scan(prefab, "p", 0),
                     parameter => parameter.Key, parameter => parameter.Value());
                 // Prefers the prefab's value for each key and falls back to the live value when
                 // the prefab lacks that key, so the list stays index-aligned with _parameters.

@@ -161,7 +161,7 @@ internal static class ArenaBombAssets
     /// Ghost and battle materials use render queue 5000, while plain copies pass -1.
     /// </summary>
     internal static Material SurfaceMaterial(Material source, bool preview = false, bool battle = false) { Material material = ArenaBoulderRendering.Create(source, preview, preview || battle ? 5000 : -1); material.name = preview ? "A Bomb! placement ghost" : source.name; material.SetFloat("_Metallic", source.GetFloat("_Metallic")); material.SetFloat("_Glossiness", source.GetFloat("_Glossiness")); return material; }
-    internal static GameObject Part(string name, Transform parent, Mesh mesh, Material[] materials) { GameObject o = new GameObject(name); o.transform.SetParent(parent, false); o.AddComponent<MeshFilter>().sharedMesh = mesh; var r = o.AddComponent<MeshRenderer>(); r.sharedMaterials = materials; r.shadowCastingMode = ShadowCastingMode.Off; r.receiveShadows = false; return o; }
+    internal static GameObject Part(string name, Transform parent, Mesh mesh, params Material[] materials) { GameObject o = new GameObject(name); o.transform.SetParent(parent, false); o.AddComponent<MeshFilter>().sharedMesh = mesh; var r = o.AddComponent<MeshRenderer>(); r.sharedMaterials = materials; r.shadowCastingMode = ShadowCastingMode.Off; r.receiveShadows = false; return o; }
     internal static GameObject StaticModel(Transform parent) {
         Ensure(); GameObject root = new GameObject("A Bomb! model"); root.transform.SetParent(parent, false);
         // The model is drawn at 0.36 scale and raised by support at that scale, so its base sits

@@ -18,4 +18,5 @@ internal enum ArenaBotRole
     EconomyBuilding = 512,
     SpawnerBuilding = 1024,
     HealSpell = 2048,
+    Boulder = RollingSpell, FixedPoint = AreaSpell,
 }

@@ -19,7 +19,7 @@ internal static class ArenaCardStatsSave
     /// Keyed by the movement types object when there is one, since that reference is shared with
     /// copies of the data; otherwise keyed by the data itself.
     /// </summary>
-    private static object Key(SerializedUnitBlueprint data) => data.m_movementTypes ?? data;
+    private static object Key(SerializedUnitBlueprint data) => data.m_movementTypes ?? (object)data;
 
     internal static void Capture(UnitBlueprint bp, SerializedUnitBlueprint data)
     {

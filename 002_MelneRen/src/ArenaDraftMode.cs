@@ -4,6 +4,7 @@
 internal enum ArenaDraftMode
 {
     Normals,
+    Normal = Normals,
     Draft,
     RngDraft,
 }

@@ -72,7 +72,7 @@ internal sealed class ArenaMapIntro : System.IDisposable
     /// A failing sound is swallowed so it cannot abort the intro frame.
     /// </summary>
     private void Sound(string category, string effect, float volume = 1f, float pitch = 1f)
-    { try { sound?.Effect(category, effect, volume, pitch); } catch { } }
+    { try { if (play != null) play(category, effect, volume, pitch); else sound?.Effect(category, effect, volume, pitch); } catch { } }
 
     private static readonly Color Ink = new Color(0.012f, 0.016f, 0.026f, 1f);
     private static readonly Color Glow = new Color(0.075f, 0.1f, 0.16f, 1f);
@@ -82,6 +82,10 @@ internal sealed class ArenaMapIntro : System.IDisposable
     // Curtain still closed while the game draws the chosen map under it.
     internal bool Covering { get { return state == State.Bubbles || state == State.Random && Time.unscaledTime - started < 1.75f; } }
 
+    // The session hands over only its effect player; the maps sit in the plug-in's Assets/Maps.
+    private readonly System.Action<string, string, float, float> play;
+    internal ArenaMapIntro(System.Action<string, string, float, float> play) : this(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(typeof(MelneRen).Assembly.Location), "Assets", "Maps"), null) { this.play = play; }
+    internal void Draw(bool randomHovered) { Draw(randomHovered || hover > 0f, randomHovered); }
     internal ArenaMapIntro(string mapsDirectory, ArenaUiSounds sound)
     {
         this.mapsDirectory = mapsDirectory;

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using Newtonsoft.Json;
 using UnityEngine;
+using Debug = UnityEngine.Debug;
 
 // The arena's extra maps: each theme's .obj is loaded from its folder under
 // Maps, parented under the arena, and shown in place of the classic arena

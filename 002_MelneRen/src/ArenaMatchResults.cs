@@ -23,7 +23,7 @@ internal static class ArenaMatchResultLayout
         return new ArenaHudRect((width - panelWidth) * 0.5f, height * 0.43f - panelHeight * 0.5f, panelWidth, panelHeight);
     }
 
-    internal static ArenaHudRect Button(float width, float height, int index, float hover)
+    internal static ArenaHudRect Button(float width, float height, int index, float hover = 0f)
     {
         var panel = Panel(width, height);
         // k rescales the 620x330 design units to the current panel size.

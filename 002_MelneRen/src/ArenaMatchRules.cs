@@ -2,7 +2,7 @@ using System;
 
 // Regulation, overtime, sudden death, tiebreaker and the elixir clock, kept as
 // plain rules state that can be ticked and rendered separately.
-internal enum ArenaMatchPhase { Waiting, Battle, Overtime, Tiebreaker, Finished }
+internal enum ArenaMatchPhase { Waiting, Lobby = Waiting, Battle, Overtime, Tiebreaker, Finished }
 /// <summary>
 /// Draw is set by Finish for every result that has no winner, whatever the reason.
 /// </summary>

@@ -25,7 +25,8 @@ static class ArenaOrbitalAssets
     internal enum Layer
     {
         Scorch, Cracks, Contact, Shock, Mark, Ring, Sweep, Smoke, Beams, Glow,
-        Splash
+        Splash,
+        Disc = Mark, Rotor = Ring, Pillar = Beams, Ground = Contact, Flash = Shock, Ripple = Splash, Dust = Smoke, BoatDim = Scorch, BoatShadow = Cracks
     }
 
     /// <summary>

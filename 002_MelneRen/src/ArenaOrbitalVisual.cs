@@ -11,7 +11,7 @@ internal sealed class ArenaOrbitalVisual : IDisposable, IArenaSpellVisual {
     /// Sizes each camera's layer array. Materials must have one entry per Layer value, and Build
     /// also writes to index 9 directly, so the enum needs at least ten values.
     /// </summary>
-    static readonly int LayerCount = Enum.GetValues(typeof(ArenaOrbitalAssets.Layer)).Length;
+    static readonly int LayerCount = ArenaOrbitalAssets.TextureOf.Length;
     const double WarningTime = 0.36666666666666664;
 
     internal readonly GameObject Root;

@@ -100,7 +100,7 @@ internal sealed class ArenaPlacementTargeting : IDisposable
         return hovered[side].Count;
     }
 
-    internal void ToggleBuildings(int side, bool typing)
+    internal void ToggleBuildings(int side, bool typing = false)
     {
         visibility.Toggle(side, typing);
     }

@@ -274,7 +274,7 @@ internal static class ArenaSpellAudio {
     }
     internal static AudioClip Clip(string name) { AudioClip clip; return clips.TryGetValue(name, out clip) ? clip : null; }
 
-    internal static AudioClip Wave(string name, byte[] bytes) {
+    internal static AudioClip Wave(string name, byte[] bytes, bool allowStereo = false) {
         using (BinaryReader reader = new BinaryReader(new MemoryStream(bytes))) {
             if (new string(reader.ReadChars(4)) != "RIFF") throw new InvalidDataException("Not a WAV: "+name); reader.ReadInt32();
             if (new string(reader.ReadChars(4)) != "WAVE") throw new InvalidDataException("Not a WAV: "+name);
@@ -287,13 +287,13 @@ internal static class ArenaSpellAudio {
                 // The data check relies on fields read from "fmt ", so "fmt " must come before
                 // "data".
                 if (id == "fmt ") { short format = reader.ReadInt16(); channels = reader.ReadInt16(); sampleRate = reader.ReadInt32(); reader.ReadInt32(); reader.ReadInt16(); bits = reader.ReadInt16(); if (format != 1) throw new InvalidDataException("Only PCM WAV: "+name); }
-                else if (id == "data") { if (bits != 16 || channels != 1) throw new InvalidDataException("Only mono 16-bit WAV: "+name); samples = new float[size/2]; for (int i = 0; i < samples.Length; i++) samples[i] = reader.ReadInt16() / 32768f; }
+                else if (id == "data") { if (bits != 16 || (channels != 1 && !(allowStereo && channels == 2))) throw new InvalidDataException("Only mono 16-bit WAV: "+name); samples = new float[size/2]; for (int i = 0; i < samples.Length; i++) samples[i] = reader.ReadInt16() / 32768f; }
                 // Clamping to the stream length lets an oversized chunk end the loop instead of
                 // seeking past the data.
                 reader.BaseStream.Position = Math.Min(next, reader.BaseStream.Length);
             }
             if (samples == null || sampleRate < 8000) throw new InvalidDataException("Empty WAV: "+name);
-            AudioClip clip = AudioClip.Create(name, samples.Length, 1, sampleRate, false);
+            AudioClip clip = AudioClip.Create(name, samples.Length / channels, channels, sampleRate, false);
             clip.SetData(samples, 0); clip.hideFlags = HideFlags.HideAndDontSave;
             return clip;
         }

@@ -119,6 +119,9 @@ public sealed class ArenaSession : MonoBehaviour
     internal IEnumerable<ArenaTower> Towers => towers;
     internal bool SpellsPlaying =>
         Ready && match.Playing && !paused && !finished && !leaving;
+    internal bool RoundRunning => Ready && match.Playing && !finished && !leaving;
+    internal float RoundElapsed => (float)match.Elapsed;
+    internal bool InOvertime => match.Phase == ArenaMatchPhase.Overtime;
     internal double GoldMineIncome(Unit producer, int amount)
     {
         if (!SpellsPlaying || !producer || !producer.data || producer.data.Dead ||

@@ -60,7 +60,7 @@ internal static class ArenaSpellRendering
     }
 
     /// <summary>Creates stencil write or clear mask.</summary>
-    internal static Material UnitMask(Material source, bool clear, bool foreground = false)
+    internal static Material UnitMask(Material source, bool clear = false, bool foreground = false)
     {
         // Mask materials write stencil only; colour writes are off, so they stay invisible.
         Material material = Create(source, SurfaceQueue);

@@ -112,6 +112,7 @@ internal sealed class ArenaSpellSystem : MonoBehaviour
             casts.Add(cast);
             return cast;
         }
+        {
         float radius = ArenaSpellPlacement.Size(blueprint);
         float deployment = 1.1f;
         deployment = MelneRenLocal.RoyaleUnitSettings.For(blueprint).DeploymentDelay;
@@ -156,6 +157,7 @@ internal sealed class ArenaSpellSystem : MonoBehaviour
         // units straight away.
         refresh = 0;
         return cast;
+        }
     }
 
     internal void Remove(Cast cast)

@@ -104,6 +104,8 @@ internal sealed class ArenaUiSounds : IDisposable
 
     // A transient voice keeps the click independent from pooled SoundPlayer lifetime.
     private UnityEngine.Audio.AudioMixerGroup uiGroup;
+    // The UI group of the stock click effect, for sources this mod plays outside Effect.
+    internal AudioMixerGroup GetUiMixerGroup() { try { if (!disposed && Resolve(false)) uiGroup = effect.overrideMixerGroup ? effect.overrideMixerGroup : effect.categoryMixerGroup; } catch { } return uiGroup; }
     private void Voice(float volumeScale, float pitchScale, AudioMixerGroup group)
     {
         AudioClip[] clips = effect.clipTypes[0].clips;

@@ -145,6 +145,7 @@ internal static class ArenaCardPicture
 
 public sealed class ArenaUnitCardView : MonoBehaviour
 {
+    internal new RectTransform transform => (RectTransform)base.transform;
     private readonly ArenaCardBinding binding = new ArenaCardBinding();
 
     private RectTransform design;

@@ -5,7 +5,7 @@ using System.Linq;
 using Landfall.TABS;
 using Landfall.TABS.AI.Components.Tags;
 using UnityEngine;
-using static MelneRenLocal;
+using MelneRenLocal;
 
 /// <summary>
 /// Per-blueprint stat tuning for arena mode. The first Apply call on a blueprint snapshots every

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Landfall.Haste;
 using Landfall.TABS;
 using Newtonsoft.Json;
 using TFBGames;

@@ -39,7 +39,7 @@ internal sealed class MelneRenRoster
 			ArenaSavedCardCost pricing = new ArenaSavedCardCost(p.Item2);
 			string id = ArenaRosterEdits.Id(p.Item2);
 			bool custom = !builtIn.Contains(id);
-			float savedGold;
+			float savedGold = 0f;
 			bool fixedCost = custom && edits.TryGet(id, ArenaTuneStat.Gold, out savedGold);
 			double cost = fixedCost ? ((double)savedGold) : (custom ? ((double)ArenaUnitTuning.Clamp(ArenaTuneStat.Gold, (float)ArenaGoldRules.Cost(pricing.NativeCost))) : ArenaGoldRules.Cost(pricing.NativeCost));
 			Dictionary<ArenaTuneStat, float> stats;

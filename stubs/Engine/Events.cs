@@ -12,7 +12,18 @@ namespace UnityEngine.Events
     [Serializable]
     public abstract class UnityEventBase
     {
-        public virtual int GetPersistentEventCount() => 0;
+        // Listeners set up in the editor (target object and method name), invoked with the runtime ones.
+        internal readonly System.Collections.Generic.List<(UnityEngine.Object target, string method)> persistent = new();
+        public int GetPersistentEventCount() => persistent.Count;
+        public UnityEngine.Object GetPersistentTarget(int index) => persistent[index].target;
+        public string GetPersistentMethodName(int index) => persistent[index].method;
+        /// <summary>Adds an editor-made listener, as a scene or prefab would hold it (used by the game stand-in).</summary>
+        public void AddPersistentListener(UnityEngine.Object target, string method) => persistent.Add((target, method));
+        protected void InvokePersistent(object[] args)
+        {
+            foreach (var (target, method) in persistent.ToArray())
+                if (target) target.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic, null, System.Type.EmptyTypes, null)?.Invoke(target, null);
+        }
         public void SetPersistentListenerState(int index, UnityEventCallState state) { }
     }
     public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }
@@ -24,7 +35,7 @@ namespace UnityEngine.Events
         public void AddListener(UnityAction call) => listeners.Add(call);
         public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public void RemoveAllListeners() => listeners.Clear();
-        public void Invoke() { foreach (UnityAction call in listeners.ToArray()) call(); }
+        public void Invoke() { InvokePersistent(null); foreach (UnityAction call in listeners.ToArray()) call(); }
     }
 
     [Serializable]

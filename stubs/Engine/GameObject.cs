@@ -53,7 +53,9 @@ namespace UnityEngine
 
         internal void MoveToScene(Scene target)
         {
+            bool wasAsset = ownerScene.IsAsset;
             ownerScene = target;
+            if (wasAsset && !target.IsAsset && activeInHierarchy) ActivationChanged();
         }
 
         public void SetActive(bool value)
@@ -252,7 +254,8 @@ namespace UnityEngine
         /// <summary>Brings Awake/OnEnable/OnDisable up to date with the owner's activity.</summary>
         internal void Refresh(bool active)
         {
-            if (destroyed) return;
+            // Objects made before any scene loads are assets (prefabs): they get no messages.
+            if (destroyed || owner.scene.IsAsset) return;
             if (active && !awoken)
             {
                 awoken = true;

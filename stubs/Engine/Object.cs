@@ -144,7 +144,6 @@ namespace UnityEngine
             clone.Attach(ct);
             map[st] = ct;
             ct.CopyLocal(st);
-            pending.Add((st, ct));
             foreach (Component component in source.components)
             {
                 if (!component || component is Transform) continue;

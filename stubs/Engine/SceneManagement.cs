@@ -7,6 +7,12 @@ using UnityEngine.Events;
 namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
+    public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
+    public struct CreateSceneParameters
+    {
+        public LocalPhysicsMode localPhysicsMode;
+        public CreateSceneParameters(LocalPhysicsMode physicsMode) { localPhysicsMode = physicsMode; }
+    }
 
     public struct Scene : IEquatable<Scene>
     {
@@ -79,6 +85,7 @@ namespace UnityEngine.SceneManagement
         public static Scene GetSceneByName(string name) => new Scene { id = loadOrder.FirstOrDefault(id => scenes[id].Name == name) };
         public static Scene GetSceneByBuildIndex(int index) => new Scene { id = loadOrder.FirstOrDefault(id => scenes[id].BuildIndex == index) };
         public static Scene CreateScene(string name) => Create(name, 1000 + nextId);
+        public static Scene CreateScene(string name, CreateSceneParameters parameters) => CreateScene(name);
         public static void MoveGameObjectToScene(GameObject go, Scene scene) { if (go) go.transform.root.gameObject.MoveToScene(scene); }
 
         public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);

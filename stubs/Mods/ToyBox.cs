@@ -17,5 +17,18 @@ namespace ToyBox
         public bool IsMapLayer { get; set; }
         public bool CollidersEnabled { get; set; }
         public bool PhysicsEnabled { get; set; }
+
+        /// <summary>World bounds of the building's renderers.</summary>
+        public Bounds GetBounds()
+        {
+            Bounds bounds = new Bounds(transform.position, Vector3.zero);
+            bool any = false;
+            foreach (Renderer renderer in GetComponentsInChildren<Renderer>(true))
+            {
+                if (!any) bounds = renderer.bounds; else bounds.Encapsulate(renderer.bounds);
+                any = true;
+            }
+            return bounds;
+        }
     }
 }

@@ -1,3 +1,4 @@
+global using BeltetiaMelneRen;
 using System;
 using System.Linq;
 using System.Collections.Generic;

@@ -5,8 +5,6 @@ using UnityEngine.UI;
 using TMPro;
 
 // while a session owns the pointer, the game's cursor stays hidden and its lock follows the shop.
-namespace MelneRen
-{
     [HarmonyPatch(typeof(CursorVisibilityController), "SetVisibility")]
     internal static class ArenaIndependentPointerVisibility
     {
@@ -36,4 +34,3 @@ namespace MelneRen
             }
         }
     }
-}

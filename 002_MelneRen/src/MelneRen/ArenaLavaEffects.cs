@@ -3,8 +3,6 @@ using System.IO;
 using UnityEngine;
 using UnityEngine.Rendering;
 
-namespace MelneRen
-{
     // One map's wavy lava plus the pops, lamps and ambient of a bespoke
     // dungeon. The atlases are animated in place — no per-frame texture
     // uploads, everything else is transforms and pooled meshes.
@@ -828,4 +826,3 @@ namespace MelneRen
             return each;
         }
     }
-}

@@ -5,8 +5,6 @@ using Object = UnityEngine.Object;
 using TMPro;
 
 // while an arena session runs, the game's own menu handlers are replaced by the one call each still needs.
-namespace MelneRen
-{
     [HarmonyPatch(typeof(EscapeMenuComponent), "Update")]
     internal static class ArenaEscapeSingleInput
     {
@@ -40,4 +38,3 @@ namespace MelneRen
             return false;
         }
     }
-}

@@ -13,8 +13,6 @@ using Debug = UnityEngine.Debug;
 
 // the units that the mod comes with, stored as custom unit files under mod id -2. the base game's own
 // lookup is wrapped too, so that they can be found by their database ids like the game's own units.
-namespace MelneRen
-{
     internal static class ArenaShippedUnits
     {
         private static Tuple<ArenaCardFactions, UnitBlueprint>[] cards;
@@ -190,4 +188,3 @@ namespace MelneRen
             }
         }
     }
-}

@@ -12,7 +12,6 @@ using TFBGames;
 using UnityEngine;
 using Random = System.Random;
 
-namespace MelneRen;
 
 /// The battle is not ended by the placement screen while an arena session runs.
 [HarmonyPatch(typeof(PlacementUI), "EndBattle")]

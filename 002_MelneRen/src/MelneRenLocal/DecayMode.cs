@@ -7,5 +7,6 @@ namespace MelneRenLocal
     {
         PercentMaxHealth,
         FixedHealth,
+        Damaging = PercentMaxHealth,
     }
 }

@@ -53,6 +53,7 @@ public class AnimationCurve
     }
 
     public int length => m_Keys.Length;
+    public Keyframe this[int index] => m_Keys[index];
 
     public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
     {

@@ -2,14 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
-using MelneRen.Audio;
-using MelneRen.Core;
-using MelneRen.Data;
-using MelneRen.Spawning;
 using Landfall.TABS;
 
-namespace MelneRen.Visuals
-{
 
 // ---------------------------------------------------- Lightning projectile
 
@@ -538,5 +532,4 @@ internal sealed class ArenaLightningPreview : IDisposable
         ArenaLightningVisual.Preview(camera, side, blueprint, point);
     }
     public void Dispose() { lines.Dispose(); }
-}
 }

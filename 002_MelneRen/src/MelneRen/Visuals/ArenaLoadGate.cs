@@ -1,18 +1,10 @@
 using System;
 using HarmonyLib;
 using UnityEngine;
-using MelneRen.Audio;
-using MelneRen.Core;
-using MelneRen.Data;
-using MelneRen.Presentation;
-using MelneRen.Spawning;
-using MelneRen.State;
 using ToyBox;
 using Landfall.TABS;
 using Landfall.TABS.GameState;
 
-namespace MelneRen.Visuals
-{
 
 // ---------------------------------------------------- Startup loading screen
 
@@ -163,5 +155,4 @@ internal static class ArenaLoadingBattle
         // Battle start is blocked while an arena session is loading.
         return !MelneRen.Selected || ArenaLoadingAudio.Current == null;
     }
-}
 }
