@@ -96,7 +96,7 @@ namespace UnityEngine
                 Object copy = (Object)Activator.CreateInstance(original.GetType(), true);
                 ObjectCloner.CopyFields(original, copy, new Dictionary<object, object>());
                 copy.name = original.name + "(Clone)";
-                Assets.Loaded.Add(copy);
+                if (!Assets.Loaded.Contains(copy)) Assets.Loaded.Add(copy);
                 return copy;
             }
             var map = new Dictionary<object, object>();

@@ -93,7 +93,8 @@ namespace UnityEngine
             Rigidbody.All.RemoveAll(b => !b);
             Rigidbody[] bodies = Rigidbody.All.Where(b => b.gameObject.activeInHierarchy && !b.gameObject.scene.IsAsset && InScope(b.gameObject, scene)).ToArray();
             foreach (Rigidbody b in bodies) b.Integrate(dt);
-            Joint[] joints = Joint.All.Where(j => j && j.gameObject.activeInHierarchy && InScope(j.gameObject, scene)).ToArray();
+            Joint.All.RemoveAll(j => !j);
+            Joint[] joints = Joint.All.Where(j => j.gameObject.activeInHierarchy && InScope(j.gameObject, scene)).ToArray();
             for (int i = 0; i < 4; i++) foreach (Joint j in joints) j.Solve(dt);
 
             var items = Candidates(AllLayers, QueryTriggerInteraction.Collide, scene)
@@ -105,9 +106,9 @@ namespace UnityEngine
                 {
                     var (ca, sa, ra, ba) = items[i];
                     var (cb, sb, rb, bb) = items[j];
-                    if (!ra && !rb || ra == rb || !ba.Intersects(bb) || Ignored(ca, cb)) continue;
+                    if (!ra && !rb || ra == rb || ra && !ra.detectCollisions || rb && !rb.detectCollisions || !ba.Intersects(bb) || Ignored(ca, cb)) continue;
                     bool trigger = ca.isTrigger || cb.isTrigger;
-                    if (!trigger && !(ra && ra.Dynamic && ra.detectCollisions || rb && rb.Dynamic && rb.detectCollisions)) continue;
+                    if (!trigger && !(ra && ra.Dynamic || rb && rb.Dynamic)) continue;
                     if (!trigger && Joint.Connects(ra, rb)) continue;
                     if (!Contact(ca, sa, cb, sb, out Vector3 dir, out float depth)) continue;
                     var key = Pair(ca, cb);

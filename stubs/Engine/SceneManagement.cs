@@ -85,7 +85,12 @@ namespace UnityEngine.SceneManagement
         public static Scene GetSceneByName(string name) => new Scene { id = loadOrder.FirstOrDefault(id => scenes[id].Name == name) };
         public static Scene GetSceneByBuildIndex(int index) => new Scene { id = loadOrder.FirstOrDefault(id => scenes[id].BuildIndex == index) };
         public static Scene CreateScene(string name) => Create(name, 1000 + nextId);
-        public static Scene CreateScene(string name, CreateSceneParameters parameters) => CreateScene(name);
+        public static Scene CreateScene(string name, CreateSceneParameters parameters)
+        {
+            Scene scene = CreateScene(name);
+            if ((parameters.localPhysicsMode & LocalPhysicsMode.Physics3D) != 0) Physics.LocalScenes.Add(scene.handle);
+            return scene;
+        }
         public static void MoveGameObjectToScene(GameObject go, Scene scene) { if (go) go.transform.root.gameObject.MoveToScene(scene); }
 
         public static void LoadScene(string name) => LoadScene(name, LoadSceneMode.Single);

@@ -133,11 +133,11 @@ namespace Landfall.TABS.AI.Systems
                 for (int i = 0; i < Units.Length; i++)
                 {
                     TargetCandidate candidate = Units[i];
-                    if (!candidate.Targetable || candidate.Team == source.Team || candidate.Entity == self) continue;
+                    if (candidate.Team == source.Team || candidate.Entity == self) continue;
                     float len = math.length(candidate.Position - source.Position);
                     float score = len * (1f + 0.05f * candidate.Attackers);
-                    best = score < bestScore ? candidate.Entity : best;
-                    bestScore = math.min(score, bestScore);
+                    bool better = score < bestScore && candidate.Targetable;
+                    if (better) { bestScore = score; best = candidate.Entity; }
                 }
                 Results[index] = best;
             }
@@ -168,11 +168,11 @@ namespace Landfall.TABS.AI.Systems
                 for (int i = 0; i < Units.Length; i++)
                 {
                     TargetCandidate candidate = Units[i];
-                    if (!candidate.Targetable || candidate.Team != source.Team || candidate.Entity.Equals(self)) continue;
+                    if (candidate.Team != source.Team || candidate.Entity.Equals(self)) continue;
                     float len = math.length(candidate.Position - source.Position);
                     float score = len * (candidate.Health * 3f + 2f);
-                    best = score < bestScore ? candidate.Entity : best;
-                    bestScore = math.min(score, bestScore);
+                    bool better = score < bestScore && candidate.Targetable;
+                    if (better) { bestScore = score; best = candidate.Entity; }
                 }
                 Results[index] = best;
             }
@@ -203,12 +203,12 @@ namespace Landfall.TABS.AI.Systems
                 for (int i = 0; i < Units.Length; i++)
                 {
                     TargetCandidate candidate = Units[i];
-                    if (!candidate.Targetable || candidate.Team != source.Team || candidate.Entity.Equals(self)) continue;
+                    if (candidate.Team != source.Team || candidate.Entity.Equals(self)) continue;
                     float len = math.length(candidate.Position - source.Position);
                     if (len > 20f) continue;
                     float score = len < 2f ? len * 0.5f : len;
-                    best = score < bestScore ? candidate.Entity : best;
-                    bestScore = math.min(score, bestScore);
+                    bool better = score < bestScore && candidate.Targetable;
+                    if (better) { bestScore = score; best = candidate.Entity; }
                 }
                 Results[index] = best;
             }
@@ -239,11 +239,11 @@ namespace Landfall.TABS.AI.Systems
                 for (int i = 0; i < Units.Length; i++)
                 {
                     TargetCandidate candidate = Units[i];
-                    if (!candidate.Targetable || candidate.Team != source.Team || candidate.Entity.Equals(self)) continue;
+                    if (candidate.Team != source.Team || candidate.Entity.Equals(self)) continue;
                     float len = math.length(candidate.Position - source.Position);
                     float score = len * 2f - candidate.Price;
-                    best = score < bestScore ? candidate.Entity : best;
-                    bestScore = math.min(score, bestScore);
+                    bool better = score < bestScore && candidate.Targetable;
+                    if (better) { bestScore = score; best = candidate.Entity; }
                 }
                 Results[index] = best;
             }

@@ -30,10 +30,13 @@ namespace Landfall.TABS.AI
             InitializeECSUnit();
         }
 
+        /// <summary>Refreshes the entity's values; an entity made anew (after the object was re-enabled) is set up again.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
-            if (m_initialized) UpdateECSValues();
+            if (!m_initialized) return;
+            if (Link(out EntityManager manager, out Entity entity) && !manager.HasComponent<HasTargetTag>(entity)) InitializeECSUnit();
+            else UpdateECSValues();
         }
 
         private bool Link(out EntityManager manager, out Entity entity)

@@ -425,9 +425,10 @@ namespace Landfall.TABC
 
 namespace TFBGames
 {
+    /// <summary>Force scaling for the physics step: 1 at the default 50 Hz step.</summary>
     public class FixedTimeStepService
     {
-        public const float SmallForceCoefficient = 1f;
+        public static float SmallForceCoefficient => Time.fixedDeltaTime * 50f;
     }
 
     public class SyncProjectileEffect : MonoBehaviour { }
@@ -531,6 +532,15 @@ public interface ISaveLoaderService
 {
     bool HasUnlockedSecret(string key);
     IEnumerable<Faction> GetFactionBar();
+}
+
+/// <summary>The player's save: unlocked secrets (by unlock key) and the faction bar.</summary>
+public class SaveLoaderService : ISaveLoaderService
+{
+    private readonly HashSet<string> unlocked = new HashSet<string>();
+    public void UnlockSecret(string key) => unlocked.Add(key);
+    public bool HasUnlockedSecret(string key) => string.IsNullOrEmpty(key) || unlocked.Contains(key);
+    public IEnumerable<Faction> GetFactionBar() => DM.ContentDatabase.Instance().GetAllFactions().Where(f => f && f.m_displayFaction);
 }
 
 public class SimpleButton : MonoBehaviour
@@ -680,9 +690,8 @@ public class ExpandedFactionButton : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void StartDragging()
     {
-        if (Input.GetMouseButton(0)) GetComponentInParent<ExpandedFactionUI>()?.BeginDragging(this);
-        else if (Input.GetMouseButtonUp(0)) ToggleFaction();
-        _ = Input.mousePosition;
+        ExpandedFactionUI ui = GetComponentInParent<ExpandedFactionUI>();
+        if (ui && Input.GetMouseButton(0)) ui.BeginDragging(this);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -985,6 +994,7 @@ public static class GameMenus
         ServiceLocator.Register(go.AddComponent<RuntimeReferenceService>());
         ServiceLocator.Register(go.AddComponent<LoadingScreenHandler>());
         ServiceLocator.Register(new UnitsSpawnMonitor());
+        ServiceLocator.Register<ISaveLoaderService>(new SaveLoaderService());
         modes.SetGameMode<SandboxGameMode>();
         return go;
     }
