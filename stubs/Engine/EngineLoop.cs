@@ -71,6 +71,7 @@ namespace UnityEngine
             RunInvokes();
             Resume(c => c.Ready(false));
             Each("LateUpdate");
+            Canvas.SendWillRenderCanvases();
             Camera.RenderFrame();
             Resume(c => c.Waiting is WaitForEndOfFrame);
             ProcessDestroys();
