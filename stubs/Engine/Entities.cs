@@ -1,6 +1,5 @@
 // Stand-in for Unity's old Entities API (World.Active, managers, EntityManager storing component data per entity, systems, GameObjectEntity), Unity.Jobs and Unity.Collections.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -39,10 +38,6 @@ namespace Unity.Entities
     public abstract class ScriptBehaviourManager
     {
         public World World { get; internal set; }
-        protected virtual void OnCreateManager() { }
-        protected virtual void OnDestroyManager() { }
-        internal void Create(World world) { World = world; OnCreateManager(); }
-        internal void Destroy() => OnDestroyManager();
         internal virtual void Run() { }
     }
 
@@ -52,7 +47,7 @@ namespace Unity.Entities
         private readonly List<Dictionary<Type, object>> data = new() { null };
         private readonly Stack<int> free = new();
 
-        public bool IsCreated => World != null && World.IsCreated;
+        public bool IsCreated => World != null;
 
         public Entity CreateEntity()
         {
@@ -135,28 +130,26 @@ namespace Unity.Entities
 
     public abstract class ComponentSystemBase : ScriptBehaviourManager
     {
-        public bool Enabled { get; set; } = true;
         protected EntityManager EntityManager => World?.GetExistingManager<EntityManager>();
     }
 
     public abstract class ComponentSystem : ComponentSystemBase
     {
         protected abstract void OnUpdate();
-        internal override void Run() { if (Enabled) OnUpdate(); }
+        internal override void Run() => OnUpdate();
     }
 
     public abstract class JobComponentSystem : ComponentSystemBase
     {
         protected abstract JobHandle OnUpdate(JobHandle inputDeps);
-        internal override void Run() { if (Enabled) OnUpdate(default).Complete(); }
+        internal override void Run() => OnUpdate(default).Complete();
     }
 
-    public class World : IDisposable
+    public class World
     {
         private readonly List<ScriptBehaviourManager> managers = new();
         public static World Active { get; set; } = CreateDefault();
         public string Name { get; }
-        public bool IsCreated { get; private set; } = true;
 
         public World(string name) { Name = name; }
 
@@ -183,7 +176,7 @@ namespace Unity.Entities
             if (manager != null) return manager;
             manager = (ScriptBehaviourManager)Activator.CreateInstance(type, true);
             managers.Add(manager);
-            manager.Create(this);
+            manager.World = this;
             return manager;
         }
 
@@ -195,14 +188,6 @@ namespace Unity.Entities
                 try { manager.Run(); }
                 catch (Exception error) { EngineLoop.ExceptionSink(error); }
             }
-        }
-
-        public void Dispose()
-        {
-            foreach (ScriptBehaviourManager manager in managers) manager.Destroy();
-            managers.Clear();
-            IsCreated = false;
-            if (Active == this) Active = null;
         }
     }
 
@@ -231,14 +216,11 @@ namespace Unity.Entities
 
 namespace Unity.Jobs
 {
-    public interface IJobParallelFor { void Execute(int index); }
 
     /// <summary>Jobs run at once when scheduled, so a handle has nothing left to wait for.</summary>
     public struct JobHandle
     {
-        public bool IsCompleted => true;
         public void Complete() { }
-        public static JobHandle CombineDependencies(JobHandle a, JobHandle b) => default;
     }
 }
 
@@ -246,17 +228,13 @@ namespace Unity.Collections
 {
     public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
 
-    public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
+    public struct NativeArray<T> : IDisposable where T : struct
     {
         private T[] items;
         public NativeArray(int length, Allocator allocator) { items = new T[length]; }
-        public NativeArray(T[] array, Allocator allocator) { items = (T[])array.Clone(); }
         public int Length => items?.Length ?? 0;
         public bool IsCreated => items != null;
         public T this[int index] { get => items[index]; set => items[index] = value; }
-        public T[] ToArray() => (T[])items.Clone();
         public void Dispose() { items = null; }
-        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(items ?? Array.Empty<T>())).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

@@ -9,8 +9,6 @@ namespace Unity.Mathematics
         public float x, y;
         public float2(float x, float y) { this.x = x; this.y = y; }
         public static float2 operator -(float2 a, float2 b) => new float2(a.x - b.x, a.y - b.y);
-        public static implicit operator float2(Vector2 v) => new float2(v.x, v.y);
-        public static implicit operator Vector2(float2 v) => new Vector2(v.x, v.y);
     }
 
     public struct float3
@@ -18,13 +16,9 @@ namespace Unity.Mathematics
         public float x, y, z;
         public static readonly float3 zero = default;
         public float3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public static float3 operator +(float3 a, float3 b) => new float3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static float3 operator -(float3 a, float3 b) => new float3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static float3 operator *(float3 a, float b) => new float3(a.x * b, a.y * b, a.z * b);
-        public static float3 operator /(float3 a, float b) => new float3(a.x / b, a.y / b, a.z / b);
         public static implicit operator float3(Vector3 v) => new float3(v.x, v.y, v.z);
         public static implicit operator Vector3(float3 v) => new Vector3(v.x, v.y, v.z);
-        public override string ToString() => "float3(" + x + "f, " + y + "f, " + z + "f)";
     }
 
     public static class math
@@ -33,8 +27,6 @@ namespace Unity.Mathematics
         public static float length(float3 v) => (float)Math.Sqrt(v.x * v.x + v.y * v.y + v.z * v.z);
         public static float distance(float2 a, float2 b) => length(a - b);
         public static float distance(float3 a, float3 b) => length(a - b);
-        public static float dot(float3 a, float3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
-        public static float3 normalize(float3 v) => v / length(v);
         public static float min(float a, float b) => a < b ? a : b;
         public static float max(float a, float b) => a > b ? a : b;
     }

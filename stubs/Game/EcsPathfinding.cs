@@ -1,5 +1,4 @@
 // Stand-in for the A* Pathfinding Project API the game uses (Pathfinding): AstarPath, graphs, nodes, constraints, paths and Seeker.
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -13,7 +12,6 @@ namespace Pathfinding
         public bool constrainWalkability = true;
         public bool walkable = true;
         public static NNConstraint None => new NNConstraint { constrainWalkability = false };
-        public static NNConstraint Default => new NNConstraint();
         public virtual bool Suitable(GraphNode node) => node != null && (!constrainWalkability || node.Walkable == walkable);
     }
 
@@ -25,8 +23,7 @@ namespace Pathfinding
     /// <summary>A point of a graph; graphs here make one node per query, at the queried point.</summary>
     public class GraphNode
     {
-        internal GraphNode(uint graphIndex, Vector3 position, bool walkable) { GraphIndex = graphIndex; this.position = position; Walkable = walkable; }
-        internal readonly Vector3 position;
+        internal GraphNode(uint graphIndex, bool walkable) { GraphIndex = graphIndex; Walkable = walkable; }
         public bool Walkable { get; set; }
         public uint GraphIndex { get; }
     }
@@ -44,9 +41,7 @@ namespace Pathfinding
 
     public abstract class NavGraph
     {
-        public uint graphIndex;
         internal abstract bool Contains(Vector3 position);
-        internal virtual void Scan() { }
     }
 
     /// <summary>A navmesh over forced bounds; the obstacles are the colliders on the graph's layers.</summary>
@@ -89,7 +84,7 @@ namespace Pathfinding
         public ushort pathID = ++nextId == 0 ? ++nextId : nextId;
         public List<Vector3> vectorPath = new List<Vector3>();
         public NNConstraint nnConstraint = PathNNConstraint.Default;
-        public OnPathDelegate callback;
+        internal OnPathDelegate callback;
         public PathCompleteState CompleteState { get; protected internal set; }
         internal abstract void Calculate(AstarPath astar);
     }
@@ -121,12 +116,8 @@ namespace Pathfinding
     public class Seeker : MonoBehaviour
     {
         public enum ModifierPass { PreProcess, PostProcess }
-        /// <summary>Modifiers that post-process a path; none are registered by default.</summary>
-        internal readonly List<Action<ModifierPass, Path>> modifiers = new List<Action<ModifierPass, Path>>();
-        public void RunModifiers(ModifierPass pass, Path path)
-        {
-            foreach (Action<ModifierPass, Path> modifier in modifiers) modifier(pass, path);
-        }
+        /// <summary>Runs the path modifiers attached to the seeker; the game's seeker has none, so the path stays as found.</summary>
+        public void RunModifiers(ModifierPass pass, Path path) { }
     }
 }
 
@@ -146,22 +137,15 @@ public class AstarPath : MonoBehaviour
         for (uint i = 0; i < graphs.Length; i++)
         {
             if (graphs[i] == null || !graphs[i].Contains(position)) continue;
-            var node = new Pathfinding.GraphNode(i, position, true);
+            var node = new Pathfinding.GraphNode(i, true);
             if (constraint == null || constraint.Suitable(node)) return new Pathfinding.NNInfo { node = node, position = position };
         }
         return default;
     }
 
-    public void Scan()
-    {
-        for (uint i = 0; i < graphs.Length; i++) { graphs[i].graphIndex = i; graphs[i].Scan(); }
-    }
-
-    public void UpdateGraphs(Pathfinding.GraphUpdateObject ob)
-    {
-        foreach (Pathfinding.NavGraph graph in graphs)
-            if (graph != null && (graph.Contains(ob.bounds.min) || graph.Contains(ob.bounds.max))) graph.Scan();
-    }
+    /// <summary>Graphs read the colliders at query time, so a scan or update has nothing to rebuild.</summary>
+    public void Scan() { }
+    public void UpdateGraphs(Pathfinding.GraphUpdateObject ob) { }
 
     public static void StartPath(Pathfinding.Path path)
     {

@@ -118,7 +118,7 @@ namespace Landfall.TABS.AI.Systems
             for (int i = 0; i < searchers.Length; i++) job.Execute(i);
         }
 
-        public struct Job : IJobParallelFor
+        public struct Job
         {
             internal TargetCandidate[] Units;
             internal int[] Searchers;
@@ -153,7 +153,7 @@ namespace Landfall.TABS.AI.Systems
             for (int i = 0; i < searchers.Length; i++) job.Execute(i);
         }
 
-        public struct Job : IJobParallelFor
+        public struct Job
         {
             internal TargetCandidate[] Units;
             internal int[] Searchers;
@@ -188,7 +188,7 @@ namespace Landfall.TABS.AI.Systems
             for (int i = 0; i < searchers.Length; i++) job.Execute(i);
         }
 
-        public struct Job : IJobParallelFor
+        public struct Job
         {
             internal TargetCandidate[] Units;
             internal int[] Searchers;
@@ -224,7 +224,7 @@ namespace Landfall.TABS.AI.Systems
             for (int i = 0; i < searchers.Length; i++) job.Execute(i);
         }
 
-        public struct Job : IJobParallelFor
+        public struct Job
         {
             internal TargetCandidate[] Units;
             internal int[] Searchers;

@@ -1,4 +1,5 @@
-// Stand-in for the game's own start: registers the game's scenes (built in code) and opens the main menu.
+// Stand-in for the game's own start: creates its services, registers the game's scenes (built in code) and opens the main menu.
+using Landfall.TABS;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
@@ -6,10 +7,12 @@ public static class GameStandIn
 {
     public const string MainMenuScene = "MainMenu";
 
-    /// <summary>Registers every scene the game stand-in can build; the host calls it before the loader starts.</summary>
+    /// <summary>Creates the game's services and registers every scene the game stand-in can build; the host calls it before the loader starts.</summary>
     public static void Register()
     {
+        GameMenus.CreateServices();
         SceneManager.RegisterScene(MainMenuScene, BuildMainMenu);
+        SceneManager.RegisterScene(TABSSceneManager.GameScene, GameMenus.BuildGameScene);
     }
 
     /// <summary>Opens the main menu; it is built at the start of the next frame.</summary>
@@ -18,6 +21,7 @@ public static class GameStandIn
     private static void BuildMainMenu()
     {
         new GameObject("MainMenu");
+        GameMenus.BuildMainMenu();
         Debug.Log("Main menu loaded");
     }
 }

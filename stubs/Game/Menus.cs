@@ -291,6 +291,7 @@ namespace Landfall.TABS.WinConditions
     {
         private BaseGameMode m_gameMode;
         private Dictionary<string, WinConditionEntry> m_winConditionEntries;
+        private void Start() => FindWinConditions();
 
         public Dictionary<string, WinConditionEntry> Entries => m_winConditionEntries;
 
@@ -419,6 +420,8 @@ namespace Landfall.TABC
             if (done) return;
             if (!Unit) { done = true; gameObject.SetActive(false); return; }
             CheckForCorrectScaling();
+            DataHandler data = Unit.data;
+            if (data && m_HealthBar) m_HealthBar.fillAmount = data.maxHealth > 0f ? Mathf.Clamp01(data.health / data.maxHealth) : 0f;
         }
     }
 }
@@ -433,11 +436,18 @@ namespace TFBGames
 
     public class SyncProjectileEffect : MonoBehaviour { }
 
+    /// <summary>Tracks live units; units report their Awake and OnDestroy here.</summary>
     public class UnitsSpawnMonitor
     {
         public readonly List<Unit> Units = new List<Unit>();
+        public event Action<Unit> UnitSpawned;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void OnUnitAwake(Unit unit) { if (unit) Units.Add(unit); }
+        public void OnUnitAwake(Unit unit)
+        {
+            if (!unit) return;
+            Units.Add(unit);
+            UnitSpawned?.Invoke(unit);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnUnitDestroyed(Unit unit) => Units.Remove(unit);
     }
@@ -522,7 +532,6 @@ namespace UIStateManager
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
-            // GC-TODO if (Input.GetKeyDown(KeyCode.Escape)) OpenEscapeMenu();
             PopStackOnAllComponentsClosed();
         }
     }
@@ -798,7 +807,6 @@ public class SettingsHandler : UIComponentBase
 public class EscapeMenuComponent : UIComponentBase
 {
     private Button m_ResumeButton;
-    public bool ControlsViewerOpen { get; private set; }
 
     private void Awake()
     {
@@ -807,7 +815,8 @@ public class EscapeMenuComponent : UIComponentBase
         m_ResumeButton.onClick.AddListener(Close);
     }
 
-    private void HandleControlsViewer() { } // GC-TODO if (Input.GetKeyDown(KeyCode.Tab)) ControlsViewerOpen = !ControlsViewerOpen;
+    /// <summary>The controls viewer panel is not modelled; the escape menu's own input is this plus closing.</summary>
+    private void HandleControlsViewer() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
@@ -897,11 +906,16 @@ public class MusicHandler : MonoBehaviour
 public class UnitHealthbars : MonoBehaviour
 {
     private GameObject healthBar;
+    private void OnEnable() { if (ServiceLocator.GetService<UnitsSpawnMonitor>() is UnitsSpawnMonitor m) m.UnitSpawned += HandleUnitSpawned; }
+    private void OnDisable() { if (ServiceLocator.GetService<UnitsSpawnMonitor>() is UnitsSpawnMonitor m) m.UnitSpawned -= HandleUnitSpawned; }
+    public void SetHealthBarPrefab(GameObject prefab) => healthBar = prefab;
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void HandleUnitSpawned(Unit unit)
     {
         if (!healthBar || !unit) return;
-        Instantiate(healthBar, transform).GetComponent<Landfall.TABC.TABCUnitUI>()?.Init(unit);
+        GameObject bar = Instantiate(healthBar, transform);
+        bar.SetActive(true);
+        bar.GetComponent<Landfall.TABC.TABCUnitUI>()?.Init(unit);
     }
 }
 
@@ -1035,7 +1049,17 @@ public static class GameMenus
         placement.AddComponent<PlacementUI>().IsActive = true;
         new GameObject("EscapeMenu", typeof(RectTransform)).AddComponent<EscapeMenuComponent>().transform.SetParent(canvas.transform, false);
         new GameObject("Settings", typeof(RectTransform)).AddComponent<SettingsHandler>().transform.SetParent(canvas.transform, false);
-        ServiceLocator.Register(new GameObject("UnitHealthbars").AddComponent<UnitHealthbars>());
+        var bars = new GameObject("UnitHealthbars").AddComponent<UnitHealthbars>();
+        var bar = new GameObject("HealthBar", typeof(RectTransform));
+        bar.SetActive(false);
+        bar.transform.SetParent(bars.transform, false);
+        var ui = bar.AddComponent<Landfall.TABC.TABCUnitUI>();
+        ui.m_WhiteHealthBar = new GameObject("White", typeof(RectTransform)).AddComponent<Image>();
+        ui.m_HealthBar = new GameObject("Fill", typeof(RectTransform)).AddComponent<Image>();
+        ui.Nameplate = new GameObject("Nameplate", typeof(RectTransform)).AddComponent<TextMeshProUGUI>();
+        foreach (Component part in new Component[] { ui.m_WhiteHealthBar, ui.m_HealthBar, ui.Nameplate }) part.transform.SetParent(bar.transform, false);
+        bars.SetHealthBarPrefab(bar);
+        ServiceLocator.Register(bars);
         new GameObject("WinConditionFinder").AddComponent<Landfall.TABS.WinConditions.WinConditionFinder>();
         ServiceLocator.GetService<GameStateManager>()?.EnterPlacementState();
     }
