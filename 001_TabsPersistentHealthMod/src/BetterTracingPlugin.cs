@@ -57,7 +57,7 @@ namespace Tabs.PersistentHealth.Mod
 
         private void Install(Action<Harmony> install)
         {
-            try { install(_harmony); }
+            try { install(_harmony); LogPluginInfo(install.Method.DeclaringType?.Name + ".Install ran."); }
             catch (Exception error) { LogPluginWarning("Could not install " + install.Method.DeclaringType?.Name + ": " + error.Message); }
         }
 

@@ -131,41 +131,33 @@ namespace Tabs.PersistentHealth.Mod
     }
 
     /// <summary>
-    /// The balance value in this mod's own form: without StayCombatFix it is saved as the top-level
-    /// field "betterTracingStats" of the unit JSON instead of an extended-save entry.
+    /// The creator's extra stats (balance, arm movement) in this mod's own form: without StayCombatFix
+    /// they are saved as the top-level field "betterTracingStats" of the unit JSON (UnitJsonKey.Stats)
+    /// instead of an extended-save entry. Units at the native 1 and 1 save no field.
     /// </summary>
     internal static class StandaloneUnitData
     {
         internal const string JsonKey = "betterTracingStats";
-        private static readonly ConditionalWeakTable<SerializedUnitBlueprint, SerializedStandaloneStats> Serialized = new ConditionalWeakTable<SerializedUnitBlueprint, SerializedStandaloneStats>();
 
         [Serializable]
         public sealed class SerializedStandaloneStats
         {
             public int version = 1;
             public float balance = 1f;
+            public float armMovement = 1f;
         }
 
-        internal static bool HasModern(SerializedUnitBlueprint serialized) =>
-            serialized != null && Serialized.TryGetValue(serialized, out _);
+        internal static bool HasModern(SerializedUnitBlueprint serialized) => UnitJsonKey.Stats.Has(serialized);
 
-        internal static void ReadJson(string json, object value)
-        {
-            if (!(value is SerializedUnitBlueprint serialized)) return;
-            Serialized.Remove(serialized);
-            string payload = string.IsNullOrEmpty(json) ? null : UnitFormationData.ExtractPayload(json, JsonKey);
-            try
-            {
-                SerializedStandaloneStats stats = payload == null ? null : JsonUtility.FromJson<SerializedStandaloneStats>(payload);
-                if (stats?.version == 1 && FormationMember.Finite(stats.balance)) Serialized.Add(serialized, stats);
-            }
-            catch (Exception error) { BetterTracingPlugin.LogPluginWarning("Could not read unit stats: " + error.Message); }
-        }
+        internal static object Capture(UnitBlueprint unit) =>
+            !StandaloneCreatorStats.Standalone || unit.balanceMultiplier == 1f && unit.ArmLimitMultiplier == 1f ? null
+                : new SerializedStandaloneStats { balance = unit.balanceMultiplier, armMovement = unit.ArmLimitMultiplier };
 
-        internal static void RestoreSerialized(SerializedUnitBlueprint serialized, UnitBlueprint unit)
+        internal static void Restore(UnitBlueprint unit, object value)
         {
-            if (unit != null && serialized != null && Serialized.TryGetValue(serialized, out SerializedStandaloneStats stats))
-                unit.balanceMultiplier = stats.balance;
+            if (!(value is SerializedStandaloneStats stats) || stats.version != 1) return;
+            if (FormationMember.Finite(stats.balance)) unit.balanceMultiplier = stats.balance;
+            if (FormationMember.Finite(stats.armMovement)) unit.ArmLimitMultiplier = stats.armMovement;
         }
     }
 
@@ -178,7 +170,7 @@ namespace Tabs.PersistentHealth.Mod
         private static readonly ConditionalWeakTable<UnitBlueprint, StandaloneUnitData.SerializedStandaloneStats> Blueprints =
             new ConditionalWeakTable<UnitBlueprint, StandaloneUnitData.SerializedStandaloneStats>();
 
-        private static bool Standalone => HarmonyLib.AccessTools.TypeByName("StayCombatFix.UnitMarker") == null;
+        internal static bool Standalone => HarmonyLib.AccessTools.TypeByName("StayCombatFix.UnitMarker") == null;
 
         /// <summary>
         /// The creator's own stats are added without a value; before the next use each one starts

@@ -145,6 +145,21 @@ namespace Tabs.PersistentHealth.Mod
             if (data?.HasValues == true) Blueprints.Add(unit, data.Clone());
         }
 
+        internal static void CaptureSerialized(UnitBlueprint unit, SerializedUnitBlueprint serialized)
+        {
+            if (serialized == null) return;
+            Serialized.Remove(serialized);
+            if (Get(unit) is UnitFormation data) Serialized.Add(serialized, data.Clone());
+        }
+
+        /// <summary>Splices the captured formation in before the final closing brace of the unit JSON.</summary>
+        internal static void ExtendJson(object value, ref string json)
+        {
+            int end = json?.LastIndexOf('}') ?? -1;
+            if (value is SerializedUnitBlueprint serialized && end >= 0 && Serialized.TryGetValue(serialized, out UnitFormation data))
+                json = json.Substring(0, end).TrimEnd() + ",\n\"" + JsonKey + "\":" + JsonUtility.ToJson(data) + "\n}";
+        }
+
         internal static void ReadJson(string json, object value)
         {
             if (!(value is SerializedUnitBlueprint serialized)) return;

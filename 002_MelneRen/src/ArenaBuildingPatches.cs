@@ -43,6 +43,7 @@ internal static class ArenaBuildingEditorPatch
 
   internal static void Register(UnitEditorManager editor)
   {
+    ArenaBuildingUnits.RegisterEditor(editor); ArenaGoldMineUnits.RegisterEditor(editor); ArenaMysteriousBarrelsUnits.RegisterEditor(editor); ArenaNecromancyUnits.RegisterEditor(editor); ArenaMummyCoffinUnits.RegisterEditor(editor);
   }
 }
 

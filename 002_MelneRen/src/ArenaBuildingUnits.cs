@@ -7,6 +7,7 @@ using DM;
 using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.AI.Components.Modifiers;
+using Landfall.TABS.UnitEditor;
 using MelneRenLocal;
 using Newtonsoft.Json;
 using UnityEngine;
@@ -127,6 +128,17 @@ internal static class ArenaBuildingUnits
             MelneRen.Instance.LogBuilding("Arena building registration failed: " + error, true);
         }
         finally { registering = false; }
+    }
+
+    /// <summary>Offers the three tower bases in the unit editor, each once, with the restriction of the editor's first base.</summary>
+    internal static void RegisterEditor(UnitEditorManager editor)
+    {
+        Ensure(ContentDatabase.Instance());
+        if (!Forge || editor.UnitBases == null || editor.UnitBases.Length == 0) return;
+        foreach (UnitBlueprint bp in new[] { Forge, Bastion, Slingshot })
+            if (!editor.UnitBases.Any(b => b.UnitBaseBlueprint && b.UnitBaseBlueprint.UnitBase == bp.UnitBase))
+                editor.UnitBases = editor.UnitBases.Concat(new[] { new UnitEditorManager.UnitBaseWrapper { UnitBaseBlueprint = bp, BaseDisplayName = bp.UnitBase.name,
+                    BaseIcon = bp.Entity.GetSpriteIcon(), UnitBaseRestriction = editor.UnitBases[0].UnitBaseRestriction } }).ToArray();
     }
 
     private static GameObject NativeWeapon(LandfallContentDatabase content, string name)

@@ -41,6 +41,7 @@ internal sealed class ArenaLoadingScreen : MonoBehaviour
         // Steps report in order, but the bar never runs backwards.
         if (!float.IsNaN(progress)) TargetProgress = Mathf.Max(TargetProgress, Mathf.Clamp01(progress));
         Build();
+        if (step.text != (label ?? "")) Debug.Log("MelneRen loading: " + label);
         step.text = label ?? "";
         this.detail.text = detail ?? "";
     }

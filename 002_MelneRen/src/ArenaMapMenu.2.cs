@@ -21,7 +21,7 @@ internal sealed class ArenaMapMenu : IDisposable
     private const float Step = 530f; // one card position along the row.
     private const float CardTop = 168f;
     private const float Frame = 7f;  // the channel between the frame and the picture.
-    private const int MaxOptions = 5; // four maps and random at most.
+    private static readonly int MaxOptions = ArenaMapTheme.All.Length + 2; // every map (Classic and each theme) and random.
 
     internal const int Nothing = -3;
     internal const int Back = -2;
@@ -301,9 +301,9 @@ internal sealed class ArenaMapMenu : IDisposable
     {
         Open = true;
         FromDeck = fromDeck;
-        // Only one to four maps are honoured, which together with random keeps Options within
-        // MaxOptions (5). Zero or negative counts still show one map.
-        count = Mathf.Clamp(maps, 1, 4);
+        // Together with random, Options stays within MaxOptions. Zero or negative counts still
+        // show one map.
+        count = Mathf.Clamp(maps, 1, MaxOptions - 1);
         // Draw's fade-in and card reveal are timed from this moment, so Show restarts the
         // animation.
         shown = Time.unscaledTime;
@@ -347,8 +347,8 @@ internal sealed class ArenaMapMenu : IDisposable
             ? Mathf.Clamp(ArenaMapChoice.Choice, 0, count - 1) : count;
     }
 
-    // Card scale: full size up to three cards, smaller for four and five.
-    private float K => Options <= 3 ? 1f : (Options <= 4 ? 0.8f : 0.68f);
+    // Card scale: full size up to three cards, smaller for four and five, and narrower still so a longer row fits the width.
+    private float K => Options <= 3 ? 1f : (Options <= 4 ? 0.8f : Mathf.Min(0.68f, 1840f / ((Options - 1) * Step + CardW)));
 
     internal bool RandomHovered => Open && (hovered[0] == count || hovered[1] == count);
 

@@ -15,7 +15,7 @@ namespace UnityEngine
         public override string ToString() => Time.ToString(CultureInfo.InvariantCulture) + " " + Device + " " + Action + " " + string.Join(" ", Args);
     }
 
-    /// <summary>The host's input script: "SECONDS DEVICE ACTION [ARGS]" lines, '#' comments; fired in order as the frame clock passes them.</summary>
+    /// <summary>The host's input script: "SECONDS DEVICE ACTION [ARGS]" lines, '#' comments; fired in order as the unscaled frame clock passes them.</summary>
     public static class InputScript
     {
         private static readonly List<InputEvent> queue = new();
@@ -46,7 +46,7 @@ namespace UnityEngine
         private static void Pump()
         {
             Input.NewFrame();
-            while (queue.Count > 0 && queue[0].Time <= Time.time)
+            while (queue.Count > 0 && queue[0].Time <= Time.unscaledTime)
             {
                 InputEvent e = queue[0];
                 queue.RemoveAt(0);

@@ -164,6 +164,7 @@ public class MeleeWeapon : Weapon
     public bool isSwinging, canDealDamage, canDealDamageOutSideOfSwing, setDirectionContinious, setDirectionContiniousDuringWindup;
     [SerializeField] private Transform forcePoint;
     private float swingTime;
+    private Quaternion swingFrom;
     private Vector3 swingDirection;
     private Rigidbody swingTarget;
 
@@ -182,17 +183,25 @@ public class MeleeWeapon : Weapon
         swingTarget = targetRig;
         swingDirection = forcedDirection != Vector3.zero ? forcedDirection.normalized : (position + Vector3.up * yTargetOffset - forcePoint.position).normalized;
         swingTime = 0f;
+        swingFrom = transform.rotation;
         isSwinging = canDealDamage = true;
     }
 
+    /// <summary>
+    /// The swing: the weapon turns from its held pose onto the target by the force curve's peak and is pushed
+    /// along the swing direction with the curve's force; what it hits meanwhile takes its collision damage.
+    /// </summary>
     private void FixedUpdate()
     {
         if (!isSwinging) return;
+        if (connectedData && connectedData.Dead) swingTime = float.MaxValue;
         float end = forceCurve.length > 0 ? forceCurve.keys[forceCurve.length - 1].time : 0f;
         if (swingTime > end) { isSwinging = false; canDealDamage = canDealDamageOutSideOfSwing; return; }
-        if (setDirectionContinious && swingTarget)
-            swingDirection = Vector3.Lerp(swingDirection, (swingTarget.position - forcePoint.position).normalized, directionContiniousLerp);
-        if (rigidbody) rigidbody.AddForceAtPosition(swingDirection * forceCurve.Evaluate(swingTime) * curveForce * Time.fixedDeltaTime, forcePoint.position, ForceMode.Acceleration);
+        if ((setDirectionContinious || swingTime == 0f) && swingTarget)
+            swingDirection = Vector3.Lerp(swingDirection, (swingTarget.position - transform.position).normalized, setDirectionContinious ? directionContiniousLerp : 1f);
+        float peak = forceCurve.length > 1 ? forceCurve.keys[1].time : end;
+        if (swingDirection != Vector3.zero) transform.rotation = Quaternion.Slerp(swingFrom, Quaternion.LookRotation(swingDirection), peak > 0f ? swingTime / peak : 1f);
+        if (rigidbody) rigidbody.AddForceAtPosition(swingDirection * forceCurve.Evaluate(swingTime) * curveForce, forcePoint.position, ForceMode.Acceleration);
         swingTime += Time.fixedDeltaTime;
     }
 }
@@ -224,6 +233,7 @@ public class CollisionWeapon : MonoBehaviour
         Damagable target = collision.rigidbody.GetComponentInParent<Damagable>();
         if (!target) return;
         DataHandler own = weapon ? weapon.connectedData : null;
+        if (own && own.Dead) return;
         DataHandler other = collision.rigidbody.GetComponentInParent<DataHandler>();
         float speed = collision.relativeVelocity.magnitude;
         if (!staticDamageValue && speed < minVelocity) return;
@@ -273,20 +283,33 @@ public class Holdable : MonoBehaviour
 
     private void Update() { if (held) BatchedUpdate(); }
 
-    /// <summary>Points the held object toward the holder's target while it is within reach.</summary>
+    /// <summary>
+    /// Holds the object in its pose: pointing at the holder's target while it is within reach (always for a
+    /// ranged weapon), else raised along the holder's facing; a swinging melee weapon is left to its swing.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BatchedUpdate()
     {
-        if (!holderData || !holderData.targetMainRig || holdableData.lookAtTargetWhenWithin <= 0f) return;
-        if (holderData.distanceToTarget > holdableData.lookAtTargetWhenWithin) return;
-        Vector3 look = holderData.targetMainRig.position - transform.position;
-        if (look != Vector3.zero && rig) rig.AddTorque(Vector3.Cross(transform.forward, look.normalized) * pidData.holdingTorqueMultiplier, ForceMode.Acceleration);
+        if (!holderData || holderData.Dead || !holderData.characterForwardObject) return;
+        MeleeWeapon melee = GetComponent<MeleeWeapon>();
+        if (melee && melee.isSwinging) return;
+        Vector3 forward = holderData.characterForwardObject.forward;
+        Vector3 look = forward + Vector3.up * (melee ? 2f : 0f);
+        float reach = GetComponent<RangeWeapon>() ? float.MaxValue : holdableData.lookAtTargetWhenWithin;
+        if (holderData.targetMainRig && holderData.distanceToTarget <= reach) look = holderData.targetMainRig.position - transform.position;
+        if (look.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.Slerp(transform.rotation, Quaternion.LookRotation(look), Mathf.Clamp01(10f * Time.deltaTime * pidData.holdingTorqueMultiplier));
     }
 
+    /// <summary>Takes the holder's data; the held object no longer collides with the holder's body.</summary>
     public void WasGrabbed(DataHandler data, Transform hand)
     {
         holderData = data;
         held = true;
+        Transform body = data ? (data.unit ? data.unit.transform : data.transform) : null;
+        if (body)
+            foreach (Collider own in GetComponentsInChildren<Collider>(true))
+                foreach (Collider other in body.GetComponentsInChildren<Collider>(true))
+                    if (!other.transform.IsChildOf(transform)) Physics.IgnoreCollision(own, other);
         Weapon weapon = GetComponent<Weapon>();
         if (weapon) weapon.connectedData = data;
     }
@@ -503,5 +526,49 @@ public class AddMeleeCopy : MonoBehaviour
     public void AddCopyAbilityToWeapon(Weapon weapon)
     {
         if (weapon && objectToAdd && UnityEngine.Random.value <= triggerChance) Instantiate(objectToAdd, weapon.transform.position, weapon.transform.rotation, weapon.transform);
+    }
+}
+
+/// <summary>The game's weapon prefabs' parts, built in code: a held melee weapon and a ranged weapon with its projectile.</summary>
+public static class WeaponPrefabs
+{
+    /// <summary>A melee weapon held in the hand: a long box from the grip forward that deals its damage when it strikes during a swing.</summary>
+    public static MeleeWeapon Melee(GameObject weapon, float damage, float length, float cooldown)
+    {
+        Holdable(weapon);
+        BoxCollider blade = weapon.AddComponent<BoxCollider>();
+        blade.size = new Vector3(0.1f, 0.1f, length);
+        blade.center = new Vector3(0f, 0f, length / 2f);
+        MeleeWeapon melee = weapon.AddComponent<MeleeWeapon>();
+        melee.maxRange = length;
+        melee.internalCooldown = cooldown;
+        weapon.AddComponent<CollisionWeapon>().damage = damage;
+        return melee;
+    }
+
+    /// <summary>A ranged weapon held in the hand, firing the projectile: it flies (MoveTransform), traces its path (RaycastTrail) and hits (ProjectileHit).</summary>
+    public static RangeWeapon Ranged(GameObject weapon, GameObject projectile, float damage, float speed, float range, float cooldown)
+    {
+        Holdable(weapon);
+        RangeWeapon gun = weapon.GetComponent<RangeWeapon>() ?? weapon.AddComponent<RangeWeapon>();
+        gun.ObjectToSpawn = projectile;
+        gun.maxRange = range;
+        gun.internalCooldown = cooldown;
+        foreach (Collider collider in projectile.GetComponents<Collider>()) UnityEngine.Object.DestroyImmediate(collider);
+        foreach (Rigidbody body in projectile.GetComponents<Rigidbody>()) UnityEngine.Object.DestroyImmediate(body);
+        MoveTransform move = projectile.AddComponent<MoveTransform>();
+        move.selfImpulse = Vector3.forward * speed;
+        move.gravity = 2f;
+        projectile.AddComponent<RaycastTrail>().radius = 0.2f;
+        projectile.GetComponent<RaycastTrail>().useSphereCastOnUnits = true;
+        projectile.AddComponent<ProjectileHit>().damage = damage;
+        projectile.AddComponent<Projectile>();
+        return gun;
+    }
+
+    private static void Holdable(GameObject weapon)
+    {
+        if (!weapon.GetComponent<Rigidbody>()) weapon.AddComponent<Rigidbody>();
+        if (!weapon.GetComponent<Holdable>()) weapon.AddComponent<Holdable>().holdableData.lookAtTargetWhenWithin = 3f;
     }
 }

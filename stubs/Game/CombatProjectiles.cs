@@ -123,7 +123,7 @@ public class RaycastTrail : MonoBehaviour
         raycastCommands[0] = new RaycastCommand(lastPos, deltaPos.normalized, deltaPos.magnitude, mask, 1);
         var results = new NativeArray<RaycastHit>(1, Allocator.TempJob);
         RaycastCommand command = raycastCommands[0];
-        if (Physics.Raycast(command.from, command.direction, out RaycastHit found, command.distance, command.layerMask)) results[0] = found;
+        if (Physics.Raycast(command.from, command.direction, out RaycastHit found, command.distance, command.layerMask, QueryTriggerInteraction.Ignore)) results[0] = found;
         RaycastHit rayHit = results[0];
         results.Dispose();
         RaycastHit best = rayHit;

@@ -220,7 +220,7 @@ namespace Landfall.TABS.Workshop
     public static class CustomContentFilePaths
     {
         public const string FileEndingUnit = ".unit";
-        public const string FileEndingFaction = ".faction";
+        public const string FileEndingFaction = ".TABSFaction";
         public static string ContentRoot => Path.Combine(Application.persistentDataPath, "CustomContent");
         public static string UnitDirectoryPath => Path.Combine(ContentRoot, "Units");
         public static string FactionDirectoryPath => Path.Combine(ContentRoot, "Factions");

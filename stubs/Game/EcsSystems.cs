@@ -36,6 +36,20 @@ namespace Landfall.TABS.AI.Systems
 
         public DataHandler GetDataHandler(Entity entity) => GetUnit(entity) ? GetUnit(entity).data : null;
 
+        /// <summary>A team with no living unit left that counts for the win condition while the other team has one, or null.</summary>
+        public static Team? ClearedTeam()
+        {
+            TeamSystem teams = World.Active?.GetExistingManager<TeamSystem>();
+            if (teams == null) return null;
+            int red = 0, blue = 0;
+            foreach (Unit unit in teams.GetAllUnits())
+            {
+                if (!unit.data || unit.data.Dead || unit.unitBlueprint && unit.unitBlueprint.excludeFromWinCondition || unit.api && unit.api.forceSupressFromWinCondition) continue;
+                if (unit.Team == Team.Red) red++; else blue++;
+            }
+            return red == 0 && blue > 0 ? Team.Red : blue == 0 && red > 0 ? Team.Blue : null;
+        }
+
         internal Unit GetUnit(Entity entity) => m_units.TryGetValue(entity, out Unit unit) ? unit : null;
         internal bool TryGetTeam(Entity entity, out Team team) => m_teams.TryGetValue(entity, out team);
         internal IEnumerable<KeyValuePair<Entity, Unit>> Units => m_units;
@@ -356,14 +370,14 @@ namespace Landfall.TABS.AI.Systems
         }
     }
 
-    /// <summary>Hands each unit's ECS target to its UnitAPI.</summary>
+    /// <summary>Hands each unit's ECS target to its UnitAPI while the battle runs.</summary>
     public class UnitECSToMonoSyncSystem : ComponentSystem
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         protected override void OnUpdate()
         {
             TeamSystem teams = World.GetExistingManager<TeamSystem>();
-            if (teams == null) return;
+            if (teams == null || ServiceLocator.GetService<Landfall.TABS.GameState.GameStateManager>()?.GameState != Landfall.TABS.GameState.GameState.BattleState) return;
             foreach (KeyValuePair<Entity, Unit> pair in new List<KeyValuePair<Entity, Unit>>(teams.Units))
             {
                 UnitAPI api = pair.Value ? pair.Value.GetComponent<UnitAPI>() : null;

@@ -159,7 +159,7 @@ namespace Landfall.TABS.AI
             if (m_unit && m_unit.Input) m_unit.Input.inputDirection = Vector3.forward * movementSpeed;
         }
 
-        /// <summary>Turns the unit's facing toward the (world) direction at its turn speed.</summary>
+        /// <summary>Turns the unit's facing toward the (world) direction at its turn speed (one read of the unit's turnSpeedMultiplier).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetLookDirection(Vector3 localDirection, bool setComponentData)
         {
@@ -168,7 +168,7 @@ namespace Landfall.TABS.AI
             GeneralInput input = m_unit.Input;
             Vector3 flat = new Vector3(localDirection.x, 0f, localDirection.z);
             if (!input || !input.Direction || flat.sqrMagnitude < 0.0001f) return;
-            float turn = 360f * Time.deltaTime;
+            float turn = 360f * m_unit.turnSpeedMultiplier * Time.deltaTime;
             input.SetRotation(Quaternion.RotateTowards(input.Direction.rotation, Quaternion.LookRotation(flat), turn));
         }
 
@@ -219,6 +219,6 @@ namespace Landfall.TABS.AI
             return m_unit && m_unit.data && m_unit.data.mainRig ? m_unit.data.mainRig.position : transform.position;
         }
 
-                internal static float Price(Unit unit) => unit.unitBlueprint ? unit.unitBlueprint.GetUnitCost(true) : 0f;
+        internal static float Price(Unit unit) => unit.unitBlueprint ? unit.unitBlueprint.GetUnitCost(true) : 0f;
     }
 }

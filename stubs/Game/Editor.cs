@@ -1,10 +1,14 @@
 // Stand-in for the game's unit editor (Landfall.TABS.UnitEditor): manager, wrappers, pages and cells.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using DM;
+using Landfall.TABS.AI.Components;
 using System.Runtime.CompilerServices;
 using GamepadUI.StateManager.Core;
 using Landfall.TABS.AI.Components.Modifiers;
+using Landfall.TABS.Workshop;
 using UnityEngine;
 
 namespace Landfall.TABS.UnitEditor
@@ -66,9 +70,21 @@ namespace Landfall.TABS.UnitEditor
 
         public UnitBaseWrapper[] unitBaseBlueprints = Array.Empty<UnitBaseWrapper>();
         public UnitBaseWrapper[] UnitBases { get => unitBaseBlueprints; set => unitBaseBlueprints = value; }
-        public StatsWrapper[] Stats = Array.Empty<StatsWrapper>();
-        public MovementTypeWrapper[] MovementTypes = Array.Empty<MovementTypeWrapper>();
-        public List<IMovementComponent> MovementTypesComponents = new List<IMovementComponent>();
+        public StatsWrapper[] Stats =
+        {
+            Stat(StatsWrapper.UnitStat.Health, 100f, 1f, 100000f), Stat(StatsWrapper.UnitStat.Size, 1f, 0.1f, 10f),
+            Stat(StatsWrapper.UnitStat.Mass, 1f, 0.1f, 100f), Stat(StatsWrapper.UnitStat.MovementSpeed, 1f, 0f, 10f),
+            Stat(StatsWrapper.UnitStat.AttackSpeed, 1f, 0.1f, 10f), Stat(StatsWrapper.UnitStat.Damage, 1f, 0f, 100f),
+        };
+        public MovementTypeWrapper[] MovementTypes =
+        {
+            new MovementTypeWrapper { DisplayName = "Default" }, new MovementTypeWrapper { DisplayName = "Flee Distance" },
+            new MovementTypeWrapper { DisplayName = "Keep Ranged Distance" }, new MovementTypeWrapper { DisplayName = "Never Stop Running" },
+        };
+        public List<IMovementComponent> MovementTypesComponents = new List<IMovementComponent>
+        {
+            new KeepPreferredDistance(), new FleeDistance { Value = 10f }, new KeepRangedDistance(), new NeverStopRunning(),
+        };
         public WeaponMode WeaponHandMode;
         public UnitEditorUIManager UIManager;
 
@@ -89,13 +105,6 @@ namespace Landfall.TABS.UnitEditor
 
         private void Awake()
         {
-            if (Stats.Length == 0)
-                Stats = new[]
-                {
-                    Stat(StatsWrapper.UnitStat.Health, 100f, 1f, 100000f), Stat(StatsWrapper.UnitStat.Size, 1f, 0.1f, 10f),
-                    Stat(StatsWrapper.UnitStat.Mass, 1f, 0.1f, 100f), Stat(StatsWrapper.UnitStat.MovementSpeed, 1f, 0f, 10f),
-                    Stat(StatsWrapper.UnitStat.AttackSpeed, 1f, 0.1f, 10f), Stat(StatsWrapper.UnitStat.Damage, 1f, 0f, 100f),
-                };
             foreach (StatsWrapper stat in Stats) stat?.Initialize();
         }
 
@@ -107,6 +116,8 @@ namespace Landfall.TABS.UnitEditor
         private void OnDestroy() { isTestingUnit = false; }
 
         public DatabaseID GetCurrentID() => m_currentID;
+
+        public void SetMovementType(int index) { if (index >= 0 && index < MovementTypesComponents.Count) currentMovementType = index; }
 
         public float GetStatValue(StatsWrapper.UnitStat stat) => Stats.FirstOrDefault(s => s != null && s.unitStat == stat)?.Value ?? 1f;
 
@@ -129,6 +140,8 @@ namespace Landfall.TABS.UnitEditor
             m_currentID = blueprint && blueprint.Entity != null ? blueprint.Entity.GUID : default;
             int index = Array.FindIndex(unitBaseBlueprints, b => b && b.UnitBaseBlueprint && blueprint && b.UnitBaseBlueprint.UnitBase == blueprint.UnitBase);
             if (index >= 0) SwitchUnitBase(index);
+            IMovementComponent movement = blueprint ? blueprint.MovementComponents?.FirstOrDefault() : null;
+            currentMovementType = Math.Max(0, MovementTypesComponents.FindIndex(m => movement != null && m.GetType() == movement.GetType()));
             if (blueprint)
             {
                 SetStatValue(StatsWrapper.UnitStat.Health, blueprint.health);
@@ -156,6 +169,7 @@ namespace Landfall.TABS.UnitEditor
             UnitBlueprint blueprint = Instantiate(source);
             if (body) blueprint.UnitBase = body.UnitBase;
             SetStats(blueprint);
+            blueprint.MovementComponents = new List<IMovementComponent> { MovementTypesComponents[currentMovementType] };
             blueprint.RightWeapon = mainHand?.prop ? mainHand.prop.gameObject : null;
             blueprint.LeftWeapon = offHand?.prop ? offHand.prop.gameObject : null;
             blueprint.RightWeaponData = mainHand?.propData;
@@ -191,6 +205,28 @@ namespace Landfall.TABS.UnitEditor
             ResetEquipment();
             loadedUnit = null;
             m_currentID = default;
+            currentMovementType = 0;
+        }
+
+        /// <summary>Writes the unit to the custom content folder as the game's unit file, then loads it back from there.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SaveUnit()
+        {
+            UnitBlueprint blueprint = GetBlueprint();
+            if (!blueprint) return;
+            DatabaseID id = m_currentID.IsValid && ContentDatabase.Instance().UserContentDatabase.GetUnitBlueprint(m_currentID) ? m_currentID : new DatabaseID(-1, UnityEngine.Random.Range(1, int.MaxValue));
+            string name = loadedUnit ? loadedUnit.Name : "Custom Unit";
+            string path = Path.Combine(CustomContentFilePaths.UnitDirectoryPath, id.ToString(), name + CustomContentFilePaths.FileEndingUnit);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            SerializedUnitBlueprint data = blueprint.SerializedUnit(id);
+            data.m_name = name;
+            File.WriteAllBytes(path, DatabaseSerializer.Serialize(data));
+            ContentDatabase database = ContentDatabase.Instance();
+            UnitBlueprint saved = UnitBlueprint.DeserializedUnit(DatabaseSerializer.Deserialize<SerializedUnitBlueprint>(File.ReadAllBytes(path)), database.AssetLoader, database.LandfallContentDatabase);
+            saved.SetCustomUnit(0, path);
+            database.AddUserUnitBlueprint(saved);
+            Debug.Log("Saved unit " + name + " to " + path);
+            LoadUnit(saved);
         }
 
         private void ResetEquipment()

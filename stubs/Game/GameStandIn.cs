@@ -11,8 +11,12 @@ public static class GameStandIn
     public static void Register()
     {
         GameMenus.CreateServices();
+        ContentBuiltIn.Register();
+        ContentBuiltInSpells.Register();
+        ContentBuiltInBuildings.Register();
         SceneManager.RegisterScene(MainMenuScene, BuildMainMenu);
         SceneManager.RegisterScene(TABSSceneManager.GameScene, GameMenus.BuildGameScene);
+        EditorScene.Register();
     }
 
     /// <summary>Opens the main menu; it is built at the start of the next frame.</summary>

@@ -347,7 +347,7 @@ namespace Landfall.TABS.UnitPlacement
         private void Awake()
         {
             Behaviour ??= new BrushBehaviourBase(this);
-            if (!Cursor) Cursor = new GameObject("PlacementCursor").AddComponent<PlacementCursor>();
+            if (!Cursor) (Cursor = new GameObject("PlacementCursor").AddComponent<PlacementCursor>()).transform.SetParent(transform, false);
         }
 
         public void BlockPlacement() => m_blocked = true;

@@ -32,7 +32,7 @@ namespace Landfall.TABS
         public GeneralInput Input;
         public Team Team;
         public bool dead, isUnitCopy, IsRider, IsRemotelyControlled;
-        public float thickness = 0.5f, m_AttackDistance = 1.5f, m_PreferedDistance = 1f;
+        public float thickness = 0.5f, m_AttackDistance = 1.5f, m_PreferedDistance = 1f, turnSpeedMultiplier = 1f;
         public float attackCounter;
         private float lowestAttackTimeOfWeapons = 1f;
         public Vector3 unitConfusion;
@@ -49,9 +49,12 @@ namespace Landfall.TABS
             if (!Input) Input = GetComponentInChildren<GeneralInput>(true);
             if (!api) api = GetComponent<UnitAPI>();
             if (data) { data.unit = this; data.team = Team; }
+            ServiceLocator.GetService<UnitsSpawnMonitor>()?.OnUnitAwake(this);
         }
 
         private void Start() { }
+
+        private void OnDestroy() => ServiceLocator.GetService<UnitsSpawnMonitor>()?.OnUnitDestroyed(this);
 
         /// <summary>Counts toward the next attack and attacks the target the AI handed to the data once it is in range.</summary>
         private void Update()
@@ -98,7 +101,7 @@ namespace Landfall.TABS
         public void UnfreezeBody()
         {
             frozen = false;
-            if (data) foreach (Rigidbody rig in data.allRigs) if (rig) rig.isKinematic = false;
+            if (data) data.HoldBody(!data.Dead);
         }
 
         public void InitializeHealthBar(Component bar) { healthBar = bar ? bar.gameObject : null; }
@@ -289,12 +292,20 @@ namespace Landfall.TABS
             if (unit.m_AttackDistance <= 0f) unit.m_AttackDistance = 1.5f;
             unit.m_AttackDistance *= rangeMultiplier;
 
+            MountPos[] seats = body.GetComponentsInChildren<MountPos>(true);
+            int seated = 0;
             if (spawnRiders)
                 foreach (UnitBlueprint riderBlueprint in Riders ?? Array.Empty<UnitBlueprint>())
                 {
                     if (!riderBlueprint) continue;
                     GameObject[] riderObjects = riderBlueprint.Spawn(posistion + Vector3.up * 1.5f, rotation, team, out Unit rider, sizeMultiplier, isCampaignUnit, true, unitCopyLevel, unit);
-                    if (rider) rider.IsRider = true;
+                    if (rider)
+                    {
+                        rider.IsRider = true;
+                        Mount mount = rider.GetComponent<Mount>() ?? rider.gameObject.AddComponent<Mount>();
+                        (rider.GetComponent<Rider>() ?? rider.gameObject.AddComponent<Rider>()).mount = mount;
+                        mount.EnterMount(data, seats.ElementAtOrDefault(seated++));
+                    }
                     objects.AddRange(riderObjects);
                 }
             unit.spawnedObjects = objects.ToArray();
@@ -427,6 +438,19 @@ public class DataHandler : MonoBehaviour
         if (!characterForwardObject) characterForwardObject = torso ? torso : transform;
         if (!healthHandler) healthHandler = GetComponentInChildren<HealthHandler>(true);
         if (!input) input = GetComponentInChildren<GeneralInput>(true);
+        HoldBody(!Dead);
+    }
+
+    /// <summary>
+    /// While alive the muscles hold the pose: the main rig is the one moving body, kept upright,
+    /// and the other body parts follow it; a dead body goes limp (every part falls on its own).
+    /// </summary>
+    internal void HoldBody(bool alive)
+    {
+        foreach (Rigidbody rig in allRigs) if (rig && rig != mainRig) rig.isKinematic = alive;
+        if (!mainRig) return;
+        mainRig.isKinematic = false;
+        mainRig.constraints = alive ? RigidbodyConstraints.FreezeRotationX | RigidbodyConstraints.FreezeRotationZ : RigidbodyConstraints.None;
     }
 
     private void Update() => BatchedUpdate();
@@ -508,8 +532,11 @@ public class HealthHandler : Damagable
         if (!data || data.Dead || damageType == DamageType.None || data.immunityForSeconds > 0f) return;
         data.health = Mathf.Min(data.maxHealth, data.health - damage);
         if (damager && damage > 0f) damager.DealDamage(damage);
+        if (damage > 0f) Debug.Log("Unit hit: " + UnitLabel(data.unit) + " took " + damage.ToString("0.#") + (damager ? " from " + UnitLabel(damager) : "") + ", health " + Mathf.Max(0f, data.health).ToString("0.#") + "/" + data.maxHealth.ToString("0.#"));
         if (data.health <= 0f) Die(damager);
     }
+
+    internal static string UnitLabel(Landfall.TABS.Unit unit) => unit ? unit.name + " (" + unit.Team + ")" : "?";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Die(Landfall.TABS.Unit damager = null)
@@ -517,6 +544,9 @@ public class HealthHandler : Damagable
         if (!data || data.Dead) return;
         data.Dead = true;
         data.health = 0f;
+        data.HoldBody(false);
+        if (data.input) data.input.inputDirection = Vector3.zero;
+        Debug.Log("Unit died: " + UnitLabel(data.unit) + (damager ? ", killed by " + UnitLabel(damager) : ""));
         if (data.unit)
         {
             data.unit.dead = true;
@@ -541,6 +571,7 @@ public class Mount : MonoBehaviour
         myMountPos = mountPos;
         IsMounted = true;
         DataHandler own = GetComponentInChildren<DataHandler>(true);
+        if (own && own.mainRig && mountPos) transform.position += mountPos.transform.position - own.mainRig.position;
         if (own && own.mainRig && other && other.mainRig) JointActions.AttachJoint(own.mainRig, other.mainRig, 1000f, 10f, false, false, 0f);
     }
 
@@ -620,8 +651,8 @@ public class RotationHandler : MonoBehaviour
         if (look.sqrMagnitude < 0.0001f || !data.characterForwardObject) return;
         Vector3 forward = data.characterForwardObject.forward;
         forward.y = 0f;
-        float angle = Vector3.SignedAngle(forward, look, Vector3.up);
-        data.mainRig.AddTorque(Vector3.up * angle * rotationForce * rotationMultiplier * Time.fixedDeltaTime, ForceMode.Acceleration);
+        float turn = Vector3.SignedAngle(forward, look, Vector3.up) * Mathf.Deg2Rad * rotationForce * 0.5f * rotationMultiplier;
+        data.mainRig.AddTorque(Vector3.up * (turn - data.mainRig.angularVelocity.y), ForceMode.VelocityChange);
     }
 }
 
@@ -636,7 +667,7 @@ public class GeneralInput : MonoBehaviour
     private void Awake()
     {
         if (!data) data = GetComponentInParent<DataHandler>();
-        if (!Direction) Direction = transform;
+        if (!Direction) (Direction = new GameObject("Direction").transform).SetParent(transform, false);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -690,13 +721,25 @@ public class JointActions : MonoBehaviour
     {
         ConfigurableJoint joint = from.gameObject.AddComponent<ConfigurableJoint>();
         joint.connectedBody = to;
+        Lock(joint, true);
+        if (breakForce > 0f) joint.breakForce = breakForce;
         return joint;
+    }
+
+    /// <summary>Locks the joint's position (and its rotation when asked), so the joined body follows the other.</summary>
+    private static void Lock(ConfigurableJoint joint, bool rotation)
+    {
+        joint.xMotion = joint.yMotion = joint.zMotion = ConfigurableJointMotion.Locked;
+        if (rotation) joint.angularXMotion = joint.angularYMotion = joint.angularZMotion = ConfigurableJointMotion.Locked;
     }
 
     public static ConfigurableJoint AttachJoint(Rigidbody hand, Holdable holdable, Vector3 position, Quaternion rotation, bool lockRotation, float breakForce)
     {
+        holdable.transform.SetPositionAndRotation(holdable.transform.position + hand.position - position, holdable.transform.rotation);
         ConfigurableJoint joint = holdable.gameObject.AddComponent<ConfigurableJoint>();
         joint.connectedBody = hand;
+        Lock(joint, lockRotation);
+        if (breakForce > 0f) joint.breakForce = breakForce;
         return joint;
     }
 }
@@ -733,8 +776,27 @@ public class SetTeamColorOnStart : MonoBehaviour
     }
 }
 
-/// <summary>Keeps the body standing (upright balance of the legs).</summary>
-public class StandingHandler : MonoBehaviour { }
+/// <summary>Keeps the living body standing: the main rig is held at the body's height above the ground under it.</summary>
+public class StandingHandler : MonoBehaviour
+{
+    public float spring = 100f, damping = 20f;
+    private DataHandler data;
+
+    private void Awake() => data = GetComponentInParent<DataHandler>() ?? GetComponentInChildren<DataHandler>(true);
+
+    private void FixedUpdate()
+    {
+        if (!data || data.Dead || !data.mainRig || data.mainRig.isKinematic) return;
+        Vector3 hip = data.mainRig.position;
+        RaycastHit ground = default;
+        foreach (RaycastHit hit in Physics.RaycastAll(hip, Vector3.down, data.baseHeight + 0.5f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            if (hit.collider.GetComponentInParent<DataHandler>() != data && (!ground.collider || hit.distance < ground.distance)) ground = hit;
+        if (!ground.collider) return;
+        data.TouchGround(ground.point, ground.normal, data.mainRig);
+        float lift = (data.baseHeight - ground.distance) * spring - data.mainRig.velocity.y * damping - Physics.gravity.y;
+        data.mainRig.AddForce(Vector3.up * lift * data.muscleControl, ForceMode.Acceleration);
+    }
+}
 
 /// <summary>Scales the damage a body part takes.</summary>
 public class DamageMultiplier : MonoBehaviour { public float multiplier = 1f; }
@@ -790,4 +852,96 @@ public class LineEffectInstance
     public enum CurveType { Curve, Function }
     public CurveType curveType;
     public float radius = 1f, mainCurveMultiplier = 1f;
+}
+
+/// <summary>The game's humanoid unit base, built in code: the unit's handlers on the root, a moving hip with the other body parts on it.</summary>
+public static class UnitBodies
+{
+    /// <summary>Adds the body to a unit base root (which already carries its Unit): handlers, body parts with colliders, hands for holding.</summary>
+    public static void Humanoid(GameObject root, Mesh mesh, Material skin)
+    {
+        T Add<T>() where T : Component => root.GetComponent<T>() ?? root.AddComponent<T>();
+        DataHandler data = Add<DataHandler>();
+        Add<HealthHandler>(); Add<GeneralInput>(); Add<WeaponHandler>(); Add<Landfall.TABS.AI.UnitAPI>();
+        Add<MovementHandler>(); Add<RotationHandler>(); Add<StandingHandler>();
+        HoldingHandler holding = Add<HoldingHandler>();
+        Rigidbody Part(string name, Vector3 position, float radius, Transform parent)
+        {
+            var part = new GameObject(name);
+            part.transform.SetParent(parent, false);
+            part.transform.localPosition = position;
+            part.AddComponent<SphereCollider>().radius = radius;
+            if (mesh) part.AddComponent<MeshFilter>().sharedMesh = mesh;
+            if (skin) part.AddComponent<MeshRenderer>().sharedMaterial = skin;
+            return part.AddComponent<Rigidbody>();
+        }
+        Rigidbody hip = Part("Hip", new Vector3(0f, 1f, 0f), 0.25f, root.transform);
+        hip.mass = 10f;
+        Rigidbody torso = Part("Torso", new Vector3(0f, 0.55f, 0f), 0.25f, hip.transform);
+        data.mainRig = data.hip = hip;
+        data.torso = torso.transform;
+        data.head = Part("Head", new Vector3(0f, 0.45f, 0f), 0.15f, torso.transform).transform;
+        holding.leftHand = Part("Hand_Left", new Vector3(-0.35f, 0f, 0.1f), 0.08f, torso.transform);
+        holding.rightHand = Part("Hand_Right", new Vector3(0.35f, 0f, 0.1f), 0.08f, torso.transform);
+        data.leftHand = holding.leftHand.transform;
+        data.rightHand = holding.rightHand.transform;
+        data.legLeft = Part("Leg_Left", new Vector3(-0.15f, -0.5f, 0f), 0.12f, hip.transform).transform;
+        data.legRight = Part("Leg_Right", new Vector3(0.15f, -0.5f, 0f), 0.12f, hip.transform).transform;
+        data.characterForwardObject = torso.transform;
+        data.baseHeight = 1f;
+        data.allRigs = root.GetComponentsInChildren<Rigidbody>(true);
+        data.HoldBody(true);
+    }
+}
+
+/// <summary>
+/// The sandbox's placement controls (the game's placement UI and brush input, plainly): a button per unit of the faction
+/// bar selects the brush's unit, a left click on the ground places it for the side of the map it lands on (red west of
+/// the centre line, blue east), and "StartBattle" starts the battle. Acts only in the plain sandbox mode.
+/// </summary>
+public class SandboxBattleInput : MonoBehaviour
+{
+    private Landfall.TABS.GameMode.BaseGameMode mode;
+
+    private void Start()
+    {
+        mode = ServiceLocator.GetService<Landfall.TABS.GameMode.GameModeService>()?.CurrentGameMode;
+        if (!mode || mode.GetType() != typeof(Landfall.TABS.GameMode.SandboxGameMode)) { enabled = false; return; }
+        Camera camera = Camera.main;
+        if (camera) { camera.transform.position = new Vector3(0f, 40f, -40f); camera.transform.LookAt(Vector3.zero); }
+        Transform canvas = new GameObject("SandboxBattleUI", typeof(RectTransform)).AddComponent<Canvas>().transform;
+        canvas.SetParent(transform, false);
+        int row = 0;
+        GameObject Button(string name)
+        {
+            var rect = new GameObject(name, typeof(RectTransform)).GetComponent<RectTransform>();
+            rect.SetParent(canvas, false);
+            rect.anchorMin = rect.anchorMax = new Vector2(0f, 1f);
+            rect.sizeDelta = new Vector2(160f, 30f);
+            rect.anchoredPosition = new Vector2(90f, -20f - 35f * row++);
+            return rect.gameObject;
+        }
+        Button("StartBattle").AddComponent<UnityEngine.UI.Button>().onClick.AddListener(() =>
+        {
+            Debug.Log("Battle started");
+            ServiceLocator.GetService<Landfall.TABS.GameState.GameStateManager>()?.EnterBattleState();
+        });
+        foreach (Landfall.TABS.Faction faction in ServiceLocator.GetService<ISaveLoaderService>()?.GetFactionBar() ?? Array.Empty<Landfall.TABS.Faction>())
+            foreach (Landfall.TABS.UnitBlueprint blueprint in faction.Units)
+                if (blueprint && blueprint.Entity != null) Button(blueprint.Name).AddComponent<UnitButton>().UnitID = blueprint.Entity.GUID;
+    }
+
+    private void Update()
+    {
+        var state = ServiceLocator.GetService<Landfall.TABS.GameState.GameStateManager>();
+        Landfall.TABS.UnitPlacement.UnitPlacementBrush brush = mode ? mode.Brush : null;
+        if (!Input.GetMouseButtonDown(0) || !brush || !brush.UnitToSpawn || !state || state.GameState != Landfall.TABS.GameState.GameState.PlacementState || !Camera.main) return;
+        RaycastHit ground = default;
+        foreach (RaycastHit hit in Physics.RaycastAll(Camera.main.ScreenPointToRay(Input.mousePosition), 1000f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            if (!hit.collider.GetComponentInParent<Landfall.TABS.Unit>() && (!ground.collider || hit.distance < ground.distance)) ground = hit;
+        if (!ground.collider) return;
+        brush.Team = ground.point.x < 0f ? Landfall.TABS.Team.Red : Landfall.TABS.Team.Blue;
+        Landfall.TABS.Unit unit = brush.Place(ground.point, Quaternion.LookRotation(brush.Team == Landfall.TABS.Team.Red ? Vector3.right : Vector3.left));
+        if (unit) Debug.Log("Placed " + HealthHandler.UnitLabel(unit) + " at " + ground.point);
+    }
 }

@@ -14,9 +14,31 @@ namespace ToyBox
     public sealed class ToyBuilding : MonoBehaviour
     {
         public string path;
-        public bool IsMapLayer { get; set; }
-        public bool CollidersEnabled { get; set; }
+        private bool mapLayer, colliders;
         public bool PhysicsEnabled { get; set; }
+
+        /// <summary>A map layer lies on the map's layer (9), where placement and navigation look for ground.</summary>
+        public bool IsMapLayer
+        {
+            get => mapLayer;
+            set { mapLayer = value; foreach (Transform part in GetComponentsInChildren<Transform>(true)) part.gameObject.layer = value ? 9 : 0; }
+        }
+
+        /// <summary>Each model part gets a mesh collider of its own mesh, enabled while colliders are on.</summary>
+        public bool CollidersEnabled
+        {
+            get => colliders;
+            set
+            {
+                colliders = value;
+                foreach (MeshFilter filter in GetComponentsInChildren<MeshFilter>(true))
+                {
+                    MeshCollider collider = filter.GetComponent<MeshCollider>();
+                    if (!collider && value) (collider = filter.gameObject.AddComponent<MeshCollider>()).sharedMesh = filter.sharedMesh;
+                    if (collider) collider.enabled = value;
+                }
+            }
+        }
 
         /// <summary>World bounds of the building's renderers.</summary>
         public Bounds GetBounds()
