@@ -13,10 +13,13 @@ namespace Program.Tests
             RawInputFeed.Resolve(typeof(ArenaRawDevices).Assembly);
             using var devices = new ArenaRawDevices();
             Assert.Equal("", devices.Error);
+            var seen = new List<ArenaDeviceEvent>();
+            InputScript.Fire(new InputEvent { Device = "mouse1", Action = "move", Args = new[] { "960", "540" } });
+            for (int i = 0; i < 100 && seen.Count < 1; i++) { Thread.Sleep(10); devices.Drain(seen.Add); }
+            seen.Clear();
             InputScript.Fire(new InputEvent { Device = "mouse1", Action = "move", Args = new[] { "970", "530" } });
             InputScript.Fire(new InputEvent { Device = "mouse2", Action = "down", Args = new[] { "Right" } });
             InputScript.Fire(new InputEvent { Device = "keyboard2", Action = "down", Args = new[] { "Space" } });
-            var seen = new List<ArenaDeviceEvent>();
             for (int i = 0; i < 100 && seen.Count < 3; i++) { Thread.Sleep(10); devices.Drain(seen.Add); }
             Assert.Equal(3, seen.Count);
             Assert.Equal((0x1001L, 10f, 10f), (seen[0].Device, seen[0].X, seen[0].Y));

@@ -131,9 +131,9 @@ namespace Tabs.PersistentHealth.Mod
     }
 
     /// <summary>
-    /// The creator's extra stats (balance, arm movement) in this mod's own form: without StayCombatFix
-    /// they are saved as the top-level field "betterTracingStats" of the unit JSON (UnitJsonKey.Stats)
-    /// instead of an extended-save entry. Units at the native 1 and 1 save no field.
+    /// The creator's extra stats (balance, arm movement) in this mod's own form, the top-level field
+    /// "betterTracingStats" of the unit JSON (UnitJsonKey.Stats); without StayCombatFix it replaces the
+    /// extended-save entry. Units at the native 1 and 1 save no field.
     /// </summary>
     internal static class StandaloneUnitData
     {
@@ -149,8 +149,9 @@ namespace Tabs.PersistentHealth.Mod
 
         internal static bool HasModern(SerializedUnitBlueprint serialized) => UnitJsonKey.Stats.Has(serialized);
 
+        /// <summary>StayCombatFix's extended save carries balance but not arm movement, so an edited arm movement always writes the field.</summary>
         internal static object Capture(UnitBlueprint unit) =>
-            !StandaloneCreatorStats.Standalone || unit.balanceMultiplier == 1f && unit.ArmLimitMultiplier == 1f ? null
+            unit.ArmLimitMultiplier == 1f && (!StandaloneCreatorStats.Standalone || unit.balanceMultiplier == 1f) ? null
                 : new SerializedStandaloneStats { balance = unit.balanceMultiplier, armMovement = unit.ArmLimitMultiplier };
 
         internal static void Restore(UnitBlueprint unit, object value)

@@ -13,10 +13,6 @@ using UnityEngine;
 namespace Tabs.PersistentHealth.Mod
 {
     /// <summary>
-    /// Joins the settings stores to the game's unit save and load points. Each store keeps its own
-    /// top-level key in the unit JSON; a unit saved without a key loads with native values.
-    /// </summary>
-    /// <summary>
     /// A settings store with no save members of its own (abilities with the spawner's keys, riders,
     /// behaviour profiles, the creator's extra stats): its value rides the unit JSON under its key.
     /// </summary>
@@ -75,6 +71,10 @@ namespace Tabs.PersistentHealth.Mod
         }
     }
 
+    /// <summary>
+    /// Joins the settings stores to the game's unit save and load points. Each store keeps its own
+    /// top-level key in the unit JSON; a unit saved without a key loads with native values.
+    /// </summary>
     [HarmonyPatch(typeof(UnitBlueprint), "SerializedUnit")]
     internal static class UnitSettingsSerializePatch
     {

@@ -1,4 +1,4 @@
-// Stand-in for the game's weapon types: Weapon family, holdables, holding and weapon handlers (global namespace).
+// Stand-in for the game's weapon types: Weapon family, holdables, holding and weapon handlers, and the weapon prefabs built in code (global namespace).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -532,6 +532,17 @@ public class AddMeleeCopy : MonoBehaviour
 /// <summary>The game's weapon prefabs' parts, built in code: a held melee weapon and a ranged weapon with its projectile.</summary>
 public static class WeaponPrefabs
 {
+    /// <summary>The fists every new blueprint fights with when it has no weapon (made once with the built-in content).</summary>
+    public static GameObject Fist { get; private set; }
+
+    public static GameObject MakeFist()
+    {
+        if (Fist) return Fist;
+        Fist = new GameObject("Fist");
+        Melee(Fist, 20f, 1f, 1f).maxRange = 0.8f;
+        return Fist;
+    }
+
     /// <summary>A melee weapon held in the hand: a long box from the grip forward that deals its damage when it strikes during a swing.</summary>
     public static MeleeWeapon Melee(GameObject weapon, float damage, float length, float cooldown)
     {

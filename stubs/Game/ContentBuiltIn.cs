@@ -26,6 +26,11 @@ public static class ContentBuiltIn
         GameObject humanoid = BuildHumanoid(new DatabaseID(LandfallMod, 2001));
         database.AddUnitBase(humanoid.GetComponent<Unit>().Entity.GUID, humanoid);
         UnitBlueprint club = Blueprint(database, new DatabaseID(LandfallMod, 3001), "Club", humanoid, 120f);
+        var clubWeapon = new GameObject("ClubWeapon");
+        Serialized(clubWeapon.AddComponent<WeaponItem>(), "m_entity", new DatabaseEntity(new DatabaseID(LandfallMod, 5002), "Club"));
+        WeaponPrefabs.Melee(clubWeapon, 40f, 1.5f, 1f);
+        club.RightWeapon = clubWeapon;
+        ContentDatabase.Instance().AssetLoader.AddAsset(new DatabaseID(LandfallMod, 5002), clubWeapon);
         UnitBlueprint defense = Blueprint(database, new DatabaseID(LandfallMod, 3002), "Royal Defense", humanoid, 200f);
         UnitBlueprint cannon = Blueprint(database, new DatabaseID(LandfallMod, 3003), "Cannon", humanoid, 300f);
         cannon.RightWeapon = BuildCannon(new DatabaseID(LandfallMod, 5001), new DatabaseID(LandfallMod, 6001));
@@ -70,36 +75,7 @@ public static class ContentBuiltIn
         object square = new PlacementSquare();
         Serialized(square, "m_size", new Vector3(1f, 2f, 1f));
         Serialized(unit, "m_placementSquare", square);
-        DataHandler data = root.AddComponent<DataHandler>();
-        root.AddComponent<HealthHandler>();
-        root.AddComponent<GeneralInput>();
-        root.AddComponent<HoldingHandler>();
-        root.AddComponent<WeaponHandler>();
-        root.AddComponent<Landfall.TABS.AI.UnitAPI>();
-        Mesh body = Box("Body part");
-        var skin = new Material(Shader.Find("Standard")) { name = "Unit" };
-        Rigidbody Part(string name, Vector3 position, float radius, Transform parent)
-        {
-            var part = new GameObject(name);
-            part.transform.SetParent(parent, false);
-            part.transform.localPosition = position;
-            part.AddComponent<SphereCollider>().radius = radius;
-            part.AddComponent<MeshFilter>().sharedMesh = body;
-            part.AddComponent<MeshRenderer>().sharedMaterial = skin;
-            part.transform.localScale = Vector3.one * radius * 2f;
-            return part.AddComponent<Rigidbody>();
-        }
-        Rigidbody hip = Part("Hip", new Vector3(0f, 1f, 0f), 0.2f, root.transform);
-        Rigidbody torso = Part("Torso", new Vector3(0f, 0.4f, 0f), 0.25f, hip.transform);
-        Rigidbody head = Part("Head", new Vector3(0f, 0.5f, 0f), 0.15f, torso.transform);
-        data.mainRig = data.hip = hip;
-        data.torso = torso.transform;
-        data.head = head.transform;
-        data.leftHand = Part("Hand_Left", new Vector3(-0.4f, 0f, 0f), 0.08f, torso.transform).transform;
-        data.rightHand = Part("Hand_Right", new Vector3(0.4f, 0f, 0f), 0.08f, torso.transform).transform;
-        data.legLeft = Part("Leg_Left", new Vector3(-0.15f, -0.6f, 0f), 0.1f, hip.transform).transform;
-        data.legRight = Part("Leg_Right", new Vector3(0.15f, -0.6f, 0f), 0.1f, hip.transform).transform;
-        data.allRigs = root.GetComponentsInChildren<Rigidbody>(true);
+        UnitBodies.Humanoid(root, Box("Body part"), new Material(Shader.Find("Standard")) { name = "Unit" });
         return root;
     }
 
@@ -156,6 +132,7 @@ public static class ContentBuiltIn
         gun.ObjectToSpawn = ball;
         gun.maxRange = 30f;
         gun.internalCooldown = 4f;
+        WeaponPrefabs.Ranged(weapon, ball, 60f, 40f, 30f, 4f);
         Serialized(gun, "soundPathData", new TFBGames.AudioPathData("Cannon", "Shot", 1f, 1f));
         return weapon;
     }

@@ -2,6 +2,7 @@
 using System.Linq;
 using DM;
 using Landfall.TABS;
+using Landfall.TABS.AI.Components.Modifiers;
 using Landfall.TABS.UnitEditor;
 using Landfall.TABS.Workshop;
 using TMPro;
@@ -72,7 +73,8 @@ public static class EditorScene
         {
             UnitBlueprint unit = database.UserContentDatabase.GetUnitBlueprint(manager.GetCurrentID()) ?? manager.GetBlueprint();
             unit?.Spawn(new Vector3(0f, 0f, 5f), Quaternion.identity, Team.Red, out Unit _);
-            Debug.Log("Spawned " + unit?.Name);
+            if (unit) Debug.Log("Spawned " + unit.Name + ": movement " + string.Join(", ", unit.MovementComponents.Select(m => m is FleeDistance flee ? "FleeDistance " + flee.Value : m.GetType().Name))
+                + ", arm limit " + unit.ArmLimitMultiplier + ", balance " + unit.balanceMultiplier);
         });
         AddButton(canvas, "Back", TABSSceneManager.LoadMainMenu);
         Debug.Log("Unit creator loaded");

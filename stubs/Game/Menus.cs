@@ -232,6 +232,15 @@ namespace Landfall.TABS.GameMode
     {
         public override void OnEnterPlacementState() { MatchOver = false; if (CurtainController) CurtainController.OpenCurtains(); }
         public override void OnEnterBattleState() { Brush?.OnEnterBattleState(); }
+        public override void Update()
+        {
+            if (MatchOver || ServiceLocator.GetService<Landfall.TABS.GameState.GameStateManager>()?.GameState != Landfall.TABS.GameState.GameState.BattleState) return;
+            Team? cleared = Landfall.TABS.AI.Systems.TeamSystem.ClearedTeam();
+            if (cleared == null) return;
+            OnClearedTeam(cleared.Value);
+            DecideWinner(cleared.Value == Team.Red ? Team.Blue : Team.Red, "");
+        }
+        public override void OnWinnerDecided(Team winningTeam, string subText) { base.OnWinnerDecided(winningTeam, subText); Debug.Log("Battle over: " + winningTeam + " wins"); }
     }
 
     public class UnitCreatorGameMode : BaseGameMode { }
@@ -1027,6 +1036,7 @@ public static class GameMenus
             label.transform.SetParent(button.transform, false);
             label.text = name.ToUpperInvariant();
             label.gameObject.AddComponent<LocalizeText>().LocaleID = "MAINMENU_" + name.ToUpperInvariant();
+            if (name == "Sandbox") button.onClick.AddListener(() => { CampaignPlayerDataHolder.StartedPlayingSandbox(); TABSSceneManager.LoadMap(DM.ContentDatabase.Instance().LandfallContentDatabase.GetMapAsset(new DatabaseID(0, 1005)), true); });
         }
     }
 
@@ -1061,6 +1071,7 @@ public static class GameMenus
         bars.SetHealthBarPrefab(bar);
         ServiceLocator.Register(bars);
         new GameObject("WinConditionFinder").AddComponent<Landfall.TABS.WinConditions.WinConditionFinder>();
+        new GameObject("SandboxBattle").AddComponent<SandboxBattleInput>();
         ServiceLocator.GetService<GameStateManager>()?.EnterPlacementState();
     }
 }

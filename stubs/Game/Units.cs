@@ -1,4 +1,4 @@
-// Stand-in for the game's unit-side types: units, blueprints, teams, health and the body handlers (Landfall.TABS and global).
+// Stand-in for the game's unit-side types: units, blueprints, teams, health, the body handlers, the humanoid unit base and the sandbox placement controls (Landfall.TABS and global).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -32,7 +32,7 @@ namespace Landfall.TABS
         public GeneralInput Input;
         public Team Team;
         public bool dead, isUnitCopy, IsRider, IsRemotelyControlled;
-        public float thickness = 0.5f, m_AttackDistance = 1.5f, m_PreferedDistance = 1f, turnSpeedMultiplier = 1f;
+        public float thickness = 0.5f, m_AttackDistance = 1.5f, m_PreferedDistance = 0.5f, turnSpeedMultiplier = 1f;
         public float attackCounter;
         private float lowestAttackTimeOfWeapons = 1f;
         public Vector3 unitConfusion;
@@ -126,7 +126,9 @@ namespace Landfall.TABS
         public UnitBlueprint[] UnitRiders => Riders;
 
         public GameObject UnitBase;
-        public GameObject RightWeapon, LeftWeapon, fistRef;
+        public GameObject RightWeapon, LeftWeapon;
+        /// <summary>The weapon a unit without weapons fights with (the game's fists), made with the content.</summary>
+        public GameObject fistRef = WeaponPrefabs.Fist;
         public PropItemData RightWeaponData, LeftWeaponData;
         public ProjectileEntity rightProjectile, leftProjectile;
         public GameObject[] m_props = Array.Empty<GameObject>();
@@ -332,6 +334,7 @@ namespace Landfall.TABS
                 weapon.internalCooldown /= Mathf.Max(0.01f, attackSpeedMultiplier);
                 weapon.maxRange *= rangeMultiplier;
                 unit.m_AttackDistance = Mathf.Max(unit.m_AttackDistance, weapon.maxRange + unit.thickness);
+                if (weapon is RangeWeapon) unit.m_PreferedDistance = Mathf.Max(unit.m_PreferedDistance, weapon.maxRange * 0.8f);
             }
             Holdable holdable = spawned.GetComponent<Holdable>();
             if (holding && holdable) holding.StartHolding(holdable, handType);
@@ -445,6 +448,9 @@ public class DataHandler : MonoBehaviour
     /// While alive the muscles hold the pose: the main rig is the one moving body, kept upright,
     /// and the other body parts follow it; a dead body goes limp (every part falls on its own).
     /// </summary>
+    /// <summary>True while the unit rides a mount (which carries it).</summary>
+    internal bool Mounted => unit && unit.GetComponent<Mount>() is Mount mount && mount.IsMounted;
+
     internal void HoldBody(bool alive)
     {
         foreach (Rigidbody rig in allRigs) if (rig && rig != mainRig) rig.isKinematic = alive;
@@ -532,7 +538,7 @@ public class HealthHandler : Damagable
         if (!data || data.Dead || damageType == DamageType.None || data.immunityForSeconds > 0f) return;
         data.health = Mathf.Min(data.maxHealth, data.health - damage);
         if (damager && damage > 0f) damager.DealDamage(damage);
-        if (damage > 0f) Debug.Log("Unit hit: " + UnitLabel(data.unit) + " took " + damage.ToString("0.#") + (damager ? " from " + UnitLabel(damager) : "") + ", health " + Mathf.Max(0f, data.health).ToString("0.#") + "/" + data.maxHealth.ToString("0.#"));
+        if (damage >= 1f) Debug.Log("Unit hit: " + UnitLabel(data.unit) + " took " + damage.ToString("0.#") + (damager ? " from " + UnitLabel(damager) : "") + ", health " + Mathf.Max(0f, data.health).ToString("0.#") + "/" + data.maxHealth.ToString("0.#"));
         if (data.health <= 0f) Die(damager);
     }
 
@@ -604,7 +610,7 @@ public class MovementHandler : MonoBehaviour
 
     private void Awake() { if (!data) data = GetComponentInParent<DataHandler>() ?? GetComponentInChildren<DataHandler>(true); }
 
-    private void FixedUpdate() { if (data && !data.Dead && data.mainRig) Move(); }
+    private void FixedUpdate() { if (data && !data.Dead && data.mainRig && !data.Mounted) Move(); }
 
     /// <summary>Accelerates the main rig and the hip; reads the force field by value twice.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -786,7 +792,7 @@ public class StandingHandler : MonoBehaviour
 
     private void FixedUpdate()
     {
-        if (!data || data.Dead || !data.mainRig || data.mainRig.isKinematic) return;
+        if (!data || data.Dead || !data.mainRig || data.mainRig.isKinematic || data.Mounted) return;
         Vector3 hip = data.mainRig.position;
         RaycastHit ground = default;
         foreach (RaycastHit hit in Physics.RaycastAll(hip, Vector3.down, data.baseHeight + 0.5f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
@@ -895,8 +901,8 @@ public static class UnitBodies
 }
 
 /// <summary>
-/// The sandbox's placement controls (the game's placement UI and brush input, plainly): a button per unit of the faction
-/// bar selects the brush's unit, a left click on the ground places it for the side of the map it lands on (red west of
+/// The sandbox's placement controls (the game's placement UI and brush input, plainly): a button per unit blueprint of
+/// the content database (built-in and custom) selects the brush's unit, a left click on the ground places it for the side of the map it lands on (red west of
 /// the centre line, blue east), and "StartBattle" starts the battle. Acts only in the plain sandbox mode.
 /// </summary>
 public class SandboxBattleInput : MonoBehaviour
@@ -926,9 +932,8 @@ public class SandboxBattleInput : MonoBehaviour
             Debug.Log("Battle started");
             ServiceLocator.GetService<Landfall.TABS.GameState.GameStateManager>()?.EnterBattleState();
         });
-        foreach (Landfall.TABS.Faction faction in ServiceLocator.GetService<ISaveLoaderService>()?.GetFactionBar() ?? Array.Empty<Landfall.TABS.Faction>())
-            foreach (Landfall.TABS.UnitBlueprint blueprint in faction.Units)
-                if (blueprint && blueprint.Entity != null) Button(blueprint.Name).AddComponent<UnitButton>().UnitID = blueprint.Entity.GUID;
+        foreach (Landfall.TABS.UnitBlueprint blueprint in ContentDatabase.Instance().GetAllUnitBlueprints())
+            if (blueprint && blueprint.Entity != null) Button(blueprint.Name).AddComponent<UnitButton>().UnitID = blueprint.Entity.GUID;
     }
 
     private void Update()

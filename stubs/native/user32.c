@@ -14,11 +14,11 @@ typedef struct { uint16_t page, usage; uint32_t flags; intptr_t window; } Regist
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t posted = PTHREAD_COND_INITIALIZER;
 static struct { uint16_t name[64]; WindowProc proc; } classes[MAX];
-static struct { intptr_t handle; WindowProc proc; } windows[MAX];
+static struct { intptr_t handle; WindowProc proc; pthread_t thread; } windows[MAX];
 static Registration registrations[MAX];
 static int class_count, window_count, registration_count;
-static Message queue[8192];
-static int head, tail;
+/* One message queue per thread, as Windows keeps them: a window's messages go to the thread that made it. */
+static struct { pthread_t thread; int used, head, tail; Message items[1024]; } queues[16];
 static intptr_t next_window = 0x100;
 static unsigned char packets[256][64];
 static uint32_t packet_sizes[256];
@@ -28,11 +28,35 @@ static int same(const uint16_t *a, const uint16_t *b) { while (*a && *a == *b) {
 static void copy_name(uint16_t *to, const uint16_t *from) { int i = 0; for (; from[i] && i < 63; i++) to[i] = from[i]; to[i] = 0; }
 static WindowProc proc_of(intptr_t window) { for (int i = 0; i < window_count; i++) if (windows[i].handle == window) return windows[i].proc; return 0; }
 
+/* The queue of a thread; call with the lock held. */
+static int queue_of(pthread_t thread)
+{
+    int free_slot = -1;
+    for (int i = 0; i < 16; i++)
+    {
+        if (queues[i].used && pthread_equal(queues[i].thread, thread)) return i;
+        if (!queues[i].used && free_slot < 0) free_slot = i;
+    }
+    if (free_slot >= 0) { queues[free_slot].used = 1; queues[free_slot].thread = thread; queues[free_slot].head = queues[free_slot].tail = 0; }
+    return free_slot;
+}
+
+static void post_to(pthread_t thread, intptr_t window, uint32_t id, uintptr_t wparam, intptr_t lparam)
+{
+    int q = queue_of(thread);
+    if (q >= 0 && (queues[q].tail + 1) % 1024 != queues[q].head)
+    {
+        queues[q].items[queues[q].tail] = (Message){ window, id, wparam, lparam, 0, 0, 0, 0 };
+        queues[q].tail = (queues[q].tail + 1) % 1024;
+    }
+    pthread_cond_broadcast(&posted);
+}
+
 static void post(intptr_t window, uint32_t id, uintptr_t wparam, intptr_t lparam)
 {
     pthread_mutex_lock(&lock);
-    if ((tail + 1) % 8192 != head) { queue[tail] = (Message){ window, id, wparam, lparam, 0, 0, 0, 0 }; tail = (tail + 1) % 8192; }
-    pthread_cond_signal(&posted);
+    for (int i = 0; i < window_count; i++)
+        if (windows[i].handle == window) post_to(windows[i].thread, window, id, wparam, lparam);
     pthread_mutex_unlock(&lock);
 }
 
@@ -60,7 +84,7 @@ intptr_t CreateWindowExW(uint32_t ex, const uint16_t *cls, const uint16_t *name,
     pthread_mutex_lock(&lock);
     intptr_t handle = 0;
     for (int i = 0; i < class_count; i++)
-        if (same(classes[i].name, cls) && window_count < MAX) { handle = next_window++; windows[window_count].handle = handle; windows[window_count++].proc = classes[i].proc; break; }
+        if (same(classes[i].name, cls) && window_count < MAX) { handle = next_window++; windows[window_count].handle = handle; windows[window_count].thread = pthread_self(); windows[window_count++].proc = classes[i].proc; break; }
     pthread_mutex_unlock(&lock);
     return handle;
 }
@@ -78,9 +102,11 @@ int DestroyWindow(intptr_t window)
 int GetMessageW(Message *message, intptr_t window, uint32_t min, uint32_t max)
 {
     pthread_mutex_lock(&lock);
-    while (head == tail) pthread_cond_wait(&posted, &lock);
-    *message = queue[head];
-    head = (head + 1) % 8192;
+    int q = queue_of(pthread_self());
+    while (queues[q].head == queues[q].tail) pthread_cond_wait(&posted, &lock);
+    *message = queues[q].items[queues[q].head];
+    queues[q].head = (queues[q].head + 1) % 1024;
+    if (message->id == 0x12) queues[q].used = 0; /* the thread's loop ends: its queue is free again */
     pthread_mutex_unlock(&lock);
     return message->id == 0x12 ? 0 : 1; /* WM_QUIT ends the loop */
 }
@@ -96,7 +122,12 @@ intptr_t DefWindowProcW(intptr_t window, uint32_t message, intptr_t wparam, intp
 intptr_t DefWindowProc(intptr_t window, uint32_t message, intptr_t wparam, intptr_t lparam) { return 0; }
 int PostMessageW(intptr_t window, uint32_t message, intptr_t wparam, intptr_t lparam) { post(window, message, (uintptr_t)wparam, lparam); return 1; }
 int PostMessage(intptr_t window, uint32_t message, intptr_t wparam, intptr_t lparam) { return PostMessageW(window, message, wparam, lparam); }
-void PostQuitMessage(int code) { post(0, 0x12, (uintptr_t)code, 0); }
+void PostQuitMessage(int code)
+{
+    pthread_mutex_lock(&lock);
+    post_to(pthread_self(), 0, 0x12, (uintptr_t)code, 0);
+    pthread_mutex_unlock(&lock);
+}
 
 uint32_t GetRegisteredRawInputDevices(Registration *list, uint32_t *count, uint32_t size)
 {

@@ -1,0 +1,267 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    [Collection("host")]
+    public sealed class MapTests
+    {
+        private readonly HostFixture host;
+        public MapTests(HostFixture host) { this.host = host; }
+
+        private string Maps => Path.Combine(host.GameRoot, "BepInEx", "plugins", "MelneRen", "Assets", "Maps");
+
+        private static T Field<T>(object owner, string name) =>
+            (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+
+        /// <summary>Copies the shipped theme folders into a fresh assets folder, for readers to be fed altered files.</summary>
+        private string CopyMaps(params string[] folders)
+        {
+            string root = Path.Combine(Path.GetTempPath(), "arena-maps-" + Guid.NewGuid().ToString("N"));
+            foreach (string folder in folders)
+                foreach (string file in Directory.GetFiles(Path.Combine(Maps, folder), "*", SearchOption.AllDirectories))
+                {
+                    string target = Path.Combine(root, "Maps", folder, Path.GetRelativePath(Path.Combine(Maps, folder), file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target);
+                }
+            return root;
+        }
+
+        /// <summary>Fires the lines of launch-deck-normals.txt from 4 s (pairing, NORMALS, both decks, Ready) up to its map menu close, by
+        /// frame count: the arena stops game time once its previews are ready.</summary>
+        private void PairAndBuildDecks()
+        {
+            string dir = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "tests", "scripts"))) dir = Path.GetDirectoryName(dir);
+            float last = 4f;
+            foreach (string[] p in File.ReadAllLines(Path.Combine(dir, "tests", "scripts", "launch-deck-normals.txt"))
+                .Select(l => l.Split('#')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries)).Where(p => p.Length >= 3 && p[1] != "ui"))
+            {
+                float at = float.Parse(p[0], System.Globalization.CultureInfo.InvariantCulture);
+                if (at >= 10f) break;
+                host.Run.RunFrames(Math.Max(1, (int)Math.Round((at - last) * 60)));
+                last = at;
+                host.Input(p[1], p[2], p.Skip(3).ToArray());
+            }
+        }
+
+        private static Type LifeOf(ArenaMapTheme theme) =>
+            theme == ArenaMapTheme.Lava ? typeof(ArenaTileGlow) : theme == ArenaMapTheme.Haunted ? typeof(ArenaSwampLife)
+            : theme == ArenaMapTheme.Sakura ? typeof(ArenaBlossomLife) : theme == ArenaMapTheme.Sunbreak ? typeof(ArenaCoveShark)
+            : theme == ArenaMapTheme.Playroom ? typeof(ArenaPlayroomLife) : typeof(ArenaBikiniLife);
+
+        [Fact]
+        public void MapMenuOffersEveryThemeAndEachPickedThemePlaysARoundWithItsLife()
+        {
+            var log = host.LogFromNow();
+            Vector2 mouse = new Vector2(675, 802); // mouse1's last position in the script
+            foreach (ArenaMapTheme theme in ArenaMapTheme.All)
+            {
+                ArenaSession session = ArenaSession.Current;
+                if (theme == ArenaMapTheme.All[0])
+                {
+                    // Paired lobby, NORMALS, both decks built and confirmed: the session opens the map menu.
+                    Arena.ToMainMenu(host);
+                    // The script takes the first eight cards; a deck saved by the last match start would be toggled off.
+                    string saved = Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json");
+                    if (File.Exists(saved)) File.Delete(saved);
+                    Arena.ToLobby(host);
+                    host.RunUntil(() => !MelneRen.Loading, 1200, "the lobby after the loading screen");
+                    PairAndBuildDecks();
+                    session = ArenaSession.Current;
+                }
+                else
+                {
+                    // The next round: the rematch in the same mode (as the match result's button) back to the decks, both Ready again.
+                    session.StartCoroutine((System.Collections.IEnumerator)typeof(ArenaSession).GetMethod("Rematch", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(session, new object[] { true }));
+                    host.RunUntil(() => Field<ArenaMatchRules>(session, "match").Phase == ArenaMatchPhase.Lobby && !session.RoundRunning, 600, "the rematch");
+                    host.Run.RunFrames(5);
+                    foreach (ArenaDeckSelection deck in Field<ArenaDeckSelection[]>(session, "decks")) deck.Confirmed = true;
+                }
+                ArenaMapSkins skins = ArenaMapSkins.Current;
+                Assert.Equal(1 + ArenaMapTheme.All.Length, skins.Count);
+                ArenaLocalInput input = Field<ArenaLocalInput>(session, "input");
+                Assert.True(input.Ready && Field<ArenaDeckSelection[]>(session, "decks").All(d => d.Confirmed && d.Complete), theme.Name + ": seats " +
+                    string.Join(",", input.Seats.Select(x => x.Joined + "/" + x.Keyboard + "/" + x.Mouse)) + " decks " +
+                    string.Join(" | ", Field<ArenaDeckSelection[]>(session, "decks").Select(d => d.Confirmed + ":" + d.Cards.Count)));
+                ArenaMapMenu menu = Field<ArenaMapMenu>(session, "maps");
+                host.RunUntil(() => menu.Open && !MelneRen.Loading, 1200, "the map menu after the loading screen");
+                // Eight cards (Classic, six themes, random) at K = 0.431: card i is centred at x = 960 + (i - 3.5) * 228.4, y = 366 from the top.
+                int map = skins.IndexOf(theme.Id);
+                // The seat's pointer moves by the mouse's relative motion (y down), from where it stands.
+                ArenaLocalSeat seat = Field<ArenaLocalInput>(session, "input").Seats[0];
+                mouse += new Vector2(960 + (map - 3.5f) * 228.4f - seat.X * Screen.width, -(366 - seat.Y * Screen.height));
+                host.Input("mouse1", "move", ((int)mouse.x).ToString(), ((int)mouse.y).ToString());
+                host.Run.RunFrames(2);
+                Assert.True(map == menu.Preview(-5), "no map card under the pointer at " + seat.X * Screen.width + "," + seat.Y * Screen.height);
+                host.Input("mouse1", "down", "Left");
+                host.Run.RunFrames(1);
+                host.Input("mouse1", "up", "Left");
+                host.RunUntil(() => session.RoundRunning, 900, "the round on " + theme.Name);
+                host.Run.RunFrames(30);
+                Assert.Equal(map, ArenaMapChoice.Choice);
+                Assert.Equal(map, skins.Shown);
+                Transform root = skins.transform.Find("MelneRen " + theme.Name);
+                Assert.True(root.gameObject.activeInHierarchy);
+                Assert.True(((Behaviour)root.GetComponent(LifeOf(theme))).isActiveAndEnabled, theme.Name + " life");
+                Assert.Equal(theme.NativeWater, root.GetComponent<ArenaLavaEffects>().NativeApplied);
+                bool night = theme.Night || theme == ArenaMapTheme.BikiniBottom;
+                Assert.Equal(night, RenderSettings.fog && RenderSettings.ambientSkyColor == theme.AmbientSky);
+            }
+            string[] lines = log().ToArray();
+            Assert.DoesNotContain(lines, l => l.Contains("map pictures skipped") || ArenaMapTheme.All.Any(t => l.Contains("MelneRen: " + t.Name + " is unavailable")));
+            Assert.Contains(lines, l => l.Contains("Sakura Springs uses the native water"));
+            Assert.Contains(lines, l => l.Contains("Coral Shores uses the native water"));
+            // Leaves the last round, so no other test takes it for its own match.
+            Arena.ToMainMenu(host);
+        }
+
+        [Fact]
+        public void ChoiceIsSavedAndRestoredAndOutOfRangeFallsBackToRandom()
+        {
+            int before = ArenaMapChoice.Choice;
+            FieldInfo loaded = typeof(ArenaMapChoice).GetField("loaded", BindingFlags.Static | BindingFlags.NonPublic);
+            string file = Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "map.txt");
+            try
+            {
+                ArenaMapChoice.Decide(4, 7);
+                Assert.Equal(("4", 4), (File.ReadAllText(file), ArenaMapChoice.Round));
+                ArenaMapChoice.Choice = ArenaMapChoice.Random;
+                loaded.SetValue(null, false);
+                ArenaMapChoice.Load(7);
+                Assert.Equal((4, 4), (ArenaMapChoice.Choice, ArenaMapChoice.Round));
+                // A saved map past the maps that loaded this run becomes random, rolled over the loaded ones.
+                loaded.SetValue(null, false);
+                ArenaMapChoice.Load(3);
+                Assert.Equal(ArenaMapChoice.Random, ArenaMapChoice.Choice);
+                Assert.InRange(ArenaMapChoice.Round, 0, 2);
+                ArenaMapChoice.Decide(9, 7);
+                Assert.Equal("-1", File.ReadAllText(file));
+            }
+            finally { ArenaMapChoice.Decide(before, 7); }
+        }
+
+        [Fact]
+        public void AbsentOrBrokenThemeIsUnavailableAndClassicStillShows()
+        {
+            ArenaMapSkins live = ArenaMapSkins.Current;
+            int round = ArenaMapChoice.Round;
+            string dir = CopyMaps("Lava", "WindowFort", "SunbreakCove");
+            File.WriteAllText(Path.Combine(dir, "Maps", "WindowFort", "WindowFort_Layout.json"), "{\"schema\":2}");
+            File.Delete(Path.Combine(dir, "Maps", "SunbreakCove", "SunbreakCove_AmbientProps.obj"));
+            var structure = new GameObject("Test classic structure");
+            var floor = new GameObject("Floor", typeof(MeshRenderer));
+            floor.transform.SetParent(structure.transform, false);
+            var owner = new GameObject("Test map skins");
+            try
+            {
+                var log = host.LogFromNow();
+                ArenaMapChoice.Round = 0;
+                ArenaMapSkins skins = owner.AddComponent<ArenaMapSkins>();
+                skins.Initialize(structure, null, dir);
+                host.Run.RunFrames(1);
+                Assert.Equal(2, skins.Count);
+                Assert.Equal(1, skins.IndexOf("lava"));
+                Assert.Equal((-1, -1), (skins.IndexOf("playroom"), skins.IndexOf("sunbreak")));
+                Assert.Contains(log(), l => l.Contains("Playroom is unavailable: System.IO.InvalidDataException: Unrecognized Playroom layout."));
+                Assert.Contains(log(), l => l.Contains("Coral Shores is unavailable: System.IO.FileNotFoundException"));
+                Assert.Contains(log(), l => l.Contains("no Sakura Springs assets at"));
+                // The half-built maps are removed; only the loaded one stays beside Classic.
+                Assert.Equal(new[] { "MelneRen Molten Kingdom" }, owner.transform.Cast<Transform>().Select(t => t.name).ToArray());
+                Assert.True(floor.GetComponent<MeshRenderer>().enabled);
+                skins.Show(1);
+                Assert.False(floor.GetComponent<MeshRenderer>().enabled);
+                // A number past the loaded maps shows Classic.
+                skins.Show(5);
+                Assert.Equal(ArenaMapSkins.Classic, skins.Shown);
+                Assert.True(floor.GetComponent<MeshRenderer>().enabled);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(owner);
+                UnityEngine.Object.Destroy(structure);
+                host.Run.RunFrames(1);
+                ArenaMapSkins.Current = live;
+                ArenaMapChoice.Round = round;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void LifeReadersRejectBadFiles()
+        {
+            string dir = CopyMaps("BikiniBottom", "WindowFort", "SunbreakCove", "Lava");
+            var go = new GameObject("Test theme readers");
+            try
+            {
+                ArenaLavaEffects fx = go.AddComponent<ArenaLavaEffects>();
+                string bikini = Path.Combine(dir, "Maps", "BikiniBottom"), motion = Path.Combine(bikini, "BikiniBottom_Motion.bin.gz");
+                byte[] good;
+                using (var gz = new GZipStream(File.OpenRead(motion), CompressionMode.Decompress)) using (var m = new MemoryStream()) { gz.CopyTo(m); good = m.ToArray(); }
+                void Motion(int at, params byte[] patch)
+                {
+                    byte[] bytes = (byte[])good.Clone();
+                    patch.CopyTo(bytes, at);
+                    using var gz = new GZipStream(File.Create(motion), CompressionLevel.Fastest);
+                    gz.Write(bytes);
+                }
+                Motion(0, (byte)'X');
+                Assert.Throws<InvalidDataException>(() => go.AddComponent<ArenaBikiniLife>().Initialize(fx, bikini));
+                Motion(8, 1, 0); // sampleCount 1
+                Assert.Throws<InvalidDataException>(() => go.AddComponent<ArenaBikiniLife>().Initialize(fx, bikini));
+                string room = Path.Combine(dir, "Maps", "WindowFort"), layout = Path.Combine(room, "WindowFort_Layout.json");
+                string json = File.ReadAllText(layout);
+                File.WriteAllText(layout, json.Replace("\"model\": \"Shard\"", "\"model\": \"Marble\""));
+                Assert.Equal("Missing Playroom model: Marble", Assert.Throws<InvalidDataException>(() => go.AddComponent<ArenaPlayroomLife>().Initialize(fx, room)).Message);
+                File.WriteAllText(layout, json.Replace("\"fps\": 1,", "\"fps\": 0,"));
+                Assert.StartsWith("Bad Playroom track", Assert.Throws<InvalidDataException>(() => go.AddComponent<ArenaPlayroomLife>().Initialize(fx, room)).Message);
+                string cove = Path.Combine(dir, "Maps", "SunbreakCove"), coveLayout = Path.Combine(cove, "SunbreakCove_Layout.json");
+                File.WriteAllText(coveLayout, File.ReadAllText(coveLayout).Replace("\"schema\": 1", "\"schema\": 2"));
+                Assert.Throws<InvalidDataException>(() => go.AddComponent<ArenaSunbreakLife>().Initialize(fx, cove));
+                // A flow atlas needs 8 columns of at least 16 px and 32 frames.
+                string lava = Path.Combine(dir, "Maps", "Lava");
+                File.WriteAllBytes(Path.Combine(lava, "LavaFlow.png"), new Texture2D(64, 32).EncodeToPNG());
+                Assert.Throws<InvalidDataException>(() => go.AddComponent<ArenaLavaEffects>().Initialize(ArenaMapTheme.Lava, lava,
+                    new System.Collections.Generic.List<ArenaLavaEffects.Site>(), new System.Collections.Generic.List<ArenaLavaEffects.Site>(),
+                    new System.Collections.Generic.List<ArenaLavaEffects.Site>(), null));
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(go);
+                host.Run.RunFrames(1);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void BubbleWipeFallsBackWhenItsClipIsAbsentOrBad()
+        {
+            string dir = CopyMaps("BikiniBottom");
+            string clip = Path.Combine(dir, "Maps", "BikiniBottom", "Transition");
+            var parent = new GameObject("Test wipe parent", typeof(RectTransform));
+            try
+            {
+                var log = host.LogFromNow();
+                new ArenaBubbleWipe(parent.transform, clip, null);
+                Assert.DoesNotContain(log(), l => l.Contains("bubble transition clip unavailable"));
+                File.WriteAllText(Path.Combine(clip, "clip.json"), File.ReadAllText(Path.Combine(clip, "clip.json")).Replace("\"columns\": 2", "\"columns\": 3"));
+                new ArenaBubbleWipe(parent.transform, clip, null);
+                Assert.Contains(log(), l => l.Contains("bubble transition clip unavailable: Invalid bubble clip atlas."));
+                new ArenaBubbleWipe(parent.transform, Path.Combine(dir, "absent"), null);
+                Assert.Equal(2, log().Count(l => l.Contains("bubble transition clip unavailable")));
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(parent);
+                host.Run.RunFrames(1);
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+}
