@@ -41,8 +41,10 @@ namespace Program.Tests
         /// takes input, whatever the load took.</summary>
         internal static void PlayFromLobby(HostFixture host, string script, float to = float.MaxValue)
         {
+            ArenaSession before = ArenaSession.Current;
             Play(host, script, 0f, 4f);
-            host.RunUntil(() => ArenaSession.Current && ArenaSession.Current.DeckReady && !MelneRen.Loading && GameObject.Find("MelneRen lobby"), 600, "the lobby");
+            host.RunUntil(() => ArenaSession.Current != before && ArenaSession.Current && ArenaSession.Current.DeckReady && !MelneRen.Loading && GameObject.Find("MelneRen lobby"), 600, "the lobby");
+            host.Run.RunFrames(30);
             Play(host, script, 4f, to);
         }
 

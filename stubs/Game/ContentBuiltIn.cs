@@ -14,6 +14,7 @@ public static class ContentBuiltIn
     public static void Register()
     {
         LandfallContentDatabase database = ContentDatabase.Instance().LandfallContentDatabase;
+        WeaponPrefabs.MakeFist();
         var map = ScriptableObject.CreateInstance<MapAsset>();
         map.name = map.MapName = AsiaTemple;
         map.m_mapIndex = 5;

@@ -34,7 +34,7 @@ namespace BepInEx.Bootstrap
             {
                 Assembly assembly;
                 try { assembly = Load(file); RawInputFeed.Resolve(assembly); }
-                catch (Exception error) { Log.LogWarning("Skipping " + file + ": " + error.Message); continue; }
+                catch (Exception error) { Log.LogDebug("Skipping " + file + ": " + error.Message); continue; }
                 Type[] types;
                 try { types = assembly.GetTypes(); }
                 catch (ReflectionTypeLoadException error) { types = error.Types.Where(t => t != null).ToArray(); }
