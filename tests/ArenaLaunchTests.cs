@@ -24,7 +24,12 @@ namespace Program.Tests
         /// starts from the main menu (from 0) brings the game there first.</summary>
         internal static void Play(HostFixture host, string script, float from, float to = float.MaxValue)
         {
-            if (from == 0f) ToMainMenu(host);
+            if (from == 0f)
+            {
+                ToMainMenu(host);
+                // A script's pointer positions count from the screen centre, where each new session's seats start.
+                foreach (string mouse in new[] { "mouse1", "mouse2" }) host.Input(mouse, "move", "960", "540");
+            }
             string dir = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "tests", "scripts"))) dir = Path.GetDirectoryName(dir);
             var events = File.ReadAllLines(Path.Combine(dir, "tests", "scripts", script)).Select(l => l.Split('#')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries))

@@ -1,3 +1,5 @@
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using Xunit;
 
@@ -9,7 +11,7 @@ namespace Program.Tests
         private readonly HostFixture host;
         public ArenaLobbyTests(HostFixture host) { this.host = host; }
 
-        [Fact(Skip = "Seat pairing gets no raw input in a second arena session of one process (user32 stand-in after ArenaRawDevices re-registers); passes as the first session")]
+        [Fact]
         public void TwoLocalPlayersPairTheirSeatsAndPickNormals()
         {
             Arena.PlayFromLobby(host, "launch-lobby-pair.txt");
@@ -22,11 +24,29 @@ namespace Program.Tests
             Assert.Equal(ArenaDraftMode.Normal, (ArenaDraftMode?)typeof(ArenaSession).GetField("gameMode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(session));
         }
 
-        [Fact(Skip = "Passes alone; in the full suite it depends on the state earlier arena tests leave (open)")]
+        [Fact]
         public void MainMenuButtonLeavesTheArena()
         {
             Arena.PlayFromLobby(host, "launch-lobby-leave.txt");
             host.RunUntil(() => Arena.InMainMenu, 240, "the main menu after leaving the arena");
+        }
+    
+        [Fact]
+        public void GuideOpensByItselfOnceThenFromTheQuestionMarkAndPagesToItsEnd()
+        {
+            string marker = Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "guide-shown.txt");
+            if (File.Exists(marker)) File.Delete(marker);
+            var log = host.LogFromNow();
+            Arena.PlayFromLobby(host, "launch-guide.txt", 4.5f);
+            var lobby = ArenaDeckTests.Field<ArenaLobbyMenu>(ArenaSession.Current, "lobby");
+            Assert.True(lobby.Editing && File.Exists(marker));
+            Arena.Play(host, "launch-guide.txt", 4.5f, 5.1f);
+            host.Run.RunFrames(2);
+            Assert.True(lobby.Editing);
+            Arena.Play(host, "launch-guide.txt", 5.1f);
+            host.Run.RunFrames(2);
+            Assert.False(lobby.Editing);
+            Assert.DoesNotContain(log(), l => l.Contains("guide picture"));
         }
     }
 }

@@ -14,13 +14,18 @@ namespace Program.Tests
 
         internal static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
 
-        /// <summary>Two local players pair, take eight cards each and start a match (tests/scripts/launch-deck-normals.txt).</summary>
-        internal static ArenaMatchRules StartMatch(HostFixture host)
+        /// <summary>Two local players (or red and the bot) pair, pick NORMALS, take eight cards each unless their saved deck is
+        /// complete already, and start a match (tests/scripts/launch-deck-normals.txt, match-bot.txt).</summary>
+        internal static ArenaMatchRules StartMatch(HostFixture host, string script = "launch-deck-normals.txt")
         {
-            Arena.PlayFromLobby(host, "launch-deck-normals.txt", 30f);
+            Arena.PlayFromLobby(host, script, 5.3f);
             ArenaSession session = ArenaSession.Current;
+            var decks = Field<ArenaDeckSelection[]>(session, "decks");
+            host.Run.RunFrames(10);
+            foreach (var (side, from, to) in new[] { (0, 5.3f, 7f), (-1, 7f, 7.2f), (1, 7.2f, 8.85f), (-1, 8.85f, 9.1f) })
+                if (side < 0 || !decks[side].Complete) Arena.Play(host, script, from, to);
             host.RunUntil(() => Field<ArenaMapMenu>(session, "maps").Open && session.Ready && !MelneRen.Loading, 1500, "the map menu after both decks are ready");
-            Arena.Play(host, "launch-deck-normals.txt", 30f);
+            Arena.Play(host, script, 30f);
             ArenaMatchRules match = Field<ArenaMatchRules>(session, "match");
             host.RunUntil(() => match.Phase != ArenaMatchPhase.Lobby, 120, "the match start");
             return match;
@@ -29,7 +34,7 @@ namespace Program.Tests
         /// <summary>A match through the session: both players place a card with keys 1 and a click on the floor (gold is taken, the
         /// hand cycles), a princess tower takes damage through its health handler and falls (a crown, the king wakes), the king
         /// falls and the match ends with the results screen; a click on REMATCH starts the next round.</summary>
-        [Fact(Skip = "Passes alone; in the full suite a second arena launch in the shared game does not reach the match (open)")]
+        [Fact]
         public void TwoLocalPlayersPlayAMatchToTheResults()
         {
             ArenaMatchRules match = StartMatch(host);
@@ -68,7 +73,7 @@ namespace Program.Tests
             Assert.Contains(log(), l => l.Contains("Unit died"));
         }
 
-        static void Place(HostFixture host, int player, int x)
+        internal static void Place(HostFixture host, int player, int x)
         {
             string mouse = "mouse" + player, keyboard = "keyboard" + player;
             host.Input(mouse, "move", x.ToString(), "500");
@@ -161,6 +166,42 @@ namespace Program.Tests
             Assert.Equal(1.5, match.Gold[0], 6);
             Assert.Equal(next, match.Cycles[0].Hand[1]);
             Assert.DoesNotContain(played, match.Cycles[0].Hand);
+        }
+
+        [Fact]
+        public void EachSidePlacesOnItsOwnFieldAndAFallenPrincessOpensThatLanesPocketAndBridge()
+        {
+            var zones = new ArenaDeploymentTerritory();
+            Vector3 At(float x, float z, float y = 12f) => new Vector3(x, y, z);
+            Assert.True(zones.Allows(0, At(-10f, 0f)));
+            Assert.True(zones.Allows(1, At(10f, 0f)));
+            Assert.False(zones.Allows(0, At(10f, 0f)));
+            Assert.False(zones.Allows(0, At(-1f, 0f)), "the river");
+            Assert.False(zones.Allows(0, At(-10f, 14f)), "past the side barrier");
+            Assert.False(zones.Allows(0, At(-10f, 0f, 14f)), "off the floor");
+            Assert.False(zones.Allows(0, At(5f, -5f)));
+            Assert.False(zones.TowerFell(3, -7.27f), "the king opens nothing");
+            Assert.True(zones.TowerFell(4, -7.27f));
+            Assert.False(zones.TowerFell(4, -7.27f));
+            Assert.True(zones.Allows(0, At(5f, -5f)));
+            Assert.True(zones.Allows(0, At(0f, -7f)), "the bridge deck");
+            Assert.False(zones.Allows(0, At(5f, 5f)), "the other lane stays closed");
+            Assert.False(zones.Allows(0, At(12f, -5f)), "beyond the pocket");
+            Assert.False(zones.Allows(1, At(-5f, -5f)));
+            zones.Reset();
+            Assert.False(zones.Allows(0, At(5f, -5f)));
+        }
+
+        [Fact]
+        public void ATowerTakesHitsOnlyFromAttackersOnItsOwnBankUnlessCrossBridgeAttacksAreOn()
+        {
+            Assert.True(MelneRenLocal.RoyaleBridgePolicy.AllowsTower(false, -3f, true));
+            Assert.False(MelneRenLocal.RoyaleBridgePolicy.AllowsTower(false, -1f, true));
+            Assert.False(MelneRenLocal.RoyaleBridgePolicy.AllowsTower(false, 1f, false));
+            Assert.True(MelneRenLocal.RoyaleBridgePolicy.AllowsTower(false, 3f, false));
+            Assert.False(MelneRenLocal.RoyaleBridgePolicy.AllowsTower(false, 3f, true));
+            Assert.True(MelneRenLocal.RoyaleBridgePolicy.AllowsTower(true, 3f, true));
+            Assert.False(MelneRenLocal.RoyaleBridgePolicy.AllowsTower(true, float.NaN, true));
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -5,6 +6,7 @@ using Landfall.TABS;
 using Landfall.TABS.Workshop;
 using Tabs.PersistentHealth.Mod;
 using UnityEngine;
+using Object = UnityEngine.Object;
 using Xunit;
 
 namespace Program.Tests
@@ -43,42 +45,159 @@ namespace Program.Tests
             Assert.Equal(ArenaSavedUnitSelection.SlingshotEditable, DM.ContentDatabase.Instance().GetUnitBlueprint(ArenaSavedUnitSelection.SlingshotTemplate).Entity.GUID);
         }
 
-        [Fact(Skip = "Passes alone; in the full suite a second arena launch in the shared game does not reach the match (open)")]
-        public void BuildingsArePlacedInAMatchAndDoTheirJobs()
+        // Blue plays the buildings and red the Squires: blue's princess tower 4 is felled at the start, so red may place a troop on blue's side right beside them.
+        private static readonly string[] Deck = { "-2_1739210502", "-2_1739210504", "-2_1739210512", "-2_1739210513", "-2_1739210515", "-2_1739210516", "-2_1739210501", "-2_1" };
+        private static ArenaSession prepared;
+
+        private ArenaSession ToMatch()
         {
+            if (prepared && prepared == ArenaSession.Current && prepared.BotMatch.Playing) return prepared;
             string decks = Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json");
             Directory.CreateDirectory(Path.GetDirectoryName(decks));
-            File.WriteAllText(decks, "{\"Version\":1,\"Players\":[[\"-2_1739210513\",\"-2_1739210516\",\"-2_1739210502\",\"-2_1\",\"-2_2\",\"-2_3\",\"-2_4\",\"-2_5\"],"
-                + "[\"-2_1\",\"-2_2\",\"-2_3\",\"-2_4\",\"-2_5\",\"-2_6\",\"-2_7\",\"-2_8\"]]}");
-            var log = host.LogFromNow();
-            Arena.Play(host, "buildings-match.txt", 0f);
+            File.WriteAllText(decks, "{\"Players\":[[\"" + string.Join("\",\"", Deck) + "\"],[\"" + string.Join("\",\"", Deck) + "\"]],\"Version\":1}");
+            Arena.PlayFromLobby(host, "buildings-match.txt", 10f);
             ArenaSession session = ArenaSession.Current;
-            ArenaMatchRules match = Field<ArenaMatchRules>(session, "match");
-            host.RunUntil(() => match.Playing, 600, "the match start");
+            host.RunUntil(() => Field<ArenaMapMenu>(session, "maps").Open && session.Ready && !MelneRen.Loading, 1500, "the map menu");
+            Arena.Play(host, "buildings-match.txt", 10f);
+            host.RunUntil(() => session.BotMatch.Playing, 600, "the match start");
+            session.Towers.First(t => t.Index == 4).Unit.data.healthHandler.TakeDamage(5000f, Vector3.forward);
+            return prepared = session;
+        }
 
-            // Play the barrels, the coffin and the bastion as they come to hand, each at its own spot on the red side; troops cycle the hand.
-            Vector3[] spots = { new Vector3(-12f, 12f, -7f), new Vector3(-12f, 12f, 7f), new Vector3(-18f, 12f, 0f) };
-            var placed = new System.Collections.Generic.Dictionary<string, Unit>();
-            host.RunUntil(() =>
+        /// <summary>Clears the troops and buildings of earlier tests, then blue plays the building and red a Squire 1.6 m in front of it.</summary>
+        private (Unit building, Unit squire) Pair(string card, float z)
+        {
+            ArenaSession session = ToMatch();
+            for (int pass = 0; pass < 2; pass++)
             {
-                UnitBlueprint Hand(int slot) { int card = session.BotHandCard(0, slot); return card < 0 ? null : session.BotRoster.Entries[card].Card.Unit; }
-                int building = Enumerable.Range(0, 4).FirstOrDefault(s => Hand(s) && ArenaBuildingPreviewRange.IsBuilding(Hand(s)), -1);
-                if (building >= 0 && session.BotPlay(0, building, spots[placed.Count], out _, out Unit unit)) placed[unit.unitBlueprint.Name] = unit;
-                else if (building < 0 && match.Gold[0] >= 9) session.BotPlay(0, 0, new Vector3(-10f, 12f, 0f), out _, out _);
-                return placed.Count == 3;
-            }, 2400, "the barrels, the coffin and the bastion placed");
-            Assert.All(placed.Values, unit => Assert.True(unit.GetComponent<ArenaPlaceableBuilding>() && ArenaPlaceableBuilding.Active.Contains(unit.GetComponent<ArenaPlaceableBuilding>())));
+                foreach (Unit u in Object.FindObjectsOfType<Unit>())
+                    if (u.data && !u.data.Dead && !u.GetComponent<ArenaTower>() && !u.GetComponent<ArenaTowerDefender>()) u.data.healthHandler.Die();
+                host.Run.RunFrames(30);
+            }
+            Unit building = Play(session, 1, card, new Vector3(6f, 12f, z));
+            return (building, Play(session, 0, "R. Squire", building.transform.position + Vector3.left * 1.6f));
+        }
 
-            // The barrels burst at two thirds of their health and release a Halfling; the coffin decays 2.7 % a second.
-            Unit barrels = placed["Mysterious Barrels"], coffin = placed["Mummy Coffin"];
-            float coffinHealth = coffin.data.health;
+        private Unit Play(ArenaSession session, int side, string card, Vector3 point)
+        {
+            int index = Array.FindIndex(session.BotRoster.Entries, e => e.Card.Unit.Name == card);
+            for (int i = 0; i < 8 && !Enumerable.Range(0, 4).Any(s => session.BotHandCard(side, s) == index); i++) session.BotMatch.Cycles[side].Play(0);
+            session.BotMatch.GrantIncome(side, 10);
+            host.Run.RunFrames(1);
+            Assert.True(session.BotPlay(side, Enumerable.Range(0, 4).First(s => session.BotHandCard(side, s) == index), point, out _, out Unit unit), card);
+            return unit;
+        }
+
+        private void Seconds(float seconds) => host.Run.RunFrames((int)(seconds * 60f));
+
+        [Fact]
+        public void BoltBastionAndSlingshotTowerShootATroopInRangeWhichFightsThem()
+        {
+            foreach ((string card, float damage) in new[] { ("Bolt Bastion", 80f), ("Slingshot Tower", 40f) })
+            {
+                var log = host.LogFromNow();
+                (Unit tower, Unit squire) = Pair(card, 3f);
+                Assert.True(tower.GetComponent<ArenaPlaceableBuilding>() && ArenaPlaceableBuilding.Active.Contains(tower.GetComponent<ArenaPlaceableBuilding>()));
+                Vector3 at = tower.transform.position;
+                Seconds(4f);
+                Assert.Contains(log(), l => l.Contains("Unit hit: R. Squire (Red) took " + damage + " from " + card + " (Blue)"));
+                Assert.True(log().Count(l => l.Contains("Unit hit: " + card + " (Blue) took") && l.Contains("from R. Squire (Red)")) >= 2, "the squire's blows");
+                Assert.True((tower.transform.position - at).magnitude < 0.01f, "the tower stands still");
+            }
+        }
+
+        [Fact]
+        public void BuildingsDecayPerTheirMode()
+        {
+            // The Squire Forge loses 1 % of its 650 a second, the Bolt Bastion 2.5 % of its 800.
+            foreach ((string card, float perSecond) in new[] { ("Squire Forge", 6.5f), ("Bolt Bastion", 20f) })
+            {
+                (Unit building, Unit squire) = Pair(card, 9f);
+                squire.data.healthHandler.Die();
+                Seconds(2f);
+                float health = building.data.health;
+                Seconds(3f);
+                Assert.Equal(3f * perSecond, health - building.data.health, 0.5);
+            }
+        }
+
+        [Fact]
+        public void GoldMineProducesGoldForItsSide()
+        {
+            ArenaMatchRules match = ToMatch().BotMatch;
+            (Unit building, Unit squire) = Pair("Gold Mine", 5f);
+            squire.data.healthHandler.Die();
+            ArenaGoldMine mine = building.GetComponent<ArenaGoldMine>();
+            match.Gold[1] = 0;
+            float start = Time.time;
+            host.RunUntil(() => mine.Payouts == 1, (int)(mine.ProductionSeconds * 60f) + 120, "the mine's first payout");
+            Assert.True(mine.GoldGranted > 0);
+            Assert.Equal((Time.time - start) / 2.8 * match.GoldMultiplier + mine.GoldGranted, match.Gold[1], 1);
+        }
+
+        [Fact]
+        public void MummyCoffinGrabsAnEnemyDrainsItAndFallsOpenOnDeath()
+        {
+            (Unit coffin, Unit squire) = Pair("Mummy Coffin", 7f);
+            ArenaMummyCoffin grab = coffin.GetComponent<ArenaMummyCoffin>();
+            host.RunUntil(() => grab.State == ArenaMummyCoffinRules.Phase.Trapped, 300, "the squire trapped");
+            Assert.Equal(squire, grab.Target);
+            Assert.True(ArenaMummyCaptive.Is(squire));
+            float health = squire.data.health;
+            Seconds(2f);
+            Assert.True(squire.data.health < health && grab.DamageDelivered > 0);
+            coffin.data.healthHandler.Die();
+            host.RunUntil(() => ArenaMummyCoffinFall.Active.Any(f => f.Released) || !ArenaMummyCaptive.Is(squire), 600, "the coffin fallen open");
+            Seconds(1f);
+            Assert.False(ArenaMummyCaptive.Is(squire));
+            Assert.False(squire.data.Dead);
+        }
+
+        [Fact]
+        public void MysteriousBarrelsBurstAtAThirdOfHealthLostAndReleaseAHalfling()
+        {
+            var log = host.LogFromNow();
+            Unit barrels = Pair("Mysterious Barrels", 11f).building;
             barrels.data.healthHandler.TakeDamage(70f, Vector3.forward);
             host.RunUntil(() => barrels.GetComponent<ArenaMysteriousBarrels>().Released == 1, 120, "a barrel burst");
-            host.RunUntil(() => Object.FindObjectsOfType<Unit>().Any(u => u.unitBlueprint && u.unitBlueprint.Entity.GUID == ArenaMysteriousBarrelsHalfling.Id), 120, "the Halfling released");
-            Assert.True(coffin.data.health < coffinHealth);
-            // The bastion's native crossbow is mounted on its turret.
-            Assert.Contains(placed["Bolt Bastion"].GetComponentsInChildren<RangeWeapon>(true), w => w.name.StartsWith("Crossbow"));
+            host.RunUntil(() => Object.FindObjectsOfType<Unit>().Any(u => u.unitBlueprint && u.unitBlueprint.Entity.GUID == ArenaMysteriousBarrelsHalfling.Id && !u.data.Dead), 120, "the Halfling released");
             Assert.DoesNotContain(log(), l => l.Contains("could not release its saved Halfling"));
+        }
+
+        [Fact]
+        public void SoulEaterBeamsDrainTwoEnemiesInRange()
+        {
+            var log = host.LogFromNow();
+            (Unit shrine, Unit squire) = Pair("Soul Eater", 1f);
+            ArenaNecromancy beams = shrine.GetComponent<ArenaNecromancy>();
+            host.RunUntil(() => beams.DamageDelivered > 0, 300, "the beam's drain");
+            Assert.Equal(squire, beams.Target);
+            Seconds(1f);
+            Assert.Equal(squire.data.maxHealth - (float)beams.DamageDelivered, squire.data.health, 1);
+            // A second enemy in range takes the second beam.
+            Unit second = Play(ToMatch(), 0, "R. Squire", shrine.transform.position + new Vector3(-1.6f, 0f, 1.5f));
+            host.RunUntil(() => beams.TargetCount == 2 && beams.SecondaryTarget == second && second.data.health < second.data.maxHealth, 300, "the second beam's drain");
+            Assert.DoesNotContain(log(), l => l.Contains("Exception"));
+        }
+
+        [Fact]
+        public void ATroopPathsAroundABuildingInItsWayToFightAnEnemyBuilding()
+        {
+            var log = host.LogFromNow();
+            ArenaSession session = ToMatch();
+            Pair("Gold Mine", -4.5f).squire.data.healthHandler.Die();
+            Unit forge = Play(session, 0, "Squire Forge", new Vector3(-5f, 12f, -6.5f));
+            Unit squire = Play(session, 0, "R. Squire", new Vector3(-8f, 12f, -5.5f));
+            Assert.True(ArenaBuildingObstacles.TryBounds(forge, out Bounds box));
+            bool routed = false;
+            host.RunUntil(() =>
+            {
+                Vector3 at = squire.data.mainRig.position;
+                Assert.False(box.Contains(new Vector3(at.x, box.center.y, at.z)), "the squire walked into the forge at " + at);
+                routed |= ArenaBuildingNavigation.UsingRoute(squire);
+                return log().Any(l => l.Contains("Unit hit: Gold Mine (Blue) took") && l.Contains("from R. Squire (Red)"));
+            }, 900, "the squire fighting the mine");
+            Assert.True(routed);
         }
     }
 }

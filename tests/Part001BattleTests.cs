@@ -2,8 +2,14 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using DM;
+using HarmonyLib;
 using Landfall.TABS;
+using Range = Landfall.TABS.AI.Components.Range;
+using Landfall.TABS.AI.Components.Modifiers;
+using Landfall.TABS.AI.Components.Tags;
 using Tabs.PersistentHealth.Mod;
+using Unity.Entities;
 using UnityEngine;
 using Object = UnityEngine.Object;
 using Xunit;
@@ -16,61 +22,320 @@ namespace Program.Tests
         private readonly HostFixture host;
         public Part001BattleTests(HostFixture host) { this.host = host; }
 
-        /// <summary>Queues the lines of an input script of tests/scripts before the given time, with its times taken from now, and
-        /// runs the frames up to that time (the events are fired at frame start, as the host does).</summary>
-        private void Script(string script, float until)
+        private static UnitBlueprint Blueprint(int id) => ContentDatabase.Instance().GetUnitBlueprint(new DatabaseID(0, id));
+        private static UnitBlueprint Club => Blueprint(3001);
+        private static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
+
+        /// <summary>The sandbox with the units of a battle script placed (its lines up to StartBattle), red first; with a
+        /// wall, a stone wall stands across the line between the two, west of the river.</summary>
+        private Unit[] Place(string script = "battle-sandbox.txt", bool wall = false)
         {
+            Arena.ToMainMenu(host);
             string dir = AppContext.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "tests", "scripts"))) dir = Path.GetDirectoryName(dir);
             float start = Time.unscaledTime;
+            // Queued as the host queues a script, so each mouse press is seen on the frame it falls in.
             host.Run.LoadInput(File.ReadAllLines(Path.Combine(dir, "tests", "scripts", script)).Select(line => line.Split('#')[0].Split(' ', StringSplitOptions.RemoveEmptyEntries))
-                .Where(parts => parts.Length >= 3 && float.Parse(parts[0], CultureInfo.InvariantCulture) < until)
+                .Where(parts => parts.Length >= 3 && float.Parse(parts[0], CultureInfo.InvariantCulture) < 3f)
                 .Select(parts => (start + float.Parse(parts[0], CultureInfo.InvariantCulture)).ToString(CultureInfo.InvariantCulture) + " " + string.Join(" ", parts.Skip(1))));
-            while (Time.unscaledTime < start + until) host.Run.RunFrames(1);
+            while (Time.unscaledTime < start + 3f) host.Run.RunFrames(1);
+            host.RunUntil(() => Object.FindObjectsOfType<Unit>().Count(unit => !unit.GetComponent<FormationCompanion>()) >= 2, 30, "two placed units");
+            if (wall)
+            {
+                var stone = new GameObject("Wall");
+                stone.transform.position = new Vector3(-4.5f, 1.5f, 0f);
+                stone.AddComponent<BoxCollider>().size = new Vector3(0.6f, 3f, 3f);
+            }
+            return Object.FindObjectsOfType<Unit>().Where(unit => !unit.GetComponent<FormationCompanion>()).OrderBy(unit => unit.Team).ToArray();
         }
 
-        /// <summary>The sandbox with a red and a blue Club placed (tests/scripts/battle-sandbox.txt up to StartBattle) and a
-        /// stone wall standing across the line between them, west of the river.</summary>
-        private Unit[] PlaceClubsBehindAWall()
-        {
-            Arena.ToMainMenu(host);
-            Script("battle-sandbox.txt", 3f);
-            host.RunUntil(() => Object.FindObjectsOfType<Unit>().Length >= 2, 30, "two placed Clubs");
-            var wall = new GameObject("Wall");
-            wall.transform.position = new Vector3(-4.5f, 1.5f, 0f);
-            wall.AddComponent<BoxCollider>().size = new Vector3(0.6f, 3f, 3f);
-            return Object.FindObjectsOfType<Unit>().OrderBy(unit => unit.Team).ToArray();
-        }
-
-        /// <summary>Runs the battle up to 6 s; whether the red Club's detour steered it.</summary>
-        private bool Battle(Unit red)
+        /// <summary>Starts the battle and runs it for the given seconds of game time, calling each after every frame.</summary>
+        private void Fight(float seconds, Action each = null)
         {
             host.Input("ui", "click", "StartBattle");
-            float end = Time.time + 6f;
-            bool steered = false;
-            var detour = red.GetComponent<LocalObstacleAvoidance>();
-            while (Time.time < end && !red.data.Dead)
+            float end = Time.time + seconds;
+            while (Time.time < end)
             {
                 host.Run.RunFrames(1);
-                steered |= detour && detour.IsSteering;
+                each?.Invoke();
             }
-            return steered;
+        }
+
+        /// <summary>Runs the test body with tracing switched on, then off, and back on at the end.</summary>
+        private static void OnAndOff(Action<bool> body)
+        {
+            try { foreach (bool on in new[] { true, false }) { BetterTracingPlugin.SetEnabled(on ? 1 : 0); body(on); } }
+            finally { BetterTracingPlugin.SetEnabled(1); }
         }
 
         [Fact]
-        public void ObstacleDetourSteersTheClubAtAWallAndTheEnabledSwitchTurnsItOff()
+        public void ObstacleDetourSteersTheClubAtAWallAndTheEnabledSwitchTurnsItOff() => OnAndOff(on =>
         {
-            Unit[] units = PlaceClubsBehindAWall();
-            Assert.NotNull(units[0].GetComponent<LocalObstacleAvoidance>());
-            Assert.True(Battle(units[0]), "the red Club's detour never steered");
+            Unit red = Place(wall: true)[0];
+            var detour = red.GetComponent<LocalObstacleAvoidance>();
+            bool steered = false;
+            Fight(6f, () => steered |= detour && detour.IsSteering);
+            Assert.Equal(on, steered);
+        });
 
-            BetterTracingPlugin.SetEnabled(0);
+        [Fact]
+        public void FastUnitCollisionGuardKeepsAFlungClubBeforeAThinWall() => OnAndOff(on =>
+        {
+            Unit red = Place()[0];
+            Fight(0.1f);
+            var wall = new GameObject("Thin wall");
+            wall.transform.position = red.data.mainRig.position + Vector3.right * 1.5f;
+            wall.AddComponent<BoxCollider>().size = new Vector3(0.1f, 4f, 4f);
+            foreach (Rigidbody rig in red.GetComponentsInChildren<Rigidbody>()) rig.velocity = Vector3.right * 40f;
+            host.Run.RunFrames(6);
+            Assert.Equal(on, red.data.mainRig.position.x < wall.transform.position.x);
+        });
+
+        [Fact]
+        public void GroundPathRecoverySteersAClubByTheSpeedTheGameAsks()
+        {
+            var recovery = Place()[0].GetComponent<GroundPathRecovery>();
+            bool steered = false;
+            Fight(3f, () => steered |= recovery.IsSteering);
+            Assert.True(steered);
+        }
+
+        private static Pathfinding.NNConstraint s_constraint;
+        private static void SeePath(Pathfinding.Path path) => s_constraint = path.nnConstraint;
+
+        [Fact]
+        public void GroundPathsAskForWalkableNodesWhileTracingIsOn()
+        {
+            var harmony = new Harmony("p001.tests.paths");
+            harmony.Patch(AccessTools.Method(typeof(AstarPath), "StartPath"), new HarmonyMethod(typeof(Part001BattleTests), nameof(SeePath)));
             try
             {
-                units = PlaceClubsBehindAWall();
-                Assert.False(Battle(units[0]), "the detour steered with tracing off");
+                OnAndOff(on =>
+                {
+                    Place();
+                    s_constraint = null;
+                    Fight(0.6f);
+                    Assert.Equal(on ? typeof(Pathfinding.PathNNConstraint) : typeof(Pathfinding.NNConstraint), s_constraint?.GetType());
+                });
             }
-            finally { BetterTracingPlugin.SetEnabled(1); }
+            finally { harmony.UnpatchAll(harmony.Id); }
+        }
+
+        [Fact]
+        public void MeleeDistanceClubHoldsItsPreferredRangeWithItsWeaponsReach()
+        {
+            Club.MovementComponents.Add(new MeleeDistanceMovement());
+            try
+            {
+                Unit red = Place()[0];
+                Fight(0.5f);
+                var link = red.GetComponent<GameObjectEntity>();
+                Range range = link.EntityManager.GetComponentData<Range>(link.Entity);
+                Assert.Equal(1.2f, range.PreferredRange);
+                Assert.Equal(MeleeDistanceRules.AttackRange(red.m_AttackDistance, red.WeaponHandler.rightWeapon.maxRange, null), range.AttackRange);
+                Assert.True(link.EntityManager.HasComponent<KeepPreferredDistance>(link.Entity));
+            }
+            finally { Club.MovementComponents.RemoveAll(MeleeDistanceRules.IsMarker); }
+        }
+
+        [Fact]
+        public void ATargetingRadiusKeepsClubsFromChasingEnemiesBeyondIt()
+        {
+            UnitBehaviourData.Set(Club, new UnitBehaviourSettings { profiles = new[] { new BehaviourProfile { type = typeof(EnemyLeastWeightTargeting).FullName, targeting = true, fields = new[] { BehaviourRules.RadiusField }, values = new[] { 5f } } } });
+            try
+            {
+                Unit red = Place()[0];
+                Vector3 start = red.data.mainRig.position;
+                Fight(2f);
+                Assert.NotNull(red.GetComponent<UnitBehaviourLease>());
+                Assert.True(Flat(red.data.mainRig.position - start).magnitude < 0.5f, "the red Club chased an enemy 14 m away");
+            }
+            finally { UnitBehaviourData.Set(Club, null); }
+        }
+
+        [Fact]
+        public void ADistanceWeightLeadsTheTargetingJobToTheFartherEnemy()
+        {
+            UnitBehaviourData.Set(Club, new UnitBehaviourSettings { profiles = new[] { new BehaviourProfile { type = typeof(EnemyLeastWeightTargeting).FullName, targeting = true, fields = new[] { BehaviourRules.WeightField }, values = new[] { -10f } } } });
+            try
+            {
+                Unit[] units = Place();
+                Club.Spawn(new Vector3(-3f, 0f, 3f), Quaternion.identity, Team.Blue, out Unit _);
+                Fight(0.3f);
+                Assert.Equal(units[1], units[0].data.targetData.unit);
+            }
+            finally { UnitBehaviourData.Set(Club, null); }
+        }
+
+        [Fact]
+        public void PlacedClubsRampTheirWalkAtBattleStart()
+        {
+            float[] speed = new float[2];
+            OnAndOff(on =>
+            {
+                Unit red = Place()[0];
+                Fight(0.2f);
+                speed[on ? 0 : 1] = Flat(red.data.mainRig.velocity).magnitude;
+            });
+            Assert.True(speed[0] < speed[1] * 0.8f, "ramped " + speed[0] + ", native " + speed[1]);
+        }
+
+        [Fact]
+        public void AClubsFormationCannonSpawnsInItsSlotAndAddsItsCost()
+        {
+            UnitBlueprint cannon = Blueprint(3003);
+            uint single = Club.GetUnitCost(true);
+            UnitFormationData.Set(Club, new UnitFormation { units = { new FormationMember { unit = cannon.Entity.GUID, right = 2f } } });
+            try
+            {
+                Assert.Equal(single + cannon.GetUnitCost(true), Club.GetUnitCost(true));
+                Unit red = Place()[0];
+                Unit companion = red.GetComponent<FormationSpawnGroup>().Members.Single();
+                Assert.Equal(red, companion.GetComponent<FormationCompanion>().Owner);
+                Assert.True(Flat(red.transform.position + red.transform.rotation * new Vector3(2f, 0f, 0f) - companion.transform.position).magnitude < 0.5f);
+                Assert.NotNull(companion.GetComponent<FormationTravelController>());
+            }
+            finally { UnitFormationData.Set(Club, null); }
+        }
+
+        [Fact]
+        public void CannonballsFlyAtTheEditedSizeAndLifetime()
+        {
+            UnitBlueprint cannon = Blueprint(3003);
+            var slot = new WeaponSlotSettings { weaponId = 5001, projectileId = 6001 };
+            foreach (string key in new[] { "p:scale.x", "p:scale.y", "p:scale.z" }) slot.values.Add(new WeaponSettingValue { key = key, number = 2f });
+            slot.values.Add(new WeaponSettingValue { key = "p:lifetime", number = 0.1f });
+            GameObject prefab = cannon.RightWeapon.GetComponent<RangeWeapon>().ObjectToSpawn;
+            float native = prefab.transform.localScale.x;
+            UnitWeaponData.Set(cannon, new UnitWeaponSettings { right = slot });
+            try
+            {
+                Unit blue = Place("battle-ranged.txt")[1];
+                WeaponProjectileState ball = null;
+                Fight(0f);
+                host.RunUntil(() => ball = Object.FindObjectOfType<WeaponProjectileState>(), 300, "a fired cannonball");
+                // Twice the size of the cannonball asset, which itself stays as it was.
+                Assert.Equal(2f * native, ball.transform.localScale.x, 3);
+                Assert.Equal(native, prefab.transform.localScale.x);
+                float fired = Time.time;
+                host.RunUntil(() => !ball, 30, "the cannonball's end");
+                Assert.True(Time.time - fired < 0.2f);
+                Assert.Equal(blue.data.maxHealth, blue.data.health);
+            }
+            finally { UnitWeaponData.Set(cannon, null); }
+        }
+
+        [Fact]
+        public void TheAssassinPoofLandsItsUnitBeyondTheEnemy() => OnAndOff(on =>
+        {
+            Unit[] units = Place();
+            new GameObject("Poof").AddComponent<AssassinPoofEffect>().transform.SetParent(units[0].transform, false);
+            float farthest = float.MinValue, enemy = units[1].data.mainRig.position.x;
+            Fight(0.6f, () => farthest = Math.Max(farthest, units[0].data.mainRig.position.x));
+            Assert.Equal(on, farthest > enemy);
+        });
+
+        [Fact]
+        public void AConvertedUnitTakesUpItsMastersClubWithItsSettings()
+        {
+            var slot = new WeaponSlotSettings { weaponId = 5002 };
+            slot.values.Add(new WeaponSettingValue { key = "w:scale.x", number = 2f });
+            UnitWeaponData.Set(Club, new UnitWeaponSettings { right = slot });
+            try
+            {
+                Unit red = Place()[0];
+                Fight(0.1f);
+                var spawner = new GameObject("Conversion").AddComponent<UnitSpawner>();
+                spawner.transform.SetParent(red.transform, false);
+                AccessTools.Field(typeof(UnitSpawner), "rootUnit").SetValue(spawner, red);
+                spawner.unitBlueprint = Blueprint(3002);
+                spawner.useRootWeapon = spawner.spawnWithRootScaleAndMass = true;
+                Unit converted = spawner.Spawn();
+                Assert.Equal(Blueprint(3002), spawner.unitBlueprint);
+                Assert.Equal(2f, converted.WeaponHandler.rightWeapon.GetComponent<WeaponRuntimeState>().Settings.values.Single().number);
+            }
+            finally { UnitWeaponData.Set(Club, null); }
+        }
+
+        [Fact]
+        public void ASpawnerAbilitySummonsItsWavesDuringBattle()
+        {
+            var ability = new GameObject("Summoner");
+            Object.DontDestroyOnLoad(ability);
+            AccessTools.Field(typeof(CharacterItem), "m_entity").SetValue(ability.AddComponent<CharacterItem>(), new DatabaseEntity(new DatabaseID(0, 7001), "Summoner"));
+            ability.AddComponent<SpawnerAbilityBehaviour>();
+            GameObject[] abilities = Club.objectsToSpawnAsChildren;
+            Club.objectsToSpawnAsChildren = new[] { ability };
+            var slot = new WeaponSlotSettings { weaponId = 7001, values = { new WeaponSettingValue { key = "a:spawner/unit", text = "0:3002" } } };
+            foreach (var (key, number) in new[] { ("firstDelay", 0.5f), ("interval", 1f), ("totalLimit", 2f) }) slot.values.Add(new WeaponSettingValue { key = "a:spawner/" + key, number = number });
+            UnitAbilityData.Set(Club, new UnitAbilitySettings { slots = { slot } });
+            try
+            {
+                Place();
+                Fight(2.6f);
+                Assert.Equal(2, Object.FindObjectsOfType<Unit>().Count(unit => unit.Team == Team.Red && unit.unitBlueprint.Name == "Royal Defense"));
+            }
+            finally { Club.objectsToSpawnAsChildren = abilities; UnitAbilityData.Set(Club, null); Object.Destroy(ability); }
+        }
+
+        [Fact]
+        public void ADoubleSizedClubIsSetOntoTheGroundWhereItSpawns()
+        {
+            Place();
+            UnitBlueprint big = Object.Instantiate(Club);
+            big.sizeMultiplier = 2f;
+            big.Spawn(new Vector3(-7f, 0f, 5f), Quaternion.identity, Team.Red, out Unit unit);
+            Assert.InRange(unit.GetComponentsInChildren<Collider>().Where(collider => collider.enabled && !collider.isTrigger).Min(collider => collider.bounds.min.y), 0f, 0.05f);
+        }
+
+        [Fact]
+        public void BattleRules()
+        {
+            // Anti-tunnelling: a physical step crosses a surface; only the inward velocity is removed.
+            Assert.True(FastUnitCollisionGuard.IsPhysicalStep(Vector3.zero, Vector3.right * 0.7f, 10f, 10f, 0.02f, 0.2f));
+            Assert.False(FastUnitCollisionGuard.IsPhysicalStep(Vector3.zero, Vector3.right * 0.8f, 10f, 10f, 0.02f, 0.2f));
+            Assert.False(FastUnitCollisionGuard.IsPhysicalStep(Vector3.zero, Vector3.right * 0.05f, 10f, 10f, 0.02f, 0.2f));
+            Assert.True(FastUnitCollisionGuard.CrossedSurface(Vector3.zero, Vector3.right, Vector3.right * 0.5f, Vector3.left));
+            Assert.Equal(new Vector3(0f, 0f, 3f), FastUnitCollisionGuard.RemoveInwardVelocity(new Vector3(5f, 0f, 3f), Vector3.left));
+            Assert.Equal(new Vector3(-5f, 0f, 3f), FastUnitCollisionGuard.RemoveInwardVelocity(new Vector3(-5f, 0f, 3f), Vector3.left));
+            // Ground recovery holds a unit up on resting contact only after 0.6 s without feet.
+            Assert.True(GroundPathRecovery.CanRecoverRestingContact(0.6f, 1f, 0.6f, 0.08f));
+            Assert.False(GroundPathRecovery.CanRecoverRestingContact(0.5f, 1f, 0.6f, 0.08f));
+            Assert.False(GroundPathRecovery.CanRecoverRestingContact(0.6f, 1f, 0.5f, 0.08f));
+            // Spawn ramp: smoothstep from 0.15 to 1 over 0.45 s of physics time, 0 while held.
+            var ramp = new SpawnLocomotionPolicy();
+            float strength = 0f;
+            for (int step = 1; step <= 9; step++) strength = ramp.Strength(step * 0.025f, 0.025f);
+            Assert.Equal(0.575f, strength, 3);
+            Assert.Equal(0.575f, ramp.Strength(9 * 0.025f, 0.025f), 3);
+            ramp.Hold();
+            Assert.Equal(0f, ramp.Strength(1f, 0.025f));
+            ramp.Release();
+            Assert.Equal(0.15f, ramp.Strength(2f, 0f), 3);
+            // Melee distance: attack range is the farthest of the unit's and its weapons', at least 0.1.
+            Assert.Equal(1.4f, MeleeDistanceRules.AttackRange(0.05f, 1.4f, float.NaN));
+            Assert.Equal(0.1f, MeleeDistanceRules.AttackRange(float.NaN, -1f, null));
+            // Targeting radius and distance weight of a behaviour profile.
+            var profile = new BehaviourProfile { fields = new[] { BehaviourRules.RadiusField, BehaviourRules.WeightField, BehaviourRules.RadiusField }, values = new[] { 5f, 2f, float.NaN } };
+            Assert.True(BehaviourRules.InRadius(5f, profile) && !BehaviourRules.InRadius(5.1f, profile) && BehaviourRules.InRadius(99f, null));
+            Assert.Equal(13f, BehaviourRules.Score(3f, 5f, profile));
+            // Spawner waves: the first after its delay, units of a wave apart, none past the total limit, none at night.
+            var schedule = new SpawnerSchedule(new SpawnerAbilitySettings { FirstDelay = 1f, Interval = 2f, Count = 2, UnitInterval = 0.5f, TotalLimit = 3 });
+            foreach (var (delta, starts) in new[] { (0.5f, 0), (0.5f, 1), (0.5f, 1), (2f, 1), (5f, 0) })
+            {
+                Assert.Equal(starts, schedule.Advance(true, true, delta, 0));
+                for (int i = 0; i < starts; i++) schedule.RecordSpawn();
+            }
+            Assert.Equal(0, schedule.Advance(false, true, 9f, 0));
+            // Magazine: the gap between shots is wind-up + 0.2 and a fifth of the cooldown at least, the reload the rest of it.
+            Assert.Equal(0.7f, WeaponMagazineRules.ShotGap(3f, 0.5f));
+            Assert.Equal(2.3f, WeaponMagazineRules.ReloadAfter(3f, 0.7f));
+            Assert.Equal(1f, WeaponMagazineRules.ShotGap(1f, 2f));
+            // Seat lift: the first 0.025 step that clears the mount to 0.05, capped at 0.5.
+            Assert.Equal(0.1f, RiderSeatAlignment.Resolve(lift => lift < 0.09f ? 1f : 0f), 3);
+            Assert.Equal(0.5f, RiderSeatAlignment.Resolve(lift => 1f));
+            // Formation slots stack flat; a non-finite offset counts as 0.
+            Assert.Equal(new Vector3(3f, 0f, 1f), UnitFormationMovement.ComposeSlot(new FormationMember { right = 2f, forward = float.NaN }, new Vector3(1f, 5f, 1f)));
         }
     }
 }

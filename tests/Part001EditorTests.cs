@@ -85,6 +85,60 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void BodyColoursSetInTheCreatorAreSavedAndWornByTheReloadedUnit()
+        {
+            UnitEditorManager editor = OpenCreator();
+            GameObject body = editor.unitBaseBlueprints[0].UnitBaseBlueprint.UnitBase;
+            DatabaseID id = body.GetComponent<Unit>().Entity.GUID;
+            // The plug-in's colour dialog is missing; its edit is the creator's body settings for the body shown.
+            UnitBaseSettings colours = UnitBaseData.ForEditor(editor);
+            colours.baseMod = id.m_modID;
+            colours.baseId = id.m_ID;
+            colours.colors.Add(new BaseColorValue { key = UnitBaseColorCatalog.For(body).First().Key, red = 0xFF0000, blue = 0x0000FF, team = true });
+            var (unit, file) = SaveReloadSpawn(editor);
+            Assert.NotNull(UnitFormationData.ExtractPayload(file, UnitBaseData.JsonKey));
+            Assert.Contains(unit.GetComponentsInChildren<Renderer>().SelectMany(renderer => renderer.sharedMaterials), material => material && material.color.r > 0.99f && material.color.g < 0.01f && material.color.b < 0.01f);
+        }
+
+        [Fact]
+        public void HandWeaponSettingsSetInTheCreatorAreSavedAndAppliedToTheReloadedUnitsWeapon()
+        {
+            UnitEditorManager editor = OpenCreator();
+            host.Input("ui", "click", "Weapon Club");
+            // The plug-in's weapon dialog is missing; its edit is the creator's right-hand settings.
+            var slot = new WeaponSlotSettings { weaponId = 5002 };
+            slot.values.Add(new WeaponSettingValue { key = "w:scale.x", number = 2f });
+            UnitWeaponData.ForEditor(editor).right = slot;
+            var (unit, file) = SaveReloadSpawn(editor);
+            Assert.NotNull(UnitFormationData.ExtractPayload(file, UnitWeaponData.JsonKey));
+            Weapon weapon = unit.WeaponHandler.rightWeapon;
+            Assert.Equal(2f, weapon.GetComponent<WeaponRuntimeState>().Settings.values.Single().number);
+            Assert.Equal(2f * unit.unitBlueprint.RightWeapon.transform.localScale.x, weapon.transform.localScale.x, 3);
+        }
+
+        [Fact]
+        public void ASpawnerAbilitysChosenUnitAndWavesAreSavedWithTheUnitAndLoadBack()
+        {
+            var ability = new GameObject("Summoner");
+            Object.DontDestroyOnLoad(ability);
+            var id = new DatabaseID(0, 7002);
+            HarmonyLib.AccessTools.Field(typeof(CharacterItem), "m_entity").SetValue(ability.AddComponent<SpecialAbility>(), new DatabaseEntity(id, "Summoner"));
+            ability.AddComponent<SpawnerAbilityBehaviour>();
+            ContentDatabase.Instance().AssetLoader.AddAsset(id, ability);
+            UnitEditorManager editor = OpenCreator();
+            editor.EquipNewAbility(ability.GetComponent<CharacterItem>());
+            // The plug-in's spawner panel is missing; its edit is the equipped ability's slot of the creator.
+            WeaponSlotSettings slot = UnitAbilityData.ForEditor(editor).slots.Single();
+            slot.values.Add(new WeaponSettingValue { key = "a:spawner/unit", text = "0:3002" });
+            slot.values.Add(new WeaponSettingValue { key = "a:spawner/count", number = 3f });
+            var (unit, file) = SaveReloadSpawn(editor);
+            Assert.Contains("a:spawner/unit", file);
+            Assert.True(SpawnerAbilityData.TryGetRuntimeSettings(unit.unitBlueprint, 0, out SpawnerAbilitySettings settings));
+            Assert.Equal((new DatabaseID(0, 3002), 3), (settings.UnitId, settings.Count));
+            Assert.NotNull(unit.GetComponentInChildren<SpawnerAbilityBehaviour>());
+        }
+
+        [Fact]
         public void EachStoreRidesTheUnitJsonUnderItsKeyThroughSaveAndLoad()
         {
             ContentDatabase database = ContentDatabase.Instance();
@@ -128,6 +182,17 @@ namespace Program.Tests
                 Assert.Single(loaded.MovementComponents.OfType<FleeDistance>());
             }
             Assert.Contains(log(), line => line.Contains("Could not read Flee Distance settings"));
+        }
+
+        [Fact]
+        public void AnIceArrowMultiplierOfOneLoadsAsNoDamageAndSavesBack()
+        {
+            Assert.Equal(IceArrowDamage.NoDamage, IceArrowDamage.LoadedMultiplier(1f, true));
+            Assert.Equal(IceArrowDamage.ChosenOne, IceArrowDamage.SavedMultiplier(1f, true));
+            Assert.Equal(1f, IceArrowDamage.LoadedMultiplier(1f, false));
+            Assert.Equal(2f, IceArrowDamage.SavedMultiplier(2f, true));
+            Assert.Equal(0f, IceArrowDamage.ShotDamage(50f, true, IceArrowDamage.NoDamage));
+            Assert.Equal(50f, IceArrowDamage.ShotDamage(50f, false, IceArrowDamage.NoDamage));
         }
 
         [Fact]

@@ -18,6 +18,7 @@ namespace Program.Tests
         [Fact]
         public void PluginLoadsPatchesEveryClassAndRunsTheThreeInstalls()
         {
+            Arena.ToMainMenu(host); // the arena suspends part 001's navigation patches while it is open
             Assert.Contains(BetterTracingPlugin.Guid, Chainloader.PluginInfos.Keys);
             var patched = Harmony.GetAllPatchedMethods().Select(Harmony.GetPatchInfo)
                 .SelectMany(info => info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers).Concat(info.Finalizers))

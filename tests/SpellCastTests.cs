@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using DM;
 using Landfall.TABS;
 using UnityEngine;
@@ -17,10 +18,9 @@ namespace Program.Tests
         public SpellCastTests(HostFixture host) { this.host = host; }
 
         // Red's saved deck: a Squire and the seven spells (shipped card ids -2_1, -2_20 .. -2_26).
-        // Until the roster ships the spell cards (Assets/Units/manifest.json) and a match starts past the map menu, these wait.
-        private const string Pending = "needs the spell cards in the shipped manifest and a match that starts after the map menu";
-
         private static readonly string[] Deck = { "-2_1", "-2_20", "-2_21", "-2_22", "-2_23", "-2_24", "-2_25", "-2_26" };
+
+        private const string NoneDamage = "Pending: the HealthHandler stand-in drops DamageType.None damage, which this spell deals (asked of helper battle)";
 
         /// <summary>From wherever the game is, to a battle in which red's deck holds every spell.</summary>
         private static ArenaSession ToMatch(HostFixture host)
@@ -30,9 +30,12 @@ namespace Program.Tests
             string saved = Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json");
             Directory.CreateDirectory(Path.GetDirectoryName(saved));
             File.WriteAllText(saved, "{\"Players\":[[\"" + string.Join("\",\"", Deck) + "\"],[\"" + string.Join("\",\"", Deck) + "\"]],\"Version\":1}");
-            Arena.Play(host, "spells-match.txt", 0f);
-            host.RunUntil(() => ArenaSession.Current && ArenaSession.Current.BotMatch.Playing, 1500, "the spell match");
-            return ArenaSession.Current;
+            Arena.PlayFromLobby(host, "spells-match.txt", 10f);
+            ArenaSession session = ArenaSession.Current;
+            host.RunUntil(() => ((ArenaMapMenu)typeof(ArenaSession).GetField("maps", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(session)).Open && session.Ready && !MelneRen.Loading, 1500, "the map menu");
+            Arena.Play(host, "spells-match.txt", 10f);
+            host.RunUntil(() => session.BotMatch.Playing, 300, "the spell match");
+            return session;
         }
 
         /// <summary>Red plays the spell's card at the point: the card is cycled into red's hand, gold is topped up, then the card is played.</summary>
@@ -78,41 +81,52 @@ namespace Program.Tests
             return before - tower.Unit.data.health;
         }
 
-        [Fact(Skip = Pending)]
-        public void WhirlpoolDamagesTheCrownTowerItIsCastOn()
+        [Fact]
+        public void WhirlpoolHoldsAndDamagesATroopAndLessTheCrownTower()
         {
             ArenaSession session = ToMatch(host);
             Registered(ArenaSpellUnits.TemplateId, Whirlpool, session);
             ArenaTower tower = Tower(session, 4);
-            Assert.True(Play(host, session, Whirlpool, tower.GroundPosition));
-            // 20 a tick, 60% on a crown tower
+            Vector3 center = tower.GroundPosition + Vector3.left * 2f;
+            Assert.True(Play(host, session, Whirlpool, center));
+            // 20 a tick (the first as the pull starts), 60% on a crown tower
             Assert.Equal(12f, Hurt(tower, 300), 2);
+            Unit enemy = Enemy(session, center + Vector3.left * 1.5f);
+            host.Run.RunFrames(45);
+            // the troop takes the next tick whole and is held in the pull instead of walking off
+            Assert.Equal(20f, enemy.data.maxHealth - enemy.data.health, 2);
+            Assert.True(Vector3.Distance(enemy.data.mainRig.position, center) < 3.3f);
         }
 
-        [Fact(Skip = Pending)]
+        [Fact(Skip = NoneDamage)]
         public void BoulderRollsDownItsLaneIntoTheCrownTower()
         {
             ArenaSession session = ToMatch(host);
             Registered(ArenaBoulderUnits.TemplateId, ArenaBoulderUnits.Is, session);
             ArenaTower tower = Tower(session, 4);
-            Assert.True(Play(host, session, ArenaBoulderUnits.Is, new Vector3(-5f, 12f, 7.27f)));
+            Assert.True(Play(host, session, ArenaBoulderUnits.Is, new Vector3(-3.2f, 12f, 7.27f)));
             // 60 a hit, 60% on a crown tower
             Assert.Equal(36f, Hurt(tower, 600), 2);
         }
 
-        [Fact(Skip = Pending)]
+        [Fact]
         public void BombBlastsTheEnemyUnderIt()
         {
             ArenaSession session = ToMatch(host);
             Registered(ArenaBombUnits.TemplateId, ArenaBombUnits.Is, session);
-            Unit enemy = Enemy(session, new Vector3(-9f, 12f, -3f));
+            Vector3 point = new Vector3(-9.8f, 12f, -3f);
+            Assert.True(Play(host, session, ArenaBombUnits.Is, point));
+            ArenaBombClock clock = session.GetComponent<ArenaSpellSystem>().Casts.Last().Bomb.Clock;
+            // The enemy steps in just before the fuse burns down: placed earlier, it would walk off during the fall.
+            host.RunUntil(() => clock.Elapsed > clock.Burst - 0.2, 400, "the burning fuse");
+            Unit enemy = Enemy(session, point + Vector3.right * 0.8f);
             float before = enemy.data.health;
-            Assert.True(Play(host, session, ArenaBombUnits.Is, new Vector3(-9.8f, 12f, -3f)));
-            host.RunUntil(() => enemy.data.health < before, 400, "the bomb's blast");
+            host.RunUntil(() => clock.Exploded, 30, "the bomb's blast");
+            host.Run.RunFrames(1);
             Assert.Equal(75f, before - enemy.data.health, 2);
         }
 
-        [Fact(Skip = Pending)]
+        [Fact]
         public void LightningBallStrikesTheCrownTower()
         {
             ArenaSession session = ToMatch(host);
@@ -122,7 +136,7 @@ namespace Program.Tests
             Assert.Equal(180f, Hurt(tower, 400), 2);
         }
 
-        [Fact(Skip = Pending)]
+        [Fact(Skip = NoneDamage)]
         public void RadioactiveZoneTicksOnTheCrownTowerAndMarksIt()
         {
             ArenaSession session = ToMatch(host);
@@ -131,9 +145,15 @@ namespace Program.Tests
             Assert.True(Play(host, session, ArenaRadioactiveUnits.Is, tower.GroundPosition));
             Assert.Equal(6f, Hurt(tower, 600), 2);
             Assert.NotNull(tower.Unit.GetComponent<ArenaRadioactiveStatus>());
+            // a troop that steps in takes the next tick (10) whole and a potion dose
+            host.Run.RunFrames(50);
+            Unit enemy = Enemy(session, tower.GroundPosition + Vector3.left * 2f);
+            host.Run.RunFrames(15);
+            Assert.Equal(10f, enemy.data.maxHealth - enemy.data.health, 2);
+            Assert.NotNull(enemy.GetComponentInChildren<PotionEffect>());
         }
 
-        [Fact(Skip = Pending)]
+        [Fact]
         public void SolarMaelstromBlastsTheCrownTower()
         {
             ArenaSession session = ToMatch(host);
@@ -143,12 +163,12 @@ namespace Program.Tests
             Assert.True(Hurt(tower, 400) > 0f);
         }
 
-        [Fact(Skip = Pending)]
+        [Fact]
         public void OrbitalCannonPulsesOnTheCrownTower()
         {
             ArenaSession session = ToMatch(host);
             Registered(ArenaOrbitalUnits.TemplateId, ArenaOrbitalUnits.Is, session);
-            ArenaTower tower = Tower(session, 4);
+            ArenaTower tower = Tower(session, 3);
             Assert.True(Play(host, session, ArenaOrbitalUnits.Is, tower.GroundPosition));
             // 60 a pulse, 60% on a crown tower
             Assert.Equal(36f, Hurt(tower, 400), 2);

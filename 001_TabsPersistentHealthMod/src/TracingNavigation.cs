@@ -280,6 +280,21 @@ namespace Tabs.PersistentHealth.Mod
         }
     }
 
+    /// <summary>Ground path recovery sees the speed and heading the game asks for, as the obstacle detour does.</summary>
+    [HarmonyLib.HarmonyPatch(typeof(UnitAPI), "SetMovementSpeed", typeof(float), typeof(bool))]
+    internal static class GroundPathRecoveryMovementPatch
+    {
+        [MethodImpl(MethodImplOptions.NoInlining), HarmonyLib.HarmonyPriority(-10)]
+        private static void Prefix(UnitAPI __instance, float movementSpeed) => __instance?.GetComponent<GroundPathRecovery>()?.ObserveMovement(movementSpeed);
+    }
+
+    [HarmonyLib.HarmonyPatch(typeof(UnitAPI), "SetLookDirection", typeof(Vector3), typeof(bool))]
+    internal static class GroundPathRecoveryDirectionPatch
+    {
+        [MethodImpl(MethodImplOptions.NoInlining), HarmonyLib.HarmonyPriority(-10)]
+        private static void Prefix(UnitAPI __instance, ref Vector3 localDirection) => __instance?.GetComponent<GroundPathRecovery>()?.AdjustDirection(ref localDirection);
+    }
+
     /// <summary>
     /// A resized unit spawns with its body still placed for native size: it sinks into the ground or
     /// drops from the air. The lowest collider of the unit is set onto the ground below it.

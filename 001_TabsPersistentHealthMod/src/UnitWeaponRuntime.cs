@@ -100,7 +100,7 @@ namespace Tabs.PersistentHealth.Mod
         {
             PrepareCastSounds();
             PrepareReferences(gameObject, "w", Settings);
-            UnitWeaponRuntime.ApplyValues(UnitWeaponCatalog.Build(gameObject, null), Settings);
+            UnitWeaponRuntime.ApplyValues(UnitWeaponCatalog.Build(gameObject, null, false), Settings);
             StepBursts();
             var holdable = GetComponent<Holdable>();
             if (holdable?.holdableData != null)

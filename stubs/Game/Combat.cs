@@ -183,12 +183,16 @@ public class MeleeWeapon : Weapon
         swingTarget = targetRig;
         swingDirection = forcedDirection != Vector3.zero ? forcedDirection.normalized : (position + Vector3.up * yTargetOffset - forcePoint.position).normalized;
         swingTime = 0f;
-        swingFrom = transform.rotation;
+        // The windup raises the weapon over the shoulder, so the strike comes down onto the target even from a resting contact.
+        Transform body = connectedData && connectedData.characterForwardObject ? connectedData.characterForwardObject : transform;
+        swingFrom = Quaternion.LookRotation(Vector3.up - body.forward * 0.3f);
         isSwinging = canDealDamage = true;
+        CollisionWeapon hitter = GetComponent<CollisionWeapon>();
+        if (hitter) hitter.lastHitHealth = null;
     }
 
     /// <summary>
-    /// The swing: the weapon turns from its held pose onto the target by the force curve's peak and is pushed
+    /// The swing: the weapon turns from its raised windup onto the target by the force curve's peak and is pushed
     /// along the swing direction with the curve's force; what it hits meanwhile takes its collision damage.
     /// </summary>
     private void FixedUpdate()

@@ -20,15 +20,12 @@ public static class ContentBuiltInBuildings
         content.FactionIcons.Add(Sprite.Create(new Texture2D(2, 2) { name = "Icon_Faction_Custom" }, new Rect(0f, 0f, 2f, 2f), new Vector2(0.5f, 0.5f)));
     }
 
-    /// <summary>A ranged weapon item firing a damaging projectile; a thrown one shows its loaded stone.</summary>
+    /// <summary>A ranged weapon item firing a damaging projectile (flying, tracing its path and hitting as WeaponPrefabs.Ranged makes it); a thrown one shows its loaded stone.</summary>
     private static GameObject Weapon(ContentDatabase content, Material material, string name, int id, string projectileName, int projectileId, float range, float cooldown,
         float windUp, float damage, bool shown)
     {
         var projectile = new GameObject(projectileName);
         Serialized(projectile.AddComponent<ProjectileEntity>(), "m_entity", new DatabaseEntity(new DatabaseID(NativeMod, projectileId), projectileName));
-        projectile.AddComponent<MoveTransform>().selfImpulse = Vector3.forward * 30f;
-        projectile.AddComponent<ProjectileHit>().damage = damage;
-        projectile.AddComponent<Projectile>();
         content.LandfallContentDatabase.AddProjectile(new DatabaseID(NativeMod, projectileId), projectile);
         content.AssetLoader.AddAsset(new DatabaseID(NativeMod, projectileId), projectile);
 
@@ -36,10 +33,7 @@ public static class ContentBuiltInBuildings
         Serialized(weapon.AddComponent<WeaponItem>(), "m_entity", new DatabaseEntity(new DatabaseID(NativeMod, id), name));
         weapon.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name };
         weapon.AddComponent<MeshRenderer>().sharedMaterial = material;
-        RangeWeapon ranged = weapon.AddComponent<RangeWeapon>();
-        ranged.ObjectToSpawn = projectile;
-        ranged.maxRange = range;
-        ranged.internalCooldown = cooldown;
+        RangeWeapon ranged = WeaponPrefabs.Ranged(weapon, projectile, damage, 30f, range, cooldown);
         ranged.spawnDelay = windUp;
         Serialized(ranged, "soundPathData", new TFBGames.AudioPathData(name, "Shot", 1f, 1f));
         if (shown) new GameObject("Loaded " + projectileName).AddComponent<ShowProjectile>().transform.SetParent(weapon.transform, false);

@@ -156,6 +156,8 @@ namespace Landfall.TABS.UnitEditor
                 projectileOffhand = blueprint.leftProjectile;
                 for (int i = 0; i < blueprint.m_props.Length; i++)
                     if (blueprint.m_props[i]) EquipNewProp(blueprint.m_props[i].GetComponent<CharacterItem>(), i < blueprint.m_propData.Length ? blueprint.m_propData[i] : new PropItemData());
+                foreach (GameObject ability in blueprint.objectsToSpawnAsChildren ?? Array.Empty<GameObject>())
+                    if (ability && ability.GetComponent<CharacterItem>()) EquipNewAbility(ability.GetComponent<CharacterItem>());
             }
             RespawnUnit();
         }
@@ -178,6 +180,7 @@ namespace Landfall.TABS.UnitEditor
             blueprint.leftProjectile = GetProjectile(offHand);
             blueprint.m_props = equipedClothes.Where(c => c.prop).Select(c => c.prop.gameObject).ToArray();
             blueprint.m_propData = equipedClothes.Where(c => c.prop).Select(c => c.propData).ToArray();
+            blueprint.objectsToSpawnAsChildren = equipedAbilities.Where(a => a.prop).Select(a => a.prop.gameObject).ToArray();
             return blueprint;
         }
 

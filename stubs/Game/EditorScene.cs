@@ -64,6 +64,9 @@ public static class EditorScene
             AddButton(canvas, stat.name + " +", () => manager.SetStatValue(stat.unitStat, manager.GetStatValue(stat.unitStat) + step));
             AddButton(canvas, stat.name + " -", () => manager.SetStatValue(stat.unitStat, manager.GetStatValue(stat.unitStat) - step));
         }
+        // The creator's weapon list: the weapons the built-in units hold, into the right hand.
+        foreach (WeaponItem weapon in database.LandfallContentDatabase.GetUnitBlueprints().Select(unit => unit.RightWeapon ? unit.RightWeapon.GetComponent<WeaponItem>() : null).Where(item => item).Distinct().ToArray())
+            AddButton(canvas, "Weapon " + weapon.Entity.Name, () => manager.SpawnWeapon(weapon, true, new PropItemData()));
         foreach (UnitBlueprint unit in database.UserContentDatabase.GetUnitBlueprints().ToArray())
             AddButton(canvas, "Load " + unit.Name, () => manager.LoadUnit(unit));
         AddButton(canvas, "Save", manager.SaveUnit);

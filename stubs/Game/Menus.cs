@@ -1036,7 +1036,7 @@ public static class GameMenus
             label.transform.SetParent(button.transform, false);
             label.text = name.ToUpperInvariant();
             label.gameObject.AddComponent<LocalizeText>().LocaleID = "MAINMENU_" + name.ToUpperInvariant();
-            if (name == "Sandbox") button.onClick.AddListener(() => { CampaignPlayerDataHolder.StartedPlayingSandbox(); TABSSceneManager.LoadMap(DM.ContentDatabase.Instance().LandfallContentDatabase.GetMapAsset(new DatabaseID(0, 1005)), true); });
+            if (name == "Sandbox") button.onClick.AddListener(() => { ServiceLocator.GetService<GameModeService>()?.SetGameMode<SandboxGameMode>(); CampaignPlayerDataHolder.StartedPlayingSandbox(); TABSSceneManager.LoadMap(DM.ContentDatabase.Instance().LandfallContentDatabase.GetMapAsset(new DatabaseID(0, 1005)), true); });
         }
     }
 

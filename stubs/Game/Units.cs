@@ -479,8 +479,6 @@ public class DataHandler : MonoBehaviour
         currentVelocity = mainRig.velocity;
         lastPos = mainRig.position;
         groundPosition = new Vector3(lastPos.x, groundPosition.y, lastPos.z);
-        if (targetData && targetData.mainRig) distanceToTarget = Vector3.Distance(mainRig.position, targetData.mainRig.position);
-        if (unit) inRange = distanceToTarget <= unit.m_AttackDistance;
     }
 }
 
@@ -605,25 +603,28 @@ public class RiderHolder : MonoBehaviour { public List<GameObject> riders = new 
 public class MovementHandler : MonoBehaviour
 {
     public DataHandler data;
-    public Vector3 force = new Vector3(20f, 0f, 20f);
-    public float multiplier = 1f, movementDrag = 5f;
+    public float multiplier = 1f, movementDrag = 5f, thrust = 20f;
+    /// <summary>The thrust the body keeps from step to step, eased toward the input's.</summary>
+    [SerializeField] private Vector3 force;
 
     private void Awake() { if (!data) data = GetComponentInParent<DataHandler>() ?? GetComponentInChildren<DataHandler>(true); }
 
     private void FixedUpdate() { if (data && !data.Dead && data.mainRig && !data.Mounted) Move(); }
 
-    /// <summary>Accelerates the main rig and the hip; reads the force field by value twice.</summary>
+    /// <summary>Eases the kept thrust toward the input and accelerates the main rig and the hip by it; reads the force field by value twice.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Move()
     {
         GeneralInput input = data.input;
         Vector3 direction = !input ? Vector3.zero : input.Direction ? input.Direction.rotation * input.inputDirection : input.inputDirection;
+        direction.y = 0f;
         float speed = multiplier * (data.unit && data.unit.unitBlueprint ? data.unit.unitBlueprint.movementSpeedMuiltiplier : 1f) * data.muscleControl;
+        force = Vector3.Lerp(force, direction * (thrust * speed), 10f * Time.fixedDeltaTime);
         Vector3 velocity = data.mainRig.velocity;
-        Vector3 brake = new Vector3(velocity.x, 0f, velocity.z) * movementDrag;
-        data.mainRig.AddForce(Vector3.Scale(direction, force) * speed - brake, ForceMode.Acceleration);
+        Vector3 push = force - new Vector3(velocity.x, 0f, velocity.z) * movementDrag;
+        data.mainRig.AddForce(push, ForceMode.Acceleration);
         Rigidbody hip = data.hip;
-        if (hip && hip != data.mainRig) hip.AddForce(Vector3.Scale(direction, force) * speed - brake, ForceMode.Acceleration);
+        if (hip && hip != data.mainRig) hip.AddForce(push, ForceMode.Acceleration);
     }
 }
 
@@ -697,6 +698,8 @@ public class UnitSpawner : MonoBehaviour
     public float spawnDelay, unitInvincibleFor, time = 10f;
     [SerializeField] private Landfall.TABS.Unit rootUnit;
     [SerializeField] private bool isHumanoid = true;
+
+    private void Awake() { if (!rootUnit) rootUnit = GetComponentInParent<Landfall.TABS.Unit>(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Landfall.TABS.Unit Spawn()

@@ -28,10 +28,22 @@ static int same(const uint16_t *a, const uint16_t *b) { while (*a && *a == *b) {
 static void copy_name(uint16_t *to, const uint16_t *from) { int i = 0; for (; from[i] && i < 63; i++) to[i] = from[i]; to[i] = 0; }
 static WindowProc proc_of(intptr_t window) { for (int i = 0; i < window_count; i++) if (windows[i].handle == window) return windows[i].proc; return 0; }
 
+static pthread_key_t queue_key;
+static pthread_once_t queue_key_once = PTHREAD_ONCE_INIT;
+/* A thread's queue ends with the thread (a quit message left in it must not reach a later thread that gets the same id). */
+static void queue_end(void *mark)
+{
+    pthread_mutex_lock(&lock);
+    for (int i = 0; i < 16; i++) if (queues[i].used && pthread_equal(queues[i].thread, pthread_self())) queues[i].used = 0;
+    pthread_mutex_unlock(&lock);
+}
+static void queue_key_make(void) { pthread_key_create(&queue_key, queue_end); }
 /* The queue of a thread; call with the lock held. */
 static int queue_of(pthread_t thread)
 {
     int free_slot = -1;
+    pthread_once(&queue_key_once, queue_key_make);
+    if (pthread_equal(thread, pthread_self())) pthread_setspecific(queue_key, (void *)1);
     for (int i = 0; i < 16; i++)
     {
         if (queues[i].used && pthread_equal(queues[i].thread, thread)) return i;

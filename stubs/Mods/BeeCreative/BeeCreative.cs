@@ -1,0 +1,33 @@
+// Stand-in for the BeeCreative mod: the vehicle unit base "Car" (mod id -2, GUID 1450592326) that it adds to the game's unit base list.
+using BepInEx;
+using DM;
+using HarmonyLib;
+using Landfall.TABS;
+using UnityEngine;
+
+namespace BeeCreative
+{
+    [BepInPlugin("bee.creative", "BeeCreative", "1.0.0")]
+    public sealed class BeeCreativePlugin : BaseUnityPlugin
+    {
+        private void Awake()
+        {
+            var car = new GameObject("Car");
+            Unit unit = car.AddComponent<Unit>();
+            AccessTools.Field(typeof(Unit), "m_entity").SetValue(unit, new DatabaseEntity(new DatabaseID(-2, 1450592326), "Car"));
+            object square = new PlacementSquare();
+            AccessTools.Field(typeof(PlacementSquare), "m_size").SetValue(square, new Vector3(1.6f, 1.2f, 2.8f));
+            AccessTools.Field(typeof(Unit), "m_placementSquare").SetValue(unit, square);
+            unit.thickness = 1.4f;
+            // the game's unit body with its parts' colliders off, under one box hull on the main rig
+            UnitBodies.Humanoid(car, null, null);
+            DataHandler data = car.GetComponent<DataHandler>();
+            foreach (Collider part in car.GetComponentsInChildren<Collider>(true)) part.enabled = false;
+            var hull = data.mainRig.gameObject.AddComponent<BoxCollider>();
+            hull.size = new Vector3(1.4f, 0.8f, 2.6f);
+            data.mainRig.mass = 40f;
+            LandfallUnitDatabase.GetDatabase().UnitBaseList.Add(car);
+            Logger.LogInfo("BeeCreative ready: Car unit base.");
+        }
+    }
+}
