@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -13,7 +14,7 @@ namespace Program.Tests
 
         internal static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
 
-        [Fact(Skip = "Seat pairing gets no raw input in a second arena session of one process (user32 stand-in after ArenaRawDevices re-registers); passes as the first session")]
+        [Fact]
         public void TwoPlayersBuildDecksInNormalsTheMatchStartsAndTheDecksComeBack()
         {
             string saved = Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json");
@@ -29,6 +30,22 @@ namespace Program.Tests
             Arena.ToLobby(host);
             Assert.All(Field<ArenaDeckSelection[]>(ArenaSession.Current, "decks"), d => Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, 6, 7 }, d.Cards.OrderBy(c => c)));
         }
+
+        [Fact]
+        public void MiddleClickFlipsACollectionCardToItsStatSheet()
+        {
+            Arena.PlayFromLobby(host, "launch-inspect.txt");
+            host.Run.RunFrames(5);
+            ArenaCardHud hud = Field<ArenaCardHud[]>(ArenaSession.Current, "cards")[0];
+            Assert.True(Field<bool>(hud, "inspectOpen"));
+            var rows = Field<List<UnityEngine.GameObject>>(hud, "rowObjects");
+            var sheet = ArenaCardInfo.For(Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries[0].Card.Unit);
+            Assert.True(rows.Count > 1, rows.Count + " " + sheet.Kind + ": " + string.Join(",", sheet.Rows.Select(r => r.Label + "=" + r.Value)));
+        }
+
+        [Fact]
+        public void StatIconsComeFromTheAssemblyResources() =>
+            Assert.All(new[] { "coin", "crown", "mouse", "sword", "target" }, n => Assert.NotNull(ArenaStatIcons.Get(n)));
 
         [Fact]
         public void DeckStoreRoundTripsDecksAndABrokenFileGivesEmptyDecksWithAWarning()

@@ -32,11 +32,12 @@ namespace Program.Tests
         }
 
         /// <summary>A match through the session: both players place a card with keys 1 and a click on the floor (gold is taken, the
-        /// hand cycles), a princess tower takes damage through its health handler and falls (a crown, the king wakes), the king
-        /// falls and the match ends with the results screen; a click on REMATCH starts the next round.</summary>
+        /// hand cycles), a princess tower takes damage through its health handler (its bar shows in both split views) and falls (a crown, the king wakes), the king
+        /// falls and the match ends with the results screen.</summary>
         [Fact]
         public void TwoLocalPlayersPlayAMatchToTheResults()
         {
+            System.IO.File.Delete(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json")); // troop decks, not another test's saved spells
             ArenaMatchRules match = StartMatch(host);
             ArenaSession session = ArenaSession.Current;
             host.Run.RunFrames(30);
@@ -59,6 +60,7 @@ namespace Program.Tests
             princess.Unit.data.healthHandler.TakeDamage(1000f, Vector3.forward);
             host.Run.RunFrames(2);
             Assert.Equal(750f, match.Health[4], 1f);
+            Assert.True(ArenaHealthbarFacing.Bars.TryGetValue(princess.Unit, out var bar) && bar && bar.GetComponent<ArenaHealthbarFacing>().OtherView, "a health bar per split view");
             princess.Unit.data.healthHandler.TakeDamage(1000f, Vector3.forward);
             host.Run.RunFrames(2);
             Assert.True(princess.Destroyed);

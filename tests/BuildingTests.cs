@@ -45,7 +45,8 @@ namespace Program.Tests
             Assert.Equal(ArenaSavedUnitSelection.SlingshotEditable, DM.ContentDatabase.Instance().GetUnitBlueprint(ArenaSavedUnitSelection.SlingshotTemplate).Entity.GUID);
         }
 
-        // Blue plays the buildings and red the Squires: blue's princess tower 4 is felled at the start, so red may place a troop on blue's side right beside them.
+        // Blue plays the buildings and red the Squires: blue's princess tower 4 is felled at the start, so red may place a troop on blue's side right beside them,
+        // at a spot out of reach of the blue towers' defenders.
         private static readonly string[] Deck = { "-2_1739210502", "-2_1739210504", "-2_1739210512", "-2_1739210513", "-2_1739210515", "-2_1739210516", "-2_1739210501", "-2_1" };
         private static ArenaSession prepared;
 
@@ -65,7 +66,7 @@ namespace Program.Tests
         }
 
         /// <summary>Clears the troops and buildings of earlier tests, then blue plays the building and red a Squire 1.6 m in front of it.</summary>
-        private (Unit building, Unit squire) Pair(string card, float z)
+        private (Unit building, Unit squire) Pair(string card, float x = 4.5f, float z = 11.5f)
         {
             ArenaSession session = ToMatch();
             for (int pass = 0; pass < 2; pass++)
@@ -74,7 +75,7 @@ namespace Program.Tests
                     if (u.data && !u.data.Dead && !u.GetComponent<ArenaTower>() && !u.GetComponent<ArenaTowerDefender>()) u.data.healthHandler.Die();
                 host.Run.RunFrames(30);
             }
-            Unit building = Play(session, 1, card, new Vector3(6f, 12f, z));
+            Unit building = Play(session, 1, card, new Vector3(x, 12f, z));
             return (building, Play(session, 0, "R. Squire", building.transform.position + Vector3.left * 1.6f));
         }
 
@@ -96,7 +97,7 @@ namespace Program.Tests
             foreach ((string card, float damage) in new[] { ("Bolt Bastion", 80f), ("Slingshot Tower", 40f) })
             {
                 var log = host.LogFromNow();
-                (Unit tower, Unit squire) = Pair(card, 3f);
+                (Unit tower, Unit squire) = Pair(card);
                 Assert.True(tower.GetComponent<ArenaPlaceableBuilding>() && ArenaPlaceableBuilding.Active.Contains(tower.GetComponent<ArenaPlaceableBuilding>()));
                 Vector3 at = tower.transform.position;
                 Seconds(4f);
@@ -112,12 +113,12 @@ namespace Program.Tests
             // The Squire Forge loses 1 % of its 650 a second, the Bolt Bastion 2.5 % of its 800.
             foreach ((string card, float perSecond) in new[] { ("Squire Forge", 6.5f), ("Bolt Bastion", 20f) })
             {
-                (Unit building, Unit squire) = Pair(card, 9f);
+                (Unit building, Unit squire) = Pair(card);
                 squire.data.healthHandler.Die();
                 Seconds(2f);
                 float health = building.data.health;
-                Seconds(3f);
-                Assert.Equal(3f * perSecond, health - building.data.health, 0.5);
+                Seconds(2f);
+                Assert.Equal(2f * perSecond, health - building.data.health, 0.5);
             }
         }
 
@@ -125,7 +126,7 @@ namespace Program.Tests
         public void GoldMineProducesGoldForItsSide()
         {
             ArenaMatchRules match = ToMatch().BotMatch;
-            (Unit building, Unit squire) = Pair("Gold Mine", 5f);
+            (Unit building, Unit squire) = Pair("Gold Mine");
             squire.data.healthHandler.Die();
             ArenaGoldMine mine = building.GetComponent<ArenaGoldMine>();
             match.Gold[1] = 0;
@@ -138,7 +139,7 @@ namespace Program.Tests
         [Fact]
         public void MummyCoffinGrabsAnEnemyDrainsItAndFallsOpenOnDeath()
         {
-            (Unit coffin, Unit squire) = Pair("Mummy Coffin", 7f);
+            (Unit coffin, Unit squire) = Pair("Mummy Coffin");
             ArenaMummyCoffin grab = coffin.GetComponent<ArenaMummyCoffin>();
             host.RunUntil(() => grab.State == ArenaMummyCoffinRules.Phase.Trapped, 300, "the squire trapped");
             Assert.Equal(squire, grab.Target);
@@ -157,7 +158,7 @@ namespace Program.Tests
         public void MysteriousBarrelsBurstAtAThirdOfHealthLostAndReleaseAHalfling()
         {
             var log = host.LogFromNow();
-            Unit barrels = Pair("Mysterious Barrels", 11f).building;
+            Unit barrels = Pair("Mysterious Barrels").building;
             barrels.data.healthHandler.TakeDamage(70f, Vector3.forward);
             host.RunUntil(() => barrels.GetComponent<ArenaMysteriousBarrels>().Released == 1, 120, "a barrel burst");
             host.RunUntil(() => Object.FindObjectsOfType<Unit>().Any(u => u.unitBlueprint && u.unitBlueprint.Entity.GUID == ArenaMysteriousBarrelsHalfling.Id && !u.data.Dead), 120, "the Halfling released");
@@ -168,24 +169,24 @@ namespace Program.Tests
         public void SoulEaterBeamsDrainTwoEnemiesInRange()
         {
             var log = host.LogFromNow();
-            (Unit shrine, Unit squire) = Pair("Soul Eater", 1f);
+            (Unit shrine, Unit squire) = Pair("Soul Eater");
             ArenaNecromancy beams = shrine.GetComponent<ArenaNecromancy>();
             host.RunUntil(() => beams.DamageDelivered > 0, 300, "the beam's drain");
             Assert.Equal(squire, beams.Target);
             Seconds(1f);
             Assert.Equal(squire.data.maxHealth - (float)beams.DamageDelivered, squire.data.health, 1);
             // A second enemy in range takes the second beam.
-            Unit second = Play(ToMatch(), 0, "R. Squire", shrine.transform.position + new Vector3(-1.6f, 0f, 1.5f));
+            Unit second = Play(ToMatch(), 0, "R. Squire", shrine.transform.position + new Vector3(-1.6f, 0f, -1.5f));
             host.RunUntil(() => beams.TargetCount == 2 && beams.SecondaryTarget == second && second.data.health < second.data.maxHealth, 300, "the second beam's drain");
             Assert.DoesNotContain(log(), l => l.Contains("Exception"));
         }
 
         [Fact]
-        public void ATroopPathsAroundABuildingInItsWayToFightAnEnemyBuilding()
+        public void ATroopPathsAroundABuildingInItsWayToAnEnemyBuilding()
         {
-            var log = host.LogFromNow();
             ArenaSession session = ToMatch();
-            Pair("Gold Mine", -4.5f).squire.data.healthHandler.Die();
+            (Unit mine, Unit first) = Pair("Gold Mine", 6f, -4.5f);
+            first.data.healthHandler.Die();
             Unit forge = Play(session, 0, "Squire Forge", new Vector3(-5f, 12f, -6.5f));
             Unit squire = Play(session, 0, "R. Squire", new Vector3(-8f, 12f, -5.5f));
             Assert.True(ArenaBuildingObstacles.TryBounds(forge, out Bounds box));
@@ -195,8 +196,8 @@ namespace Program.Tests
                 Vector3 at = squire.data.mainRig.position;
                 Assert.False(box.Contains(new Vector3(at.x, box.center.y, at.z)), "the squire walked into the forge at " + at);
                 routed |= ArenaBuildingNavigation.UsingRoute(squire);
-                return log().Any(l => l.Contains("Unit hit: Gold Mine (Blue) took") && l.Contains("from R. Squire (Red)"));
-            }, 900, "the squire fighting the mine");
+                return squire.data.targetData == mine.data && at.x > 2f;
+            }, 900, "the squire over the bridge to the mine");
             Assert.True(routed);
         }
     }

@@ -289,6 +289,105 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ARiderIsLiftedOntoItsSeatClearOfTheMountAndKeepsOffItsBody()
+        {
+            // The Club's body carries a seat just behind and into its hip; a Royal Defense rides it.
+            var seat = new GameObject("Seat").AddComponent<MountPos>();
+            seat.transform.SetParent(Club.UnitBase.GetComponent<DataHandler>().hip.transform, false);
+            seat.transform.localPosition = new Vector3(0f, 0.2f, -0.4f);
+            Club.SetCustomRider(new[] { Blueprint(3002) });
+            try
+            {
+                Unit mount = Place()[0];
+                Fight(0.1f);
+                Unit rider = Object.FindObjectsOfType<Unit>().Single(unit => unit.IsRider && unit.GetComponent<Mount>().OtherData == mount.data);
+                Rigidbody hip = rider.data.hip;
+                Assert.Equal(mount.data.mainRig, hip.GetComponent<ConfigurableJoint>().connectedBody);
+                Assert.True(Physics.GetIgnoreCollision(hip.GetComponent<Collider>(), mount.data.hip.GetComponent<Collider>()));
+                // Lifted one 0.025 step along the mount's up, where the hips overlap by no more than 0.05.
+                Assert.InRange(Vector3.Dot(hip.position - mount.data.hip.GetComponentInChildren<MountPos>().transform.position, mount.transform.up), 0.01f, 0.04f);
+            }
+            finally { Club.SetNoCustomRider(); Object.DestroyImmediate(seat.gameObject); }
+        }
+
+        [Fact(Skip = "Pending: the stand-in measures target distance before CanSeeSystem (/work/team/p001b-car-distance.diff, battle)")]
+        public void AClubMeasuresItsDistanceToACarFromTheCarsSurface()
+        {
+            UnitBlueprint car = Object.Instantiate(Club);
+            car.UnitBase = LandfallUnitDatabase.GetDatabase().UnitBaseList.Single(unit => unit.name == "Car");
+            Unit red = Place()[0];
+            car.Spawn(red.data.mainRig.position + new Vector3(4f, 0f, 0f), Quaternion.identity, Team.Blue, out Unit blue);
+            Fight(0.1f);
+            Assert.Equal(blue, red.data.targetData.unit);
+            Assert.True(blue.GetComponent<CarBodySupport>().TryDistance(red.api.GetPredictedPosition(), out float surface));
+            Assert.Equal(surface, red.data.distanceToTarget, 1);
+        }
+
+        [Fact(Skip = "Pending: the stand-in RangeWeapon honours magSize/reloadTime (/work/team/p001b-magazine.diff, battle)")]
+        public void ACannonWithAMagazineFiresItsThreeShotsThenReloads()
+        {
+            UnitBlueprint cannon = Blueprint(3003);
+            var slot = new WeaponSlotSettings { weaponId = 5001 };
+            foreach (var (key, number) in new[] { ("magSize", 3f), ("internalCooldown", 0.3f), ("reloadTime", 9f) }) slot.values.Add(new WeaponSettingValue { key = "w:@RangeWeapon#0/" + key, number = number });
+            UnitWeaponData.Set(cannon, new UnitWeaponSettings { right = slot });
+            try
+            {
+                int shots = 0;
+                Unit[] units = Place("battle-ranged.txt");
+                units[1].data.health = units[1].data.maxHealth = 1e6f;
+                ((RangeWeapon)units[0].WeaponHandler.rightWeapon).shootEvent.AddListener(() => shots++);
+                Fight(5.5f);
+                Assert.Equal(3, shots);
+            }
+            finally { UnitWeaponData.Set(cannon, null); }
+        }
+
+        [Fact]
+        public void ACannonballThroughAClubHurtsItOnceUnlessRepeatedHitsAreAllowed()
+        {
+            UnitBlueprint cannon = Blueprint(3003);
+            float damage = cannon.RightWeapon.GetComponent<RangeWeapon>().ObjectToSpawn.GetComponent<ProjectileHit>().damage;
+            try
+            {
+                foreach (float repeat in new[] { 0f, 1f })
+                {
+                    // The ball flies on through the Club's hip and torso.
+                    var slot = new WeaponSlotSettings { weaponId = 5001, projectileId = 6001 };
+                    foreach (var (key, number) in new[] { ("allowedHits", 5f), ("destroyOnHit", 0f), ("allowRepeat", repeat) }) slot.values.Add(new WeaponSettingValue { key = "p:@ProjectileHit#0/" + key, number = number });
+                    UnitWeaponData.Set(cannon, new UnitWeaponSettings { right = slot });
+                    Unit blue = Place("battle-ranged.txt")[1];
+                    Fight(0f);
+                    host.RunUntil(() => blue.data.health < blue.data.maxHealth, 300, "a cannonball hit");
+                    host.Run.RunFrames(30);
+                    Assert.Equal((1f + repeat) * damage, blue.data.maxHealth - blue.data.health, 2);
+                }
+            }
+            finally { UnitWeaponData.Set(cannon, null); }
+        }
+
+        [Fact(Skip = "Pending: the stand-in SetWeapon initialises the weapon item with its saved colours (/work/team/p001b-weapon-colours.diff, battle)")]
+        public void ACannonFiresBallsInTheProjectileColourSavedWithIt()
+        {
+            UnitBlueprint cannon = Blueprint(3003);
+            ColorPalette palette = ContentDatabase.Instance().GetUnitEditorColorPalette();
+            ColorPaletteEntry[] colors = palette.Colors;
+            var paint = new Material(Shader.Find("Standard")) { name = "Paint" };
+            palette.Colors = new[] { new ColorPaletteEntry { m_material = paint } };
+            // The projectile's colour slot comes after the weapon's own.
+            int slot = cannon.RightWeapon.GetComponent<WeaponItem>().DefaultColors.Length;
+            cannon.RightWeaponData = new PropItemData { m_colors = Enumerable.Repeat(-1, slot).Append(0).ToArray(), m_isTeamColor = new bool[slot + 1] };
+            try
+            {
+                Place("battle-ranged.txt");
+                WeaponProjectileColors ball = null;
+                Fight(0f);
+                host.RunUntil(() => ball = Object.FindObjectOfType<WeaponProjectileColors>(), 300, "a coloured cannonball");
+                Assert.True(ball.MatchesTint(paint));
+            }
+            finally { palette.Colors = colors; cannon.RightWeaponData = null; }
+        }
+
+        [Fact]
         public void BattleRules()
         {
             // Anti-tunnelling: a physical step crosses a surface; only the inward velocity is removed.

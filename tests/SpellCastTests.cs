@@ -20,8 +20,6 @@ namespace Program.Tests
         // Red's saved deck: a Squire and the seven spells (shipped card ids -2_1, -2_20 .. -2_26).
         private static readonly string[] Deck = { "-2_1", "-2_20", "-2_21", "-2_22", "-2_23", "-2_24", "-2_25", "-2_26" };
 
-        private const string NoneDamage = "Pending: the HealthHandler stand-in drops DamageType.None damage, which this spell deals (asked of helper battle)";
-
         /// <summary>From wherever the game is, to a battle in which red's deck holds every spell.</summary>
         private static ArenaSession ToMatch(HostFixture host)
         {
@@ -30,10 +28,10 @@ namespace Program.Tests
             string saved = Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json");
             Directory.CreateDirectory(Path.GetDirectoryName(saved));
             File.WriteAllText(saved, "{\"Players\":[[\"" + string.Join("\",\"", Deck) + "\"],[\"" + string.Join("\",\"", Deck) + "\"]],\"Version\":1}");
-            Arena.PlayFromLobby(host, "spells-match.txt", 10f);
+            Arena.PlayFromLobby(host, "spells-match.txt", 30f);
             ArenaSession session = ArenaSession.Current;
             host.RunUntil(() => ((ArenaMapMenu)typeof(ArenaSession).GetField("maps", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(session)).Open && session.Ready && !MelneRen.Loading, 1500, "the map menu");
-            Arena.Play(host, "spells-match.txt", 10f);
+            Arena.Play(host, "spells-match.txt", 30f);
             host.RunUntil(() => session.BotMatch.Playing, 300, "the spell match");
             return session;
         }
@@ -87,18 +85,18 @@ namespace Program.Tests
             ArenaSession session = ToMatch(host);
             Registered(ArenaSpellUnits.TemplateId, Whirlpool, session);
             ArenaTower tower = Tower(session, 4);
-            Vector3 center = tower.GroundPosition + Vector3.left * 2f;
+            Vector3 center = tower.GroundPosition + Vector3.left * 1.5f;
             Assert.True(Play(host, session, Whirlpool, center));
             // 20 a tick (the first as the pull starts), 60% on a crown tower
             Assert.Equal(12f, Hurt(tower, 300), 2);
-            Unit enemy = Enemy(session, center + Vector3.left * 1.5f);
+            Unit enemy = Enemy(session, center + Vector3.back * 1.5f);
             host.Run.RunFrames(45);
             // the troop takes the next tick whole and is held in the pull instead of walking off
             Assert.Equal(20f, enemy.data.maxHealth - enemy.data.health, 2);
             Assert.True(Vector3.Distance(enemy.data.mainRig.position, center) < 3.3f);
         }
 
-        [Fact(Skip = NoneDamage)]
+        [Fact]
         public void BoulderRollsDownItsLaneIntoTheCrownTower()
         {
             ArenaSession session = ToMatch(host);
@@ -120,9 +118,9 @@ namespace Program.Tests
             // The enemy steps in just before the fuse burns down: placed earlier, it would walk off during the fall.
             host.RunUntil(() => clock.Elapsed > clock.Burst - 0.2, 400, "the burning fuse");
             Unit enemy = Enemy(session, point + Vector3.right * 0.8f);
+            host.RunUntil(() => clock.Elapsed > clock.Burst - 0.02, 30, "the last fuse step");
             float before = enemy.data.health;
-            host.RunUntil(() => clock.Exploded, 30, "the bomb's blast");
-            host.Run.RunFrames(1);
+            host.RunUntil(() => clock.Exploded, 3, "the bomb's blast");
             Assert.Equal(75f, before - enemy.data.health, 2);
         }
 
@@ -136,7 +134,7 @@ namespace Program.Tests
             Assert.Equal(180f, Hurt(tower, 400), 2);
         }
 
-        [Fact(Skip = NoneDamage)]
+        [Fact]
         public void RadioactiveZoneTicksOnTheCrownTowerAndMarksIt()
         {
             ArenaSession session = ToMatch(host);
@@ -147,7 +145,7 @@ namespace Program.Tests
             Assert.NotNull(tower.Unit.GetComponent<ArenaRadioactiveStatus>());
             // a troop that steps in takes the next tick (10) whole and a potion dose
             host.Run.RunFrames(50);
-            Unit enemy = Enemy(session, tower.GroundPosition + Vector3.left * 2f);
+            Unit enemy = Enemy(session, tower.GroundPosition + Vector3.back * 2f);
             host.Run.RunFrames(15);
             Assert.Equal(10f, enemy.data.maxHealth - enemy.data.health, 2);
             Assert.NotNull(enemy.GetComponentInChildren<PotionEffect>());

@@ -240,6 +240,7 @@ namespace Landfall.TABS.Workshop
                     {
                         var serialized = DatabaseSerializer.Deserialize<SerializedUnitBlueprint>(File.ReadAllBytes(file));
                         UnitBlueprint unit = UnitBlueprint.DeserializedUnit(serialized, database.AssetLoader, database.LandfallContentDatabase);
+                        unit?.SetCustomUnit(0, file);
                         if (unit) database.AddUserUnitBlueprint(unit);
                     }
                     catch (Exception error) { Debug.LogWarning("Could not load custom unit " + file + ": " + error.Message); }

@@ -1012,6 +1012,7 @@ public static class GameMenus
         ServiceLocator.Register(go.AddComponent<GameStateManager>());
         ServiceLocator.Register(go.AddComponent<GlobalSettingsHandler>());
         ServiceLocator.Register(go.AddComponent<MusicHandler>());
+        ServiceLocator.Register(go.AddComponent<SoundPlayer>());
         ServiceLocator.Register(go.AddComponent<CursorVisibilityController>());
         ServiceLocator.Register(go.AddComponent<Landfall.TABS.RuntimeCleanup.RuntimeGarbageCollector>());
         ServiceLocator.Register(go.AddComponent<RuntimeReferenceService>());

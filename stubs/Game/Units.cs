@@ -533,7 +533,7 @@ public class HealthHandler : Damagable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void TakeDamage(float damage, Vector3 direction, Landfall.TABS.Unit damager = null, DamageType damageType = DamageType.Default)
     {
-        if (!data || data.Dead || damageType == DamageType.None || data.immunityForSeconds > 0f) return;
+        if (!data || data.Dead || data.immunityForSeconds > 0f) return;
         data.health = Mathf.Min(data.maxHealth, data.health - damage);
         if (damager && damage > 0f) damager.DealDamage(damage);
         if (damage >= 1f) Debug.Log("Unit hit: " + UnitLabel(data.unit) + " took " + damage.ToString("0.#") + (damager ? " from " + UnitLabel(damager) : "") + ", health " + Mathf.Max(0f, data.health).ToString("0.#") + "/" + data.maxHealth.ToString("0.#"));
@@ -567,6 +567,7 @@ public class Mount : MonoBehaviour
     public DataHandler OtherData;
     [SerializeField] private MountPos myMountPos;
     public bool IsMounted { get; private set; }
+    private bool joined;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void EnterMount(DataHandler other, MountPos mountPos)
@@ -576,7 +577,16 @@ public class Mount : MonoBehaviour
         IsMounted = true;
         DataHandler own = GetComponentInChildren<DataHandler>(true);
         if (own && own.mainRig && mountPos) transform.position += mountPos.transform.position - own.mainRig.position;
-        if (own && own.mainRig && other && other.mainRig) JointActions.AttachJoint(own.mainRig, other.mainRig, 1000f, 10f, false, false, 0f);
+        joined = false;
+    }
+
+    /// <summary>The rider's hip is jointed to the mount on the step after it mounts, as its ride pose reaches the seat.</summary>
+    private void FixedUpdate()
+    {
+        DataHandler own = GetComponentInChildren<DataHandler>(true);
+        if (joined || !IsMounted || !own || !own.hip || !OtherData || !OtherData.mainRig) return;
+        joined = true;
+        JointActions.AttachJoint(own.hip, OtherData.mainRig, 1000f, 10f, false, false, 0f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -899,6 +909,10 @@ public static class UnitBodies
         data.characterForwardObject = torso.transform;
         data.baseHeight = 1f;
         data.allRigs = root.GetComponentsInChildren<Rigidbody>(true);
+        // Riding: the pose that sits the body on a seat, following the seat's position.
+        var ride = new GameObject("Ride");
+        ride.transform.SetParent(root.transform, false);
+        Add<PoseHandler>().rideAnim = ride.AddComponent<StaticAnimation>();
         data.HoldBody(true);
     }
 }

@@ -82,6 +82,12 @@ using Debug = UnityEngine.Debug;
                     return null;
                 }
                 UnitBlueprint unit = UnitBlueprint.DeserializedUnit(serialized, database.AssetLoader, database.LandfallContentDatabase);
+                // A card whose unit base failed to register (a spell or building whose assets are missing) is left out, as the car above.
+                if (!unit.UnitBase)
+                {
+                    Debug.LogWarning("MelneRen: the card " + unit.name + " has no registered unit base, so it is left out.");
+                    return null;
+                }
                 // Marks the unit as custom content read from this file, with its icon beside it in
                 // the same folder.
                 unit.SetCustomUnit(0, path);

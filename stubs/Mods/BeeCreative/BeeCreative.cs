@@ -20,7 +20,10 @@ namespace BeeCreative
             AccessTools.Field(typeof(Unit), "m_placementSquare").SetValue(unit, square);
             unit.thickness = 1.4f;
             // the game's unit body with its parts' colliders off, under one box hull on the main rig
-            UnitBodies.Humanoid(car, null, null);
+            MeshRenderer skin = DM.ContentDatabase.Instance().LandfallContentDatabase.GetUnitBase(new DatabaseID(0, 2001)).GetComponentInChildren<MeshRenderer>();
+            UnitBodies.Humanoid(car, skin.GetComponent<MeshFilter>().sharedMesh, skin.sharedMaterial);
+            // a car turns by its drive, not as a standing body turns toward where it looks
+            DestroyImmediate(car.GetComponent<RotationHandler>());
             DataHandler data = car.GetComponent<DataHandler>();
             foreach (Collider part in car.GetComponentsInChildren<Collider>(true)) part.enabled = false;
             var hull = data.mainRig.gameObject.AddComponent<BoxCollider>();
