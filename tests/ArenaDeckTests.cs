@@ -17,15 +17,14 @@ namespace Program.Tests
         [Fact]
         public void TwoPlayersBuildDecksInNormalsTheMatchStartsAndTheDecksComeBack()
         {
-            string saved = Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json");
-            if (File.Exists(saved)) File.Delete(saved);
+            Arena.SaveDecks(null);
             Arena.PlayFromLobby(host, "launch-deck-normals.txt", 30f);
             ArenaSession session = ArenaSession.Current;
             host.RunUntil(() => Field<ArenaMapMenu>(session, "maps").Open && session.Ready && !MelneRen.Loading, 1500, "the map menu after both decks are ready");
             Arena.Play(host, "launch-deck-normals.txt", 30f);
             host.RunUntil(() => Field<ArenaMatchRules>(session, "match").Phase != ArenaMatchPhase.Lobby, 120, "the match start");
             Assert.All(Field<ArenaDeckSelection[]>(session, "decks"), d => Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, 6, 7 }, d.Cards.OrderBy(c => c)));
-            Assert.True(File.Exists(saved));
+            Assert.True(File.Exists(Arena.SavedDecks));
 
             Arena.ToLobby(host);
             Assert.All(Field<ArenaDeckSelection[]>(ArenaSession.Current, "decks"), d => Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, 6, 7 }, d.Cards.OrderBy(c => c)));

@@ -43,7 +43,7 @@ namespace Program.Tests
         [Fact]
         public void TheBotBuildsItsOwnDeckInNormals()
         {
-            System.IO.File.Delete(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json")); // red builds its deck from the first eight cards
+            Arena.SaveDecks(null); // red builds its deck from the first eight cards
             Arena.PlayFromLobby(host, "launch-bot-normals.txt", 30f);
             ArenaSession session = ArenaSession.Current;
             Assert.NotNull(ArenaDeckTests.Field<ArenaBot>(session, "bot"));

@@ -12,6 +12,19 @@ namespace Program.Tests
     internal static class Arena
     {
         internal static bool InMainMenu => SceneManager.GetActiveScene().name == "MainMenu" && GameObject.Find("MelneRen Button");
+        internal static string SavedDecks => Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json");
+
+        /// <summary>Saves one deck of shipped card ids for both players in the session's deck file, or removes the file
+        /// (the next session starts with empty decks) when deck is null.</summary>
+        internal static void SaveDecks(System.Collections.Generic.IEnumerable<string> deck)
+        {
+            string saved = SavedDecks;
+            if (deck == null) { if (File.Exists(saved)) File.Delete(saved); return; }
+            string cards = "[\"" + string.Join("\",\"", deck) + "\"]";
+            Directory.CreateDirectory(Path.GetDirectoryName(saved));
+            File.WriteAllText(saved, "{\"Players\":[" + cards + "," + cards + "],\"Version\":1}");
+        }
+
         internal static bool LobbyUp => GameObject.Find("MelneRen lobby") && ArenaSession.Current && ArenaSession.Current.Ready;
 
         internal static void ToMainMenu(HostFixture host)

@@ -37,7 +37,7 @@ namespace Program.Tests
         [Fact]
         public void TwoLocalPlayersPlayAMatchToTheResults()
         {
-            System.IO.File.Delete(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json")); // troop decks, not another test's saved spells
+            Arena.SaveDecks(null); // troop decks, not another test's saved spells
             ArenaMatchRules match = StartMatch(host);
             ArenaSession session = ArenaSession.Current;
             host.Run.RunFrames(30);

@@ -49,10 +49,7 @@ namespace Program.Tests
             if (!session || !session.Ready || !session.BotMatch.Playing || !InDeck())
             {
                 var cards = new[] { "-2_1", "-2_2", "-2_3", "-2_5", "-2_6", "-2_9", "-2_10", "-2_11" }.Where(c => c != card).Take(7).Prepend(card);
-                string deck = "[\"" + string.Join("\",\"", cards) + "\"]";
-                string saved = Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json");
-                Directory.CreateDirectory(Path.GetDirectoryName(saved));
-                File.WriteAllText(saved, "{\"Players\":[" + deck + "," + deck + "],\"Version\":1}");
+                Arena.SaveDecks(cards);
                 Arena.PlayFromLobby(host, "spells-match.txt", 10f);
                 session = ArenaSession.Current;
                 host.RunUntil(() => ArenaMatchTests.Field<ArenaMapMenu>(session, "maps").Open && session.Ready && !MelneRen.Loading, 1500, "the map menu");

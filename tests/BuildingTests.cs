@@ -53,9 +53,7 @@ namespace Program.Tests
         private ArenaSession ToMatch()
         {
             if (prepared && prepared == ArenaSession.Current && prepared.BotMatch.Playing) return prepared;
-            string decks = Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json");
-            Directory.CreateDirectory(Path.GetDirectoryName(decks));
-            File.WriteAllText(decks, "{\"Players\":[[\"" + string.Join("\",\"", Deck) + "\"],[\"" + string.Join("\",\"", Deck) + "\"]],\"Version\":1}");
+            Arena.SaveDecks(Deck);
             Arena.PlayFromLobby(host, "buildings-match.txt", 10f);
             ArenaSession session = ArenaSession.Current;
             host.RunUntil(() => Field<ArenaMapMenu>(session, "maps").Open && session.Ready && !MelneRen.Loading, 1500, "the map menu");

@@ -72,8 +72,7 @@ namespace Program.Tests
                     // The script's pointer positions count from the screen centre, where each new session's seats start.
                     foreach (string m in new[] { "mouse1", "mouse2" }) host.Input(m, "move", "960", "540");
                     // The script takes the first eight cards; a deck saved by the last match start would be toggled off.
-                    string saved = Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json");
-                    if (File.Exists(saved)) File.Delete(saved);
+                    Arena.SaveDecks(null);
                     Arena.ToLobby(host);
                     host.RunUntil(() => !MelneRen.Loading, 1200, "the lobby after the loading screen");
                     PairAndBuildDecks();

@@ -25,9 +25,7 @@ namespace Program.Tests
         {
             ArenaSession current = ArenaSession.Current;
             if (current && current.Ready && current.BotMatch.Playing && current.BotRoster.Entries.Count(e => ArenaSpellUnits.Is(e.Card.Unit)) == 7) return current;
-            string saved = Path.Combine(BepInEx.Paths.ConfigPath, "MelneRen", "decks.json");
-            Directory.CreateDirectory(Path.GetDirectoryName(saved));
-            File.WriteAllText(saved, "{\"Players\":[[\"" + string.Join("\",\"", Deck) + "\"],[\"" + string.Join("\",\"", Deck) + "\"]],\"Version\":1}");
+            Arena.SaveDecks(Deck);
             Arena.PlayFromLobby(host, "spells-match.txt", 30f);
             ArenaSession session = ArenaSession.Current;
             host.RunUntil(() => ((ArenaMapMenu)typeof(ArenaSession).GetField("maps", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(session)).Open && session.Ready && !MelneRen.Loading, 1500, "the map menu");
