@@ -31,11 +31,20 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void MiddleClickFlipsACollectionCardToItsStatSheet()
+        public void CollectionFiltersScrollsFillsAndClearsTheDeckAndMiddleClickFlipsACard()
         {
-            Arena.PlayFromLobby(host, "launch-inspect.txt");
+            Arena.SaveDecks(null);
+            Arena.PlayFromLobby(host, "launch-inspect.txt", 5.6f);
             host.Run.RunFrames(5);
             ArenaCardHud hud = Field<ArenaCardHud[]>(ArenaSession.Current, "cards")[0];
+            var deck = Field<ArenaDeckSelection[]>(ArenaSession.Current, "decks")[0];
+            string average = Field<TMPro.TextMeshProUGUI>(hud, "average").text;
+            Assert.Equal((1, 1), (Field<int>(hud, "filter"), deck.Cards.Count));
+            Assert.True(Field<ArenaDeckScroll>(hud, "scroll").Position > 0f);
+            Assert.Equal("AVG GOLD  " + Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries[deck.Cards[0]].Cost.ToString("0.0"), average);
+            Arena.Play(host, "launch-inspect.txt", 5.6f);
+            host.Run.RunFrames(5);
+            Assert.Empty(deck.Cards);
             Assert.True(Field<bool>(hud, "inspectOpen"));
             var rows = Field<List<UnityEngine.GameObject>>(hud, "rowObjects");
             var sheet = ArenaCardInfo.For(Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries[0].Card.Unit);
@@ -47,7 +56,7 @@ namespace Program.Tests
             Assert.All(new[] { "coin", "crown", "mouse", "sword", "target" }, n => Assert.NotNull(ArenaStatIcons.Get(n)));
 
         [Fact]
-        public void DeckStoreRoundTripsDecksAndABrokenFileGivesEmptyDecksWithAWarning()
+        public void DeckStoreRoundTripsDecksAndAMissingOrBrokenFileGivesEmptyDecks()
         {
             Arena.ToLobby(host);
             MelneRenRoster roster = Field<MelneRenRoster>(ArenaSession.Current, "roster");
@@ -70,6 +79,10 @@ namespace Program.Tests
                 store.Load(broken, roster);
                 Assert.All(broken, d => Assert.Empty(d.Cards));
                 Assert.Contains(log(), l => l.Contains("saved decks could not be read"));
+                File.Delete(file);
+                var quiet = host.LogFromNow();
+                store.Load(broken, roster);
+                Assert.Empty(quiet());
             }
             finally { File.Delete(file); }
         }

@@ -30,14 +30,24 @@ namespace Program.Tests
         }
     
         [Fact]
+        public void TheBotTakesItsOwnTurnsInASnakeDraft()
+        {
+            Arena.PlayFromLobby(host, "launch-draft-bot.txt", 22f);
+            ArenaSession session = ArenaSession.Current;
+            Assert.Equal(ArenaDraftMode.Draft, ArenaDeckTests.Field<ArenaDraft>(session, "draft").Mode);
+            Assert.NotNull(ArenaDeckTests.Field<ArenaBot>(session, "bot"));
+            ToMatch(session, "launch-draft-bot.txt", 22f);
+        }
+
+        [Fact]
         public void RngDraftAgainstTheHardBotFillsBothDecks()
         {
             ArenaBot.Chosen = ArenaBot.Level.Normal;
-            Arena.PlayFromLobby(host, "launch-rng-bot.txt", 40f);
+            Arena.PlayFromLobby(host, "launch-rng-bot.txt", 27f);
             ArenaSession session = ArenaSession.Current;
             Assert.Equal(ArenaDraftMode.RngDraft, ArenaDeckTests.Field<ArenaDraft>(session, "draft").Mode);
             Assert.Equal(ArenaBot.Level.Hard, ArenaDeckTests.Field<ArenaBot>(session, "bot").Difficulty);
-            ToMatch(session, "launch-rng-bot.txt", 40f);
+            ToMatch(session, "launch-rng-bot.txt", 27f);
         }
     
         [Fact]

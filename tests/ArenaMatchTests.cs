@@ -75,15 +75,32 @@ namespace Program.Tests
             Assert.Contains(log(), l => l.Contains("Unit died"));
         }
 
-        internal static void Place(HostFixture host, int player, int x)
+        /// <summary>Puts red's deck card (by default its sturdiest troop: no spell, no building) in hand slot 1, waits for its gold
+        /// and returns it.</summary>
+        internal static Landfall.TABS.UnitBlueprint CardFirst(HostFixture host, ArenaMatchRules match, ArenaSession session, int troop = -1)
+        {
+            var roster = Field<MelneRenRoster>(session, "roster");
+            var deck = Field<ArenaDeckSelection[]>(session, "decks")[0].Cards;
+            Landfall.TABS.UnitBlueprint Card(int card) => roster.Entries[deck[card]].Card.Unit;
+            if (troop < 0) troop = Enumerable.Range(0, 8).Where(c => !ArenaSpellUnits.Is(Card(c)) && !ArenaProbeScope.Footprint(Card(c)).Building)
+                .OrderByDescending(c => Card(c).health).First();
+            int[] hand = match.Cycles[0].Hand;
+            int at = Array.IndexOf(hand, troop);
+            if (at >= 0) hand[at] = hand[0];
+            hand[0] = troop;
+            host.RunUntil(() => match.Gold[0] >= roster.CostFor(Card(troop)), 600, "gold for the card");
+            return Card(troop);
+        }
+
+        internal static void Place(HostFixture host, int player, int x, int y = 500)
         {
             string mouse = "mouse" + player, keyboard = "keyboard" + player;
-            host.Input(mouse, "move", x.ToString(), "500");
+            host.Input(mouse, "move", x.ToString(), y.ToString());
             host.Input(keyboard, "down", "1");
             host.Run.RunFrames(3);
             host.Input(keyboard, "up", "1");
             host.Run.RunFrames(3);
-            host.Input(mouse, "move", (x + 20).ToString(), "500");
+            host.Input(mouse, "move", (x + 20).ToString(), y.ToString());
             host.Run.RunFrames(3);
             host.Input(mouse, "down", "Left");
             host.Run.RunFrames(3);

@@ -44,6 +44,17 @@ namespace Program.Tests
         /// <summary>A match whose decks hold the troop, the troop cycled into the side's hand, gold topped up, the card played at the point.</summary>
         internal static Unit PlayTroop(HostFixture host, string troop, string card, Vector3 point, int side = 0)
         {
+            ArenaSession session = Match(host, troop, card, side);
+            host.Run.RunFrames(1); // one purchase a frame
+            int slot = Enumerable.Range(0, 4).First(s => session.BotRoster.Entries[session.BotHandCard(side, s)].Card.Unit.Name == troop);
+            session.BotMatch.GrantIncome(side, 10);
+            Assert.True(session.BotPlay(side, slot, point, out _, out Unit unit));
+            return unit;
+        }
+
+        /// <summary>A running match whose side holds the troop in hand.</summary>
+        internal static ArenaSession Match(HostFixture host, string troop = "R. Squire", string card = "-2_1", int side = 0)
+        {
             ArenaSession session = ArenaSession.Current;
             bool InDeck() => Enumerable.Range(0, 8).Any(_ => { bool held = Enumerable.Range(0, 4).Any(s => session.BotRoster.Entries[session.BotHandCard(side, s)].Card.Unit.Name == troop); if (!held) session.BotMatch.Cycles[side].Play(0); return held; });
             if (!session || !session.Ready || !session.BotMatch.Playing || !InDeck())
@@ -57,10 +68,19 @@ namespace Program.Tests
                 host.RunUntil(() => session.BotMatch.Playing, 600, "the match");
                 Assert.True(InDeck());
             }
-            host.Run.RunFrames(1); // one purchase a frame
-            int slot = Enumerable.Range(0, 4).First(s => session.BotRoster.Entries[session.BotHandCard(side, s)].Card.Unit.Name == troop);
-            session.BotMatch.GrantIncome(side, 10);
-            Assert.True(session.BotPlay(side, slot, point, out _, out Unit unit));
+            return session;
+        }
+
+        /// <summary>A unit that no card holds, dropped into the match the way the arena drops the barrels' Halfling.</summary>
+        private Unit Drop(UnitBlueprint blueprint, Vector3 point, Team team)
+        {
+            ArenaSession session = Match(host);
+            blueprint.Spawn(point, Quaternion.Euler(0f, team == Team.Red ? 90f : -90f, 0f), team, out Unit unit);
+            foreach (GameObject root in ArenaDeploymentCollision.Roots(unit)) UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(root, session.gameObject.scene);
+            unit.UnfreezeBody();
+            unit.api.SetActive(true, null);
+            ArenaBridgeGuidance.Remember(unit, point);
+            ArenaDeploymentCollision.OnPlaced(unit);
             return unit;
         }
 
@@ -80,11 +100,66 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void CarDrivesOverTheBridgeToBluesBank()
+        public void ElephantCarriesItsRiderRoundTheTowersOverTheBridge()
+        {
+            Match(host);
+            // a player's custom unit on the game's elephant base, with a Squire riding it
+            var blueprint = ScriptableObject.CreateInstance<UnitBlueprint>();
+            AccessTools.Field(typeof(UnitBlueprint), "m_entity").SetValue(blueprint, new DatabaseEntity(new DatabaseID(-2, 900001), "R. Sacred Elephant"));
+            blueprint.UnitBase = DM.ContentDatabase.Instance().LandfallContentDatabase.GetUnitBase(new DatabaseID(0, 2002));
+            blueprint.health = 3000f;
+            blueprint.SetCustomUnit(0, "elephant.unit");
+            blueprint.SetCustomRider(new[] { ArenaShippedUnits.Cards().First(c => c.Item2.Name == "R. Squire").Item2 });
+            Unit elephant = Drop(blueprint, new Vector3(-8f, 12f, 2f), Team.Red);
+            Unit rider = elephant.spawnedObjects.Select(o => o.GetComponent<Unit>()).First(u => u && u != elephant);
+            Assert.True(ArenaIceGiantTowerPassage.Elephant(elephant) && ArenaLargeUnitBody.IsLarge(elephant));
+            CrossesOverTheBridge(elephant, 600);
+            Assert.True(elephant.GetComponent<ArenaElephantNavigation>());
+            Assert.Equal(elephant, ArenaMountedBody.Root(rider));
+            Assert.InRange(rider.data.mainRig.position.x - elephant.data.mainRig.position.x, -0.3f, 0.3f);
+        }
+
+        [Fact]
+        public void BarrelRollerPassesTroopsAndBlowsUpOnceAtAnEnemyTowerSparingAllies()
+        {
+            ArenaSession session = Match(host);
+            ArenaTower tower = session.Towers.Where(t => !t.Destroyed && t.Unit.Team == Team.Blue && t.Index != 3).OrderBy(t => Mathf.Abs(t.GroundPosition.z - 7.27f)).First();
+            UnitBlueprint Card(string name) => ArenaShippedUnits.Cards().First(c => c.Item2.Name == name).Item2;
+            Unit ally = Drop(Card("R. Giant"), tower.AimPoint(new Vector3(0f, 12f, 7.27f)) + new Vector3(-0.9f, 0f, 0.6f), Team.Red);
+            Unit enemy = Drop(Card("R. Squire"), new Vector3(3.5f, 12f, 7.27f), Team.Blue);
+            Unit roller = Drop(DM.ContentDatabase.Instance().LandfallContentDatabase.GetUnitBlueprint(new DatabaseID(0, 846602731)), new Vector3(1.5f, 12f, 7.27f), Team.Red);
+            var log = host.LogFromNow();
+            for (int i = 0; i < 900 && !roller.data.Dead; i++)
+            {
+                host.Run.RunFrames(1);
+                Assert.True(!roller.data.targetData || roller.data.targetData == tower.Unit.data, "the roller targets " + roller.data.targetData);
+            }
+            host.Run.RunFrames(30);
+            string[] lines = log().ToArray();
+            Assert.True(roller.data.Dead && !ally.data.Dead);
+            Assert.Single(lines, l => l.Contains(tower.Unit.name + " (Blue) took 120 from Barrel Roller (Red)"));
+            Assert.DoesNotContain(lines, l => l.Contains("R. Giant (Red) took 120"));
+        }
+
+        [Fact]
+        public void CarDrivesOverTheBridgeToBluesBankAndHeadbuttsFromItsNose()
         {
             Unit car = PlayTroop(host, "R. The car", "-2_27", new Vector3(-8f, 12f, 2f));
             Assert.True(ArenaLargeUnitBody.IsVehicle(car));
             CrossesOverTheBridge(car, 1500);
+            // a blast at the car's centre two metres short of the tower: its one-metre radius reaches the tower only from the hull's nose
+            ArenaTower tower = ArenaSession.Current.Towers.Where(t => !t.Destroyed && t.Unit.Team == Team.Blue && t.Index != 3).OrderBy(t => Mathf.Abs(t.GroundPosition.z - 7.27f)).First();
+            Vector3 front = tower.AimPoint(new Vector3(0f, 12f, 7.27f));
+            ArenaMountedBody.Shift(car, front - new Vector3(2f, 0f, 0f) - car.data.mainRig.position + Vector3.up * (car.data.mainRig.position.y - front.y));
+            car.data.mainRig.rotation = Quaternion.Euler(0f, 90f, 0f);
+            car.data.targetData = tower.Unit.data;
+            var blast = new GameObject("Ram").AddComponent<Explosion>();
+            blast.transform.SetParent(car.data.mainRig.transform, false);
+            (blast.explodeOnStart, blast.radius, blast.damage) = (false, 1f, 50f);
+            (float health, Vector3 at) = (tower.Unit.data.health, blast.transform.position);
+            blast.Explode();
+            Assert.Equal(health - 50f, tower.Unit.data.health);
+            Assert.True(blast.transform.position == at, "the blast is put back where it was");
         }
 
         [Fact]
@@ -151,6 +226,31 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void WithoutBetterTracingAMatchStillSendsTroopsOverTheBridgeToTheTower()
+        {
+            // the staged host in its own process, started without part 001, on saved decks of eight troops
+            string game = Path.Combine(Path.GetTempPath(), "nav-without-tracing-" + System.Environment.ProcessId);
+            if (Directory.Exists(game)) Directory.Delete(game, true);
+            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config", "MelneRen"));
+            string deck = "[\"-2_1\",\"-2_2\",\"-2_3\",\"-2_4\",\"-2_5\",\"-2_6\",\"-2_8\",\"-2_10\"]";
+            File.WriteAllText(Path.Combine(game, "BepInEx", "config", "MelneRen", "decks.json"), "{\"Players\":[" + deck + "," + deck + "],\"Version\":1}");
+            string dir = System.AppContext.BaseDirectory, script = null;
+            while ((script = Path.Combine(dir, "tests", "scripts", "nav-troop-match.txt")) != null && !File.Exists(script)) dir = Path.GetDirectoryName(dir);
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            foreach (string arg in new[] { Path.Combine(System.AppContext.BaseDirectory, "Host.dll"), "--frames", "3000", "--game", game, "--input", script, "--without", "BetterTracing" }) start.ArgumentList.Add(arg);
+            var lines = new List<string>();
+            using (var run = System.Diagnostics.Process.Start(start))
+            {
+                for (string line; (line = run.StandardOutput.ReadLine()) != null && !lines.Any(l => l.StartsWith("[Info   :Unity Log] Unit hit: Club (Blue) took") && l.Contains("(Red)"));) lines.Add(line);
+                if (!run.HasExited) run.Kill();
+            }
+            Directory.Delete(game, true);
+            Assert.DoesNotContain(lines, l => l.Contains("Loading [Better Tracing"));
+            Assert.Contains(lines, l => l.Contains("MelneRen loading: Match prepared"));
+            Assert.Contains(lines, l => l.StartsWith("[Info   :Unity Log] Unit hit: Club (Blue) took") && l.Contains("(Red)"));
+        }
+
+        [Fact]
         public void PartOneIntegrationsBindThroughReflection()
         {
             Arena.ToMainMenu(host);
@@ -207,6 +307,22 @@ namespace Program.Tests
             Assert.True(field.Traversable(new P(-5f, 7.27f), new P(5f, 7.27f)));
             Assert.False(field.Traversable(new P(-5f, 0f), new P(5f, 0f)));
             Assert.False(field.Constrain(new P(0f, 0f), new P(1f, 0f), 30f, 0.3f, out _));
+        }
+
+        [Fact]
+        public void TowerPathsEndAtTheFootprintAndCrossByTheBridge()
+        {
+            if (!ArenaSession.Current || !ArenaSession.Current.Ready) Arena.ToLobby(host);
+            ArenaTower tower = ArenaSession.Current.Towers.First(t => !t.Destroyed && t.Unit.Team == Team.Blue && t.Index != 3);
+            Bounds reach = tower.DamageBounds;
+            reach.Expand(new Vector3(0.8f, 0f, 0.8f));
+            var near = new Vector3(reach.max.x + 3f, 12f, reach.center.z + 0.5f);
+            Pathfinding.ABPath path = ArenaTowerPathEndpoint.Construct(near, tower.GroundPosition, null, Entity.Null);
+            Assert.Equal((reach.max.x, near.z, tower.GroundPosition.y), (path.endPoint.x, path.endPoint.z, path.endPoint.y));
+            // from red's bank the path ends on the lane's bridge deck
+            Assert.Equal(-3.672f, ArenaTowerPathEndpoint.Construct(new Vector3(-10f, 12f, tower.GroundPosition.z), tower.GroundPosition, null, Entity.Null).endPoint.x, 3);
+            // a car has passed the tower's front once its rear is 1.2 beyond it, or its nose is at it while facing downfield
+            Assert.Equal((true, true, false), (ArenaCarTowerApproach.PassedFront(5f, 3.7f, 5f, 0f), ArenaCarTowerApproach.PassedFront(5.04f, 7f, 5f, 0.95f), ArenaCarTowerApproach.PassedFront(5.2f, 7f, 5f, 0.95f)));
         }
 
         [Fact]

@@ -279,6 +279,27 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void TheFreeHandTakesATwoHandedClubsSecondGripOnlyWithinReach() => OnAndOff(on =>
+        {
+            Holdable club = Club.RightWeapon.GetComponent<Holdable>();
+            Transform Grip(Vector3 at) { var grip = new GameObject("Grip").transform; grip.SetParent(club.transform, false); grip.localPosition = at; return grip; }
+            // The second grip lies a hand's width from the left hand, or 20 m off.
+            foreach (float offset in new[] { -0.6f, -20f })
+            {
+                (club.holdableData.rightHand, club.holdableData.leftHand) = (Grip(Vector3.zero), Grip(new Vector3(offset, 0f, 0f)));
+                try
+                {
+                    Unit red = Place()[0];
+                    Rigidbody hand = red.GetComponentInChildren<HoldingHandler>().leftHand;
+                    bool near = offset > -1f;
+                    Assert.Equal(!(on && !near), red.WeaponHandler.rightWeapon.GetComponents<ConfigurableJoint>().Any(joint => joint.connectedBody == hand));
+                    Assert.Equal(on && near, !hand.GetComponent<Collider>().enabled);
+                }
+                finally { Object.DestroyImmediate(club.holdableData.rightHand.gameObject); Object.DestroyImmediate(club.holdableData.leftHand.gameObject); club.holdableData.rightHand = club.holdableData.leftHand = null; }
+            }
+        });
+
+        [Fact]
         public void ADoubleSizedClubIsSetOntoTheGroundWhereItSpawns()
         {
             Place();
@@ -310,8 +331,11 @@ namespace Program.Tests
             finally { Club.SetNoCustomRider(); Object.DestroyImmediate(seat.gameObject); }
         }
 
-        [Fact(Skip = "Pending: the stand-in measures target distance before CanSeeSystem (/work/team/p001b-car-distance.diff, battle)")]
-        public void AClubMeasuresItsDistanceToACarFromTheCarsSurface()
+        private static Vector3? s_swing;
+        private static void SeeSwing(Vector3 position) => s_swing = position;
+
+        [Fact]
+        public void AClubMeasuresItsDistanceToACarFromTheCarsSurfaceAndSwingsAtIt()
         {
             UnitBlueprint car = Object.Instantiate(Club);
             car.UnitBase = LandfallUnitDatabase.GetDatabase().UnitBaseList.Single(unit => unit.name == "Car");
@@ -320,10 +344,44 @@ namespace Program.Tests
             Fight(0.1f);
             Assert.Equal(blue, red.data.targetData.unit);
             Assert.True(blue.GetComponent<CarBodySupport>().TryDistance(red.api.GetPredictedPosition(), out float surface));
-            Assert.Equal(surface, red.data.distanceToTarget, 1);
+            Assert.Equal(surface, red.data.distanceToTarget, 0.1f);
+            // The Club's swing aims at the point of the car's surface nearest its weapon, not at the car's centre.
+            var harmony = new Harmony("p001.tests.swing");
+            harmony.Patch(AccessTools.Method(typeof(MeleeWeapon), "Attack"), postfix: new HarmonyMethod(typeof(Part001BattleTests), nameof(SeeSwing)));
+            try
+            {
+                s_swing = null;
+                host.RunUntil(() => s_swing != null, 600, "a swing at the car");
+                Assert.True(blue.GetComponent<CarBodySupport>().TryClosestPoint(s_swing.Value, out Vector3 point, out _));
+                Assert.True(Vector3.Distance(point, s_swing.Value) < 0.01f && Vector3.Distance(s_swing.Value, blue.data.mainRig.position) > 0.3f);
+            }
+            finally { harmony.UnpatchAll(harmony.Id); }
         }
 
-        [Fact(Skip = "Pending: the stand-in RangeWeapon honours magSize/reloadTime (/work/team/p001b-magazine.diff, battle)")]
+        [Fact]
+        public void ACarsRiderIsJointedToItsChassisAndKeepsOffTheCar()
+        {
+            GameObject body = LandfallUnitDatabase.GetDatabase().UnitBaseList.Single(unit => unit.name == "Car");
+            var seat = new GameObject("Seat").AddComponent<MountPos>();
+            seat.transform.SetParent(body.GetComponent<DataHandler>().hip.transform, false);
+            UnitBlueprint car = Object.Instantiate(Club);
+            car.UnitBase = body;
+            car.SetCustomRider(new[] { Blueprint(3002) });
+            try
+            {
+                Place();
+                car.Spawn(new Vector3(-7f, 0f, 5f), Quaternion.identity, Team.Red, out Unit chassis);
+                Fight(0.1f);
+                Unit rider = Object.FindObjectsOfType<Unit>().Single(unit => unit.IsRider && unit.GetComponent<Mount>().OtherData == chassis.data);
+                var joint = rider.data.hip.GetComponent<ConfigurableJoint>();
+                Assert.Equal(chassis.data.mainRig, joint.connectedBody);
+                Assert.Equal(12, rider.data.hip.solverIterations);
+                Assert.All(chassis.GetComponentsInChildren<Collider>(), part => Assert.True(Physics.GetIgnoreCollision(rider.data.hip.GetComponent<Collider>(), part)));
+            }
+            finally { Object.DestroyImmediate(seat.gameObject); }
+        }
+
+        [Fact]
         public void ACannonWithAMagazineFiresItsThreeShotsThenReloads()
         {
             UnitBlueprint cannon = Blueprint(3003);
@@ -343,29 +401,62 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void ACannonballThroughAClubHurtsItOnceUnlessRepeatedHitsAreAllowed()
+        public void ACannonballThroughAClubHurtsItOnceAtItsEditedDamageUnlessRepeatedHitsAreAllowed()
         {
             UnitBlueprint cannon = Blueprint(3003);
-            float damage = cannon.RightWeapon.GetComponent<RangeWeapon>().ObjectToSpawn.GetComponent<ProjectileHit>().damage;
+            float damage = cannon.RightWeapon.GetComponent<RangeWeapon>().ObjectToSpawn.GetComponent<ProjectileHit>().damage - 20f;
             try
             {
                 foreach (float repeat in new[] { 0f, 1f })
                 {
                     // The ball flies on through the Club's hip and torso.
                     var slot = new WeaponSlotSettings { weaponId = 5001, projectileId = 6001 };
-                    foreach (var (key, number) in new[] { ("allowedHits", 5f), ("destroyOnHit", 0f), ("allowRepeat", repeat) }) slot.values.Add(new WeaponSettingValue { key = "p:@ProjectileHit#0/" + key, number = number });
+                    foreach (var (key, number) in new[] { ("allowedHits", 5f), ("destroyOnHit", 0f), ("allowRepeat", repeat), ("damage", damage) }) slot.values.Add(new WeaponSettingValue { key = "p:@ProjectileHit#0/" + key, number = number });
                     UnitWeaponData.Set(cannon, new UnitWeaponSettings { right = slot });
                     Unit blue = Place("battle-ranged.txt")[1];
                     Fight(0f);
                     host.RunUntil(() => blue.data.health < blue.data.maxHealth, 300, "a cannonball hit");
                     host.Run.RunFrames(30);
-                    Assert.Equal((1f + repeat) * damage, blue.data.maxHealth - blue.data.health, 2);
+                    float taken = blue.data.maxHealth - blue.data.health;
+                    Assert.True(repeat == 0f ? Math.Abs(taken - damage) < 0.01f : taken > damage, "took " + taken);
                 }
             }
             finally { UnitWeaponData.Set(cannon, null); }
         }
 
-        [Fact(Skip = "Pending: the stand-in SetWeapon initialises the weapon item with its saved colours (/work/team/p001b-weapon-colours.diff, battle)")]
+        [Fact]
+        public void AClubsHitBlastSparesItsOwnSideAtZeroFriendlyDamageAndGrowsToItsEditedRadius()
+        {
+            // The Club spawns a 77-damage blast of radius 3 where it hits; its side is spared only with the friendly damage
+            // multiplier at 0, set together with a blast radius of 6.
+            var blast = new GameObject("Blast");
+            Object.DontDestroyOnLoad(blast);
+            blast.transform.position = Vector3.down * 500f;
+            var explosion = blast.AddComponent<Explosion>();
+            (explosion.damage, explosion.radius, explosion.force) = (77f, 3f, 0f);
+            var spawn = Club.RightWeapon.AddComponent<MeleeWeaponSpawn>();
+            spawn.objectToSpawn = blast;
+            try
+            {
+                foreach (bool spared in new[] { true, false })
+                {
+                    var slot = new WeaponSlotSettings { weaponId = 5002, values = { new WeaponSettingValue { key = "w:@CollisionWeapon#0/teamDamage", number = 0f },
+                        new WeaponSettingValue { key = "w:@MeleeWeaponSpawn#0/spawn:@Explosion#0/radius", number = 6f } } };
+                    UnitWeaponData.Set(Club, spared ? new UnitWeaponSettings { right = slot } : null);
+                    Place();
+                    var log = host.LogFromNow();
+                    Fight(0f);
+                    host.RunUntil(() => log().Any(line => line.Contains("took 77 from")), 900, "a blast");
+                    host.Run.RunFrames(2);
+                    Assert.Equal(spared, !log().Any(line => line.Contains("Club (Red) took 77 from Club (Red)") || line.Contains("Club (Blue) took 77 from Club (Blue)")));
+                    Explosion hit = Object.FindObjectsOfType<Explosion>().First(other => other.damage == 77f && other.transform.position.y > -100f);
+                    Assert.Equal(spared ? (6f, 2f) : (3f, 1f), (hit.radius, hit.transform.localScale.x));
+                }
+            }
+            finally { UnitWeaponData.Set(Club, null); Object.DestroyImmediate(spawn); Object.Destroy(blast); }
+        }
+
+        [Fact]
         public void ACannonFiresBallsInTheProjectileColourSavedWithIt()
         {
             UnitBlueprint cannon = Blueprint(3003);

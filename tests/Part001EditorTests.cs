@@ -3,6 +3,7 @@ using System.Linq;
 using DM;
 using Landfall.TABS;
 using Landfall.TABS.AI.Components.Modifiers;
+using Landfall.TABS.AI.Components.Tags;
 using Landfall.TABS.UnitEditor;
 using Landfall.TABS.Workshop;
 using Tabs.PersistentHealth.Mod;
@@ -138,6 +139,93 @@ namespace Program.Tests
             Assert.NotNull(unit.GetComponentInChildren<SpawnerAbilityBehaviour>());
         }
 
+        /// <summary>An item asset of the content database with its entity id, under a root kept across scenes.</summary>
+        private static T Item<T>(int id, string name) where T : Component
+        {
+            var asset = new GameObject(name);
+            Object.DontDestroyOnLoad(asset);
+            T item = asset.AddComponent<T>();
+            HarmonyLib.AccessTools.Field(typeof(T), "m_entity").SetValue(item, new DatabaseEntity(new DatabaseID(0, id), name));
+            ContentDatabase.Instance().AssetLoader.AddAsset(new DatabaseID(0, id), asset);
+            return item;
+        }
+
+        [Fact]
+        public void AFormationAndBehaviourProfileSetInTheCreatorAreSavedAndTheReloadedUnitSpawnsWithThem()
+        {
+            UnitEditorManager editor = OpenCreator();
+            host.Input("ui", "click", "Weapon Club");
+            // The plug-in's formation and behaviour pages are missing; their edit is the creator's draft.
+            UnitBlueprint draft = UnitEditorDraft.ForEditor(editor);
+            UnitFormationData.Set(draft, new UnitFormation { units = { new FormationMember { unit = new DatabaseID(0, 3002), right = 2f } } });
+            string targeting = typeof(EnemyLeastWeightTargeting).FullName;
+            UnitBehaviourData.Set(draft, new UnitBehaviourSettings { profiles = new[] { new BehaviourProfile { type = targeting, targeting = true, fields = new[] { BehaviourRules.RadiusField }, values = new[] { 5f } } } });
+            var (unit, file) = SaveReloadSpawn(editor);
+            Assert.NotNull(UnitFormationData.ExtractPayload(file, UnitFormationData.JsonKey));
+            Assert.NotNull(UnitFormationData.ExtractPayload(file, "betterTracingBehaviour"));
+            Assert.False(BehaviourRules.InRadius(6f, UnitBehaviourData.Profile(unit.unitBlueprint, targeting, true)));
+            Assert.Equal("Royal Defense", unit.GetComponent<FormationSpawnGroup>().Members.Single().unitBlueprint.Name);
+        }
+
+        [Fact]
+        public void ColoursPickedForAnEquippedItemGoToItsPrivateCopyWhichIsSavedAndWorn()
+        {
+            var hat = Item<CharacterItem>(7004, "Hat");
+            var felt = hat.gameObject.AddComponent<MeshRenderer>();
+            felt.sharedMaterial = new Material(Shader.Find("Standard"));
+            hat.DefaultColors = new[] { new CharacterItem.RendererMaterialWrapper { renderer = felt, m_paletteIndex = 3, m_hasTeamColor = true } };
+            ColorPalette palette = ContentDatabase.Instance().GetUnitEditorColorPalette();
+            ColorPaletteEntry[] colors = palette.Colors;
+            var paint = new Material(Shader.Find("Standard")) { name = "Paint" };
+            palette.Colors = new[] { new ColorPaletteEntry { m_material = paint } };
+            try
+            {
+                UnitEditorManager editor = OpenCreator();
+                var shared = new PropItemData();
+                editor.EquipNewProp(hat, shared);
+                var worn = (System.Collections.Generic.List<UnitEditorManager.EquipedClothingWrapper>)HarmonyLib.AccessTools.Field(typeof(UnitEditorManager), "equipedClothes").GetValue(editor);
+                PropItemData copy = worn.Single().propData;
+                // The copy holds every colour slot of the item; the creator's colour pick changes only it.
+                Assert.Equal(new[] { 3 }, copy.m_colors);
+                Assert.Equal(new[] { true }, copy.m_isTeamColor);
+                (copy.m_colors[0], copy.m_isTeamColor[0]) = (0, false);
+                Assert.Empty(shared.m_colors ?? new int[0]);
+                var (unit, _) = SaveReloadSpawn(editor);
+                Assert.Equal(0, unit.unitBlueprint.m_propData.Single().m_colors[0]);
+                Assert.Equal(paint, unit.GetComponentsInChildren<CharacterItem>().Single(item => item.Entity.Name == "Hat").GetComponent<MeshRenderer>().sharedMaterial);
+            }
+            finally { palette.Colors = colors; }
+        }
+
+        [Fact]
+        public void ATechnicalItemsAbilitySwitchedOffInTheCreatorIsSavedAndSpawnsInactive()
+        {
+            var blink = Item<SpecialAbility>(7003, "Blink");
+            blink.gameObject.AddComponent(System.AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType("TIComponents.AddMeleeBlinkBehaviour")).First(type => type != null));
+            UnitEditorManager editor = OpenCreator();
+            host.Input("ui", "click", "Weapon Club");
+            editor.EquipNewAbility(blink);
+            // The plug-in's ability panel is missing; its edit is the equipped ability's slot of the creator.
+            UnitAbilityData.ForEditor(editor).slots.Add(new WeaponSlotSettings { weaponId = 7003, values = { new WeaponSettingValue { key = "a:ti/enabled", number = 0f } } });
+            var (unit, file) = SaveReloadSpawn(editor);
+            Assert.Contains("a:ti/enabled", file);
+            Assert.False(unit.GetComponentsInChildren<SpecialAbility>(true).Single().gameObject.activeSelf);
+            Assert.Null(unit.GetComponentInChildren<BlinkDagger>(true));
+        }
+
+        [Fact]
+        public void EachBodyKeepsItsOwnRiderProfileAndTheSavedUnitSpawnsWithItsRider()
+        {
+            UnitEditorManager editor = OpenCreator();
+            foreach (string button in new[] { "Body Elephant", "Rider Royal Defense", "Body Humanoid" }) host.Input("ui", "click", button);
+            Assert.Empty(UnitRiderRuntime.ForEditor(editor).slots);
+            host.Input("ui", "click", "Body Elephant");
+            Assert.Equal(3002, UnitRiderRuntime.ForEditor(editor).riderIds.Single());
+            var (unit, file) = SaveReloadSpawn(editor);
+            Assert.Contains("betterTracingRiders", file);
+            Assert.Contains(Object.FindObjectsOfType<Unit>(), rider => rider.IsRider && rider.GetComponent<Mount>().OtherData == unit.data && rider.unitBlueprint.Name == "Royal Defense");
+        }
+
         [Fact]
         public void EachStoreRidesTheUnitJsonUnderItsKeyThroughSaveAndLoad()
         {
@@ -182,6 +270,26 @@ namespace Program.Tests
                 Assert.Single(loaded.MovementComponents.OfType<FleeDistance>());
             }
             Assert.Contains(log(), line => line.Contains("Could not read Flee Distance settings"));
+        }
+
+        [Fact]
+        public void AnIceArrowUnitStartsWithoutDamageAndAChosenOneIsSavedAsChosenWhileAStoredOneLoadsAsNoDamage()
+        {
+            var shot = Item<ProjectileEntity>(7005, "Ice Arrow");
+            shot.gameObject.AddComponent<ProjectileHit>();
+            shot.gameObject.AddComponent<ProjectileHitAddEffect>().EffectPrefab = new GameObject("Ice").AddComponent<Effect_IceArrow>();
+            shot.GetComponent<ProjectileHitAddEffect>().EffectPrefab.transform.SetParent(shot.transform);
+            UnitEditorManager editor = OpenCreator();
+            host.Input("ui", "click", "Weapon Cannon");
+            editor.EquipProjectile(shot, true);
+            // The Ice Arrow's native band is no damage; the damage slider is then set to 1.
+            Assert.Equal(IceArrowDamage.NoDamage, editor.GetStatValue(UnitEditorManager.StatsWrapper.UnitStat.Damage));
+            editor.SetStatValue(UnitEditorManager.StatsWrapper.UnitStat.Damage, 1f);
+            var (unit, file) = SaveReloadSpawn(editor);
+            Assert.Equal(IceArrowDamage.ChosenOne, unit.unitBlueprint.damageMultiplier);
+            ContentDatabase database = ContentDatabase.Instance();
+            var stored = JsonUtility.FromJson<SerializedUnitBlueprint>(file.Replace(IceArrowDamage.ChosenOne.ToString(System.Globalization.CultureInfo.InvariantCulture), "1"));
+            Assert.Equal(IceArrowDamage.NoDamage, UnitBlueprint.DeserializedUnit(stored, database.AssetLoader, database.LandfallContentDatabase).damageMultiplier);
         }
 
         [Fact]

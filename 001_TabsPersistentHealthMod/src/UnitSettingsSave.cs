@@ -14,7 +14,7 @@ namespace Tabs.PersistentHealth.Mod
 {
     /// <summary>
     /// A settings store with no save members of its own (abilities with the spawner's keys, riders,
-    /// behaviour profiles, the creator's extra stats): its value rides the unit JSON under its key.
+    /// behaviour profiles in their serialized form, the creator's extra stats): its value rides the unit JSON under its key.
     /// </summary>
     internal sealed class UnitJsonKey
     {
@@ -23,7 +23,7 @@ namespace Tabs.PersistentHealth.Mod
         {
             new UnitJsonKey("betterTracingAbilities", typeof(UnitAbilitySettings), UnitAbilityData.Get, (unit, value) => UnitAbilityData.Set(unit, (UnitAbilitySettings)value)),
             new UnitJsonKey("betterTracingRiders", typeof(UnitRiderSettings), unit => UnitRiderData.Get(unit)?.slots?.Length > 0 ? UnitRiderData.Get(unit) : null, (unit, value) => UnitRiderData.Set(unit, (UnitRiderSettings)value)),
-            new UnitJsonKey("betterTracingBehaviour", typeof(UnitBehaviourSettings), UnitBehaviourData.Get, (unit, value) => UnitBehaviourData.Set(unit, (UnitBehaviourSettings)value)),
+            new UnitJsonKey("betterTracingBehaviour", typeof(SerializedUnitBehaviour), unit => UnitBehaviourData.Get(unit) is UnitBehaviourSettings data ? SerializedUnitBehaviour.From(data) : null, (unit, value) => UnitBehaviourData.Set(unit, ((SerializedUnitBehaviour)value).Restore())),
             Stats,
         };
         private readonly ConditionalWeakTable<SerializedUnitBlueprint, object> serialized = new ConditionalWeakTable<SerializedUnitBlueprint, object>();
@@ -68,6 +68,25 @@ namespace Tabs.PersistentHealth.Mod
         internal void Restore(SerializedUnitBlueprint data, UnitBlueprint unit)
         {
             if (data != null && unit != null && serialized.TryGetValue(data, out object value)) set(unit, value);
+        }
+    }
+
+    /// <summary>
+    /// The creator's formation and behaviour profiles (it has no page of its own for them): a draft blueprint
+    /// filled from the loaded unit, written to the blueprint the creator saves.
+    /// </summary>
+    internal static class UnitEditorDraft
+    {
+        private static readonly ConditionalWeakTable<UnitEditorManager, UnitBlueprint> Drafts = new ConditionalWeakTable<UnitEditorManager, UnitBlueprint>();
+
+        internal static UnitBlueprint ForEditor(UnitEditorManager manager) => Drafts.GetValue(manager, _ => ScriptableObject.CreateInstance<UnitBlueprint>());
+
+        internal static void Load(UnitEditorManager manager, UnitBlueprint unit) => Copy(ForEditor(manager), unit);
+
+        internal static void Copy(UnitBlueprint unit, UnitBlueprint source)
+        {
+            UnitFormationData.Set(unit, UnitFormationData.Get(source));
+            UnitBehaviourData.Copy(unit, source);
         }
     }
 
@@ -141,6 +160,7 @@ namespace Tabs.PersistentHealth.Mod
             FleeDistanceData.LoadEditor(__instance, blueprint);
             UnitBaseData.LoadEditor(__instance, blueprint);
             UnitWeaponData.LoadEditor(__instance, blueprint);
+            UnitEditorDraft.Load(__instance, blueprint);
         }
     }
 
@@ -153,6 +173,7 @@ namespace Tabs.PersistentHealth.Mod
             FleeDistanceData.ClearEditor(__instance);
             UnitBaseData.ClearEditor(__instance);
             UnitWeaponData.ClearEditor(__instance);
+            UnitEditorDraft.Load(__instance, null);
         }
     }
 
@@ -166,6 +187,7 @@ namespace Tabs.PersistentHealth.Mod
             FleeDistanceData.EditorBlueprint(__instance, __result);
             UnitBaseData.EditorBlueprint(__instance, __result);
             UnitWeaponData.EditorBlueprint(__instance, __result);
+            UnitEditorDraft.Copy(__result, UnitEditorDraft.ForEditor(__instance));
         }
     }
 

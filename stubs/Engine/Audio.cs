@@ -49,7 +49,7 @@ namespace UnityEngine
     public class AudioSource : Behaviour
     {
         [NonSerialized] private bool playing, paused;
-        [NonSerialized] private float position, mark;
+        [NonSerialized] private float position, mark, oneShotEnd = float.NegativeInfinity;
         private AudioClip clipField;
 
         public AudioClip clip { get => clipField; set { clipField = value; position = 0f; } }
@@ -77,7 +77,7 @@ namespace UnityEngine
             if (playing && position >= length) { if (loop && length > 0f) position %= length; else { playing = false; position = 0f; } }
             return position;
         }
-        public bool isPlaying { get { Advance(); return playing && !paused && isActiveAndEnabled; } }
+        public bool isPlaying { get { Advance(); return (playing && !paused || Time.unscaledTime < oneShotEnd) && isActiveAndEnabled; } }
         public float time { get => Advance(); set { Advance(); position = Mathf.Max(0f, value); } }
         public int timeSamples
         {
@@ -91,8 +91,9 @@ namespace UnityEngine
             playing = clipField;
             paused = false;
         }
-        public void PlayOneShot(AudioClip clip) { }
-        public void Stop() { playing = paused = false; position = 0f; }
+        /// <summary>A one-shot plays over the source's own clip; the source counts as playing until it ends.</summary>
+        public void PlayOneShot(AudioClip clip) { if (clip) oneShotEnd = Mathf.Max(oneShotEnd, Time.unscaledTime + clip.length / Mathf.Max(0.01f, Mathf.Abs(pitch))); }
+        public void Stop() { playing = paused = false; position = 0f; oneShotEnd = float.NegativeInfinity; }
         public void Pause() { Advance(); paused = true; }
         public void UnPause() { Advance(); paused = false; }
 

@@ -59,6 +59,7 @@ public class RangeWeapon : Weapon
     public UnityEvent getAttackCallEvent = new UnityEvent(), shootEvent = new UnityEvent();
     [SerializeField] private AudioPathData soundPathData;
     private float spawnDelayCounter;
+    private int magazineShots;
     private ShootPosition shootPosition;
 
     protected override void Awake()
@@ -73,15 +74,18 @@ public class RangeWeapon : Weapon
     {
         if (IsOnCooldown() || !ObjectToSpawn) return;
         ResetCooldown();
+        // A magazine fires its shots a cooldown apart, winding up before the first only unless asked, then reloads.
+        bool windUp = magazineShots == 0 || useSpawnDelayForEveryShot;
+        if (magSize > 1 && ++magazineShots >= magSize) { magazineShots = 0; internalCounter -= reloadTime; }
         getAttackCallEvent?.Invoke();
-        StartCoroutine(DelayShoot(position, targetRig, forcedDirection));
+        StartCoroutine(DelayShoot(position, targetRig, forcedDirection, windUp));
     }
 
-    /// <summary>Waits the wind-up, then fires the attack's projectiles.</summary>
-    private IEnumerator DelayShoot(Vector3 position, Rigidbody targetRig, Vector3 forcedDirection)
+    /// <summary>Waits the wind-up when asked, then fires the attack's projectiles.</summary>
+    private IEnumerator DelayShoot(Vector3 position, Rigidbody targetRig, Vector3 forcedDirection, bool windUp)
     {
         spawnDelayCounter = 0f;
-        while (spawnDelayCounter < spawnDelay)
+        while (windUp && spawnDelayCounter < spawnDelay)
         {
             spawnDelayCounter += Time.deltaTime;
             yield return null;
@@ -253,6 +257,7 @@ public class CollisionWeapon : MonoBehaviour
         Vector3 direction = collision.relativeVelocity.sqrMagnitude > 0f ? -collision.relativeVelocity.normalized : transform.forward;
         target.TakeDamage(dealt, direction, own ? own.unit : null);
         lastHitHealth = target;
+        foreach (MeleeWeaponSpawn spawn in GetComponents<MeleeWeaponSpawn>()) spawn.DoEffect(collision.transform, collision);
         if (onImpactForce != 0f) collision.rigidbody.AddForce(direction * onImpactForce, ForceMode.Impulse);
     }
 }
@@ -337,6 +342,9 @@ public class HoldingHandler : MonoBehaviour
         holdable.holderData = data;
         holdable.held = true;
         ReachForObject(holdable, handType);
+        // A holdable with a grip for each hand is two-handed: the free other hand reaches for its second grip.
+        HandType other = handType == HandType.Right ? HandType.Left : HandType.Right;
+        if (holdable.holdableData.rightHand && holdable.holdableData.leftHand && !(other == HandType.Right ? rightObject : leftObject)) ReachForObject(holdable, other);
     }
 
     /// <summary>Puts the hand on the holdable's grip and joins them.</summary>
@@ -347,7 +355,9 @@ public class HoldingHandler : MonoBehaviour
         Rigidbody hand = right ? rightHand : leftHand;
         if (!hand || !holdable) return;
         Transform grip = right ? holdable.holdableData.rightHand : holdable.holdableData.leftHand;
-        Vector3 target = grip ? grip.position : holdable.transform.position;
+        // A holdable the other hand holds stays where it is; this hand takes hold of it where it is.
+        ConfigurableJoint held = right ? leftHandJoint : rightHandJoint;
+        Vector3 target = held && held.gameObject == holdable.gameObject ? hand.position : grip ? grip.position : holdable.transform.position;
         ConfigurableJoint joint = JointActions.AttachJoint(hand, holdable, target, grip ? grip.rotation : holdable.transform.rotation, false, 0f);
         if (right) rightHandJoint = joint; else leftHandJoint = joint;
         holdable.WasGrabbed(data, hand.transform);
@@ -472,7 +482,18 @@ public class HoldingAnimation : MonoBehaviour
 public class MeleeWeaponCopySelf : MonoBehaviour { public float copyDuration = 5f, copyTriggerChance = 0.5f; }
 
 /// <summary>Spawns an object where the melee weapon hits.</summary>
-public class MeleeWeaponSpawn : MonoBehaviour { public GameObject objectToSpawn; }
+public class MeleeWeaponSpawn : MonoBehaviour
+{
+    public GameObject objectToSpawn;
+
+    /// <summary>Spawns the object where the weapon hit, on the wielder's team.</summary>
+    public void DoEffect(Transform hitTransform, Collision collision)
+    {
+        if (!objectToSpawn) return;
+        GameObject spawned = Instantiate(objectToSpawn, collision.contactCount > 0 ? collision.GetContact(0).point : hitTransform.position, transform.rotation);
+        TeamHolder.AddTeamHolder(spawned, GetComponentInParent<Unit>(), GetComponentInParent<TeamHolder>());
+    }
+}
 
 /// <summary>Sticks the melee weapon in what it hits.</summary>
 public class MeleeWeaponStick : MonoBehaviour

@@ -128,7 +128,8 @@ namespace Landfall.TABS
         public DatabaseID[] m_abilities = Array.Empty<DatabaseID>();
         public DatabaseID m_rider;
         public string[] m_movementTypes = Array.Empty<string>();
-        public int m_costOverride = -1;
+        public bool useCustomCost;
+        public int customCost;
     }
 
     /// <summary>Unit editor item (clothing, weapon, ability) with recolourable renderers.</summary>

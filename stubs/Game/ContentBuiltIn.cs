@@ -1,4 +1,4 @@
-// Stand-in for the game's built-in content: map 05_AsiaTemple_VC (asset and scene), the humanoid unit base, unit "Club" and faction "Tower D".
+// Stand-in for the game's built-in content: map 05_AsiaTemple_VC (asset and scene), the humanoid unit base, unit "Club" and faction "Tower D" (more units in ContentBuiltInUnits).
 using System.Reflection;
 using DM;
 using Landfall.TABS;
@@ -39,6 +39,7 @@ public static class ContentBuiltIn
         Faction(database, new DatabaseID(LandfallMod, 4001), "Tribal", club);
         Faction(database, new DatabaseID(LandfallMod, 4003), "Renaissance", cannon);
         Faction(database, new DatabaseID(LandfallMod, 4002), "Tower D", defense).m_displayFaction = false;
+        ContentBuiltInUnits.Register(database, humanoid);
         Box("SM_Pirate_Coin_01");
         new Material(Shader.Find("Standard")) { name = "M_Pirate_Coin_Gold" };
         var money = new Texture2D(2, 2) { name = "Icon_Money1" };
@@ -152,7 +153,7 @@ public static class ContentBuiltIn
     }
 
     /// <summary>Sets a serialized field, as the game's asset data does.</summary>
-    private static void Serialized(object target, string field, object value)
+    internal static void Serialized(object target, string field, object value)
     {
         for (System.Type type = target.GetType(); type != null; type = type.BaseType)
             if (type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly) is FieldInfo info) { info.SetValue(target, value); return; }

@@ -1,4 +1,4 @@
-// Stand-in for the game's built-in content that the building cards borrow: the Crossbow and the Boulder Throw weapons with their units, and a faction icon.
+// Stand-in for the game's built-in content that the building cards borrow: the Crossbow and the Boulder Throw weapons with their units, and a faction icon; also a healer's staff (its shots heal).
 using System.Reflection;
 using DM;
 using Landfall.TABS;
@@ -16,6 +16,8 @@ public static class ContentBuiltInBuildings
         Material wood = new Material(Shader.Find("Standard")) { name = "Ranged weapon" };
         Unit(content, new DatabaseID(NativeMod, 7101), "Crossbow", humanoid, Weapon(content, wood, "Crossbow", 7102, "Bolt", 7103, 25f, 2.5f, 0.6f, 80f, false));
         Unit(content, new DatabaseID(NativeMod, 7111), "Halfling Thrower", humanoid, Weapon(content, wood, "Boulder Throw", 7112, "Thrown Stone", 7113, 14f, 3f, 0.4f, 40f, true));
+        // a healer's staff: its orb's hit is negative damage, which heals
+        Weapon(content, wood, "Healing Staff", 7122, "Healing Orb", 7123, 8f, 2f, 0.4f, -20f, false);
         // The icons a custom faction may pick from.
         content.FactionIcons.Add(Sprite.Create(new Texture2D(2, 2) { name = "Icon_Faction_Custom" }, new Rect(0f, 0f, 2f, 2f), new Vector2(0.5f, 0.5f)));
     }

@@ -264,7 +264,32 @@ namespace Landfall.TABS.AI.Systems
         }
     }
 
-    /// <summary>Fills TargetData, CanSeeTarget (a clear line on the sight mask) and the move Direction from each unit's current target.</summary>
+    /// <summary>Each unit's distance to its target (less the target's thickness) and whether that is within its attack and preferred range; runs before the sight test.</summary>
+    public class TargetDistanceSystem : JobComponentSystem
+    {
+        protected override JobHandle OnUpdate(JobHandle inputDeps)
+        {
+            EntityManager manager = EntityManager;
+            foreach (Entity entity in manager.With(typeof(HasTargetTag), typeof(TargetData), typeof(Range), typeof(GroundPosition)))
+            {
+                Entity target = manager.GetComponentData<HasTargetTag>(entity).Target;
+                if (target == Entity.Null || !manager.Exists(target) || !manager.HasComponent<GroundPosition>(target)) continue;
+                float3 position = manager.GetComponentData<GroundPosition>(target).Value;
+                float thickness = manager.HasComponent<AttackThickness>(target) ? manager.GetComponentData<AttackThickness>(target).Value : 0f;
+                float distance = math.max(0f, math.distance(manager.GetComponentData<GroundPosition>(entity).Value, position) - thickness);
+                Range range = manager.GetComponentData<Range>(entity);
+                manager.SetComponentData(entity, new TargetData
+                {
+                    TargetPosition = position, DistanceToTarget = distance,
+                    TargetInAttackRange = distance <= range.AttackRange ? 1 : 0,
+                    TargetInPreferredRange = distance <= range.PreferredRange ? 1 : 0,
+                });
+            }
+            return inputDeps;
+        }
+    }
+
+    /// <summary>Fills CanSeeTarget (a clear line on the sight mask) and the move Direction from each unit's current target; clears TargetData without one.</summary>
     public class CanSeeSystem : JobComponentSystem
     {
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -284,15 +309,6 @@ namespace Landfall.TABS.AI.Systems
                     continue;
                 }
                 float3 position = manager.GetComponentData<GroundPosition>(target).Value;
-                float thickness = manager.HasComponent<AttackThickness>(target) ? manager.GetComponentData<AttackThickness>(target).Value : 0f;
-                float distance = math.max(0f, math.distance(manager.GetComponentData<GroundPosition>(entity).Value, position) - thickness);
-                Range range = manager.GetComponentData<Range>(entity);
-                manager.SetComponentData(entity, new TargetData
-                {
-                    TargetPosition = position, DistanceToTarget = distance,
-                    TargetInAttackRange = distance <= range.AttackRange ? 1 : 0,
-                    TargetInPreferredRange = distance <= range.PreferredRange ? 1 : 0,
-                });
                 CanSeeTarget sight = manager.GetComponentData<CanSeeTarget>(entity);
                 Vector3 up = Vector3.up;
                 sight.CanSee = Physics.Linecast((Vector3)manager.GetComponentData<GroundPosition>(entity).Value + up, (Vector3)position + up, sight.RaycastMask, QueryTriggerInteraction.Ignore) ? 0 : 1;

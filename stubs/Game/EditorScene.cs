@@ -67,6 +67,14 @@ public static class EditorScene
         // The creator's weapon list: the weapons the built-in units hold, into the right hand.
         foreach (WeaponItem weapon in database.LandfallContentDatabase.GetUnitBlueprints().Select(unit => unit.RightWeapon ? unit.RightWeapon.GetComponent<WeaponItem>() : null).Where(item => item).Distinct().ToArray())
             AddButton(canvas, "Weapon " + weapon.Entity.Name, () => manager.SpawnWeapon(weapon, true, new PropItemData()));
+        // The body list and the rider list (a rider cell per built-in unit).
+        for (int i = 0; i < manager.unitBaseBlueprints.Length; i++)
+        {
+            int index = i;
+            AddButton(canvas, "Body " + manager.unitBaseBlueprints[i].BaseDisplayName, () => manager.SwitchUnitBase(index));
+        }
+        foreach (UnitBlueprint unit in database.LandfallContentDatabase.GetUnitBlueprints().ToArray())
+            AddButton(canvas, "Rider " + unit.Name, () => manager.SetRider(unit));
         foreach (UnitBlueprint unit in database.UserContentDatabase.GetUnitBlueprints().ToArray())
             AddButton(canvas, "Load " + unit.Name, () => manager.LoadUnit(unit));
         AddButton(canvas, "Save", manager.SaveUnit);
@@ -77,7 +85,7 @@ public static class EditorScene
             UnitBlueprint unit = database.UserContentDatabase.GetUnitBlueprint(manager.GetCurrentID()) ?? manager.GetBlueprint();
             unit?.Spawn(new Vector3(0f, 0f, 5f), Quaternion.identity, Team.Red, out Unit _);
             if (unit) Debug.Log("Spawned " + unit.Name + ": movement " + string.Join(", ", unit.MovementComponents.Select(m => m is FleeDistance flee ? "FleeDistance " + flee.Value : m.GetType().Name))
-                + ", arm limit " + unit.ArmLimitMultiplier + ", balance " + unit.balanceMultiplier);
+                + ", arm limit " + unit.ArmLimitMultiplier + ", balance " + unit.balanceMultiplier + ", riders " + string.Join(", ", (unit.UnitRiders ?? new UnitBlueprint[0]).Select(rider => rider.Name)));
         });
         AddButton(canvas, "Back", TABSSceneManager.LoadMainMenu);
         Debug.Log("Unit creator loaded");

@@ -1012,7 +1012,12 @@ public static class GameMenus
         ServiceLocator.Register(go.AddComponent<GameStateManager>());
         ServiceLocator.Register(go.AddComponent<GlobalSettingsHandler>());
         ServiceLocator.Register(go.AddComponent<MusicHandler>());
-        ServiceLocator.Register(go.AddComponent<SoundPlayer>());
+        var sounds = go.AddComponent<SoundPlayer>();
+        // The game's sound bank, with the UI click that menus play (a short blank clip).
+        sounds.soundBank = ScriptableObject.CreateInstance<SoundBank>();
+        var click = new SoundEffectInstance { soundRef = "Click", clipTypes = new[] { new SoundEffectVariations { clips = new[] { AudioClip.Create("UI Click", 2400, 1, 24000, false) } } } };
+        sounds.soundBank.Categories = new[] { new SoundCategory { categoryName = "UI", soundEffects = new[] { click } } };
+        ServiceLocator.Register(sounds);
         ServiceLocator.Register(go.AddComponent<CursorVisibilityController>());
         ServiceLocator.Register(go.AddComponent<Landfall.TABS.RuntimeCleanup.RuntimeGarbageCollector>());
         ServiceLocator.Register(go.AddComponent<RuntimeReferenceService>());

@@ -214,7 +214,7 @@ namespace Landfall.TABS
                 m_abilities = (objectsToSpawnAsChildren ?? Array.Empty<GameObject>()).Select(ItemId).ToArray(),
                 m_rider = Riders?.FirstOrDefault()?.Entity?.GUID ?? default,
                 m_movementTypes = (MovementComponents ?? new List<IMovementComponent>()).Select(c => c.GetType().AssemblyQualifiedName).ToArray(),
-                m_costOverride = useCustomCost ? customCost : -1,
+                useCustomCost = useCustomCost, customCost = customCost,
             };
         }
 
@@ -240,7 +240,7 @@ namespace Landfall.TABS
             blueprint.objectsToSpawnAsChildren = (data.m_abilities ?? Array.Empty<DatabaseID>()).Select(Item).Where(p => p).ToArray();
             blueprint.MovementComponents = (data.m_movementTypes ?? Array.Empty<string>()).Select(Type.GetType).Where(t => t != null)
                 .Select(t => Activator.CreateInstance(t) as IMovementComponent).Where(c => c != null).ToList();
-            if (data.m_costOverride >= 0) { blueprint.useCustomCost = true; blueprint.customCost = data.m_costOverride; }
+            blueprint.useCustomCost = data.useCustomCost; blueprint.customCost = data.customCost;
             UnitBlueprint rider = data.m_rider.Equals(default(DatabaseID)) ? null : database?.GetUnitBlueprint(data.m_rider);
             if (rider) blueprint.Riders = new[] { rider };
             blueprint.isCustomUnit = true;
@@ -287,8 +287,8 @@ namespace Landfall.TABS
             if (RightWeapon) SetWeapon(unit, team, RightWeapon, RightWeaponData, HoldingHandler.HandType.Right, rotation, objects, false);
             if (LeftWeapon) SetWeapon(unit, team, LeftWeapon, LeftWeaponData, HoldingHandler.HandType.Left, rotation, objects, false);
             if (!RightWeapon && !LeftWeapon && fistRef) SetWeapon(unit, team, fistRef, null, HoldingHandler.HandType.Right, rotation, objects, false);
-            foreach (GameObject prop in m_props ?? Array.Empty<GameObject>())
-                if (prop) Instantiate(prop, body.transform.position, body.transform.rotation, body.transform);
+            for (int i = 0; i < (m_props?.Length ?? 0); i++)
+                if (m_props[i]) Instantiate(m_props[i], body.transform.position, body.transform.rotation, body.transform).GetComponent<CharacterItem>()?.SetPropData(i < m_propData.Length ? m_propData[i] : null);
             TrySpawnAdditionalObjects(unit);
             unit.RecalculateAttackTime();
             if (unit.m_AttackDistance <= 0f) unit.m_AttackDistance = 1.5f;
@@ -326,6 +326,8 @@ namespace Landfall.TABS
             Vector3 position = hand ? hand.transform.position : unit.transform.position + unit.transform.right * (right ? weaponSeparation : -weaponSeparation);
             GameObject spawned = Instantiate(weaponObject, position, rotation, unit.transform);
             objects?.Add(spawned);
+            WeaponItem item = spawned.GetComponent<WeaponItem>();
+            if (item) { item.Initialize(team); if (weaponData != null) item.SetPropData(weaponData); }
             Weapon weapon = spawned.GetComponent<Weapon>() ?? spawned.GetComponentInChildren<Weapon>(true);
             foreach (TeamHolder holder in spawned.GetComponentsInChildren<TeamHolder>(true)) { holder.team = team; holder.spawner = unit.gameObject; }
             if (weapon)
