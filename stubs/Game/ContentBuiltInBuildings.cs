@@ -1,5 +1,4 @@
 // Stand-in for the game's built-in content that the building cards borrow: the Crossbow and the Boulder Throw weapons with their units, and a faction icon; also a healer's staff (its shots heal).
-using System.Reflection;
 using DM;
 using Landfall.TABS;
 using UnityEngine;
@@ -27,17 +26,17 @@ public static class ContentBuiltInBuildings
         float windUp, float damage, bool shown)
     {
         var projectile = new GameObject(projectileName);
-        Serialized(projectile.AddComponent<ProjectileEntity>(), "m_entity", new DatabaseEntity(new DatabaseID(NativeMod, projectileId), projectileName));
+        ContentBuiltIn.Serialized(projectile.AddComponent<ProjectileEntity>(), "m_entity", new DatabaseEntity(new DatabaseID(NativeMod, projectileId), projectileName));
         content.LandfallContentDatabase.AddProjectile(new DatabaseID(NativeMod, projectileId), projectile);
         content.AssetLoader.AddAsset(new DatabaseID(NativeMod, projectileId), projectile);
 
         var weapon = new GameObject(name);
-        Serialized(weapon.AddComponent<WeaponItem>(), "m_entity", new DatabaseEntity(new DatabaseID(NativeMod, id), name));
+        ContentBuiltIn.Serialized(weapon.AddComponent<WeaponItem>(), "m_entity", new DatabaseEntity(new DatabaseID(NativeMod, id), name));
         weapon.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = name };
         weapon.AddComponent<MeshRenderer>().sharedMaterial = material;
         RangeWeapon ranged = WeaponPrefabs.Ranged(weapon, projectile, damage, 30f, range, cooldown);
         ranged.spawnDelay = windUp;
-        Serialized(ranged, "soundPathData", new TFBGames.AudioPathData(name, "Shot", 1f, 1f));
+        ContentBuiltIn.Serialized(ranged, "soundPathData", new TFBGames.AudioPathData(name, "Shot", 1f, 1f));
         if (shown) new GameObject("Loaded " + projectileName).AddComponent<ShowProjectile>().transform.SetParent(weapon.transform, false);
         content.AssetLoader.AddAsset(new DatabaseID(NativeMod, id), weapon);
         return weapon;
@@ -46,18 +45,11 @@ public static class ContentBuiltInBuildings
     private static void Unit(ContentDatabase content, DatabaseID id, string name, GameObject unitBase, GameObject weapon)
     {
         var blueprint = ScriptableObject.CreateInstance<UnitBlueprint>();
-        Serialized(blueprint, "m_entity", new DatabaseEntity(id, name) { UnlockKey = "" });
+        ContentBuiltIn.Serialized(blueprint, "m_entity", new DatabaseEntity(id, name) { UnlockKey = "" });
         blueprint.name = name;
         blueprint.UnitBase = unitBase;
         blueprint.health = 100f;
         blueprint.RightWeapon = weapon;
         content.LandfallContentDatabase.AddUnitBlueprint(id, blueprint);
-    }
-
-    /// <summary>Sets a serialized field, as the game's asset data does.</summary>
-    private static void Serialized(object target, string field, object value)
-    {
-        for (System.Type type = target.GetType(); type != null; type = type.BaseType)
-            if (type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly) is FieldInfo info) { info.SetValue(target, value); return; }
     }
 }

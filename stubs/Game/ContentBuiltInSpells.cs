@@ -1,5 +1,4 @@
 // Stand-in for the game's built-in content that spells borrow: the Dynamite projectile, the fire-arrow burn, the potion effect and the Solar Maelstrom combat move.
-using System.Reflection;
 using DM;
 using Landfall.TABS;
 using Landfall.TABS.UnitEditor;
@@ -24,10 +23,10 @@ public static class ContentBuiltInSpells
         Explosion dynamite = blast.AddComponent<Explosion>();
         dynamite.radius = 2.5f;
         dynamite.damage = 200f;
-        Serialized(blast.AddComponent<PlaySoundEffect>(), "soundPathData", new AudioPathData("Explosions", "Dynamite", 1f, 1f));
+        ContentBuiltIn.Serialized(blast.AddComponent<PlaySoundEffect>(), "soundPathData", new AudioPathData("Explosions", "Dynamite", 1f, 1f));
         var projectile = new GameObject("P_Dynamite");
         var projectileId = new DatabaseID(NativeMod, 1287544297);
-        Serialized(projectile.AddComponent<ProjectileEntity>(), "m_entity", new DatabaseEntity(projectileId, "P_Dynamite"));
+        ContentBuiltIn.Serialized(projectile.AddComponent<ProjectileEntity>(), "m_entity", new DatabaseEntity(projectileId, "P_Dynamite"));
         projectile.AddComponent<SpawnObject>().objectToSpawn = blast;
         database.AddProjectile(projectileId, projectile);
         content.AssetLoader.AddAsset(projectileId, projectile);
@@ -55,7 +54,7 @@ public static class ContentBuiltInSpells
         maelstrom.force = 200f;
         var move = new GameObject("Solar Maelstrom");
         var moveId = new DatabaseID(NativeMod, 1149600942);
-        Serialized(move.AddComponent<SpecialAbility>(), "m_entity", new DatabaseEntity(moveId, "Solar Maelstrom"));
+        ContentBuiltIn.Serialized(move.AddComponent<SpecialAbility>(), "m_entity", new DatabaseEntity(moveId, "Solar Maelstrom"));
         move.AddComponent<DelayEvent>().delay = 0.5f;
         SpawnObject spawn = move.AddComponent<SpawnObject>();
         spawn.objectToSpawn = effect;
@@ -64,12 +63,5 @@ public static class ContentBuiltInSpells
         spawn.spawnOnStart = false;
         database.AddCombatMove(moveId, move);
         content.AssetLoader.AddAsset(moveId, move);
-    }
-
-    /// <summary>Sets a serialized field, as the game's asset data does.</summary>
-    private static void Serialized(object target, string field, object value)
-    {
-        for (System.Type type = target.GetType(); type != null; type = type.BaseType)
-            if (type.GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.DeclaredOnly) is FieldInfo info) { info.SetValue(target, value); return; }
     }
 }

@@ -585,8 +585,9 @@ public class Mount : MonoBehaviour
     /// <summary>The rider's hip is jointed to the mount on the step after it mounts, as its ride pose reaches the seat.</summary>
     private void FixedUpdate()
     {
+        if (joined || !IsMounted || !OtherData || !OtherData.mainRig) return;
         DataHandler own = GetComponentInChildren<DataHandler>(true);
-        if (joined || !IsMounted || !own || !own.hip || !OtherData || !OtherData.mainRig) return;
+        if (!own || !own.hip) return;
         joined = true;
         JointActions.AttachJoint(own.hip, OtherData.mainRig, 1000f, 10f, false, false, 0f);
     }
