@@ -12,22 +12,20 @@ namespace Program.Tests
         private readonly HostFixture host;
         public ArenaDeckTests(HostFixture host) { this.host = host; }
 
-        internal static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
-
         [Fact]
         public void TwoPlayersBuildDecksInNormalsTheMatchStartsAndTheDecksComeBack()
         {
             Arena.SaveDecks(null);
             Arena.PlayFromLobby(host, "launch-deck-normals.txt", 30f);
             ArenaSession session = ArenaSession.Current;
-            host.RunUntil(() => Field<ArenaMapMenu>(session, "maps").Open && session.Ready && !MelneRen.Loading, 1500, "the map menu after both decks are ready");
+            host.RunUntil(() => ArenaMatchTests.Field<ArenaMapMenu>(session, "maps").Open && session.Ready && !MelneRen.Loading, 1500, "the map menu after both decks are ready");
             Arena.Play(host, "launch-deck-normals.txt", 30f);
-            host.RunUntil(() => Field<ArenaMatchRules>(session, "match").Phase != ArenaMatchPhase.Lobby, 120, "the match start");
-            Assert.All(Field<ArenaDeckSelection[]>(session, "decks"), d => Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, 6, 7 }, d.Cards.OrderBy(c => c)));
+            host.RunUntil(() => ArenaMatchTests.Field<ArenaMatchRules>(session, "match").Phase != ArenaMatchPhase.Lobby, 120, "the match start");
+            Assert.All(ArenaMatchTests.Field<ArenaDeckSelection[]>(session, "decks"), d => Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, 6, 7 }, d.Cards.OrderBy(c => c)));
             Assert.True(File.Exists(Arena.SavedDecks));
 
             Arena.ToLobby(host);
-            Assert.All(Field<ArenaDeckSelection[]>(ArenaSession.Current, "decks"), d => Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, 6, 7 }, d.Cards.OrderBy(c => c)));
+            Assert.All(ArenaMatchTests.Field<ArenaDeckSelection[]>(ArenaSession.Current, "decks"), d => Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, 6, 7 }, d.Cards.OrderBy(c => c)));
         }
 
         [Fact]
@@ -36,18 +34,18 @@ namespace Program.Tests
             Arena.SaveDecks(null);
             Arena.PlayFromLobby(host, "launch-inspect.txt", 5.6f);
             host.Run.RunFrames(5);
-            ArenaCardHud hud = Field<ArenaCardHud[]>(ArenaSession.Current, "cards")[0];
-            var deck = Field<ArenaDeckSelection[]>(ArenaSession.Current, "decks")[0];
-            string average = Field<TMPro.TextMeshProUGUI>(hud, "average").text;
-            Assert.Equal((1, 1), (Field<int>(hud, "filter"), deck.Cards.Count));
-            Assert.True(Field<ArenaDeckScroll>(hud, "scroll").Position > 0f);
-            Assert.Equal("AVG GOLD  " + Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries[deck.Cards[0]].Cost.ToString("0.0"), average);
+            ArenaCardHud hud = ArenaMatchTests.Field<ArenaCardHud[]>(ArenaSession.Current, "cards")[0];
+            var deck = ArenaMatchTests.Field<ArenaDeckSelection[]>(ArenaSession.Current, "decks")[0];
+            string average = ArenaMatchTests.Field<TMPro.TextMeshProUGUI>(hud, "average").text;
+            Assert.Equal((1, 1), (ArenaMatchTests.Field<int>(hud, "filter"), deck.Cards.Count));
+            Assert.True(ArenaMatchTests.Field<ArenaDeckScroll>(hud, "scroll").Position > 0f);
+            Assert.Equal("AVG GOLD  " + ArenaMatchTests.Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries[deck.Cards[0]].Cost.ToString("0.0"), average);
             Arena.Play(host, "launch-inspect.txt", 5.6f);
             host.Run.RunFrames(5);
             Assert.Empty(deck.Cards);
-            Assert.True(Field<bool>(hud, "inspectOpen"));
-            var rows = Field<List<UnityEngine.GameObject>>(hud, "rowObjects");
-            var sheet = ArenaCardInfo.For(Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries[0].Card.Unit);
+            Assert.True(ArenaMatchTests.Field<bool>(hud, "inspectOpen"));
+            var rows = ArenaMatchTests.Field<List<UnityEngine.GameObject>>(hud, "rowObjects");
+            var sheet = ArenaCardInfo.For(ArenaMatchTests.Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries[0].Card.Unit);
             Assert.True(rows.Count > 1, rows.Count + " " + sheet.Kind + ": " + string.Join(",", sheet.Rows.Select(r => r.Label + "=" + r.Value)));
         }
 
@@ -59,7 +57,7 @@ namespace Program.Tests
         public void DeckStoreRoundTripsDecksAndAMissingOrBrokenFileGivesEmptyDecks()
         {
             Arena.ToLobby(host);
-            MelneRenRoster roster = Field<MelneRenRoster>(ArenaSession.Current, "roster");
+            MelneRenRoster roster = ArenaMatchTests.Field<MelneRenRoster>(ArenaSession.Current, "roster");
             string file = Path.Combine(Path.GetTempPath(), "arena-decks-" + System.Guid.NewGuid().ToString("N") + ".json");
             try
             {

@@ -11,11 +11,11 @@ namespace Program.Tests
 
         private void ToMatch(ArenaSession session, string script, float mapAt)
         {
-            host.RunUntil(() => ArenaDeckTests.Field<ArenaDraft>(session, "draft").Finished && session.Ready && !MelneRen.Loading &&
-                (ArenaDeckTests.Field<ArenaMapMenu>(session, "maps").Open || ArenaDeckTests.Field<ArenaMatchRules>(session, "match").Phase != ArenaMatchPhase.Lobby), 2400, "the map menu after the draft");
+            host.RunUntil(() => ArenaMatchTests.Field<ArenaDraft>(session, "draft").Finished && session.Ready && !MelneRen.Loading &&
+                (ArenaMatchTests.Field<ArenaMapMenu>(session, "maps").Open || ArenaMatchTests.Field<ArenaMatchRules>(session, "match").Phase != ArenaMatchPhase.Lobby), 2400, "the map menu after the draft");
             Arena.Play(host, script, mapAt);
-            host.RunUntil(() => ArenaDeckTests.Field<ArenaMatchRules>(session, "match").Phase != ArenaMatchPhase.Lobby, 120, "the match start");
-            var decks = ArenaDeckTests.Field<ArenaDeckSelection[]>(session, "decks");
+            host.RunUntil(() => ArenaMatchTests.Field<ArenaMatchRules>(session, "match").Phase != ArenaMatchPhase.Lobby, 120, "the match start");
+            var decks = ArenaMatchTests.Field<ArenaDeckSelection[]>(session, "decks");
             Assert.All(decks, d => Assert.Equal(ArenaDraft.DeckSize, d.Cards.Distinct().Count()));
             Assert.Empty(decks[0].Cards.Intersect(decks[1].Cards));
         }
@@ -25,7 +25,7 @@ namespace Program.Tests
         {
             Arena.PlayFromLobby(host, "launch-draft.txt", 20f);
             ArenaSession session = ArenaSession.Current;
-            Assert.Equal(ArenaDraftMode.Draft, ArenaDeckTests.Field<ArenaDraft>(session, "draft").Mode);
+            Assert.Equal(ArenaDraftMode.Draft, ArenaMatchTests.Field<ArenaDraft>(session, "draft").Mode);
             ToMatch(session, "launch-draft.txt", 20f);
         }
     
@@ -34,8 +34,8 @@ namespace Program.Tests
         {
             Arena.PlayFromLobby(host, "launch-draft-bot.txt", 22f);
             ArenaSession session = ArenaSession.Current;
-            Assert.Equal(ArenaDraftMode.Draft, ArenaDeckTests.Field<ArenaDraft>(session, "draft").Mode);
-            Assert.NotNull(ArenaDeckTests.Field<ArenaBot>(session, "bot"));
+            Assert.Equal(ArenaDraftMode.Draft, ArenaMatchTests.Field<ArenaDraft>(session, "draft").Mode);
+            Assert.NotNull(ArenaMatchTests.Field<ArenaBot>(session, "bot"));
             ToMatch(session, "launch-draft-bot.txt", 22f);
         }
 
@@ -45,8 +45,8 @@ namespace Program.Tests
             ArenaBot.Chosen = ArenaBot.Level.Normal;
             Arena.PlayFromLobby(host, "launch-rng-bot.txt", 27f);
             ArenaSession session = ArenaSession.Current;
-            Assert.Equal(ArenaDraftMode.RngDraft, ArenaDeckTests.Field<ArenaDraft>(session, "draft").Mode);
-            Assert.Equal(ArenaBot.Level.Hard, ArenaDeckTests.Field<ArenaBot>(session, "bot").Difficulty);
+            Assert.Equal(ArenaDraftMode.RngDraft, ArenaMatchTests.Field<ArenaDraft>(session, "draft").Mode);
+            Assert.Equal(ArenaBot.Level.Hard, ArenaMatchTests.Field<ArenaBot>(session, "bot").Difficulty);
             ToMatch(session, "launch-rng-bot.txt", 27f);
         }
     
@@ -56,11 +56,11 @@ namespace Program.Tests
             Arena.SaveDecks(null); // red builds its deck from the first eight cards
             Arena.PlayFromLobby(host, "launch-bot-normals.txt", 30f);
             ArenaSession session = ArenaSession.Current;
-            Assert.NotNull(ArenaDeckTests.Field<ArenaBot>(session, "bot"));
-            host.RunUntil(() => ArenaDeckTests.Field<ArenaMapMenu>(session, "maps").Open && session.Ready && !MelneRen.Loading, 1500, "the map menu after both decks are ready");
+            Assert.NotNull(ArenaMatchTests.Field<ArenaBot>(session, "bot"));
+            host.RunUntil(() => ArenaMatchTests.Field<ArenaMapMenu>(session, "maps").Open && session.Ready && !MelneRen.Loading, 1500, "the map menu after both decks are ready");
             Arena.Play(host, "launch-bot-normals.txt", 30f);
-            host.RunUntil(() => ArenaDeckTests.Field<ArenaMatchRules>(session, "match").Phase != ArenaMatchPhase.Lobby, 120, "the match start");
-            var decks = ArenaDeckTests.Field<ArenaDeckSelection[]>(session, "decks");
+            host.RunUntil(() => ArenaMatchTests.Field<ArenaMatchRules>(session, "match").Phase != ArenaMatchPhase.Lobby, 120, "the match start");
+            var decks = ArenaMatchTests.Field<ArenaDeckSelection[]>(session, "decks");
             Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, 6, 7 }, decks[0].Cards.OrderBy(c => c));
             Assert.Equal(ArenaDraft.DeckSize, decks[1].Cards.Distinct().Count());
         }

@@ -17,8 +17,8 @@ namespace Program.Tests
             Arena.PlayFromLobby(host, "launch-lobby-pair.txt");
             host.Run.RunFrames(5);
             ArenaSession session = ArenaSession.Current;
-            ArenaLocalInput input = ArenaDeckTests.Field<ArenaLocalInput>(session, "input");
-            Assert.True(input.Ready, input.Seats[0].Keyboard + "/" + input.Seats[0].Mouse + " " + input.Seats[1].Keyboard + "/" + input.Seats[1].Mouse + " interactive=" + ArenaDeckTests.Field<bool>(session, "arenaInputInteractive") + " menu=" + session.MenuOpen);
+            ArenaLocalInput input = ArenaMatchTests.Field<ArenaLocalInput>(session, "input");
+            Assert.True(input.Ready, input.Seats[0].Keyboard + "/" + input.Seats[0].Mouse + " " + input.Seats[1].Keyboard + "/" + input.Seats[1].Mouse + " interactive=" + ArenaMatchTests.Field<bool>(session, "arenaInputInteractive") + " menu=" + session.MenuOpen);
             Assert.NotEqual(input.Seats[0].Keyboard, input.Seats[1].Keyboard);
             Assert.NotEqual(input.Seats[0].Mouse, input.Seats[1].Mouse);
             Assert.Equal(ArenaDraftMode.Normal, (ArenaDraftMode?)typeof(ArenaSession).GetField("gameMode", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(session));
@@ -38,7 +38,7 @@ namespace Program.Tests
             if (File.Exists(marker)) File.Delete(marker);
             var log = host.LogFromNow();
             Arena.PlayFromLobby(host, "launch-guide.txt", 4.5f);
-            var lobby = ArenaDeckTests.Field<ArenaLobbyMenu>(ArenaSession.Current, "lobby");
+            var lobby = ArenaMatchTests.Field<ArenaLobbyMenu>(ArenaSession.Current, "lobby");
             Assert.True(lobby.Editing && File.Exists(marker));
             Arena.Play(host, "launch-guide.txt", 4.5f, 5.1f);
             host.Run.RunFrames(2);

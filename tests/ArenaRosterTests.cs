@@ -14,7 +14,7 @@ namespace Program.Tests
         public ArenaRosterTests(HostFixture host) { this.host = host; }
 
         private static void NoEdits() { if (File.Exists(ArenaRosterEdits.FilePath)) File.Delete(ArenaRosterEdits.FilePath); }
-        private static int RosterSize() => ArenaDeckTests.Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries.Length;
+        private static int RosterSize() => ArenaMatchTests.Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries.Length;
 
         [Fact]
         public void DeckEditorKeepsSixteenCardsInPlaySavesTheRosterAndTheLobbyReloadsWithIt()
@@ -56,7 +56,7 @@ namespace Program.Tests
                 edits.TryGet(id, ArenaTuneStat.Damage, out float damage);
                 Assert.Equal((330f, 2.5f), (health, damage));
                 Assert.Equal(before + 1, RosterSize());
-                var cannon = Assert.Single(ArenaDeckTests.Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries, e => e.Card.Unit.Name == "Cannon");
+                var cannon = Assert.Single(ArenaMatchTests.Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries, e => e.Card.Unit.Name == "Cannon");
                 Assert.Equal((330f, 2.5f), (cannon.Card.Unit.health, cannon.Card.Unit.damageMultiplier));
 
                 Arena.PlayFromLobby(host, "roster-remove.txt");
@@ -104,7 +104,7 @@ namespace Program.Tests
         public void ACardTakesTheCostTheGameSavesInItsUnitFileWhileTheArenaRuns()
         {
             Arena.ToLobby(host);
-            var entry = ArenaDeckTests.Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries.First(e => e.Card.Unit.Name == "R. Squire");
+            var entry = ArenaMatchTests.Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries.First(e => e.Card.Unit.Name == "R. Squire");
             Assert.False(entry.FixedCost);
             UnitBlueprint unit = entry.Card.Unit;
             string saved = File.ReadAllText(unit.FilePath);
@@ -146,7 +146,7 @@ namespace Program.Tests
         public void CardStatsSavedInsideUnitsComeBackWhenTheGameLoadsThem()
         {
             Arena.ToLobby(host);
-            var shipped = ArenaDeckTests.Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries.First(e => e.Card.Id == ArenaGoldMineUnits.SavedId).Card.Unit;
+            var shipped = ArenaMatchTests.Field<MelneRenRoster>(ArenaSession.Current, "roster").Entries.First(e => e.Card.Id == ArenaGoldMineUnits.SavedId).Card.Unit;
             Assert.Equal(13f, ArenaCardStats.Get(shipped, ArenaCardStat.ProductionInterval, 0f));
             ContentDatabase database = ContentDatabase.Instance();
             UnitBlueprint Load(string json) => UnitBlueprint.DeserializedUnit(DatabaseSerializer.Deserialize<SerializedUnitBlueprint>(Encoding.UTF8.GetBytes(json)), database.AssetLoader, database.LandfallContentDatabase);

@@ -18,8 +18,6 @@ namespace Program.Tests
         private readonly HostFixture host;
         public BuildingTests(HostFixture host) { this.host = host; }
 
-        private static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
-
         [Fact]
         public void BuildingCardsRegisterJoinTheRosterAndSeedTheirContentOnce()
         {
@@ -56,7 +54,7 @@ namespace Program.Tests
             Arena.SaveDecks(Deck);
             Arena.PlayFromLobby(host, "buildings-match.txt", 10f);
             ArenaSession session = ArenaSession.Current;
-            host.RunUntil(() => Field<ArenaMapMenu>(session, "maps").Open && session.Ready && !MelneRen.Loading, 1500, "the map menu");
+            host.RunUntil(() => ArenaMatchTests.Field<ArenaMapMenu>(session, "maps").Open && session.Ready && !MelneRen.Loading, 1500, "the map menu");
             Arena.Play(host, "buildings-match.txt", 10f);
             host.RunUntil(() => session.BotMatch.Playing, 600, "the match start");
             session.Towers.First(t => t.Index == 4).Unit.data.healthHandler.TakeDamage(5000f, Vector3.forward);

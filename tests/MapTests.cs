@@ -16,9 +16,6 @@ namespace Program.Tests
 
         private string Maps => Path.Combine(host.GameRoot, "BepInEx", "plugins", "MelneRen", "Assets", "Maps");
 
-        private static T Field<T>(object owner, string name) =>
-            (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-
         /// <summary>Copies the shipped theme folders into a fresh assets folder, for readers to be fed altered files.</summary>
         private string CopyMaps(params string[] folders)
         {
@@ -82,22 +79,22 @@ namespace Program.Tests
                 {
                     // The next round: the rematch in the same mode (as the match result's button) back to the decks, both Ready again.
                     session.StartCoroutine((System.Collections.IEnumerator)typeof(ArenaSession).GetMethod("Rematch", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(session, new object[] { true }));
-                    host.RunUntil(() => Field<ArenaMatchRules>(session, "match").Phase == ArenaMatchPhase.Lobby && !session.RoundRunning, 600, "the rematch");
+                    host.RunUntil(() => ArenaMatchTests.Field<ArenaMatchRules>(session, "match").Phase == ArenaMatchPhase.Lobby && !session.RoundRunning, 600, "the rematch");
                     host.Run.RunFrames(5);
-                    foreach (ArenaDeckSelection deck in Field<ArenaDeckSelection[]>(session, "decks")) deck.Confirmed = true;
+                    foreach (ArenaDeckSelection deck in ArenaMatchTests.Field<ArenaDeckSelection[]>(session, "decks")) deck.Confirmed = true;
                 }
                 skins = ArenaMapSkins.Current;
                 Assert.Equal(1 + ArenaMapTheme.All.Length, skins.Count);
-                ArenaLocalInput input = Field<ArenaLocalInput>(session, "input");
-                Assert.True(input.Ready && Field<ArenaDeckSelection[]>(session, "decks").All(d => d.Confirmed && d.Complete), theme.Name + ": seats " +
+                ArenaLocalInput input = ArenaMatchTests.Field<ArenaLocalInput>(session, "input");
+                Assert.True(input.Ready && ArenaMatchTests.Field<ArenaDeckSelection[]>(session, "decks").All(d => d.Confirmed && d.Complete), theme.Name + ": seats " +
                     string.Join(",", input.Seats.Select(x => x.Joined + "/" + x.Keyboard + "/" + x.Mouse)) + " decks " +
-                    string.Join(" | ", Field<ArenaDeckSelection[]>(session, "decks").Select(d => d.Confirmed + ":" + d.Cards.Count)));
-                ArenaMapMenu menu = Field<ArenaMapMenu>(session, "maps");
+                    string.Join(" | ", ArenaMatchTests.Field<ArenaDeckSelection[]>(session, "decks").Select(d => d.Confirmed + ":" + d.Cards.Count)));
+                ArenaMapMenu menu = ArenaMatchTests.Field<ArenaMapMenu>(session, "maps");
                 host.RunUntil(() => menu.Open && !MelneRen.Loading, 1200, "the map menu after the loading screen");
                 // Eight cards (Classic, six themes, random) at K = 0.431: card i is centred at x = 960 + (i - 3.5) * 228.4, y = 366 from the top.
                 int map = skins.IndexOf(theme.Id);
                 // The seat's pointer moves by the mouse's relative motion (y down), from where it stands.
-                ArenaLocalSeat seat = Field<ArenaLocalInput>(session, "input").Seats[0];
+                ArenaLocalSeat seat = ArenaMatchTests.Field<ArenaLocalInput>(session, "input").Seats[0];
                 mouse += new Vector2(960 + (map - 3.5f) * 228.4f - seat.X * Screen.width, -(366 - seat.Y * Screen.height));
                 host.Input("mouse1", "move", ((int)mouse.x).ToString(), ((int)mouse.y).ToString());
                 host.Run.RunFrames(2);
@@ -106,11 +103,11 @@ namespace Program.Tests
                 host.Run.RunFrames(1);
                 host.Input("mouse1", "up", "Left");
                 // The intro flies the cameras in from afar (the underwater map under its bubble wipe) and lands them on the preset.
-                ArenaMapIntro intro = Field<ArenaMapIntro>(session, "mapIntro");
-                Camera cam = Field<ArenaSplitViews>(session, "views").Cameras[0];
+                ArenaMapIntro intro = ArenaMatchTests.Field<ArenaMapIntro>(session, "mapIntro");
+                Camera cam = ArenaMatchTests.Field<ArenaSplitViews>(session, "views").Cameras[0];
                 host.Run.RunFrames(6);
                 Assert.True(intro.Playing && cam.transform.position != ArenaCameraPreset.Position(0), theme.Name + " intro");
-                if (theme == ArenaMapTheme.BikiniBottom) Assert.InRange(Field<ArenaBubbleWipe>(intro, "bubbles").Progress, 0.01f, 0.99f);
+                if (theme == ArenaMapTheme.BikiniBottom) Assert.InRange(ArenaMatchTests.Field<ArenaBubbleWipe>(intro, "bubbles").Progress, 0.01f, 0.99f);
                 host.RunUntil(() => session.RoundRunning, 900, "the round on " + theme.Name);
                 host.Run.RunFrames(30);
                 Assert.Equal(ArenaCameraPreset.Position(0), cam.transform.position);
@@ -152,7 +149,7 @@ namespace Program.Tests
         private void Life(ArenaMapTheme theme, Transform root, ArenaSession session)
         {
             ArenaLavaEffects fx = root.GetComponent<ArenaLavaEffects>();
-            ArenaMatchRules match = Field<ArenaMatchRules>(session, "match");
+            ArenaMatchRules match = ArenaMatchTests.Field<ArenaMatchRules>(session, "match");
             Func<string, AudioSource> voice = name => root.GetComponentsInChildren<AudioSource>(true).First(a => a.name == name);
             if (theme.AmbientSound != null) Assert.True(voice("Lava ambient loop").isPlaying, theme.Name + " ambient");
             if (theme.Pops)
@@ -160,7 +157,7 @@ namespace Program.Tests
                 Material fall = root.GetComponentsInChildren<Renderer>().SelectMany(r => r.sharedMaterials).First(m => m && m.name.EndsWith(theme.Liquid + "fall"));
                 Vector2 offset = fall.mainTextureOffset;
                 Assert.True(voice("Lavafall loop").isPlaying);
-                var next = Field<System.Collections.Generic.List<float>>(fx, "next");
+                var next = ArenaMatchTests.Field<System.Collections.Generic.List<float>>(fx, "next");
                 for (int i = 0; i < next.Count; i++) next[i] = 0f;
                 host.Run.RunFrames(50);
                 Assert.NotEqual(offset, fall.mainTextureOffset);
@@ -205,14 +202,14 @@ namespace Program.Tests
                 match.Tick(180.3f - (float)match.Elapsed);
                 host.Run.RunFrames(10);
                 Assert.True(Moves(Find(root, "Rocket")) && Find(root, "Rocket").gameObject.activeInHierarchy, "the overtime rocket");
-                Assert.True(Field<float>(UnityEngine.Object.FindObjectsOfType<ArenaOvertimeShade>()[0], "strength") > 0f, "the overtime edge glow");
+                Assert.True(ArenaMatchTests.Field<float>(UnityEngine.Object.FindObjectsOfType<ArenaOvertimeShade>()[0], "strength") > 0f, "the overtime edge glow");
             }
             if (theme == ArenaMapTheme.BikiniBottom)
             {
                 ArenaBikiniLife bikini = root.GetComponent<ArenaBikiniLife>();
-                object track = Field<System.Collections.IList>(bikini, "tracks")[0];
+                object track = ArenaMatchTests.Field<System.Collections.IList>(bikini, "tracks")[0];
                 Assert.True(Moves((Transform)track.GetType().GetField("Target").GetValue(track)));
-                Assert.Equal(ArenaNativeWater.Current.RiverMaterial, Field<MeshRenderer>(bikini, "river").sharedMaterial);
+                Assert.Equal(ArenaNativeWater.Current.RiverMaterial, ArenaMatchTests.Field<MeshRenderer>(bikini, "river").sharedMaterial);
             }
         }
 
