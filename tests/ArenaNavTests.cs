@@ -232,7 +232,7 @@ namespace Program.Tests
             string game = Path.Combine(Path.GetTempPath(), "nav-without-tracing-" + System.Environment.ProcessId);
             if (Directory.Exists(game)) Directory.Delete(game, true);
             Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config", "MelneRen"));
-            string deck = "[\"-2_1\",\"-2_2\",\"-2_3\",\"-2_4\",\"-2_5\",\"-2_6\",\"-2_8\",\"-2_10\"]";
+            string deck = "[\"-2_1\",\"-2_2\",\"-2_3\",\"-2_4\",\"-2_5\",\"-2_6\",\"-2_7\",\"-2_8\"]";
             File.WriteAllText(Path.Combine(game, "BepInEx", "config", "MelneRen", "decks.json"), "{\"Players\":[" + deck + "," + deck + "],\"Version\":1}");
             string dir = System.AppContext.BaseDirectory, script = null;
             while ((script = Path.Combine(dir, "tests", "scripts", "nav-troop-match.txt")) != null && !File.Exists(script)) dir = Path.GetDirectoryName(dir);
