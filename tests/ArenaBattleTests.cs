@@ -17,6 +17,7 @@ namespace Program.Tests
         [Fact]
         public void ATroopCrossesTheBridgeHitsTheTowerAndTheDefendersKillIt()
         {
+            Arena.SaveDecks(null); // the lobby's troop decks, not another test's saved ones
             ArenaMatchRules match = ArenaMatchTests.StartMatch(host);
             ArenaSession session = ArenaSession.Current;
             UnitBlueprint card = ArenaMatchTests.CardFirst(host, match, session);

@@ -82,7 +82,7 @@ namespace Program.Tests
             var roster = Field<MelneRenRoster>(session, "roster");
             var deck = Field<ArenaDeckSelection[]>(session, "decks")[0].Cards;
             Landfall.TABS.UnitBlueprint Card(int card) => roster.Entries[deck[card]].Card.Unit;
-            if (troop < 0) troop = Enumerable.Range(0, 8).Where(c => !ArenaSpellUnits.Is(Card(c)) && !ArenaProbeScope.Footprint(Card(c)).Building)
+            if (troop < 0) troop = Enumerable.Range(0, 8).Where(c => !ArenaSpellUnits.Is(Card(c)) && !ArenaProbeScope.Footprint(Card(c)).Building && !(Card(c).TargetingComponent is Landfall.TABS.AI.Components.Tags.FriendlyLeastHealthTargeting))
                 .OrderByDescending(c => Card(c).health).First();
             int[] hand = match.Cycles[0].Hand;
             int at = Array.IndexOf(hand, troop);

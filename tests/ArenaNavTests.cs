@@ -52,12 +52,12 @@ namespace Program.Tests
             return unit;
         }
 
-        /// <summary>A running match whose side holds the troop in hand.</summary>
+        /// <summary>A running match, a new one before overtime runs out into the field-clearing tiebreaker, whose side holds the troop in hand.</summary>
         internal static ArenaSession Match(HostFixture host, string troop = "R. Squire", string card = "-2_1", int side = 0)
         {
             ArenaSession session = ArenaSession.Current;
             bool InDeck() => Enumerable.Range(0, 8).Any(_ => { bool held = Enumerable.Range(0, 4).Any(s => session.BotRoster.Entries[session.BotHandCard(side, s)].Card.Unit.Name == troop); if (!held) session.BotMatch.Cycles[side].Play(0); return held; });
-            if (!session || !session.Ready || !session.BotMatch.Playing || !InDeck())
+            if (!session || !session.Ready || !session.BotMatch.Playing || session.BotMatch.Elapsed > 240 || !InDeck())
             {
                 var cards = new[] { "-2_1", "-2_2", "-2_3", "-2_5", "-2_6", "-2_9", "-2_10", "-2_11" }.Where(c => c != card).Take(7).Prepend(card);
                 Arena.SaveDecks(cards);
@@ -72,7 +72,7 @@ namespace Program.Tests
         }
 
         /// <summary>A unit that no card holds, dropped into the match the way the arena drops the barrels' Halfling.</summary>
-        private Unit Drop(UnitBlueprint blueprint, Vector3 point, Team team)
+        internal static Unit Drop(HostFixture host, UnitBlueprint blueprint, Vector3 point, Team team)
         {
             ArenaSession session = Match(host);
             blueprint.Spawn(point, Quaternion.Euler(0f, team == Team.Red ? 90f : -90f, 0f), team, out Unit unit);
@@ -99,18 +99,22 @@ namespace Program.Tests
             Assert.All(path.Where(p => Mathf.Abs(p.x) < 1.1f), p => Assert.InRange(p.z, 5.3f, 9.3f));
         }
 
-        [Fact]
-        public void ElephantCarriesItsRiderRoundTheTowersOverTheBridge()
+        /// <summary>A player's custom unit on the game's elephant base, with a Squire riding it.</summary>
+        internal static UnitBlueprint Elephant()
         {
-            Match(host);
-            // a player's custom unit on the game's elephant base, with a Squire riding it
             var blueprint = ScriptableObject.CreateInstance<UnitBlueprint>();
             AccessTools.Field(typeof(UnitBlueprint), "m_entity").SetValue(blueprint, new DatabaseEntity(new DatabaseID(-2, 900001), "R. Sacred Elephant"));
             blueprint.UnitBase = DM.ContentDatabase.Instance().LandfallContentDatabase.GetUnitBase(new DatabaseID(0, 2002));
             blueprint.health = 3000f;
             blueprint.SetCustomUnit(0, "elephant.unit");
             blueprint.SetCustomRider(new[] { ArenaShippedUnits.Cards().First(c => c.Item2.Name == "R. Squire").Item2 });
-            Unit elephant = Drop(blueprint, new Vector3(-8f, 12f, 2f), Team.Red);
+            return blueprint;
+        }
+
+        [Fact]
+        public void ElephantCarriesItsRiderRoundTheTowersOverTheBridge()
+        {
+            Unit elephant = Drop(host, Elephant(), new Vector3(-8f, 12f, 2f), Team.Red);
             Unit rider = elephant.spawnedObjects.Select(o => o.GetComponent<Unit>()).First(u => u && u != elephant);
             Assert.True(ArenaIceGiantTowerPassage.Elephant(elephant) && ArenaLargeUnitBody.IsLarge(elephant));
             CrossesOverTheBridge(elephant, 600);
@@ -125,9 +129,9 @@ namespace Program.Tests
             ArenaSession session = Match(host);
             ArenaTower tower = session.Towers.Where(t => !t.Destroyed && t.Unit.Team == Team.Blue && t.Index != 3).OrderBy(t => Mathf.Abs(t.GroundPosition.z - 7.27f)).First();
             UnitBlueprint Card(string name) => ArenaShippedUnits.Cards().First(c => c.Item2.Name == name).Item2;
-            Unit ally = Drop(Card("R. Giant"), tower.AimPoint(new Vector3(0f, 12f, 7.27f)) + new Vector3(-0.9f, 0f, 0.6f), Team.Red);
-            Unit enemy = Drop(Card("R. Squire"), new Vector3(3.5f, 12f, 7.27f), Team.Blue);
-            Unit roller = Drop(DM.ContentDatabase.Instance().LandfallContentDatabase.GetUnitBlueprint(new DatabaseID(0, 846602731)), new Vector3(1.5f, 12f, 7.27f), Team.Red);
+            Unit ally = Drop(host, Card("R. Giant"), tower.AimPoint(new Vector3(0f, 12f, 7.27f)) + new Vector3(-0.9f, 0f, 0.6f), Team.Red);
+            Unit enemy = Drop(host, Card("R. Squire"), new Vector3(3.5f, 12f, 7.27f), Team.Blue);
+            Unit roller = Drop(host, DM.ContentDatabase.Instance().LandfallContentDatabase.GetUnitBlueprint(new DatabaseID(0, 846602731)), new Vector3(1.5f, 12f, 7.27f), Team.Red);
             var log = host.LogFromNow();
             for (int i = 0; i < 900 && !roller.data.Dead; i++)
             {
@@ -147,19 +151,10 @@ namespace Program.Tests
             Unit car = PlayTroop(host, "R. The car", "-2_27", new Vector3(-8f, 12f, 2f));
             Assert.True(ArenaLargeUnitBody.IsVehicle(car));
             CrossesOverTheBridge(car, 1500);
-            // a blast at the car's centre two metres short of the tower: its one-metre radius reaches the tower only from the hull's nose
-            ArenaTower tower = ArenaSession.Current.Towers.Where(t => !t.Destroyed && t.Unit.Team == Team.Blue && t.Index != 3).OrderBy(t => Mathf.Abs(t.GroundPosition.z - 7.27f)).First();
-            Vector3 front = tower.AimPoint(new Vector3(0f, 12f, 7.27f));
-            ArenaMountedBody.Shift(car, front - new Vector3(2f, 0f, 0f) - car.data.mainRig.position + Vector3.up * (car.data.mainRig.position.y - front.y));
-            car.data.mainRig.rotation = Quaternion.Euler(0f, 90f, 0f);
-            car.data.targetData = tower.Unit.data;
-            var blast = new GameObject("Ram").AddComponent<Explosion>();
-            blast.transform.SetParent(car.data.mainRig.transform, false);
-            (blast.explodeOnStart, blast.radius, blast.damage) = (false, 1f, 50f);
-            (float health, Vector3 at) = (tower.Unit.data.health, blast.transform.position);
-            blast.Explode();
-            Assert.Equal(health - 50f, tower.Unit.data.health);
-            Assert.True(blast.transform.position == at, "the blast is put back where it was");
+            // its ram, a one-metre blast from the hull's middle, reaches a tower only from the hull's nose
+            var log = host.LogFromNow();
+            host.RunUntil(() => log().Any(l => l.Contains("(Blue) took 50 from R. The car (Red)")), 1500, "the car rams a blue tower");
+            Assert.True(car.GetComponentInChildren<Explosion>().transform.localPosition == Vector3.zero, "the blast is put back in the hull's middle");
         }
 
         [Fact]

@@ -116,7 +116,8 @@ public class RangeWeapon : Weapon
         SetTeamHolder(spawned);
         Vector3 targetPosition = targetRig ? targetRig.position : position;
         Vector3 targetVelocity = targetRig ? targetRig.velocity : Vector3.zero;
-        SetProjectileStats(spawned, targetRig, targetPosition, targetVelocity, direction, muzzle.forward);
+        // The weapon's aim (taken when the attack began) is the shoot position's forward; the target may have moved since.
+        SetProjectileStats(spawned, targetRig, targetPosition, targetVelocity, targetPosition - origin, direction);
         SetTargetableEffects(targetRig, spawned);
         if (rigidbody && shootRecoil != 0f) rigidbody.AddForce(-direction * shootRecoil, ForceMode.Impulse);
         if (connectedData && connectedData.mainRig && torsoRecoil != 0f) connectedData.mainRig.AddForce(-direction * torsoRecoil, ForceMode.Impulse);
@@ -131,8 +132,8 @@ public class RangeWeapon : Weapon
     }
 
     /// <summary>
-    /// Aims and scales the spawned projectile: spread (wider close to the target), speed spread,
-    /// damage multiplier and launch velocity.
+    /// Aims and scales the spawned projectile: launched along the shoot position's forward with spread (wider close to the
+    /// target), speed spread, damage multiplier and launch velocity.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetProjectileStats(GameObject spawnedObject, Rigidbody targetRig, Vector3 targetRigPosition, Vector3 targetRigVelocity,
@@ -140,8 +141,8 @@ public class RangeWeapon : Weapon
     {
         float usedSpread = spread;
         if (connectedData && connectedData.distanceToTarget < 5f) usedSpread += extraSpreadInMelee;
-        Vector3 direction = directionToTarget + UnityEngine.Random.insideUnitSphere * usedSpread * 0.01f;
-        if (direction == Vector3.zero) direction = shootPositionForward;
+        Vector3 direction = shootPositionForward + UnityEngine.Random.insideUnitSphere * usedSpread * 0.01f;
+        if (direction == Vector3.zero) direction = directionToTarget;
         spawnedObject.transform.rotation = Quaternion.LookRotation(direction.normalized);
         float damageMultiplier = connectedData && connectedData.unit && connectedData.unit.unitBlueprint ? connectedData.unit.unitBlueprint.damageMultiplier : 1f;
         float speed = 1f + UnityEngine.Random.Range(-projectileSpeedSpread, projectileSpeedSpread) * 0.01f;

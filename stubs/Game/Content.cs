@@ -128,6 +128,7 @@ namespace Landfall.TABS
         public DatabaseID[] m_abilities = Array.Empty<DatabaseID>();
         public DatabaseID m_rider;
         public string[] m_movementTypes = Array.Empty<string>();
+        public string m_targetingType;
         public bool useCustomCost;
         public int customCost;
     }

@@ -1,4 +1,4 @@
-// Stand-in for the game's built-in content that the building cards borrow: the Crossbow and the Boulder Throw weapons with their units, and a faction icon; also a healer's staff (its shots heal).
+// Stand-in for the game's built-in content that the building cards borrow: the Crossbow and the Boulder Throw weapons with their units, and a faction icon; also a healer's staff (its shots heal) and the bow the arena aims precisely.
 using DM;
 using Landfall.TABS;
 using UnityEngine;
@@ -17,6 +17,7 @@ public static class ContentBuiltInBuildings
         Unit(content, new DatabaseID(NativeMod, 7111), "Halfling Thrower", humanoid, Weapon(content, wood, "Boulder Throw", 7112, "Thrown Stone", 7113, 14f, 3f, 0.4f, 40f, true));
         // a healer's staff: its orb's hit is negative damage, which heals
         Weapon(content, wood, "Healing Staff", 7122, "Healing Orb", 7123, 8f, 2f, 0.4f, -20f, false);
+        Weapon(content, wood, "Precision Bow", 629305007, "Precision Arrow", 629305008, 25f, 2.5f, 0.6f, 80f, false);
         // The icons a custom faction may pick from.
         content.FactionIcons.Add(Sprite.Create(new Texture2D(2, 2) { name = "Icon_Faction_Custom" }, new Rect(0f, 0f, 2f, 2f), new Vector2(0.5f, 0.5f)));
     }

@@ -14,11 +14,14 @@ public static class ContentBuiltInUnits
         unit.thickness = 1.6f;
         MeshRenderer skin = humanoid.GetComponentInChildren<MeshRenderer>();
         UnitBodies.Humanoid(elephant, skin.GetComponent<MeshFilter>().sharedMesh, skin.sharedMaterial);
-        // the standing body's parts under one large hull on the main rig, with a seat on its back
+        // the standing body's parts under one large hull on the main rig (legs and barrel), the head with its trunk
+        // ahead of it on the torso, and a seat on its back
         DataHandler data = elephant.GetComponent<DataHandler>();
         foreach (Collider part in elephant.GetComponentsInChildren<Collider>(true)) part.enabled = false;
         var hull = data.mainRig.gameObject.AddComponent<BoxCollider>();
-        hull.size = new Vector3(1.8f, 1.6f, 2.6f);
+        (hull.center, hull.size) = (new Vector3(0f, 0f, -0.4f), new Vector3(1.8f, 1.6f, 1.8f));
+        var head = data.torso.gameObject.AddComponent<BoxCollider>();
+        (head.center, head.size) = (new Vector3(0f, 0f, 0.9f), new Vector3(1.2f, 1.2f, 0.8f));
         data.mainRig.mass = 80f;
         var seat = new GameObject("Seat").AddComponent<MountPos>();
         seat.transform.SetParent(data.mainRig.transform, false);

@@ -94,7 +94,10 @@ namespace Landfall.TABS
         public void FreezeBody()
         {
             frozen = true;
-            if (data) foreach (Rigidbody rig in data.allRigs) if (rig) rig.isKinematic = true;
+            if (!data) return;
+            foreach (Rigidbody rig in data.allRigs) if (rig) rig.isKinematic = true;
+            // A body held from its spawn on still knows the ground under it.
+            if (StandingHandler.Ground(data, out RaycastHit ground)) data.TouchGround(ground.point, ground.normal, data.mainRig);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -214,6 +217,7 @@ namespace Landfall.TABS
                 m_abilities = (objectsToSpawnAsChildren ?? Array.Empty<GameObject>()).Select(ItemId).ToArray(),
                 m_rider = Riders?.FirstOrDefault()?.Entity?.GUID ?? default,
                 m_movementTypes = (MovementComponents ?? new List<IMovementComponent>()).Select(c => c.GetType().AssemblyQualifiedName).ToArray(),
+                m_targetingType = TargetingComponent?.GetType().AssemblyQualifiedName,
                 useCustomCost = useCustomCost, customCost = customCost,
             };
         }
@@ -240,6 +244,8 @@ namespace Landfall.TABS
             blueprint.objectsToSpawnAsChildren = (data.m_abilities ?? Array.Empty<DatabaseID>()).Select(Item).Where(p => p).ToArray();
             blueprint.MovementComponents = (data.m_movementTypes ?? Array.Empty<string>()).Select(Type.GetType).Where(t => t != null)
                 .Select(t => Activator.CreateInstance(t) as IMovementComponent).Where(c => c != null).ToList();
+            Type targeting = string.IsNullOrEmpty(data.m_targetingType) ? null : Type.GetType(data.m_targetingType);
+            if (targeting != null) blueprint.TargetingComponent = Activator.CreateInstance(targeting) as ITargetingComponent;
             blueprint.useCustomCost = data.useCustomCost; blueprint.customCost = data.customCost;
             UnitBlueprint rider = data.m_rider.Equals(default(DatabaseID)) ? null : database?.GetUnitBlueprint(data.m_rider);
             if (rider) blueprint.Riders = new[] { rider };
@@ -538,7 +544,7 @@ public class HealthHandler : Damagable
         if (!data || data.Dead || data.immunityForSeconds > 0f) return;
         data.health = Mathf.Min(data.maxHealth, data.health - damage);
         if (damager && damage > 0f) damager.DealDamage(damage);
-        if (damage >= 1f) Debug.Log("Unit hit: " + UnitLabel(data.unit) + " took " + damage.ToString("0.#") + (damager ? " from " + UnitLabel(damager) : "") + ", health " + Mathf.Max(0f, data.health).ToString("0.#") + "/" + data.maxHealth.ToString("0.#"));
+        if (Mathf.Abs(damage) >= 1f) Debug.Log("Unit hit: " + UnitLabel(data.unit) + " took " + damage.ToString("0.#") + (damager ? " from " + UnitLabel(damager) : "") + ", health " + Mathf.Max(0f, data.health).ToString("0.#") + "/" + data.maxHealth.ToString("0.#"));
         if (data.health <= 0f) Die(damager);
     }
 
@@ -808,15 +814,20 @@ public class StandingHandler : MonoBehaviour
 
     private void FixedUpdate()
     {
-        if (!data || data.Dead || !data.mainRig || data.mainRig.isKinematic || data.Mounted) return;
-        Vector3 hip = data.mainRig.position;
-        RaycastHit ground = default;
-        foreach (RaycastHit hit in Physics.RaycastAll(hip, Vector3.down, data.baseHeight + 0.5f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
-            if (hit.collider.GetComponentInParent<DataHandler>() != data && (!ground.collider || hit.distance < ground.distance)) ground = hit;
-        if (!ground.collider) return;
+        if (!data || data.Dead || !data.mainRig || data.mainRig.isKinematic || data.Mounted || !Ground(data, out RaycastHit ground)) return;
         data.TouchGround(ground.point, ground.normal, data.mainRig);
         float lift = (data.baseHeight - ground.distance) * spring - data.mainRig.velocity.y * damping - Physics.gravity.y;
         data.mainRig.AddForce(Vector3.up * lift * data.muscleControl, ForceMode.Acceleration);
+    }
+
+    /// <summary>The nearest ground within reach below the main rig, not counting the unit's own body.</summary>
+    internal static bool Ground(DataHandler data, out RaycastHit ground)
+    {
+        ground = default;
+        if (!data.mainRig) return false;
+        foreach (RaycastHit hit in Physics.RaycastAll(data.mainRig.position, Vector3.down, data.baseHeight + 0.5f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore))
+            if (hit.collider.GetComponentInParent<DataHandler>() != data && (!ground.collider || hit.distance < ground.distance)) ground = hit;
+        return ground.collider;
     }
 }
 

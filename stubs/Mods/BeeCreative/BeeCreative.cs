@@ -1,4 +1,4 @@
-// Stand-in for the BeeCreative mod: the vehicle unit base "Car" (mod id -2, GUID 1450592326) that it adds to the game's unit base list.
+// Stand-in for the BeeCreative mod: the vehicle unit base "Car" (mod id -2, GUID 1450592326) that it adds to the game's unit base list, and its ram attack.
 using BepInEx;
 using DM;
 using HarmonyLib;
@@ -29,8 +29,28 @@ namespace BeeCreative
             var hull = data.mainRig.gameObject.AddComponent<BoxCollider>();
             hull.size = new Vector3(1.4f, 0.8f, 2.6f);
             data.mainRig.mass = 40f;
+            // its attack: a ram, a short blast from the hull's middle whenever its target is within reach
+            var ram = new GameObject("Ram").AddComponent<Explosion>();
+            ram.transform.SetParent(data.mainRig.transform, false);
+            (ram.explodeOnStart, ram.radius, ram.damage, ram.ignoreRoot, ram.ignoreTeamMates) = (false, 1f, 50f, true, true);
+            ram.gameObject.AddComponent<TeamHolder>().getRootTeamOnAwake = true;
+            ram.gameObject.AddComponent<CarRam>();
             LandfallUnitDatabase.GetDatabase().UnitBaseList.Add(car);
             Logger.LogInfo("BeeCreative ready: Car unit base.");
+        }
+    }
+
+    /// <summary>Sets off the car's ram blast every 1.5 s while its target is within 1.5 m.</summary>
+    public sealed class CarRam : MonoBehaviour
+    {
+        private float counter;
+
+        private void Update()
+        {
+            DataHandler data = GetComponentInParent<DataHandler>();
+            if ((counter += Time.deltaTime) < 1.5f || !data || data.Dead || !data.targetData || data.distanceToTarget > 1.5f) return;
+            counter = 0f;
+            GetComponent<Explosion>().Explode();
         }
     }
 }
