@@ -39,7 +39,7 @@ namespace Program.Tests
             return log().Where(l => l.Contains(" from " + shooter.name + " (Red)")).ToArray();
         }
 
-        [Fact(Skip = "Pending: passes alone and with the part-001 and arena navigation tests, but its first shot hits nothing when it runs at the end of the full suite; cause not found yet")]
+        [Fact]
         public void APrecisionAimedArrowHitsATargetThatMovedDuringTheWindUpWhereAPlainArrowMisses()
         {
             var precise = ScriptableObject.CreateInstance<UnitBlueprint>();
@@ -49,6 +49,7 @@ namespace Program.Tests
             try
             {
                 Unit target = Stand(Giant, -4f, -3f, Team.Blue);
+                foreach (Rigidbody body in target.GetComponentsInChildren<Rigidbody>()) body.isKinematic = true; // only the test moves it
                 Unit marksman = Stand(precise, -12f, -2f, Team.Red), plain = Stand(Crossbow, -12f, -4f, Team.Red);
                 host.Run.RunFrames(5);
                 Assert.Contains(Shoot(marksman, target, new Vector3(0f, 0f, 2f)), l => l.Contains("R. Giant (Blue) took 80"));
