@@ -13,10 +13,12 @@ namespace Program.Tests
         public ArenaMatchPlacementTests(HostFixture host) { this.host = host; }
 
         /// <summary>The previews prepared for the decks are saved to the disk cache; a number key shows a red hand troop as a named ghost
-        /// under red's pointer, a click places the troop, which waits out its deployment delay and then drops in and takes its body.</summary>
+        /// under red's pointer, a click places the troop, which waits out its deployment delay and then drops in and takes its body.
+        /// A warm launch (the cache's memory gone, as after a restart) restores every saved preview from the disk.</summary>
         [Fact]
         public void TheSelectedCardShowsItsNamedGhostAndThePlacedTroopDropsInAfterItsDelay()
         {
+            var log = host.LogFromNow();
             ArenaMatchRules match = ArenaMatchTests.StartMatch(host);
             ArenaSession session = ArenaSession.Current;
             Assert.NotEmpty(Directory.GetFiles(Path.Combine(host.GameRoot, "BepInEx", "cache", "MelneRen"), "*.preview", SearchOption.AllDirectories));
@@ -41,6 +43,13 @@ namespace Program.Tests
             Assert.True(drop.Waiting && drop.Duration > 0.5f);
             host.RunUntil(() => !drop, (int)(drop.Duration * 60) + 60, "the drop-in");
             Assert.False(troop.data.Dead);
+            Arena.ToMainMenu(host);
+            ArenaPreviewCache.Dispose();
+            var warm = host.LogFromNow();
+            host.Input("ui", "click", "MELNEREN");
+            host.RunUntil(() => warm().Any(l => l.Contains("placement preload complete")), 3000, "the warm preload");
+            Assert.True(ArenaPreviewCache.DiskHits > 0 && ArenaPreviewCache.RestoreFailures == 0, "saved previews restored");
+            Assert.DoesNotContain(log(), l => l.Contains("saved preview cache unavailable"));
         }
     }
 }

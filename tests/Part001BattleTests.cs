@@ -28,7 +28,7 @@ namespace Program.Tests
 
         /// <summary>The sandbox with the units of a battle script placed (its lines up to StartBattle), red first; with a
         /// wall, a stone wall stands across the line between the two, west of the river.</summary>
-        private Unit[] Place(string script = "battle-sandbox.txt", bool wall = false)
+        internal Unit[] Place(string script = "battle-sandbox.txt", bool wall = false)
         {
             Arena.ToMainMenu(host);
             string dir = AppContext.BaseDirectory;
@@ -50,7 +50,7 @@ namespace Program.Tests
         }
 
         /// <summary>Starts the battle and runs it for the given seconds of game time, calling each after every frame.</summary>
-        private void Fight(float seconds, Action each = null)
+        internal void Fight(float seconds, Action each = null)
         {
             host.Input("ui", "click", "StartBattle");
             float end = Time.time + seconds;

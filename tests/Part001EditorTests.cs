@@ -89,13 +89,9 @@ namespace Program.Tests
         public void BodyColoursSetInTheCreatorAreSavedAndWornByTheReloadedUnit()
         {
             UnitEditorManager editor = OpenCreator();
-            GameObject body = editor.unitBaseBlueprints[0].UnitBaseBlueprint.UnitBase;
-            DatabaseID id = body.GetComponent<Unit>().Entity.GUID;
-            // The plug-in's colour dialog is missing; its edit is the creator's body settings for the body shown.
-            UnitBaseSettings colours = UnitBaseData.ForEditor(editor);
-            colours.baseMod = id.m_modID;
-            colours.baseId = id.m_ID;
-            colours.colors.Add(new BaseColorValue { key = UnitBaseColorCatalog.For(body).First().Key, red = 0xFF0000, blue = 0x0000FF, team = true });
+            host.Run.RunFrames(1);
+            // The palette's first colour is red.
+            host.Input("ui", "click", "Colour " + UnitBaseColorCatalog.For(editor.unitBaseBlueprints[0].UnitBaseBlueprint.UnitBase).First().Name + " 0");
             var (unit, file) = SaveReloadSpawn(editor);
             Assert.NotNull(UnitFormationData.ExtractPayload(file, UnitBaseData.JsonKey));
             Assert.Contains(unit.GetComponentsInChildren<Renderer>().SelectMany(renderer => renderer.sharedMaterials), material => material && material.color.r > 0.99f && material.color.g < 0.01f && material.color.b < 0.01f);
@@ -105,33 +101,30 @@ namespace Program.Tests
         public void HandWeaponSettingsSetInTheCreatorAreSavedAndAppliedToTheReloadedUnitsWeapon()
         {
             UnitEditorManager editor = OpenCreator();
-            host.Input("ui", "click", "Weapon Club");
-            // The plug-in's weapon dialog is missing; its edit is the creator's right-hand settings.
-            var slot = new WeaponSlotSettings { weaponId = 5002 };
-            slot.values.Add(new WeaponSettingValue { key = "w:scale.x", number = 2f });
-            UnitWeaponData.ForEditor(editor).right = slot;
+            // The Cannon in both hands; its cannonball's damage 60 -> 61 by ten steps, and projectiles per attack below its minimum of 1.
+            foreach (string button in new[] { "Weapon Cannon", "Left Weapon Cannon", "Weapon settings Right", "Right Projectiles per attack -" }.Concat(Enumerable.Repeat("Right Projectile damage +", 10)))
+                host.Input("ui", "click", button);
             var (unit, file) = SaveReloadSpawn(editor);
             Assert.NotNull(UnitFormationData.ExtractPayload(file, UnitWeaponData.JsonKey));
-            Weapon weapon = unit.WeaponHandler.rightWeapon;
-            Assert.Equal(2f, weapon.GetComponent<WeaponRuntimeState>().Settings.values.Single().number);
-            Assert.Equal(2f * unit.unitBlueprint.RightWeapon.transform.localScale.x, weapon.transform.localScale.x, 3);
+            // Both hands carry the edit; the clamped count is back at its default of 1, so it is not stored.
+            foreach (Weapon weapon in new[] { unit.WeaponHandler.rightWeapon, unit.WeaponHandler.leftWeapon })
+                Assert.Equal(61f, weapon.GetComponent<WeaponRuntimeState>().Settings.values.Single().number, 3);
+        }
+
+        /// <summary>Clicks the buttons in turn, a frame apart: the creator's equipped list and an item's tabs follow a frame later.</summary>
+        private void Click(params string[] buttons)
+        {
+            foreach (string button in buttons) { host.Input("ui", "click", button); host.Run.RunFrames(1); }
         }
 
         [Fact]
         public void ASpawnerAbilitysChosenUnitAndWavesAreSavedWithTheUnitAndLoadBack()
         {
-            var ability = new GameObject("Summoner");
-            Object.DontDestroyOnLoad(ability);
-            var id = new DatabaseID(0, 7002);
-            HarmonyLib.AccessTools.Field(typeof(CharacterItem), "m_entity").SetValue(ability.AddComponent<SpecialAbility>(), new DatabaseEntity(id, "Summoner"));
-            ability.AddComponent<SpawnerAbilityBehaviour>();
-            ContentDatabase.Instance().AssetLoader.AddAsset(id, ability);
+            var ability = Item<SpecialAbility>(7002, "Summoner");
+            ability.gameObject.AddComponent<SpawnerAbilityBehaviour>();
             UnitEditorManager editor = OpenCreator();
-            editor.EquipNewAbility(ability.GetComponent<CharacterItem>());
-            // The plug-in's spawner panel is missing; its edit is the equipped ability's slot of the creator.
-            WeaponSlotSettings slot = UnitAbilityData.ForEditor(editor).slots.Single();
-            slot.values.Add(new WeaponSettingValue { key = "a:spawner/unit", text = "0:3002" });
-            slot.values.Add(new WeaponSettingValue { key = "a:spawner/count", number = 3f });
+            // The count starts at its minimum of 1: the step below it is clamped, so two steps up make 3.
+            Click("Ability Summoner", "Equipped Summoner", "Spawn unit", "Rider Royal Defense", "Units per wave -", "Units per wave +", "Units per wave +");
             var (unit, file) = SaveReloadSpawn(editor);
             Assert.Contains("a:spawner/unit", file);
             Assert.True(SpawnerAbilityData.TryGetRuntimeSettings(unit.unitBlueprint, 0, out SpawnerAbilitySettings settings));
@@ -154,17 +147,17 @@ namespace Program.Tests
         public void AFormationAndBehaviourProfileSetInTheCreatorAreSavedAndTheReloadedUnitSpawnsWithThem()
         {
             UnitEditorManager editor = OpenCreator();
+            host.Run.RunFrames(1);
             host.Input("ui", "click", "Weapon Club");
-            // The plug-in's formation and behaviour pages are missing; their edit is the creator's draft.
-            UnitBlueprint draft = UnitEditorDraft.ForEditor(editor);
-            UnitFormationData.Set(draft, new UnitFormation { units = { new FormationMember { unit = new DatabaseID(0, 3002), right = 2f } } });
-            string targeting = typeof(EnemyLeastWeightTargeting).FullName;
-            UnitBehaviourData.Set(draft, new UnitBehaviourSettings { profiles = new[] { new BehaviourProfile { type = targeting, targeting = true, fields = new[] { BehaviourRules.RadiusField }, values = new[] { 5f } } } });
+            // A companion two steps to the right whose health steps below the stat's range and stops at its minimum; a targeting radius of 5.
+            foreach (string button in new[] { "Companion Royal Defense", "Companion right +", "Companion right +", "Companion Health -" }.Concat(Enumerable.Repeat("Behaviour Enemy Least Weight radius +", 5)))
+                host.Input("ui", "click", button);
             var (unit, file) = SaveReloadSpawn(editor);
-            Assert.NotNull(UnitFormationData.ExtractPayload(file, UnitFormationData.JsonKey));
+            Assert.Equal(2f, JsonUtility.FromJson<UnitFormation>(UnitFormationData.ExtractPayload(file, UnitFormationData.JsonKey)).units.Single().right);
             Assert.NotNull(UnitFormationData.ExtractPayload(file, "betterTracingBehaviour"));
-            Assert.False(BehaviourRules.InRadius(6f, UnitBehaviourData.Profile(unit.unitBlueprint, targeting, true)));
-            Assert.Equal("Royal Defense", unit.GetComponent<FormationSpawnGroup>().Members.Single().unitBlueprint.Name);
+            Assert.False(BehaviourRules.InRadius(6f, UnitBehaviourData.Profile(unit.unitBlueprint, typeof(EnemyLeastWeightTargeting).FullName, true)));
+            UnitBlueprint companion = unit.GetComponent<FormationSpawnGroup>().Members.Single().unitBlueprint;
+            Assert.Equal(("Royal Defense", 1f), (companion.Name, companion.health));
         }
 
         [Fact]
@@ -177,22 +170,19 @@ namespace Program.Tests
             ColorPalette palette = ContentDatabase.Instance().GetUnitEditorColorPalette();
             ColorPaletteEntry[] colors = palette.Colors;
             var paint = new Material(Shader.Find("Standard")) { name = "Paint" };
-            palette.Colors = new[] { new ColorPaletteEntry { m_material = paint } };
+            palette.Colors = new[] { new ColorPaletteEntry { m_material = paint }, new ColorPaletteEntry { m_material = new Material(Shader.Find("Standard")) } };
             try
             {
                 UnitEditorManager editor = OpenCreator();
-                var shared = new PropItemData();
-                editor.EquipNewProp(hat, shared);
-                var worn = (System.Collections.Generic.List<UnitEditorManager.EquipedClothingWrapper>)HarmonyLib.AccessTools.Field(typeof(UnitEditorManager), "equipedClothes").GetValue(editor);
-                PropItemData copy = worn.Single().propData;
-                // The copy holds every colour slot of the item; the creator's colour pick changes only it.
-                Assert.Equal(new[] { 3 }, copy.m_colors);
-                Assert.Equal(new[] { true }, copy.m_isTeamColor);
-                (copy.m_colors[0], copy.m_isTeamColor[0]) = (0, false);
-                Assert.Empty(shared.m_colors ?? new int[0]);
+                // The colour tab offers the slot only once the item's copy holds every colour slot of the item.
+                Click("Prop Hat", "Equipped Hat", "Item colour 0 0");
                 var (unit, _) = SaveReloadSpawn(editor);
-                Assert.Equal(0, unit.unitBlueprint.m_propData.Single().m_colors[0]);
                 Assert.Equal(paint, unit.GetComponentsInChildren<CharacterItem>().Single(item => item.Entity.Name == "Hat").GetComponent<MeshRenderer>().sharedMaterial);
+                // A pick for the saved unit loaded into the creator changes the creator's copy, not the unit's data.
+                editor.LoadUnit(unit.unitBlueprint);
+                host.Run.RunFrames(1);
+                Click("Equipped Hat", "Item colour 0 1");
+                Assert.Equal((0, false), (unit.unitBlueprint.m_propData.Single().m_colors[0], unit.unitBlueprint.m_propData.Single().m_isTeamColor[0]));
             }
             finally { palette.Colors = colors; }
         }
@@ -200,13 +190,8 @@ namespace Program.Tests
         [Fact]
         public void ATechnicalItemsAbilitySwitchedOffInTheCreatorIsSavedAndSpawnsInactive()
         {
-            var blink = Item<SpecialAbility>(7003, "Blink");
-            blink.gameObject.AddComponent(System.AppDomain.CurrentDomain.GetAssemblies().Select(assembly => assembly.GetType("TIComponents.AddMeleeBlinkBehaviour")).First(type => type != null));
             UnitEditorManager editor = OpenCreator();
-            host.Input("ui", "click", "Weapon Club");
-            editor.EquipNewAbility(blink);
-            // The plug-in's ability panel is missing; its edit is the equipped ability's slot of the creator.
-            UnitAbilityData.ForEditor(editor).slots.Add(new WeaponSlotSettings { weaponId = 7003, values = { new WeaponSettingValue { key = "a:ti/enabled", number = 0f } } });
+            Click("Weapon Club", "Ability Melee Blink", "Equipped Melee Blink", "Ability enabled");
             var (unit, file) = SaveReloadSpawn(editor);
             Assert.Contains("a:ti/enabled", file);
             Assert.False(unit.GetComponentsInChildren<SpecialAbility>(true).Single().gameObject.activeSelf);

@@ -40,7 +40,7 @@ namespace Tabs.PersistentHealth.Mod
             data.Settings = settings.Clone();
         }
 
-        private static void Button(Transform parent, string label, UnityAction click)
+        internal static void Button(Transform parent, string label, UnityAction click)
         {
             var button = new GameObject(label, typeof(RectTransform)).AddComponent<Button>();
             button.transform.SetParent(parent, false);

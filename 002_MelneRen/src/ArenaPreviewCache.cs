@@ -288,9 +288,10 @@ internal static class ArenaPreviewCache {
     private static void Bind(ArenaPlacementModel model, UnitBlueprint blueprint) {
         List<ArenaPreviewFormation.Member> members = ArenaPreviewFormation.Read(blueprint);
         // The member count and formation coverage must match the current blueprint. Only parts
-        // with vertices and at least one live material count towards coverage.
+        // with vertices and at least one live material count towards coverage; spell previews are
+        // not native captures (the solar one is an undrawn label quad), so, as in Build, they skip it.
         if (members.Count != model.Members.Count) throw new InvalidDataException("Cached formation changed.");
-        if (!ArenaPreviewCoverage.Complete(members.Count, model.Parts.Where(p => p.Mesh && p.Mesh.vertexCount > 0 && p.Materials.Any(m => m)).Select(p => p.Member))) throw new InvalidDataException("Cached preview is missing formation geometry.");
+        if (!ArenaSpellUnits.Is(blueprint) && !ArenaPreviewCoverage.Complete(members.Count, model.Parts.Where(p => p.Mesh && p.Mesh.vertexCount > 0 && p.Materials.Any(m => m)).Select(p => p.Member))) throw new InvalidDataException("Cached preview is missing formation geometry.");
         // Members are replaced with the current read so positions follow the live formation.
         model.Members.Clear(); model.Members.AddRange(members);
     }
@@ -389,9 +390,9 @@ internal static class ArenaPreviewCache {
         key = ArenaPreviewDisk.Hash(bytes);
         string file = ArenaPreviewDisk.TexturePath(directory, key);
         bool exists = false;
-        // A file already present with a matching hash is not written again; an unreadable file
-        // counts as missing.
-        try { exists = File.Exists(file) && ArenaPreviewDisk.Hash(File.ReadAllBytes(file)) == key; }
+        // A key already written or queued this session, or a file already present with a matching
+        // hash, is not written again; an unreadable file counts as missing.
+        try { exists = textureKeys.ContainsValue(key) || File.Exists(file) && ArenaPreviewDisk.Hash(File.ReadAllBytes(file)) == key; }
         catch (IOException) { } catch (UnauthorizedAccessException) { }
         if (!exists) writes.Add(Task.Run(() => ArenaPreviewDisk.AtomicWrite(file, bytes)));
         textureKeys[source] = key;

@@ -185,20 +185,28 @@ namespace UnityEngine
         public static void SetCursor(Texture2D texture, Vector2 hotspot, CursorMode cursorMode) { }
     }
 
-    /// <summary>Player preferences, kept for the session.</summary>
+    /// <summary>Player preferences, kept in the game folder (PersistentData/PlayerPrefs.json): read on first use, written on each change.</summary>
     public static class PlayerPrefs
     {
-        private static readonly Dictionary<string, object> values = new();
+        private static Dictionary<string, object> loaded;
+        private static string FilePath => Path.Combine(Application.persistentDataPath, "PlayerPrefs.json");
+        private static Dictionary<string, object> values => loaded ??= !File.Exists(FilePath) ? new() : JsonConvert.DeserializeObject<Dictionary<string, object>>(File.ReadAllText(FilePath))
+            .ToDictionary(p => p.Key, p => p.Value switch { long n => (int)n, double f => (float)f, var v => v });
         private static T Get<T>(string key, T defaultValue) => values.TryGetValue(key, out object v) && v is T t ? t : defaultValue;
-        public static void SetInt(string key, int value) => values[key] = value;
+        private static void Set(string key, object value) { values[key] = value; Save(); }
+        public static void SetInt(string key, int value) => Set(key, value);
         public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
-        public static void SetFloat(string key, float value) => values[key] = value;
+        public static void SetFloat(string key, float value) => Set(key, value);
         public static float GetFloat(string key, float defaultValue = 0f) => Get(key, defaultValue);
-        public static void SetString(string key, string value) => values[key] = value;
+        public static void SetString(string key, string value) => Set(key, value);
         public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
         public static bool HasKey(string key) => values.ContainsKey(key);
-        public static void DeleteKey(string key) => values.Remove(key);
-        public static void Save() { }
+        public static void DeleteKey(string key) { values.Remove(key); Save(); }
+        public static void Save()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
+            File.WriteAllText(FilePath, JsonConvert.SerializeObject(values, Formatting.Indented));
+        }
     }
 
     public static class SystemInfo

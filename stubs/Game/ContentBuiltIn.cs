@@ -104,6 +104,14 @@ public static class ContentBuiltIn
         surface.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Landfall/Water")) { name = "AsiaWater" };
         surface.AddComponent<UVAnimation>().speed = new Vector2(0.02f, 0.05f);
 
+        // A rock across the river north of the middle, between the two sides.
+        var rock = new GameObject("Rock");
+        rock.transform.position = new Vector3(0f, 1.5f, 10f);
+        rock.transform.localScale = new Vector3(2f, 3f, 6f);
+        rock.AddComponent<BoxCollider>();
+        rock.AddComponent<MeshFilter>().sharedMesh = Box("Rock");
+        rock.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Rock" };
+
         var tree = new GameObject("Tree");
         tree.transform.position = new Vector3(30f, 0f, 30f);
         tree.AddComponent<FadingFoliage>();

@@ -10,6 +10,7 @@ using GamepadUI.StateManager.Core;
 using Landfall.TABS.AI.Components.Modifiers;
 using Landfall.TABS.Workshop;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Landfall.TABS.UnitEditor
 {
@@ -124,6 +125,10 @@ namespace Landfall.TABS.UnitEditor
         public void SetStatValue(StatsWrapper.UnitStat stat, float value) => Stats.FirstOrDefault(s => s != null && s.unitStat == stat)?.SetValue(value);
 
         public EquipedWeaponWrapper GetEquipedWeapon(bool rightHand) => rightHand ? mainHand : offHand;
+
+        /// <summary>What the creator's equipped list shows: clothes, abilities, then the hands' weapons.</summary>
+        public List<EquipedWrapper> GetEquipedItems() =>
+            equipedClothes.Concat<EquipedWrapper>(equipedAbilities).Concat(new EquipedWrapper[] { mainHand, offHand }.Where(w => w != null)).ToList();
 
         public ProjectileEntity GetProjectile(EquipedWeaponWrapper wrapper)
         {
@@ -329,7 +334,53 @@ namespace Landfall.TABS.UnitEditor
     {
         public string CurrentPage { get; private set; }
         public UnitBlueprint CurrentRider { get; private set; }
+        private List<UnitEditorManager.EquipedWrapper> shownItems = new List<UnitEditorManager.EquipedWrapper>();
+        private GameObject equipedList;
         private void Start() { }
+
+        /// <summary>The equipped list follows the editor: a cell per equipped item, which opens the item's tabs; a change closes open tabs.</summary>
+        private void Update()
+        {
+            UnitEditorManager manager = FindObjectOfType<UnitEditorManager>();
+            if (!manager || manager.GetEquipedItems().SequenceEqual(shownItems)) return;
+            shownItems = manager.GetEquipedItems();
+            foreach (GameObject old in new[] { equipedList, transform.Find("Equipped Item")?.gameObject }.Where(o => o)) { old.SetActive(false); Destroy(old); }
+            equipedList = new GameObject("Equipped", typeof(RectTransform));
+            equipedList.transform.SetParent(transform, false);
+            foreach (UnitEditorManager.EquipedWrapper item in shownItems)
+            {
+                Button cell = EditorScene.AddButton(equipedList.transform, "Equipped " + item.prop.Entity.Name, () => OpenItem(item));
+                if (item is UnitEditorManager.EquipedSpecialAbility ability)
+                {
+                    var abilityCell = cell.gameObject.AddComponent<UnitEditorEquipedAbilityCell>();
+                    abilityCell.nameText = cell.gameObject.AddComponent<LocalizeText>();
+                    abilityCell.Initialize(ability);
+                }
+            }
+        }
+
+        /// <summary>The equipped item's tabs: its colours (a button per colour slot and palette colour) and its stats.</summary>
+        private void OpenItem(UnitEditorManager.EquipedWrapper item)
+        {
+            if (transform.Find("Equipped Item") is Transform old) { old.gameObject.SetActive(false); Destroy(old.gameObject); }
+            var panel = new GameObject("Equipped Item", typeof(RectTransform)).AddComponent<UnitEditorEquipedClothing>();
+            panel.transform.SetParent(transform, false);
+            panel.tabs = new[] { "Colours", "Stats" }.Select(name => new GameObject(name, typeof(RectTransform))).ToArray();
+            for (int i = 0; i < panel.tabs.Length; i++)
+            {
+                int tab = i;
+                panel.tabs[i].transform.SetParent(panel.transform, false);
+                panel.tabs[i].SetActive(false);
+                EditorScene.AddButton(panel.transform, panel.tabs[i].name + " tab", () => panel.SwitchTab(tab, false, false));
+            }
+            for (int slot = 0; slot < (item.propData?.m_colors?.Length ?? 0); slot++)
+                for (int color = 0; color < ContentDatabase.Instance().GetUnitEditorColorPalette().Colors.Length; color++)
+                {
+                    int s = slot, c = color;
+                    EditorScene.AddButton(panel.tabs[0].transform, "Item colour " + slot + " " + color, () => panel.SetColor(s, c));
+                }
+            panel.Setup(item);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ShowRiders() => NavigateToPage("Riders");
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -379,8 +430,19 @@ namespace Landfall.TABS.UnitEditor
 
     public class UnitEditorEquipedClothing : TabbedUIComponent
     {
+        public GameObject[] tabs = Array.Empty<GameObject>();
         private UnitEditorManager.EquipedWrapper wrapper;
         private LocalizeText ItemName;
+        private void Update() { for (int i = 0; i < tabs.Length; i++) if (tabs[i]) tabs[i].SetActive(i == CurrentTab); }
+
+        /// <summary>A palette pick for one colour slot: the item's data takes it and the worn item shows it.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void SetColor(int slot, int paletteIndex)
+        {
+            wrapper.propData.m_colors[slot] = paletteIndex;
+            if (slot < wrapper.propData.m_isTeamColor.Length) wrapper.propData.m_isTeamColor[slot] = false;
+            if (wrapper.spawnedProp) wrapper.spawnedProp.SetMaterialViaIndexer(slot, ContentDatabase.Instance().GetUnitEditorColorPalette().Colors[paletteIndex].m_material, paletteIndex, false);
+        }
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Setup(UnitEditorManager.EquipedWrapper equiped)
         {

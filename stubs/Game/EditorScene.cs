@@ -14,10 +14,10 @@ using UnityEngine.UI;
 public static class EditorScene
 {
     public const string Name = "UnitCreator";
-    private static bool customContentLoaded;
 
     public static void Register()
     {
+        EditorPalette.Register();
         SceneManager.RegisterScene(Name, Build);
         SceneManager.sceneLoaded += (scene, mode) =>
         {
@@ -28,9 +28,6 @@ public static class EditorScene
 
     private static void Build()
     {
-        // The game reads the player's saved units from the custom content folder once per run.
-        if (!customContentLoaded) new LocalCustomContentLoader().SearchForLocalCustomContent();
-        customContentLoaded = true;
         new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
         var ground = new GameObject("Ground").AddComponent<BoxCollider>();
         ground.size = new Vector3(50f, 2f, 50f);
@@ -64,17 +61,36 @@ public static class EditorScene
             AddButton(canvas, stat.name + " +", () => manager.SetStatValue(stat.unitStat, manager.GetStatValue(stat.unitStat) + step));
             AddButton(canvas, stat.name + " -", () => manager.SetStatValue(stat.unitStat, manager.GetStatValue(stat.unitStat) - step));
         }
-        // The creator's weapon list: the weapons the built-in units hold, into the right hand.
+        // The creator's weapon list: the weapons the built-in units hold, into the right hand ("Weapon ...") or the left ("Left Weapon ...").
         foreach (WeaponItem weapon in database.LandfallContentDatabase.GetUnitBlueprints().Select(unit => unit.RightWeapon ? unit.RightWeapon.GetComponent<WeaponItem>() : null).Where(item => item).Distinct().ToArray())
+        {
             AddButton(canvas, "Weapon " + weapon.Entity.Name, () => manager.SpawnWeapon(weapon, true, new PropItemData()));
-        // The body list and the rider list (a rider cell per built-in unit).
+            AddButton(canvas, "Left Weapon " + weapon.Entity.Name, () => manager.SpawnWeapon(weapon, false, new PropItemData()));
+        }
+        // The body list.
         for (int i = 0; i < manager.unitBaseBlueprints.Length; i++)
         {
             int index = i;
             AddButton(canvas, "Body " + manager.unitBaseBlueprints[i].BaseDisplayName, () => manager.SwitchUnitBase(index));
         }
+        // The unit list: a select cell per built-in unit (its pick seats the rider).
+        var unitList = new GameObject("Unit List", typeof(RectTransform)).AddComponent<UnitEditorListSelectScreen>();
+        unitList.transform.SetParent(canvas.transform, false);
         foreach (UnitBlueprint unit in database.LandfallContentDatabase.GetUnitBlueprints().ToArray())
-            AddButton(canvas, "Rider " + unit.Name, () => manager.SetRider(unit));
+        {
+            Button button = AddButton(unitList, "Rider " + unit.Name, null);
+            var cell = button.gameObject.AddComponent<UnitEditorRiderSelectCell>();
+            cell.unit = unit;
+            button.onClick.AddListener(cell.SelectUnit);
+        }
+        // The prop and ability lists: the content database's items that are not weapons.
+        foreach (CharacterItem item in database.AssetLoader.AllAssets.OfType<GameObject>().Select(asset => asset.GetComponent<CharacterItem>()).Where(item => item && !(item is WeaponItem)).ToArray())
+        {
+            if (!(item is SpecialAbility)) { AddButton(canvas, "Prop " + item.Entity.Name, () => manager.EquipNewProp(item)); continue; }
+            var cell = AddButton(canvas, "Ability " + item.Entity.Name, () => manager.EquipNewAbility(item)).gameObject.AddComponent<UnitEditorAbilityCell>();
+            cell.nameText = cell.gameObject.AddComponent<LocalizeText>();
+            cell.Initialize(item);
+        }
         foreach (UnitBlueprint unit in database.UserContentDatabase.GetUnitBlueprints().ToArray())
             AddButton(canvas, "Load " + unit.Name, () => manager.LoadUnit(unit));
         AddButton(canvas, "Save", manager.SaveUnit);
@@ -91,11 +107,12 @@ public static class EditorScene
         Debug.Log("Unit creator loaded");
     }
 
-    private static void AddButton(Canvas canvas, string name, UnityAction click)
+    internal static Button AddButton(Component parent, string name, UnityAction click)
     {
         var button = new GameObject(name, typeof(RectTransform)).AddComponent<Button>();
-        button.transform.SetParent(canvas.transform, false);
-        button.onClick.AddListener(click);
+        button.transform.SetParent(parent.transform, false);
+        if (click != null) button.onClick.AddListener(click);
         button.gameObject.AddComponent<TextMeshProUGUI>().text = name;
+        return button;
     }
 }

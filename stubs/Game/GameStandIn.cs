@@ -19,8 +19,12 @@ public static class GameStandIn
         EditorScene.Register();
     }
 
-    /// <summary>Opens the main menu; it is built at the start of the next frame.</summary>
-    public static void Start() => SceneManager.LoadScene(MainMenuScene);
+    /// <summary>Reads the player's custom content (saved units and factions) as the game does at boot, then opens the main menu; it is built at the start of the next frame.</summary>
+    public static void Start()
+    {
+        new Landfall.TABS.Workshop.LocalCustomContentLoader().SearchForLocalCustomContent();
+        SceneManager.LoadScene(MainMenuScene);
+    }
 
     private static void BuildMainMenu()
     {

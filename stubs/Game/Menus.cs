@@ -805,12 +805,46 @@ public class GlobalSettingsHandler : MonoBehaviour
 
     public SettingsInstance GetSettingsInstance(string key) =>
         m_gameplaySettings.Concat(m_controlSettings).FirstOrDefault(s => s != null && s.m_settingsKey == key);
+
+    public SettingsInstance[] GetGameplaySettings() => m_gameplaySettings;
 }
 
+/// <summary>The settings screen: a MenuSettingsButton per gameplay setting, named by its key (a click steps it to its next option), and SettingsBack.</summary>
 public class SettingsHandler : UIComponentBase
 {
+    private void Awake()
+    {
+        var back = new GameObject("SettingsBack").AddComponent<Button>();
+        back.transform.SetParent(transform, false);
+        back.onClick.AddListener(Close);
+        Close();
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    protected override void OnOpen() { }
+    protected override void OnOpen()
+    {
+        foreach (Transform child in transform) child.gameObject.SetActive(true);
+        foreach (SettingsInstance setting in ServiceLocator.GetService<GlobalSettingsHandler>().GetGameplaySettings())
+        {
+            MenuSettingsButton button = GetComponentsInChildren<MenuSettingsButton>().FirstOrDefault(b => b.settingsInstance == setting);
+            if (!button)
+            {
+                button = new GameObject(setting.m_settingsKey).AddComponent<MenuSettingsButton>();
+                button.transform.SetParent(transform, false);
+                button.gameObject.AddComponent<Button>().onClick.AddListener(() => { button.Increment(1); Show(button); });
+            }
+            button.Init(setting);
+            Show(button);
+        }
+    }
+
+    public override void Close()
+    {
+        base.Close();
+        foreach (Transform child in transform) child.gameObject.SetActive(false);
+    }
+
+    private static void Show(MenuSettingsButton button) => Debug.Log("Settings: " + button.settingsInstance.m_settingsKey + " " + button.ValueText);
 }
 
 public class EscapeMenuComponent : UIComponentBase
@@ -822,6 +856,9 @@ public class EscapeMenuComponent : UIComponentBase
         m_ResumeButton ??= new GameObject("Resume").AddComponent<Button>();
         m_ResumeButton.transform.SetParent(transform, false);
         m_ResumeButton.onClick.AddListener(Close);
+        var settings = new GameObject("SettingsButton").AddComponent<Button>();
+        settings.transform.SetParent(transform, false);
+        settings.onClick.AddListener(() => FindObjectOfType<SettingsHandler>(true).Open());
     }
 
     /// <summary>The controls viewer panel is not modelled; the escape menu's own input is this plus closing.</summary>
@@ -1033,7 +1070,9 @@ public static class GameMenus
         var canvas = new GameObject("MainMenuCanvas", typeof(RectTransform)).AddComponent<Canvas>();
         var menu = new GameObject("MainMenuButtons", typeof(RectTransform)).AddComponent<MainMenuButtons>();
         menu.transform.SetParent(canvas.transform, false);
-        foreach (string name in new[] { "Campaign", "Sandbox", "UnitCreator", "Quit" })
+        var settings = new GameObject("Settings", typeof(RectTransform)).AddComponent<SettingsHandler>();
+        settings.transform.SetParent(canvas.transform, false);
+        foreach (string name in new[] { "Campaign", "Sandbox", "UnitCreator", "Settings", "Quit" })
         {
             var button = new GameObject(name + "Button", typeof(RectTransform)).AddComponent<Button>();
             button.transform.SetParent(menu.transform, false);
@@ -1042,6 +1081,7 @@ public static class GameMenus
             label.transform.SetParent(button.transform, false);
             label.text = name.ToUpperInvariant();
             label.gameObject.AddComponent<LocalizeText>().LocaleID = "MAINMENU_" + name.ToUpperInvariant();
+            if (name == "Settings") button.onClick.AddListener(settings.Open);
             if (name == "Sandbox") button.onClick.AddListener(() => { ServiceLocator.GetService<GameModeService>()?.SetGameMode<SandboxGameMode>(); CampaignPlayerDataHolder.StartedPlayingSandbox(); TABSSceneManager.LoadMap(DM.ContentDatabase.Instance().LandfallContentDatabase.GetMapAsset(new DatabaseID(0, 1005)), true); });
         }
     }

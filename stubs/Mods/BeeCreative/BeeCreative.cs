@@ -44,10 +44,11 @@ namespace BeeCreative
     public sealed class CarRam : MonoBehaviour
     {
         private float counter;
+        private DataHandler data;
 
         private void Update()
         {
-            DataHandler data = GetComponentInParent<DataHandler>();
+            if (!data) data = GetComponentInParent<DataHandler>();
             if ((counter += Time.deltaTime) < 1.5f || !data || data.Dead || !data.targetData || data.distanceToTarget > 1.5f) return;
             counter = 0f;
             GetComponent<Explosion>().Explode();

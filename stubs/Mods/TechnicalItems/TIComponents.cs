@@ -1,13 +1,33 @@
 // Stand-in for the Technical Items mod's ability components (assembly TechnicalItems, namespace TIComponents).
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using Landfall.TABS;
 using UnityEngine;
 
 namespace TIComponents
 {
+    /// <summary>Adds its abilities to the game's content, so that the unit creator offers them.</summary>
     [BepInPlugin("technicalitems", "Technical Items", "1.0.0")]
-    public sealed class TechnicalItemsPlugin : BaseUnityPlugin { }
+    public sealed class TechnicalItemsPlugin : BaseUnityPlugin
+    {
+        public const int ModId = -3;
+
+        private void Awake()
+        {
+            var abilities = new (string Name, System.Type Behaviour)[] { ("Melee Blink", typeof(AddMeleeBlinkBehaviour)), ("Melee Disarm", typeof(AddMeleeDissarmBehaviour)),
+                ("Melee Stick", typeof(MeleeAddStickBehaviour)), ("Nullify Delay", typeof(NullifyAllDelayBehaviour)) };
+            for (int i = 0; i < abilities.Length; i++)
+            {
+                var ability = new GameObject(abilities[i].Name);
+                DontDestroyOnLoad(ability);
+                var id = new DatabaseID(ModId, i + 1);
+                typeof(CharacterItem).GetField("m_entity", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(ability.AddComponent<Landfall.TABS.UnitEditor.SpecialAbility>(), new DatabaseEntity(id, abilities[i].Name));
+                ability.AddComponent(abilities[i].Behaviour);
+                DM.ContentDatabase.Instance().AssetLoader.AddAsset(id, ability);
+            }
+        }
+    }
 
     /// <summary>Steers a projectile at its unit's target, turning at rot degrees a second, for expiration seconds.</summary>
     public class HomingProjCustomizedBehaviour : MonoBehaviour
@@ -119,7 +139,13 @@ namespace TIComponents
     /// <summary>Gives the unit's melee weapons a blink on hit.</summary>
     public class AddMeleeBlinkBehaviour : MonoBehaviour
     {
-        private void Start() { foreach (MeleeWeapon weapon in GetComponentInParent<Unit>()?.GetComponentsInChildren<MeleeWeapon>(true) ?? new MeleeWeapon[0]) weapon.gameObject.AddComponent<BlinkDagger>(); }
+        private void Start()
+        {
+            Unit unit = GetComponentInParent<Unit>();
+            if (!unit) return;
+            foreach (MeleeWeapon weapon in unit.GetComponentsInChildren<MeleeWeapon>(true)) weapon.gameObject.AddComponent<BlinkDagger>();
+            Debug.Log("Technical Items: melee blink on " + unit.name + " (" + unit.Team + ")");
+        }
     }
 
     /// <summary>Gives the unit's melee weapons a disarming hit.</summary>
