@@ -229,16 +229,8 @@ namespace Program.Tests
             Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config", "MelneRen"));
             string deck = "[\"-2_1\",\"-2_2\",\"-2_3\",\"-2_4\",\"-2_5\",\"-2_6\",\"-2_7\",\"-2_8\"]";
             File.WriteAllText(Path.Combine(game, "BepInEx", "config", "MelneRen", "decks.json"), "{\"Players\":[" + deck + "," + deck + "],\"Version\":1}");
-            string dir = System.AppContext.BaseDirectory, script = null;
-            while ((script = Path.Combine(dir, "tests", "scripts", "nav-troop-match.txt")) != null && !File.Exists(script)) dir = Path.GetDirectoryName(dir);
-            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            foreach (string arg in new[] { Path.Combine(System.AppContext.BaseDirectory, "Host.dll"), "--frames", "3000", "--game", game, "--input", script, "--without", "BetterTracing" }) start.ArgumentList.Add(arg);
-            var lines = new List<string>();
-            using (var run = System.Diagnostics.Process.Start(start))
-            {
-                for (string line; (line = run.StandardOutput.ReadLine()) != null && !lines.Any(l => l.StartsWith("[Info   :Unity Log] Unit hit: Club (Blue) took") && l.Contains("(Red)"));) lines.Add(line);
-                if (!run.HasExited) run.Kill();
-            }
+            List<string> lines = HostFixture.RunHostProcess(game, "nav-troop-match.txt", 3000,
+                l => l.StartsWith("[Info   :Unity Log] Unit hit: Club (Blue) took") && l.Contains("(Red)"), "--without", "BetterTracing");
             Directory.Delete(game, true);
             Assert.DoesNotContain(lines, l => l.Contains("Loading [Better Tracing"));
             Assert.Contains(lines, l => l.Contains("MelneRen loading: Match prepared"));

@@ -43,6 +43,26 @@ namespace Program.Tests
             Assert.True(condition(), "not reached within " + maxFrames + " frames: " + what);
         }
 
+        /// <summary>Runs the staged host in its own process on a script of tests/scripts and returns its log lines, up to the first
+        /// line that until accepts (the run is then stopped) or to the end of the run.</summary>
+        public static List<string> RunHostProcess(string game, string script, int frames, Func<string, bool> until = null, params string[] args)
+        {
+            string dir = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "tests", "scripts"))) dir = Path.GetDirectoryName(dir);
+            var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "Host.dll"), "--frames", frames.ToString(), "--game", game, "--input", Path.Combine(dir, "tests", "scripts", script) }.Concat(args))
+                start.ArgumentList.Add(arg);
+            var lines = new List<string>();
+            using var run = System.Diagnostics.Process.Start(start);
+            for (string line; (line = run.StandardOutput.ReadLine()) != null;)
+            {
+                lines.Add(line);
+                if (until != null && until(line)) break;
+            }
+            if (!run.HasExited) run.Kill();
+            return lines;
+        }
+
         /// <summary>Fires one input-script event now, e.g. Input("ui", "click", "MELNEREN").</summary>
         public void Input(string device, string action, params string[] args) =>
             InputScript.Fire(new InputEvent { Time = Time.time, Device = device, Action = action, Args = args });

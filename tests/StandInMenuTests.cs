@@ -91,22 +91,11 @@ namespace Program.Tests
         [Fact]
         public void TheNextRunStartsWithTracingOffAndPlacesTheSavedUnitInTheSandbox()
         {
-            string game = Path.Combine(Path.GetTempPath(), "next-run-" + System.Environment.ProcessId), dir = System.AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "tests", "scripts"))) dir = Path.GetDirectoryName(dir);
-            List<string> Run(string script, int frames)
-            {
-                var start = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-                foreach (string arg in new[] { Path.Combine(System.AppContext.BaseDirectory, "Host.dll"), "--frames", frames.ToString(), "--game", game, "--input", Path.Combine(dir, "tests", "scripts", script) })
-                    start.ArgumentList.Add(arg);
-                using var run = System.Diagnostics.Process.Start(start);
-                var lines = new List<string>();
-                for (string line; (line = run.StandardOutput.ReadLine()) != null;) lines.Add(line);
-                return lines;
-            }
+            string game = Path.Combine(Path.GetTempPath(), "next-run-" + System.Environment.ProcessId);
             try
             {
-                Assert.Contains(Run("next-run-save.txt", 120), line => line.Contains("Saved unit Custom Unit"));
-                List<string> next = Run("next-run-sandbox.txt", 200);
+                Assert.Contains(HostFixture.RunHostProcess(game, "next-run-save.txt", 120), line => line.Contains("Saved unit Custom Unit"));
+                List<string> next = HostFixture.RunHostProcess(game, "next-run-sandbox.txt", 200);
                 Assert.Contains("[Info   :Unity Log] Settings: GAMEPLAY_BETTER_TRACING Off", next);
                 Assert.Contains(next, line => line.StartsWith("[Info   :Unity Log] Placed Custom Unit (Red)"));
             }

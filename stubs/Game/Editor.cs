@@ -336,14 +336,16 @@ namespace Landfall.TABS.UnitEditor
         public UnitBlueprint CurrentRider { get; private set; }
         private List<UnitEditorManager.EquipedWrapper> shownItems = new List<UnitEditorManager.EquipedWrapper>();
         private GameObject equipedList;
+        private UnitEditorManager manager;
         private void Start() { }
 
         /// <summary>The equipped list follows the editor: a cell per equipped item, which opens the item's tabs; a change closes open tabs.</summary>
         private void Update()
         {
-            UnitEditorManager manager = FindObjectOfType<UnitEditorManager>();
-            if (!manager || manager.GetEquipedItems().SequenceEqual(shownItems)) return;
-            shownItems = manager.GetEquipedItems();
+            if (!manager) manager = FindObjectOfType<UnitEditorManager>();
+            List<UnitEditorManager.EquipedWrapper> items = manager ? manager.GetEquipedItems() : null;
+            if (items == null || items.SequenceEqual(shownItems)) return;
+            shownItems = items;
             foreach (GameObject old in new[] { equipedList, transform.Find("Equipped Item")?.gameObject }.Where(o => o)) { old.SetActive(false); Destroy(old); }
             equipedList = new GameObject("Equipped", typeof(RectTransform));
             equipedList.transform.SetParent(transform, false);
