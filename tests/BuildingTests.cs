@@ -119,6 +119,35 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void SquireForgeSummonsRSquiresBesideItForItsSideAtHalfPaceWhileIrradiated()
+        {
+            (Unit forge, Unit squire) = Pair("Squire Forge");
+            squire.data.healthHandler.Die();
+            var summons = new System.Collections.Generic.List<(Unit Unit, float Time, Vector3 At)>();
+            void Next(string what)
+            {
+                int before = summons.Count;
+                host.RunUntil(() =>
+                {
+                    foreach (Unit u in Object.FindObjectsOfType<Unit>())
+                        if (u.unitBlueprint && u.unitBlueprint.Entity.GUID == new DatabaseID(-2, 1) && !u.data.Dead && summons.All(s => s.Unit != u))
+                            summons.Add((u, Time.time, u.data.mainRig.position));
+                    return summons.Count > before;
+                }, 900, what);
+            }
+            // A wave every 5 s (the spawner's default), one R. Squire each, in front of the Forge on its side.
+            Next("an R. Squire from the Forge");
+            Next("a second R. Squire");
+            Assert.Equal(5f, summons[1].Time - summons[0].Time, 1);
+            Assert.All(summons, s => Assert.True(s.Unit.Team == forge.Team && (s.At - forge.transform.position).magnitude < 4f, "beside the Forge"));
+            Assert.True((summons[0].Unit.data.mainRig.position - summons[0].At).magnitude > 2f, "the first summon walks off");
+            // Irradiated, its clock runs at half pace: the next wave 10 s later.
+            ArenaRadioactiveStatus.Apply(forge, 12f);
+            Next("an R. Squire from the irradiated Forge");
+            Assert.Equal(10f, summons[2].Time - summons[1].Time, 1);
+        }
+
+        [Fact]
         public void GoldMineProducesGoldForItsSide()
         {
             ArenaMatchRules match = ToMatch().BotMatch;

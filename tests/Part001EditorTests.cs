@@ -120,11 +120,9 @@ namespace Program.Tests
         [Fact]
         public void ASpawnerAbilitysChosenUnitAndWavesAreSavedWithTheUnitAndLoadBack()
         {
-            var ability = Item<SpecialAbility>(7002, "Summoner");
-            ability.gameObject.AddComponent<SpawnerAbilityBehaviour>();
             UnitEditorManager editor = OpenCreator();
-            // The count starts at its minimum of 1: the step below it is clamped, so two steps up make 3.
-            Click("Ability Summoner", "Equipped Summoner", "Spawn unit", "Rider Royal Defense", "Units per wave -", "Units per wave +", "Units per wave +");
+            // Part 001's registered Spawner; the count starts at its minimum of 1: the step below it is clamped, so two steps up make 3.
+            Click("Ability Spawner", "Equipped Spawner", "Spawn unit", "Rider Royal Defense", "Units per wave -", "Units per wave +", "Units per wave +");
             var (unit, file) = SaveReloadSpawn(editor);
             Assert.Contains("a:spawner/unit", file);
             Assert.True(SpawnerAbilityData.TryGetRuntimeSettings(unit.unitBlueprint, 0, out SpawnerAbilitySettings settings));

@@ -49,6 +49,8 @@ namespace Tabs.PersistentHealth.Mod
             }
             Install(FleeDistanceRuntime.Install);
             Install(UnitBehaviourRuntime.Install);
+            // The game's content is registered before the plug-ins load; units read at boot find the spawner.
+            SpawnerAbilityRegistry.Register(DM.ContentDatabase.Instance());
             LogPluginInfo("Better Tracing enabled.");
         }
 

@@ -230,6 +230,21 @@ internal static class SpawnerAbilityRegistry
     /// <summary>A spawner ability is an ability prop that carries the spawner behaviour.</summary>
     internal static bool IsSpawner(CharacterItem item) =>
         item != null && item.GetComponentInChildren<SpawnerAbilityBehaviour>(true) != null;
+
+    /// <summary>Part 001's own spawner ability; unit files name it in their ability slots.</summary>
+    internal static readonly DatabaseID Id = new DatabaseID(-4, 1);
+
+    /// <summary>Adds the spawner ability prop to the content's assets once, kept across scenes, so the creator lists it and units load it.</summary>
+    internal static void Register(DM.ContentDatabase database)
+    {
+        var assets = (Dictionary<DatabaseID, UnityEngine.Object>)AccessTools.Field(typeof(DM.AssetLoader), "m_nonStreamableAssets").GetValue(database.AssetLoader);
+        if (assets.ContainsKey(Id)) return;
+        var prop = new GameObject("Spawner");
+        UnityEngine.Object.DontDestroyOnLoad(prop);
+        AccessTools.Field(typeof(CharacterItem), "m_entity").SetValue(prop.AddComponent<SpecialAbility>(), new DatabaseEntity(Id, "Spawner"));
+        prop.AddComponent<SpawnerAbilityBehaviour>();
+        assets.Add(Id, prop);
+    }
 }
 
 /// <summary>
