@@ -204,12 +204,20 @@ namespace Program.Tests
         public void ExplosionOfATroopWithAbilityStunStunsEnemiesInItsRadiusOnly()
         {
             Unit red = PlayTroop(host, "R. Squire", "-2_1", new Vector3(-8f, 12f, 2f));
+            new GameObject("BarrelArmor_Test", typeof(DodgeMove)).transform.SetParent(red.transform, false);
             Unit blue = PlayTroop(host, "R. Squire", "-2_1", new Vector3(8f, 12f, 2f), 1);
             Unit far = PlayTroop(host, "R. Squire", "-2_1", new Vector3(8f, 12f, -6f), 1);
             host.RunUntil(() => !ArenaUnitDeployment.Deploying(far), 300, "the deployment");
             MelneRenLocal.RoyaleUnitSettings.Set(red.unitBlueprint, new MelneRenLocal.RoyaleUnitOptions(1.3f, false, 2f));
             try
             {
+                // an unarmed barrel roller's barrel does not explode, so it stuns no one
+                var barrel = new GameObject("ExplosionBombBarrel");
+                barrel.AddComponent<TeamHolder>().spawner = red.gameObject;
+                barrel.transform.position = blue.data.mainRig.position;
+                barrel.AddComponent<Explosion>().damage = 0f;
+                host.Run.RunFrames(2);
+                Assert.False(barrel.GetComponent<ArenaBarrelBlastPermit>().Allowed || ArenaBoulderStatus.Blocks(blue));
                 var blast = new GameObject("Blast");
                 blast.AddComponent<TeamHolder>().spawner = red.gameObject;
                 blast.transform.position = blue.data.mainRig.position;

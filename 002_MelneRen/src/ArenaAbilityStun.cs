@@ -20,9 +20,9 @@ internal static class ArenaAbilityStun {
 
 
 
-    private static void Postfix(Explosion __instance) {
+    private static void Postfix(Explosion __instance, bool __runOriginal) {
 
-        if (!MelneRen.Selected || !__instance || !ArenaSpellSimulation.Active(__instance.gameObject.scene)) return;
+        if (!__runOriginal || !MelneRen.Selected || !__instance || !ArenaSpellSimulation.Active(__instance.gameObject.scene)) return;
 
         TeamHolder team = __instance.GetComponentInParent<TeamHolder>();
 
