@@ -197,7 +197,7 @@ internal static class ArenaBombAssets
         rotation = Quaternion.Slerp(new Quaternion(a[3], a[4], a[5], a[6]), new Quaternion(b[3], b[4], b[5], b[6]), t);
         // Only 0.64 of the hull's depth below the origin is lifted out, interpolated between the
         // two frames.
-        position.y -= Mathf.Lerp(poseSupport[i], poseSupport[next], t) * 0.64f;
+        position.y += Mathf.Lerp(poseSupport[i], poseSupport[next], t) * 0.64f;
     }
     /// <summary>
     /// This is a cubic Bezier along the fuse. A value of 1 remaining gives the fuse tip (-.91,
