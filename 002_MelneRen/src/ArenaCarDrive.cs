@@ -94,7 +94,7 @@ internal sealed class ArenaCarDrive
         // changed.
         if (changed || found != wasFound || lastControlTime != Time.fixedTime) {
             lastControlTime = Time.fixedTime;
-            throttle = 0; curve = 0;
+            throttle = 0; curve = 0; float heldGear = gear;
             if (found && path.Follow(center, speed, out var target, out gear, out var remaining)) {
                 Vector3 vector = target - center; vector.y = 0;
                 // Curvature is 2·cross/|v|², the arc through the target; for a target 2 units
@@ -110,6 +110,7 @@ internal sealed class ArenaCarDrive
                 throttle = Mathf.Clamp((cornerSpeed - speed * gear) * .8f, -1, 1);
                 command = ArenaCarPath.Rotate(forward, curve * .55f);
             }
+            if (Time.fixedTime < escapeUntil) gear = heldGear;
         }
         // Without a path the car only brakes toward zero speed and keeps its heading.
         if (!found) { throttle = Mathf.Clamp(-speed * gear * .8f, -1, 1); command = forward; }
