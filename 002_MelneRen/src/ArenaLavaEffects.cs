@@ -258,7 +258,7 @@ internal sealed class ArenaLavaEffects : MonoBehaviour
     // Scroll rate in texture units per second: 3 * .3025902 ≈ .908.
     fallSpeed = FallMetresPerSecond * scale.y;
     HashSet<Material> feet = new HashSet<Material>(), streams = new HashSet<Material>();
-    foreach (Flow flow in flows) if (!flow.Fall) feet.Add(flow.Material);
+    foreach (Flow flow in flows) if (!flow.Fall) feet.Add(flow.Material); else streams.Add(flow.Material);
     // A mesh shared by several renderers is remapped only once.
     HashSet<Mesh> mapped = new HashSet<Mesh>();
     foreach (Renderer renderer in GetComponentsInChildren<Renderer>(true))
