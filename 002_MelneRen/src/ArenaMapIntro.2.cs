@@ -31,6 +31,7 @@ internal sealed class ArenaMapIntro : System.IDisposable
     private readonly System.Action<string, string, float, float> sound;
     private State state = State.Idle;
     private float started, hover, nextName;
+    private float ringAngle, dustClock, animatedAt;
     private bool cameraHeld, landedSound, doorsSound, titleSound;
     private string[] names = new string[0];
     private string finalName = "";
@@ -381,8 +382,13 @@ internal sealed class ArenaMapIntro : System.IDisposable
 
     private void Animate(float now, float spinSpeed, float dustSpeed)
     {
-        // The modulo keeps the rotation angle bounded as unscaled time keeps growing.
-        ring.rectTransform.localEulerAngles = new Vector3(0, 0, -now * spinSpeed % 360f);
+        // The ring angle and dust clock advance by each frame's step, so speed changes stay smooth.
+        float step = Mathf.Max(0f, now - animatedAt);
+        animatedAt = now;
+        // Repeat keeps the accumulated rotation angle bounded.
+        ringAngle = Mathf.Repeat(ringAngle - step * spinSpeed, 360f);
+        dustClock += step * dustSpeed;
+        ring.rectTransform.localEulerAngles = new Vector3(0, 0, ringAngle);
         mark.rectTransform.anchoredPosition = new Vector2(0, 40 + Mathf.Sin(now * 1.6f) * 8f);
         float glow = 0.5f + 0.5f * Mathf.Sin(now * 2.2f);
         mark.color = Color.Lerp(ArenaCardHud.Gold, new Color(1, 0.88f, 0.55f), glow * 0.5f);
@@ -391,7 +397,7 @@ internal sealed class ArenaMapIntro : System.IDisposable
             Vector3 seed = dustSeed[i];
             // Each dust mote rises at its own rate and wraps back to the bottom. The sine of y in
             // the alpha below fades it out at both ends of the path.
-            float y = Mathf.Repeat(seed.y + now * 0.05f * seed.z * dustSpeed, 1f);
+            float y = Mathf.Repeat(seed.y + dustClock * 0.05f * seed.z, 1f);
             dust[i].anchoredPosition = new Vector2(seed.x * 430f + Mathf.Sin(now * 0.7f + i) * 12f, -340 - 40 + y * 820f);
             dust[i].GetComponent<RawImage>().color = new Color(1, 0.8f, 0.4f, 0.55f * seed.z * Mathf.Sin(y * Mathf.PI));
         }
