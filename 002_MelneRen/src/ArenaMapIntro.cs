@@ -66,6 +66,9 @@ internal sealed class ArenaMapIntro : System.IDisposable
     private ArenaBubbleWipe bubbles;
     private float started;
     private float hover;
+    private float animNow;
+    private float ringAngle;
+    private float dustTime;
     private readonly ArenaUiSounds sound;
     private bool landedSound, doorsSound, titleSound;
     /// <summary>
@@ -510,7 +513,11 @@ internal sealed class ArenaMapIntro : System.IDisposable
     private void Animate(float now, float spinSpeed, float dustSpeed)
     {
         // Keeping the angle within 360 degrees stops it from growing without bound.
-        ring.rectTransform.localEulerAngles = new Vector3(0f, 0f, -now * spinSpeed % 360f);
+        float step = Mathf.Max(0f, now - animNow);
+        animNow = now;
+        ringAngle = Mathf.Repeat(ringAngle + step * spinSpeed, 360f);
+        dustTime += step * dustSpeed;
+        ring.rectTransform.localEulerAngles = new Vector3(0f, 0f, -ringAngle);
         mark.rectTransform.anchoredPosition = new Vector2(0f, 40f + Mathf.Sin(now * DoorsStart) * 8f);
         float pulse = 0.5f + 0.5f * Mathf.Sin(now * 2.2f);
         mark.color = Color.Lerp(ArenaCardHud.Gold, new Color(1f, 0.88f, 0.55f), pulse * 0.5f);
@@ -519,7 +526,7 @@ internal sealed class ArenaMapIntro : System.IDisposable
             var s = dustSeed[i];
             // s.y is the start height, s.z the speed and brightness, and s.x the horizontal place.
             // Each mote loops from -380 up to +440.
-            float y = Mathf.Repeat(s.y + now * 0.05f * s.z * dustSpeed, 1f);
+            float y = Mathf.Repeat(s.y + dustTime * 0.05f * s.z, 1f);
             dust[i].anchoredPosition = new Vector2(
                 s.x * 430f + Mathf.Sin(now * 0.7f + i) * 12f, -380f + y * 820f);
             // Alpha follows sin(y * pi), so a mote is invisible at both ends of its loop and the
