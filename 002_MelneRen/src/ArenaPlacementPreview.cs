@@ -512,6 +512,7 @@ internal sealed class ArenaPlacementPreview : IDisposable
         bool first = true;
         foreach (ArenaPlacementModel.Part part in capture.Parts)
         {
+            if (!part.Mesh) continue;
             Bounds local = part.Mesh.bounds;
             Vector3 center = part.Matrix.MultiplyPoint3x4(local.center);
             Vector3 extents = part.Matrix.MultiplyVector(Vector3.right * local.extents.x);
