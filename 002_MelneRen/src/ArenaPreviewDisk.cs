@@ -82,6 +82,7 @@ internal static class ArenaPreviewDisk {
     }
     catch (Exception exception) when (
         exception is IOException ||
+        exception is InvalidDataException ||
         exception is ArgumentException ||
         exception is InvalidOperationException ||
         exception is OverflowException)
