@@ -47,7 +47,12 @@ namespace Program.Tests
                 Arena.PlayFromLobby(host, "launch-roster-add.txt", 8.2f);
                 ArenaSession first = ArenaSession.Current;
                 int before = RosterSize();
-                Arena.Play(host, "launch-roster-add.txt", 8.2f);
+                // Tab, where the script presses Enter, puts the typed damage in and takes no card out of the deck.
+                Arena.Play(host, "launch-roster-add.txt", 8.2f, 9.4f);
+                host.Input("keyboard1", "down", "Tab");
+                host.Run.RunFrames(3);
+                host.Input("keyboard1", "up", "Tab");
+                Arena.Play(host, "launch-roster-add.txt", 9.5f);
                 host.RunUntil(() => ArenaSession.Current != first && Arena.LobbyUp, 3000, "the lobby reloaded with the added unit");
                 var edits = ArenaRosterEdits.Load();
                 string id = Assert.Single(edits.Added);

@@ -929,7 +929,8 @@ internal sealed class ArenaRosterEditor : IDisposable {
         }
 
         // Typing goes to the number being edited, or to the search on the unit lists.
-        if (typing != null) TypeNumber(seat);
+        bool wasTyping = typing != null;
+        if (wasTyping) TypeNumber(seat);
         else if (page != Page.Deck) Type(seat);
 
         // The pad state is per seat. Step yields a horizontal step and, through `vertical`, a row
@@ -1013,7 +1014,7 @@ internal sealed class ArenaRosterEditor : IDisposable {
 
         // Tab is for selections: it sweeps every selected card out of, or back
         // into, the deck in one press.
-        if (page == Page.Deck && seat.Toggle && picked.Count > 0) {
+        if (page == Page.Deck && seat.Toggle && picked.Count > 0 && !(wasTyping && typing == null)) {
             click();
             Item[] group = deck.Where(Get).ToArray();
             // If any selected card is out, the whole selection is put back. The selection is only
