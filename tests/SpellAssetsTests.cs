@@ -67,6 +67,12 @@ namespace Program.Tests
             ArenaSpellAudio.End(ArenaSpellAudio.Begin(UnityEngine.Vector3.zero, null));
             Assert.Equal(8, ArenaSpellAudio.Clip("bomb_land").samples);
             Assert.NotNull(ArenaSpellAudio.Clip("whirlpool_ocean_surge_current_loop"));
+            // a generated clip that a track still waits to play outlives the generated-clip cache starting over
+            var track = ArenaSpellAudio.Begin(UnityEngine.Vector3.zero, null).Timed("queued", 1, d => new float[441], 5);
+            for (int i = 0; i < 66; i++) ArenaSpellAudio.Generated("other", 0.05 + i * 0.01, d => new float[441]);
+            host.Run.RunFrames(1);
+            Assert.True(track.Cues[0].Clip);
+            ArenaSpellAudio.End(track);
         }
 
         [Fact]

@@ -307,9 +307,14 @@ internal static class ArenaSpellAudio {
         if (generated.TryGetValue(key, out found) && found) return found;
         float[] samples = make(duration); AudioClip clip = AudioClip.Create(key, samples.Length, 1, 44100, false);
         clip.SetData(samples, 0); clip.hideFlags = HideFlags.HideAndDontSave;
-        if (generated.Count > 64) { foreach (AudioClip old in generated.Values) if (old) UnityEngine.Object.Destroy(old); generated.Clear(); }
+        if (generated.Count > 64) { foreach (string oldKey in new List<string>(generated.Keys)) { AudioClip old = generated[oldKey]; if (!old || !InUse(old)) { if (old) UnityEngine.Object.Destroy(old); generated.Remove(oldKey); } } }
         generated[key] = clip;
         return clip;
+    }
+
+    private static bool InUse(AudioClip clip) {
+        foreach (Track track in tracks) foreach (Cue cue in track.Cues) if (!cue.Stopped && cue.Clip == clip) return true;
+        return false;
     }
 
     internal static void Release() {
