@@ -390,7 +390,7 @@ internal sealed class ArenaSunbreakLife : MonoBehaviour
                 // Each face is wound by whether its first corners turn toward +Y. This gives every
                 // foam triangle the same upward orientation whatever order the layout lists its
                 // corners in.
-                bool faceWindsUp = Vector3.Cross(
+                bool faceWindsUp = face.Length >= 3 && Vector3.Cross(
                     vertices[face[1]] - vertices[face[0]],
                     vertices[face[2]] - vertices[face[0]]
                 ).y > 0f;
