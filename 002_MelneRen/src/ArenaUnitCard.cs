@@ -223,6 +223,7 @@ public sealed class ArenaUnitCardView : MonoBehaviour
     internal void SetCost(double gold)
     {
         price.text = ArenaGoldRules.Format(gold);
+        Card.SetGoldCost(gold);
         frame.sprite = assets.Frame(Card.Rarity);
     }
 
