@@ -13,8 +13,8 @@ internal sealed class ArenaDeploymentTerritory
     internal bool TowerFell(int towerIndex, float laneZ)
     {
         if (towerIndex < 0 || towerIndex >= 6 || towerIndex % 3 == 0 || !Finite(laneZ) || laneZ == 0) return false;
-        // Towers 0 to 2 belong to side 1 and 3 to 5 to side 0; a fallen tower opens ground for the
-        // other side. The indices 0 and 3, probably central towers, never open anything.
+        // Towers 0 to 2 belong to side 0 and 3 to 5 to side 1; a fallen tower opens ground for the
+        // other side. The indices 0 and 3, the Kings, never open anything.
         int side = 1 - towerIndex / 3;
         // Bit 1 marks the negative-z lane and bit 2 the positive lane. A lane opens only once, and
         // Version changes only on a new opening.
