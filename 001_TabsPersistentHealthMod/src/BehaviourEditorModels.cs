@@ -16,8 +16,7 @@ namespace Tabs.PersistentHealth.Mod
         {
             // The last match wins, so a duplicate type and targeting pair resolves to the most
             // recently added profile.
-            var values=profiles;
-            return values?.LastOrDefault(profile=>profile!=null&&profile.type==type&&profile.targeting==targeting);
+            return profiles?.LastOrDefault(profile=>profile!=null&&profile.type==type&&profile.targeting==targeting);
         }
 
         internal UnitBehaviourSettings Clone()

@@ -109,12 +109,11 @@ internal sealed class ArenaTowerDamage : MonoBehaviour
             {
                 foreach (Renderer renderer in stage.Renderers)
                 {
-                    Component component = renderer;
                     // Every stage mesh and piece is snapped onto its source's origin; the piece
                     // poses are therefore in source-local space.
-                    component.transform.SetParent(source.Node, false);
-                    component.transform.localPosition = Vector3.zero;
-                    component.transform.localRotation = Quaternion.identity;
+                    renderer.transform.SetParent(source.Node, false);
+                    renderer.transform.localPosition = Vector3.zero;
+                    renderer.transform.localRotation = Quaternion.identity;
                 }
                 foreach (Piece piece in stage.Pieces)
                 {
