@@ -271,7 +271,7 @@ internal sealed class ArenaBarrierContainment : MonoBehaviour
         Vector3 delta = main.position - state.Previous; delta.y = 0f;
         // A jump of more than 1.5 units since the last pass means the old margin test no longer
         // covers the path, so the full check runs.
-        if (delta.sqrMagnitude > 1.5f * 1.5f) return false;
+        if (delta.sqrMagnitude > FarPose * FarPose) return false;
         Vector3 velocity = main.velocity;
         float dt = Mathf.Max(0.02f, Time.fixedDeltaTime);
         // Example: standing still at a 0.02 step gives a 4.5 margin; moving 5 along x and 5 along

@@ -3,7 +3,7 @@ using System;
 internal sealed class ArenaDeploymentClock
 {
     internal const float DelaySeconds = 1.3f;
-    internal float Duration { get; private set; } = 1.3f;
+    internal float Duration { get; private set; } = DelaySeconds;
 
     private double elapsed;
 

@@ -256,7 +256,7 @@ internal sealed class ArenaPlayroomLife : MonoBehaviour
         {
             windup.transform.localPosition = mouse.Model.localPosition;
             // The wind-up replays once per 10-second window, and only while toy sounds are on.
-            int measure = Mathf.FloorToInt(time / 10f);
+            int measure = Mathf.FloorToInt(time / MouseLoop);
             if (measure != mouseLoop) { mouseLoop = measure; if (toySounds) windup.Play(); }
         }
     }
@@ -294,10 +294,10 @@ internal sealed class ArenaPlayroomLife : MonoBehaviour
                 launch.transform.localPosition = position;
                 // Plays once. If overtime is joined late, the clip starts at the matching offset,
                 // and it is skipped with under 0.1 s left.
-                if (!launchPlayed && t >= 0.16f)
+                if (!launchPlayed && t >= LaunchSoundAt)
                 {
                     launchPlayed = true;
-                    float offset = t - 0.16f;
+                    float offset = t - LaunchSoundAt;
                     if (offset < launch.clip.length - 0.1f) { launch.time = offset; launch.Play(); }
                 }
             }

@@ -72,7 +72,7 @@ internal static class ArenaGoldRules
 
     internal static int RarityTier(double cost)
     {
-        if (double.IsNaN(cost) || double.IsInfinity(cost) || cost < 1.0 || cost > 10.0)
+        if (double.IsNaN(cost) || double.IsInfinity(cost) || cost < 1.0 || cost > Maximum)
         {
             throw new System.ArgumentOutOfRangeException("cost");
         }
