@@ -171,7 +171,7 @@ internal sealed class ArenaCardHud : IDisposable
         Panel("Deck tray shadow", deck, new ArenaHudRect(50f, 78f, 860f, 235f), new Color(0f, 0f, 0f, 0.30f), 12f);
         Panel("Deck tray", deck, new ArenaHudRect(50, 74, 860, 235), PanelColor, 12);
         Text("Deck title", deck, new ArenaHudRect(62, 26, 630, 34), "YOUR DECK", 30f, TextAlignmentOptions.Left);
-        Text("Player", deck, new ArenaHudRect(694f, 28f, 205f, 28f), side == 0 ? "RED PLAYER" : "BLUE PLAYER", 17f, TextAlignmentOptions.Right, side == 0 ? new Color(1f, 0.42f, 0.43f) : new Color(0.40f, 0.70f, 1f));
+        Text("Player", deck, new ArenaHudRect(694f, 28f, 205f, 28f), side == 0 ? "RED PLAYER" : "BLUE PLAYER", 17f, TextAlignmentOptions.Right, Team(side));
         deckCount = Text("Deck count", deck, new ArenaHudRect(319, 28, 103, 30), "0 / 8", 20f, TextAlignmentOptions.Left, Gold);
         preparation = Text("Background preparation", deck, new ArenaHudRect(447, 30, 230, 28), "PREPARING MATCH", 14f, TextAlignmentOptions.Right, Muted);
         for (int i = 0; i < 8; i++) slots[i] = CreateCell(deck, ArenaHudLayout.DeckSlot(i), 88f);
@@ -947,9 +947,9 @@ internal sealed class ArenaCardHud : IDisposable
         if (rng) rngRoot.SetAsLastSibling();
         if (draft == null) return;
         // The timer bar is scaled to a 20-second window.
-        float secondFraction = Mathf.Clamp01((float)draft.Remaining / 20f);
+        float secondFraction = Mathf.Clamp01(draft.Remaining / 20f);
         // Red below 3s, gold above 7s, blended in between.
-        Color timerColor = Color.Lerp(new Color(1f, .35f, .30f), Gold, Mathf.Clamp01(((float)draft.Remaining - 3f) / 4f));
+        Color timerColor = Color.Lerp(new Color(1f, .35f, .30f), Gold, Mathf.Clamp01((draft.Remaining - 3f) / 4f));
         if (snake)
         {
             bool yours = draft.Turn == side && !draft.Finished;
@@ -988,7 +988,7 @@ internal sealed class ArenaCardHud : IDisposable
         rngTurn.color = picking && offer.Chosen < 0 ? Gold : Team(offer.Picker);
         Set(rngTimer, new ArenaHudRect(0, 0, 400 * (offer.Chosen >= 0 ? 0f : secondFraction), 6f));
         rngTimer.GetComponent<ArenaHudShape>().color = timerColor;
-        rngTimeText.text = offer.Chosen < 0 ? Mathf.CeilToInt(Mathf.Max(0f, (float)draft.Remaining)).ToString() : "";
+        rngTimeText.text = offer.Chosen < 0 ? Mathf.CeilToInt(Mathf.Max(0f, draft.Remaining)).ToString() : "";
         int count = offer.Cards.Length;
         for (int i = 0; i < 3; i++)
         {

@@ -57,7 +57,7 @@ internal static class ArenaCardInfo
         catch (System.Exception e)
         {
             sheet.Add("sparkle", "Stats", "unavailable");
-            Debug.LogWarning("MelneRen: card stats for " + ((Object)(object)bp).name + ": " + e.Message);
+            Debug.LogWarning("MelneRen: card stats for " + bp.name + ": " + e.Message);
         }
         return sheet;
     }
@@ -192,8 +192,8 @@ internal static class ArenaCardInfo
                 sheet.Add("bow", "Range", Number(range) + " m");
             var spawnerType = ArenaBetterTracing.Type("SpawnerAbilityBehaviour");
             // Spawner detection includes inactive children.
-            bool spawns = spawnerType != null && (bool)(Object)bp.UnitBase
-                && (bool)(Object)bp.UnitBase.GetComponentInChildren(spawnerType, true);
+            bool spawns = spawnerType != null && (bool)bp.UnitBase
+                && (bool)bp.UnitBase.GetComponentInChildren(spawnerType, true);
             sheet.Add("target", "Targets",
                 bp.TargetingComponent is MelneRenLocal.BuildingsOnlyTargeting
                 ? "Buildings only"
@@ -301,7 +301,7 @@ internal static class ArenaCardInfo
     /// fist reference field.</summary>
     static GameObject Fist(UnitBlueprint bp)
     {
-        if (!(bool)(Object)bp.UnitBase)
+        if (!(bool)bp.UnitBase)
             return null;
         foreach (var animator in bp.UnitBase.GetComponentsInChildren<Component>(true))
         {
@@ -448,15 +448,15 @@ internal static class ArenaCardInfo
     static float BodyHit(UnitBlueprint bp)
     {
         float best = 0f;
-        if ((bool)(Object)bp.UnitBase)
+        if ((bool)bp.UnitBase)
             foreach (var c in bp.UnitBase.GetComponentsInChildren<CollisionWeapon>(true))
-                if ((bool)(Object)c)
+                if ((bool)c)
                     best = Mathf.Max(best, c.damage);
         // A null array is read as empty.
         foreach (var part in bp.objectsToSpawnAsChildren ?? new GameObject[0])
-            if ((bool)(Object)part)
+            if ((bool)part)
                 foreach (var c in part.GetComponentsInChildren<CollisionWeapon>(true))
-                    if ((bool)(Object)c)
+                    if ((bool)c)
                         best = Mathf.Max(best, c.damage);
         // For example a 30 body hit with multiplier 1.5 gives 45.
         return best * Mathf.Max(0f, bp.damageMultiplier);
@@ -477,7 +477,7 @@ internal static class ArenaCardInfo
             {
                 best = value;
                 // The label follows the part that gave the largest blast.
-                explosive = Regex.IsMatch(((Object)part).name, "boom|barrel|bomb|explo",
+                explosive = Regex.IsMatch(part.name, "boom|barrel|bomb|explo",
                     RegexOptions.IgnoreCase);
             }
         }
@@ -565,7 +565,7 @@ internal static class ArenaCardInfo
             if (!part)
                 continue;
             // Body pieces and worn items are not abilities.
-            string name = Clean(((Object)part).name);
+            string name = Clean(part.name);
             // Names shorter than two characters are dropped, and duplicates compare
             // case-insensitively.
             if (name.Length >= 2 && !name.Equals(own, System.StringComparison.OrdinalIgnoreCase)

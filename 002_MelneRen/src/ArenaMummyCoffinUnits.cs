@@ -23,7 +23,7 @@ internal static class ArenaMummyCoffinUnits
     internal static bool Is(UnitBlueprint bp)
     {
         var prefab = bp ? bp.UnitBase : null;
-        return (bool)(UnityEngine.Object)prefab && (bool)(UnityEngine.Object)prefab.GetComponent<ArenaMummyCoffin>();
+        return (bool)prefab && (bool)prefab.GetComponent<ArenaMummyCoffin>();
     }
 
     internal static void Ensure(ContentDatabase database)
@@ -31,7 +31,7 @@ internal static class ArenaMummyCoffinUnits
         // Runs once. The registering flag blocks re-entry from the calls made during setup, and
         // failed stops retries after an error. The Forge building is required because it serves as
         // the clone source.
-        if ((bool)(UnityEngine.Object)Blueprint || registering || failed || !(bool)(UnityEngine.Object)ArenaBuildingUnits.Forge || database?.LandfallContentDatabase == null) return;
+        if ((bool)Blueprint || registering || failed || !(bool)ArenaBuildingUnits.Forge || database?.LandfallContentDatabase == null) return;
         registering = true; GameObject staging = null;
         try
         {
@@ -55,7 +55,7 @@ internal static class ArenaMummyCoffinUnits
             var placeable = prefab.GetComponent<ArenaPlaceableBuilding>();
             // Deactivates before Destroy because Destroy only takes effect at the end of the
             // frame.
-            if ((bool)(UnityEngine.Object)placeable.Visual) { placeable.Visual.SetActive(false); UnityEngine.Object.Destroy(placeable.Visual); }
+            if ((bool)placeable.Visual) { placeable.Visual.SetActive(false); UnityEngine.Object.Destroy(placeable.Visual); }
             placeable.Fire = null;
             placeable.ChimneyRadius = 0;
             placeable.ChimneyPosition = Vector3.zero;
@@ -120,7 +120,7 @@ internal static class ArenaMummyCoffinUnits
         catch (Exception e)
         {
             failed = true;
-            if ((bool)(UnityEngine.Object)staging) UnityEngine.Object.Destroy(staging);
+            if ((bool)staging) UnityEngine.Object.Destroy(staging);
             MelneRen.Instance.LogBuilding("Mummy Coffin registration failed: " + e, true);
         }
         finally { registering = false; }
@@ -131,7 +131,7 @@ internal static class ArenaMummyCoffinUnits
         Ensure(ContentDatabase.Instance());
         // Skips when there is no blueprint, no editor bases, or the coffin is already listed, so
         // repeated editor openings add it only once.
-        if (!(bool)(UnityEngine.Object)Blueprint || editor.UnitBases == null || editor.UnitBases.Length == 0 ||
+        if (!(bool)Blueprint || editor.UnitBases == null || editor.UnitBases.Length == 0 ||
             editor.UnitBases.Any(b => b.UnitBaseBlueprint && b.UnitBaseBlueprint.UnitBase == Blueprint.UnitBase)) return;
         editor.UnitBases = editor.UnitBases.Concat(new[] { new UnitEditorManager.UnitBaseWrapper {
             UnitBaseBlueprint = Blueprint, BaseDisplayName = "Mummy Coffin (building)",

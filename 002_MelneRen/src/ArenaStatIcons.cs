@@ -12,7 +12,7 @@ internal static class ArenaStatIcons
     internal static Texture2D Get(string name)
     {
         // A destroyed cached texture is reloaded rather than returned.
-        if (loaded.TryGetValue(name, out var cached) && (bool)(Object)cached)
+        if (loaded.TryGetValue(name, out var cached) && (bool)cached)
             return cached;
         cached = null;
         try

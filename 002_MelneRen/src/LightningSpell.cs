@@ -34,7 +34,7 @@ internal sealed class ArenaLightningSystem : MonoBehaviour
 
     internal Bolt Create(UnitBlueprint bp, Team team, Vector3 point)
     {
-        float delay = (float)MelneRenLocal.RoyaleUnitSettings.For(bp).DeploymentDelay;
+        float delay = MelneRenLocal.RoyaleUnitSettings.For(bp).DeploymentDelay;
         ArenaLightningAssets.Ensure();
         Vector3 start = Origin(team);
         // Only horizontal distance sets flight time; the height gap between tower top and target
@@ -45,7 +45,7 @@ internal sealed class ArenaLightningSystem : MonoBehaviour
         // In the unit editor the bolt launches with no deployment delay.
         if (ArenaSpellSimulation.Editor(gameObject.scene) != null) delay = 0f;
         Bolt bolt = new Bolt { Team = team, Start = start, Point = point, Size = size,
-            Radius = (float)ArenaCardStats.Radius(bp), Stun = (float)ArenaCardStats.Get(bp, ArenaCardStat.Stun, 0.9f),
+            Radius = ArenaCardStats.Radius(bp), Stun = ArenaCardStats.Get(bp, ArenaCardStat.Stun, 0.9f),
             Clock = new ArenaLightningClock(distance, bp.damageMultiplier, bp.movementSpeedMuiltiplier, delay,
                 ArenaCardStats.Damage(bp), ArenaCardStats.Speed(bp)) };
         TowerTops(bolt.Towers);
@@ -177,8 +177,8 @@ internal sealed class ArenaLightningSystem : MonoBehaviour
     {
         ArenaLightningClock clock = bolt.Clock;
         return ArenaSpellAudio.Begin(bolt.Point, card).OneShot("lightning_launch", clock.Delay).From(bolt.Start)
-            .Loop("lightning_flight_loop", clock.Delay + (double)0.1, clock.Impact).OneShot("lightning_impact", clock.Impact)
-            .Timed("lightning_electrocute", bolt.Stun, ArenaSpellSynth.Electrocute, clock.Impact + (double)0.05).OneShot("lightning_aftermath", clock.Impact + (double)0.2);
+            .Loop("lightning_flight_loop", clock.Delay + 0.1, clock.Impact).OneShot("lightning_impact", clock.Impact)
+            .Timed("lightning_electrocute", bolt.Stun, ArenaSpellSynth.Electrocute, clock.Impact + 0.05).OneShot("lightning_aftermath", clock.Impact + 0.2);
     }
 
     internal void Remove(Bolt bolt)
