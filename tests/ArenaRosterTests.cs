@@ -92,6 +92,8 @@ namespace Program.Tests
                 var loaded = ArenaRosterEdits.Load();
                 Assert.True(loaded.Matches(edits));
                 Assert.Equal(cards.Length - 1, loaded.Apply(cards, ArenaRosterCatalog.Find).Length);
+                loaded.Removed.UnionWith(ids.Skip(12));
+                Assert.Same(cards, loaded.Apply(cards, ArenaRosterCatalog.Find));
                 loaded.Removed.UnionWith(ids.Skip(7));
                 Assert.Same(cards, loaded.Apply(cards, ArenaRosterCatalog.Find));
 

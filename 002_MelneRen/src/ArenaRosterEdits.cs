@@ -174,9 +174,9 @@ internal sealed class ArenaRosterEdits
             .Where(p => !Removed.Contains(Id(p.Item2)))
             .Concat(added).ToArray();
 
-        // The cutoff here is 8, not MinimumCards; for example removing 20 of 26 base cards with
-        // none added leaves 6, and the whole base list plays.
-        if (cards.Length < 8)
+        // A draft deals two full decks, so fewer than MinimumCards, for example removing 12 of 26
+        // base cards with none added, plays the whole base list.
+        if (cards.Length < MinimumCards)
         {
             Debug.LogWarning("MelneRen: card changes leave only " + cards.Length +
                 " cards; playing with every base card instead.");
